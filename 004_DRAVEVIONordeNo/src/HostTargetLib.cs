@@ -98,8 +98,8 @@ namespace DRAVEVIO.NordeNo
             exit(true);
         }
 
-        public int get_next_event(string name, out int value, out int type, out uint timestamp, out int addinfo,
-            out int evcount)
+        public int get_next_event(string name, ref int value, ref int type, ref uint timestamp, ref int addinfo,
+            ref int evcount)
         {
             // The event text is discarded by this overload.
             string event_text = "";
@@ -119,8 +119,8 @@ namespace DRAVEVIO.NordeNo
             return get_next_event(name, out value, out type, out timestamp, out addinfo, out evcount, out event_text);
         }
 
-        public int get_first_event(string name, out int value, out int type, out uint timestamp, out int addinfo,
-            out int evcount)
+        public int get_first_event(string name, ref int value, ref int type, ref uint timestamp, ref int addinfo,
+            ref int evcount)
         {
             string event_text = "";
             return get_first_event(name, out value, out type, out timestamp, out addinfo, out evcount, out event_text);
