@@ -20,6 +20,11 @@ namespace Common
             }
         }
 
+        public static void LogError(Exception e)
+        {
+            LogError(e, false);
+        }
+
         public static void LogError(Exception e, bool fatal, string userMessage)
         {
             // The dialog blocks until dismissed, and only then is the error logged.

@@ -48,7 +48,15 @@ namespace Common
         /// 101.
         /// </summary>
         INT64 = 100,
-        CHAR_PTR_UNICODE
+        CHAR_PTR_UNICODE,
+        CTYPE_EVENT_8,
+        CTYPE_EVENT_32,
+        CTYPE_BITFIELD_32,
+        VTYPE_ENUM_32,
+        VTYPE_SUBSTRING_32,
+        VTYPE_LANG_STRING,
+        VTYPE_STATES_MASK_32,
+        CTYPE_DISPLAY_32
     };
 
     #endregion

@@ -11,6 +11,8 @@ namespace Common
         ACCESS_LEVEL_CHANGED = 4,
         USER_LEVEL = 8,
         ADVANCED_LEVEL = 16,
-        SERVICE_LEVEL = 32
+        SERVICE_LEVEL = 32,
+        IsSystemBusy = 64,
+        WARNING = 128
     };
 }

@@ -153,9 +153,9 @@ namespace ObsaRia
                 strRetMsg = objReturnValue.ToString();
             }
 
-            if (ResultCode == ResultCodeType.ERROR_SUCCESS)
+            if (ResultCode == ResultCodeType.OK)
             {
-                if (ReturnValueType == (ushort)DataType.VOID)
+                if (ReturnValueType == (ushort)ReturnType.NO_RETURN_VALUE)
                     {
                         strRetMsg = string.Empty;
                     }
@@ -168,30 +168,30 @@ namespace ObsaRia
 
             }
 
-            else if (ResultCode == ResultCodeType.ERR_ACTION_DENIED)
+            else if (ResultCode == ResultCodeType.ACTION_DENIED)
             {
                 strRetMsg = "Error: Action Denied";
             }
-            else if (ResultCode == ResultCodeType.ERR_ALLOWED_MAX_8)
+            else if (ResultCode == ResultCodeType.DATALOG_FULL)
             {
                 strRetMsg = "Error: Allowed to connect maximum 8 datalog signals";
             }
-            else if(ResultCode == ResultCodeType.ERR_TASK_NAME)
+            else if(ResultCode == ResultCodeType.ILLEGAL_TASK)
             {
                 strRetMsg = "Invalid task name supplied";
-            }else if (ResultCode == ResultCodeType.ERR_INDEX_OUT_OF_BOUNDS)
+            }else if (ResultCode == ResultCodeType.INDEX_OUT_OF_BOUNDS)
             {
                 strRetMsg = "Error: Index Out of Bounds";
             }
-            else if (ResultCode == ResultCodeType.ERR_DATALOG_ACTIVE)
+            else if (ResultCode == ResultCodeType.LOGGING_ACTIVE)
             {
                 strRetMsg = "This command is not allowed, when logging is running";
             }
-            else if (ResultCode == ResultCodeType.ERR_DATALOG_NOT_STARTED)
+            else if (ResultCode == ResultCodeType.LOGGING_INACTIVE)
             {
                 strRetMsg = "This command is not allowed, when logging is stopped";
             }
-            else if (ResultCode == ResultCodeType.ERR_WRITE_OPERATION_FAILED)
+            else if (ResultCode == ResultCodeType.NOT_WRITABLE)
             {
                 // CommandLine must be set here, or StartsWith throws. Other command prefixes keep
                 // the return value's text.
@@ -204,19 +204,19 @@ namespace ObsaRia
                     strRetMsg = "This signal is not writable";
                 }
             }
-            else if (ResultCode == ResultCodeType.ERR_ALREADY_CONNECTED)
+            else if (ResultCode == ResultCodeType.SIGNAL_CONNECTED)
             {
                 strRetMsg = "This signal is already connected to datalog";
             }
-            else if (ResultCode == ResultCodeType.ERR_NO_INDEX_FOUND)
+            else if (ResultCode == ResultCodeType.SIGNAL_NOT_CONNECTED)
             {
                 strRetMsg = "Signal not connected to datalog";
             }
-            else if (ResultCode == ResultCodeType.ERR_PARAMETER_DATA_INVALID)
+            else if (ResultCode == ResultCodeType.PARAMETER_BAD_VALUE)
             {
                 strRetMsg = "Parameter value is invalid";
             }
-            else if (ResultCode == ResultCodeType.ERR_PRIVILEDGES)
+            else if (ResultCode == ResultCodeType.PARAMETER_LOCKED)
             {
                 strRetMsg = "Parameter is locked for editing";
             }
@@ -298,7 +298,7 @@ namespace ObsaRia
             }
 
             MsgResponse objMsgResponse = new MsgResponse();
-            objMsgResponse.MsgID = MessageID.CMD_DATALOG_INFO_CHANGE;
+            objMsgResponse.MsgID = MessageID.DATALOG_INFO_MSG;
             objMsgResponse.ReturnData = objDataLogInfo;
 
             if (objResponseHandler != null)
@@ -336,7 +336,7 @@ namespace ObsaRia
             try
             {
                 MsgResponse objMsgResponse = new MsgResponse();
-                objMsgResponse.MsgID = MessageID.CMD_DATALOG_STREAMING;
+                objMsgResponse.MsgID = MessageID.DATALOG_DATA_MESSAGE;
                 // Only the first sample after construction is dropped, and true is returned so it
                 // is not reported as a failure.
                 if (bFirstScanAfterAppInit)
@@ -382,7 +382,7 @@ namespace ObsaRia
 
                     if (bShowMissingSamplesContinuousNegErrorOnce == true)
                     {
-                        Logger.WriteMessage(LogType.Critical, string.Format("Sample Timestamp: {0}, Previous Sample Timestamp: {1}, Num of missing samples are: {2}",
+                        Logger.WriteMessage(LogType.Error, string.Format("Sample Timestamp: {0}, Previous Sample Timestamp: {1}, Num of missing samples are: {2}",
                             sample.TimeStamp, lPreviousSampleTimeStamp, nNumOfMissingSamples));
                         bShowMissingSamplesContinuousNegErrorOnce = false;
                     }

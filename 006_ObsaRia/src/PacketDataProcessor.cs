@@ -12,12 +12,12 @@ namespace ObsaRia
     internal class PacketDataProcessor
     {
         //protocol instance
-        private SSCommunicationProtocolPSE objProtocolInstance;
+        private SSCommunicationProtocol objProtocolInstance;
         private object dataLock = new object();
         private object eventLock = new object();
 
         //constructor
-        public PacketDataProcessor(SSCommunicationProtocolPSE protocolInstance)
+        public PacketDataProcessor(SSCommunicationProtocol protocolInstance)
         {
             objProtocolInstance = protocolInstance;
         }
@@ -203,20 +203,21 @@ namespace ObsaRia
         }
 
         //create a packet that is ready to send for the argument list with packetID
-        internal void CreatePacket(ref byte[] PacketBuffer, byte messageID, List<Argument> lstArgs,
-            ref int intPacketIndex)
+        internal void CreatePacket(ref byte[] PacketBuffer, ushort messageID, List<Argument> lstArgs,
+            out int intPacketIndex)
         {
+            intPacketIndex = 0;
             uint uintArgumentCount = 0;
             int i = 0;
             int intArgIndex = 0;
             int intPacketSize = 0;
             if (intPacketIndex == 0)
             {
-                PacketBuffer[1 + intPacketIndex] = messageID;
+                PacketBuffer[1 + intPacketIndex] = (byte)messageID;
             }
             else
             {
-                PacketBuffer[intPacketIndex] = messageID;
+                PacketBuffer[intPacketIndex] = (byte)messageID;
             }
 
             if (lstArgs != null)
@@ -307,7 +308,7 @@ namespace ObsaRia
                 int intResponseLength = packet[0];
                 if (intResponseLength == 0)
                 {
-                    Logger.WriteMessage(LogType.WARNING, "Packet Length is Zero");
+                    Logger.WriteMessage(LogType.Warning, "Packet Length is Zero");
                     return null;
                 }
 
@@ -319,7 +320,15 @@ namespace ObsaRia
                     //continue to interpret the packet
                     while (intBytesForInterpretation > 0)
                     {
+                        int messageIndex = currentIndex;
                         response = ProcessMessage(ref packet, ref currentIndex, ref intBytesForInterpretation);
+                        // A message that its handler did not take (unknown id, early return) is
+                        // skipped by its own length.
+                        if (currentIndex == messageIndex)
+                        {
+                            intBytesForInterpretation -= packet[messageIndex + 1] + 2;
+                            currentIndex += packet[messageIndex + 1] + 2;
+                        }
                     }
 
                     if (intResponseLength < 64)
@@ -343,7 +352,7 @@ namespace ObsaRia
                     }
                     if (totalBytesLeft > 0 && intResponseLength == 0)
                     {
-                        Logger.WriteMessage(LogType.WARNING, "Packet Length is Zero");
+                        Logger.WriteMessage(LogType.Warning, "Packet Length is Zero");
                     }
                 }
             }
@@ -555,8 +564,8 @@ namespace ObsaRia
                         else if (eventIndex == StanderdPSEProtocol.SPSE_EVENT_FIELD_GETEVENTIDDESCR)
                         {
                             response = new MsgResponse();
-                            response.MsgID = MessageID.SPSE_MSG_ID_GETEVENTLOG_RESPONSE;
-                            response.ReturnData = EventFieldTypes.GETEVENTIDDESCR;
+                            response.MsgID = MessageID.EVENT_LOG_RESPONSE;
+                            response.ReturnData = EventFieldTypes.CLEAR_EVENT_LOG;
                             response.ResultCode = (ResultCodeType)resultCode;
                         }
 
@@ -574,8 +583,8 @@ namespace ObsaRia
                         if (objProtocolInstance.EventCollection.ResponseHandler != null)
                         {
                             response = new MsgResponse();
-                            response.MsgID = MessageID.SPSE_MSG_ID_GETEVENTLOG_RESPONSE;
-                            response.ReturnData = EventFieldTypes.UNREADEVENTS;
+                            response.MsgID = MessageID.EVENT_LOG_RESPONSE;
+                            response.ReturnData = EventFieldTypes.UNREAD_EVENT;
                             objProtocolInstance.EventCollection.ResponseHandler.OnResponse(response);
                         }
                     }
@@ -594,8 +603,8 @@ namespace ObsaRia
                             if (objProtocolInstance.EventCollection.ResponseHandler != null)
                             {
                                 response = new MsgResponse();
-                                response.MsgID = MessageID.SPSE_MSG_ID_GETEVENTLOG_RESPONSE;
-                                response.ReturnData = EventFieldTypes.UNREADEVENTS;
+                                response.MsgID = MessageID.EVENT_LOG_RESPONSE;
+                                response.ReturnData = EventFieldTypes.UNREAD_EVENT;
                                 objProtocolInstance.EventCollection.ResponseHandler.OnResponse(response);
                             }
                         }
@@ -608,10 +617,10 @@ namespace ObsaRia
                         EventCollection.EventLogFlag = false;
                     }
                     response = new MsgResponse();
-                    response.MsgID = MessageID.SPSE_MSG_ID_GETEVENTLOG_RESPONSE;
+                    response.MsgID = MessageID.EVENT_LOG_RESPONSE;
                     if (eventIndex == StanderdPSEProtocol.SPSE_EVENT_FIELD_GETEVENTIDDESCR)
                     {
-                        response.ReturnData = EventFieldTypes.GETEVENTIDDESCR;
+                        response.ReturnData = EventFieldTypes.CLEAR_EVENT_LOG;
                         response.ResultCode = (ResultCodeType)resultCode;
                     }
                     else
@@ -685,7 +694,7 @@ namespace ObsaRia
             if (objProtocolInstance.EventCollection.PrintOutMessageLength - 1 == objProtocolInstance.EventCollection.PrintOutMessage.PrintoutString.Length)
             {
                 response = new MsgResponse();
-                response.MsgID = MessageID.SPSE_MSG_ID_PRINTOUT_MESSAGE;
+                response.MsgID = MessageID.PRINTOUT_MESSAGE;
                 response.ReturnData = objProtocolInstance.EventCollection.PrintOutMessage;
             }
 
@@ -710,6 +719,8 @@ namespace ObsaRia
                 StanderdPSEProtocol.SPSE_DATA_TYPE_CHAR_PTR,
                 intCurrentMessageIndex + 2 + 4,
                 bufferLength);
+            objProtocolInstance.VersionInformation.CommunicationInterfaceVersion = (uint)GetDataAtByteArrayIndexAndType(packet,
+                StanderdPSEProtocol.SPSE_DATA_TYPE_UINT_T, intCurrentMessageIndex + 2, 0);
             string[] strArray = buildText.TrimEnd('\0').Split('\0');
             if (strArray.Length > 0)
             {
@@ -763,12 +774,12 @@ namespace ObsaRia
             uint status = packet[intCurrentMessageIndex + 3];
 
             response = new MsgResponse();
-            response.MsgID = MessageID.SPSE_MSG_ID_SYSTEMMESSAGE_RESPONSE;
-            response.ReturnData = SystemMsgResponseFields.None;
+            response.MsgID = MessageID.SYSTEM_MSG_RESPONSE;
+            response.ReturnData = SystemMsgResponseFields.NONE;
 
             if (datasetupchanged == 0x01)
             {
-                response.ReturnData = SystemMsgResponseFields.IsDataSetupChanged;
+                response.ReturnData = SystemMsgResponseFields.PARAMETER_HAS_CHANGED;
             }
             if (status == 0x01)
             {
@@ -840,7 +851,7 @@ namespace ObsaRia
 
             if (descrEntry == null)
             {
-                Logger.WriteMessage(LogType.ERROR, "Error in retrieving the description string for type: " 
+                Logger.WriteMessage(LogType.Error, "Error in retrieving the description string for type: " 
                     + Enum.GetName(typeof(LangDescriptionList), descrType));
                 intBytesForInterpretation = intBytesForInterpretation - (packetLength + 2);
                 intCurrentMessageIndex = intCurrentMessageIndex + (packetLength + 2);
@@ -974,7 +985,7 @@ namespace ObsaRia
                     }
                     break;
                 default:
-                    Logger.WriteMessage(LogType.ERROR, "HandleDescriptionStringResponse: unsupported List Type");
+                    Logger.WriteMessage(LogType.Error, "HandleDescriptionStringResponse: unsupported List Type");
                     break;
             }
             intBytesForInterpretation -= (packetLength + 2);
@@ -1048,7 +1059,7 @@ namespace ObsaRia
 
             return new MsgResponse()
             {
-                MsgID = MessageID.SPSE_MSG_ID_SETPARAMETER_RESPONSE,
+                MsgID = MessageID.SET_PARAMETER_RESPONSE,
                 ReturnData = objProtocolInstance.ParameterCollection.GetParameterObject(paramIndex),
                 ResultCode = (ResultCodeType)resultCode
             };
@@ -1131,7 +1142,7 @@ namespace ObsaRia
                 }
 
                 response = new MsgResponse();
-                response.MsgID = MessageID.SPSE_MSG_ID_GETPARAMETER_RESPONSE;
+                response.MsgID = MessageID.GET_PARAMETER_RESPONSE;
                 response.ReturnData = parameterObject;
                 response.ResultCode = (ResultCodeType)responseLength;
                 
@@ -1139,7 +1150,7 @@ namespace ObsaRia
             else
             {
                 response = new MsgResponse();
-                response.MsgID = MessageID.SPSE_MSG_ID_GETPARAMETER_RESPONSE;
+                response.MsgID = MessageID.GET_PARAMETER_RESPONSE;
                 response.ReturnData = null;
                 response.ResultCode = (ResultCodeType)responseLength;
             }
@@ -1185,7 +1196,7 @@ namespace ObsaRia
                     insideIndx + 12, strLength);
 
                 objProtocolInstance.ParamNSymbolEnumValueNamesCollection.AddEnumValueName(symbolNparamIndex, enumVlaue, enumName);
-                objProtocolInstance.GetParameterNSymbolEnumStrings(symbolNparamIndex, (ushort)(remainingSymbolOrParameters + 1));
+                objProtocolInstance.GetParameterNSymbolEnumStrings(symbolNparamIndex, objProtocolInstance.ParamNSymbolEnumValueNamesCollection.GetEnumValueNamesCount(symbolNparamIndex));
             }
             else if (resultCode == StanderdPSEProtocol.SPSE_RESULT_CODE_END_OF_ENUM_LIST)
             {
@@ -1313,7 +1324,7 @@ namespace ObsaRia
                 StanderdPSEProtocol.SPSE_DATA_TYPE_CHAR_PTR,
                 intCurrentMessageIndex + 2 + 10, strLength);
 
-            Parameter parameter = new Parameter(index, paramName, dataType,  unitIndex, groupIndex, "PSE");
+            Parameter parameter = new Parameter(index, paramName, groupIndex, dataType, unitIndex, "PSE");
 
             //addding to the last group if index discontinuity occurs
             //this is because the device is returning 0 index after 0xFF.
@@ -1365,14 +1376,14 @@ namespace ObsaRia
                 symbolObject.Value = value;
 
                 response = new MsgResponse();
-                response.MsgID = MessageID.SPSE_MSG_ID_GETSYMBOL_RESPONSE;
+                response.MsgID = MessageID.GET_SYMBOL_RESPONSE;
                 response.ReturnData = symbolObject;
                 response.ResultCode = (ResultCodeType)resultCode;
             }
             else
             {
                 response = new MsgResponse();
-                response.MsgID = MessageID.SPSE_MSG_ID_GETSYMBOL_RESPONSE;
+                response.MsgID = MessageID.GET_SYMBOL_RESPONSE;
                 response.ReturnData = null;
                 response.ResultCode = (ResultCodeType)resultCode;
             }
@@ -1433,7 +1444,7 @@ namespace ObsaRia
         {
             MsgResponse response = new MsgResponse();
 
-            Logger.WriteMessage(LogType.INFO, "DatalogInfo message recieved from target");
+            Logger.WriteMessage(LogType.Info, "DatalogInfo message recieved from target");
 
             byte packetLength = packet[intCurrentMessageIndex + 1];
 
@@ -1447,7 +1458,7 @@ namespace ObsaRia
                 || datalogSignalCount > objProtocolInstance.DataLog.DataLogInfo.arrDatalogSignalIndexes.Length
                 || intCurrentMessageIndex + 8 + (datalogSignalCount * 2) > packet.Length)
             {
-                Logger.WriteMessage(LogType.WARNING, "DatalogInfo signal count out of range: " + datalogSignalCount.ToString());
+                Logger.WriteMessage(LogType.Warning, "DatalogInfo signal count out of range: " + datalogSignalCount.ToString());
                 intBytesForInterpretation -= (packetLength + 2);
                 intCurrentMessageIndex += (packetLength + 2);
                 return null;
@@ -1472,7 +1483,7 @@ namespace ObsaRia
                 --tempSigCnt;
             }
 
-            response.MsgID = MessageID.SPSE_MSG_ID_DATALOGINFO_MESSAGE;
+            response.MsgID = MessageID.DATALOG_INFO_MSG;
             response.ReturnData = null; //Added to match with blocking read
 
             intBytesForInterpretation -= (packetLength + 2);
@@ -1508,7 +1519,7 @@ namespace ObsaRia
                     if (returnType == StanderdPSEProtocol.SPSE_CMD_CALL_RETURN_VALUETYPE)
                     {
                         response = new MsgResponse();
-                        response.MsgID = MessageID.SPSE_MSG_ID_CONSOLECOMMAND_RESPONSE;
+                        response.MsgID = MessageID.CONSOLE_COMMAND_RESPONSE;
                         response.ReturnData = objProtocolInstance.CommandCollection.CmdResponse;
                     }
                     else
@@ -1537,7 +1548,7 @@ namespace ObsaRia
                             objProtocolInstance.CommandCollection.CmdResponse.ReturnValue = str + value.ToString();
                         }
                         response = new MsgResponse();
-                        response.MsgID = MessageID.SPSE_MSG_ID_CONSOLECOMMAND_RESPONSE;
+                        response.MsgID = MessageID.CONSOLE_COMMAND_RESPONSE;
                         response.ReturnData = objProtocolInstance.CommandCollection.CmdResponse;
                     }
                 }
@@ -1547,7 +1558,7 @@ namespace ObsaRia
                     objProtocolInstance.CommandCollection.CmdResponse.ReturnValueType =
                         StanderdPSEProtocol.SPSE_DATA_TYPE_UCHAR_T;
                     response = new MsgResponse();
-                    response.MsgID = MessageID.SPSE_MSG_ID_CONSOLECOMMAND_RESPONSE;
+                    response.MsgID = MessageID.CONSOLE_COMMAND_RESPONSE;
                     response.ReturnData = objProtocolInstance.CommandCollection.CmdResponse;
                 }
                 else
@@ -1555,7 +1566,7 @@ namespace ObsaRia
                     objProtocolInstance.CommandCollection.CmdResponse.ReturnValueType =
                         (ushort)(StanderdPSEProtocol.SPSE_DATA_TYPE_CHAR_PTR + 1);
                     response = new MsgResponse();
-                    response.MsgID = MessageID.SPSE_MSG_ID_CONSOLECOMMAND_RESPONSE;
+                    response.MsgID = MessageID.CONSOLE_COMMAND_RESPONSE;
                     response.ReturnData =  "Not a supported result code";
                 }
             }
@@ -1564,7 +1575,7 @@ namespace ObsaRia
                 objProtocolInstance.CommandCollection.CmdResponse.ReturnValueType =
                         (ushort)(StanderdPSEProtocol.SPSE_DATA_TYPE_CHAR_PTR + 1);
                 response = new MsgResponse();
-                response.MsgID = MessageID.SPSE_MSG_ID_CONSOLECOMMAND_RESPONSE;
+                response.MsgID = MessageID.CONSOLE_COMMAND_RESPONSE;
                 response.ReturnData = "Not a supported result code";
                 ErrorHandler.LogError(exception, false);
             }
@@ -1782,7 +1793,7 @@ namespace ObsaRia
             int time = (int)GetDataAtByteArrayIndexAndType(packet, StanderdPSEProtocol.SPSE_DATA_TYPE_INT_T, intCurrentMessageIndex + 2, 0);
 
             MsgResponse objResponse = new MsgResponse();
-            objResponse.MsgID = MessageID.SPSE_MSG_ID_GETRTC_RESPONSE;
+            objResponse.MsgID = MessageID.GET_RTC_RESPONSE;
             objResponse.ReturnData = time;
 
             intBytesForInterpretation -= (intPacketLength + 2);
@@ -1800,7 +1811,7 @@ namespace ObsaRia
                 intCurrentMessageIndex + 2, 0);
             
             MsgResponse objResponse = new MsgResponse();
-            objResponse.MsgID = MessageID.SPSE_MSG_ID_SETRTC_RESPONSE;
+            objResponse.MsgID = MessageID.SET_RTC_RESPONSE;
             objResponse.ReturnData = null;
             objResponse.ResultCode = (ResultCodeType)resultCode;
 
@@ -1820,7 +1831,7 @@ namespace ObsaRia
                 intCurrentMessageIndex + 2, 0);
 
             MsgResponse objResponse = new MsgResponse();
-            objResponse.MsgID = MessageID.SPSE_MSG_ID_FIRMWAREUPDATE_RESPONSE;
+            objResponse.MsgID = MessageID.FIRMWARE_UPDATE_RESPONSE;
             objResponse.ReturnData = null;
             objResponse.ResultCode = (ResultCodeType)resultCode;
 

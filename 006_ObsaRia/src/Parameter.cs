@@ -303,7 +303,7 @@ namespace ObsaRia
             }
             else
             {
-                ParamNSymbolEnumValueNamesCollection protocolCollection = SSCommunicationProtocolPSE.Instance.ParamNSymbolEnumValueNamesCollection;
+                ParamNSymbolEnumValueNamesCollection protocolCollection = SSCommunicationProtocol.Instance.ParamNSymbolEnumValueNamesCollection;
                 return protocolCollection.GetParamNSymbolEnumValueIndex(nCType, (int)objValue);
             }
         }
@@ -322,7 +322,7 @@ namespace ObsaRia
             }
             else
             {
-                ParamNSymbolEnumValueNamesCollection protocolCollection = SSCommunicationProtocolPSE.Instance.ParamNSymbolEnumValueNamesCollection;
+                ParamNSymbolEnumValueNamesCollection protocolCollection = SSCommunicationProtocol.Instance.ParamNSymbolEnumValueNamesCollection;
                 paramNSymbolEnumValueNames = protocolCollection.GetParamNSymbolEnumValueNames(nCType);
             }
 
@@ -372,85 +372,85 @@ namespace ObsaRia
             this.lstSubElements[(int)paramSubElemNameId].Value = value;
             switch(paramSubElemNameId)
             {
-                case ParameterSubElementNameId.PARAM_VALUE:
+                case ParameterSubElementNameId.VALUE:
                     {
                         this.objValue = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_DEFAULTVALUE:
+                case ParameterSubElementNameId.DEFAULT_VALUE:
                     {
                         this.objDefaultValue = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_DEFAULTMAX:
+                case ParameterSubElementNameId.DEFAULT_MAX:
                     {
                         this.objDefaultMax = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_DEFAULTMIN:
+                case ParameterSubElementNameId.DEFAULT_MIN:
                     {
                         this.objDefaultMin = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_DEFAULTSTEP:
+                case ParameterSubElementNameId.DEFAULT_STEP:
                     {
                         this.objDefaultStep = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_FACTORYVALUE:
+                case ParameterSubElementNameId.FACTORY_VALUE:
                     {
                         this.objFactoryValue = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_FACTORYMAX:
+                case ParameterSubElementNameId.FACTORY_MAX:
                     {
                         this.objFactoryMax = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_FACTORYMIN:
+                case ParameterSubElementNameId.FACTORY_MIN:
                     {
                         this.objFactoryMin = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_FACTORYSTEP:
+                case ParameterSubElementNameId.FACTORY_STEP:
                     {
                         this.objFactoryStep = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_MAX:
+                case ParameterSubElementNameId.MAX_VALUE:
                     {
                         this.objMaxValue = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_MIN:
+                case ParameterSubElementNameId.MIN_VALUE:
                     {
                         this.objMinValue = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_RANGEMAX:
+                case ParameterSubElementNameId.RANGE_MAX:
                     {
                         this.objRangeMax = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_RANGEMIN:
+                case ParameterSubElementNameId.RANGE_MIN:
                     {
                         this.objRangeMin = value;
                         break;
                     }
 
-                case ParameterSubElementNameId.PARAM_STEP:
+                case ParameterSubElementNameId.STEP_SIZE:
                     {
                         this.objStepSize = value;
                         break;

@@ -88,7 +88,7 @@ namespace ObsaRia
         {
             if (this.objDeviceStr == "PSE")
             {
-                foreach (ParameterSymbolGroup group in SSCommunicationProtocolPSE.Instance.ParameterSignalGroupsList)
+                foreach (ParameterSymbolGroup group in SSCommunicationProtocol.Instance.ParameterSignalGroupsList)
                 {
                     if (group.Index == id)
                     {
@@ -155,7 +155,7 @@ namespace ObsaRia
             }
             else
             {
-                Logger.WriteMessage(Common.LogType.ERROR, "Trying to create duplicate Parameter Group");
+                Logger.WriteMessage(Common.LogType.Error, "Trying to create duplicate Parameter Group");
             }
         }
 
@@ -274,7 +274,7 @@ namespace ObsaRia
         /// </summary>
         internal Result SetParameterSubElementValue(string parameterName, ParameterSubElementNameId subElementNameId, object newValue)
         {
-            Result retVal = Result.ERR_SUCCESS;
+            Result retVal = Result.SUCCESS;
 
             // Get value of all sub elements of the particular parameter
             object[] arrSubElementsValueCollector = null;
@@ -305,7 +305,7 @@ namespace ObsaRia
 
                 if (arrSubElementsValueCollector != null)
                 {
-                    retVal = SSCommunicationProtocolPSE.Instance.SendSetParameterRequest(parameterName, arrSubElementsValueCollector);
+                    retVal = SSCommunicationProtocol.Instance.SendSetParameterRequest(parameterName, arrSubElementsValueCollector);
                 }
             }
             catch (Exception ex)

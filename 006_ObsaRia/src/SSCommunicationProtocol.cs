@@ -8,10 +8,7 @@ namespace ObsaRia
 
     using ObsaRia.USBInterface;
     using Common;   
-    using Clients.HOST_SERVICES.HostTargetLib;
-
-
-    using Clients.DRIVER_LAYER.Datalink;
+    using Common = global::Common;
     
     #region Comment
     /// <summary>
@@ -170,20 +167,28 @@ namespace ObsaRia
 
        
         /// <summary>
+        /// Connects again to the device path of the last connect.
+        /// </summary>
+        public Result Connect()
+        {
+            return Connect(objUSBCommHandler.DevicePath);
+        }
+
+        /// <summary>
         /// This is the first communication protocol method any client(UX) must call,inorder to establish connection with device.
         /// </summary>
         /// <returns>Result</returns>
-        public Result Connect()
+        public Result Connect(string device_str)
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
             {
                 // Tables are loaded only after the USB link is up. If loading fails, the link is
                 // dropped so the caller never sees a connected device with half-loaded tables.
-                result = objUSBCommHandler.Connect();
-                if (result == Result.XENA_SUCCESS)
+                result = objUSBCommHandler.Connect(device_str);
+                if (result == Result.SUCCESS)
                 {
                     result = Initialize();
-                    if (result != Result.XENA_SUCCESS)
+                    if (result != Result.SUCCESS)
                     {
                         objUSBCommHandler.Disconnect();
                     }
@@ -196,7 +201,7 @@ namespace ObsaRia
         /// Disconnects from device
         /// </summary>
         /// <returns>Result of the USB disconnect</returns>
-        public bool Disconnect()
+        public Result Disconnect()
         {
             return objUSBCommHandler.Disconnect();           
         }
@@ -209,7 +214,7 @@ namespace ObsaRia
         {
             // The USB disconnect runs first, and its result is returned whether or not dispose is
             // requested.
-            bool result = objUSBCommHandler.Disconnect();
+            bool result = objUSBCommHandler.Disconnect() == Result.SUCCESS;
             //Eventhough USB device disconnect fails,HidLibrary destruction need to happen for dispose option.
             //if hid device connect is not established neither driver initialize nor dipose has to be happened.
             if (dispose)
@@ -267,14 +272,14 @@ namespace ObsaRia
         /// <returns>Result</returns>
         private Result Initialize()
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
             try
             {
                 // Returns XENA_ERR_NOT_CONNECTED without touching the endpoint if the link is
                 // down.
                 if( !IsConnected() )
                 {
-                    result = Result.XENA_ERR_NOT_CONNECTED;
+                    result = Result.DEVICE_NOT_CONNECTED;
                     return result;
                 }
                 
@@ -353,12 +358,12 @@ namespace ObsaRia
         private void flushBulkInEndPoint2()
         {
             // Starts at success so the loop runs at least once.
-            Result res = Result.XENA_SUCCESS;
+            Result res = Result.SUCCESS;
             UInt32 dwTotalBytesRead = 0;
 
             // Reads and discards until a read stops returning success, which means the input
             // buffer is empty. The data read is never interpreted.
-            while (res == Result.XENA_SUCCESS)
+            while (res == Result.SUCCESS)
             {
                 res = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
             }
@@ -376,7 +381,7 @@ namespace ObsaRia
         public Parameter GetParameter(String parameterName)
         {
             Parameter objParameter = null;
-            Result res = Result.XENA_SUCCESS;
+            Result res = Result.SUCCESS;
             lock (dataLock)
             {
                 if (IsConnected() == false)
@@ -389,20 +394,20 @@ namespace ObsaRia
                 // keeps other requests from interleaving.
                 res = SendGetParameterRequest(parameterName);
 
-                if (res == Result.XENA_SUCCESS)
+                if (res == Result.SUCCESS)
                 {
                     UInt32 dwTotalBytesRead = 0;
 
                     //read MsgGetParamResponse from the hardware through Bulk In Endpoint 2
                     res = this.objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                    if (res == Result.XENA_SUCCESS)
+                    if (res == Result.SUCCESS)
                     {
                         //interpret the response and fill params object accordingly,call the relevant msg interpreter based on MsgID
                         MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
                         if (objResponse != null)
                         {
-                            if (objResponse.ResultCode == ResultCodeType.SUCCESSFUL)
+                            if (objResponse.ResultCode == ResultCodeType.OK)
                             {
                                 // The parameter comes from the decoded reply. Any result code
                                 // other than SUCCESSFUL leaves the return value null.
@@ -412,7 +417,7 @@ namespace ObsaRia
                     }
                 }              
 
-                else if (res == Result.XENA_ERR_NOT_CONNECTED)
+                else if (res == Result.DEVICE_NOT_CONNECTED)
                 {
                     if (eventDeviceNotResponding != null)
                     {
@@ -452,9 +457,9 @@ namespace ObsaRia
         /// <returns>result</returns>
         public ResultCodeType SetParameter(string paramName, ParameterSubElementNameId paramSubElemNameId, object newValue)
         {
-            ResultCodeType retVal = ResultCodeType.GENERIC_ERROR;
+            ResultCodeType retVal = ResultCodeType.ERROR;
 
-            Result res = Result.XENA_SUCCESS;
+            Result res = Result.SUCCESS;
             lock (dataLock)
             {
                 if (IsConnected() == false)
@@ -467,13 +472,13 @@ namespace ObsaRia
                 // The collection call is expected to send the set request. Its reply is then read
                 // here under the same lock.
                 res = objParameterCollection.SetParameterSubElementValue(paramName, paramSubElemNameId, newValue);
-                if (res == Result.XENA_SUCCESS)
+                if (res == Result.SUCCESS)
                 {
                     UInt32 dwTotalBytesRead = 0;
 
                     //read MsgGetParamResponse from the hardware through Bulk In Endpoint 2
                     res = this.objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                    if (res == Result.XENA_SUCCESS)
+                    if (res == Result.SUCCESS)
                     {
                         //interpret the response and fill params object accordingly,call the relevant msg interpreter based on MsgID
                         MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
@@ -482,14 +487,14 @@ namespace ObsaRia
                         {
                             // A reply with any other message id leaves retVal at GENERIC_ERROR,
                             // even if the reply itself is valid.
-                            if (objResponse.MsgID == MessageID.SET_PARAM_RESPONSE)
+                            if (objResponse.MsgID == MessageID.SET_PARAMETER_RESPONSE)
                             {
                                 retVal = objResponse.ResultCode;
                             }
                         }
                     }
                 }                
-                else if (res == Result.XENA_ERR_NOT_CONNECTED)
+                else if (res == Result.DEVICE_NOT_CONNECTED)
                 {
                     if (eventDeviceNotResponding != null)
                     {
@@ -509,7 +514,7 @@ namespace ObsaRia
         public Symbol GetSymbol(String symbolName)
         {
             Symbol objSymbol = null;
-            Result res = Result.XENA_SUCCESS;
+            Result res = Result.SUCCESS;
             lock (dataLock)
             {
                 if (IsConnected() == false)
@@ -521,28 +526,28 @@ namespace ObsaRia
                 // An unknown symbol name gives XENA_FAIL without sending anything, so no read is
                 // attempted and null is returned.
                 res = SendGetSymbolRequest(symbolName);
-                if (res == Result.XENA_SUCCESS)
+                if (res == Result.SUCCESS)
                 {
                     UInt32 dwTotalBytesRead = 0;
 
                     //read Symbol response from the hardware through Bulk In Endpoint 2
                     res = this.objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
 
-                    if (res == Result.XENA_SUCCESS)
+                    if (res == Result.SUCCESS)
                     {
                         //interpret response and fill the symbol accordingly.,allocate interpret procedures based on MsgID
                         MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
                         if (objResponse != null)
                         {
-                            if (objResponse.ResultCode == ResultCodeType.SUCCESSFUL)
+                            if (objResponse.ResultCode == ResultCodeType.OK)
                             {
                                 objSymbol = (Symbol)objResponse.ReturnData;
                             }
                         }
                     }
                 }
-                else if (res == Result.XENA_ERR_NOT_CONNECTED)
+                else if (res == Result.DEVICE_NOT_CONNECTED)
                 {
                     if (eventDeviceNotResponding != null)
                     {
@@ -560,7 +565,7 @@ namespace ObsaRia
         public Boolean ClearEventLog()
         {
             Boolean bResult = false;
-            Result res = Result.XENA_SUCCESS;
+            Result res = Result.SUCCESS;
             lock (dataLock)
             {
                 if (IsConnected() == false)
@@ -571,13 +576,13 @@ namespace ObsaRia
 
                 res = SendClearEventLogRequest();
 
-                if (res == Result.XENA_SUCCESS)
+                if (res == Result.SUCCESS)
                 {
                     UInt32 dwTotalBytesRead = 0;
 
                     res = this.objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
 
-                    if (res == Result.XENA_SUCCESS)
+                    if (res == Result.SUCCESS)
                     {
 
                         MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
@@ -586,9 +591,9 @@ namespace ObsaRia
                         {
                             // The reply must echo the clear-all field before its result code is
                             // trusted. Any other echoed field counts as failure.
-                            if ((EventFieldTypes)objResponse.ReturnData == EventFieldTypes.EVNT_FIELD_CLEAR_ALL_EVENTS)
+                            if ((EventFieldTypes)objResponse.ReturnData == EventFieldTypes.CLEAR_EVENT_LOG)
                             {
-                                if (objResponse.ResultCode == ResultCodeType.SUCCESSFUL)
+                                if (objResponse.ResultCode == ResultCodeType.OK)
                                 {
                                     bResult = true;
                                 }
@@ -604,7 +609,7 @@ namespace ObsaRia
                         }
                     }
                 }                
-                else if (res == Result.XENA_ERR_NOT_CONNECTED)
+                else if (res == Result.DEVICE_NOT_CONNECTED)
                 {
                     if (eventDeviceNotResponding != null)
                     {
@@ -641,7 +646,7 @@ namespace ObsaRia
                     UInt32 dwTotalBytesRead = 0;
                     Result res = this.objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
 
-                    if (res == Result.XENA_SUCCESS)
+                    if (res == Result.SUCCESS)
                     {
                         //interpret the response and fill params object accordingly,call the relevant msg interpreter based on MsgID
                         MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
@@ -650,7 +655,7 @@ namespace ObsaRia
                         {
                             // Only a console command reply fills the response. Anything else
                             // leaves it null.
-                            if (objResponse.MsgID == MessageID.CMD_RESP_MSG)
+                            if (objResponse.MsgID == MessageID.CONSOLE_COMMAND_RESPONSE)
                             {
                                 objCommandResponse = (ConsoleCommandResponse)objResponse.ReturnData;
 
@@ -699,7 +704,7 @@ namespace ObsaRia
                         objUSBCommHandler.ReadBulkInEndPoint2(
                             ref bulkData._byteArray,
                             Convert.ToUInt32(bulkData._byteArray.Length), ref dwTotalBytesRead
-                            ) == Result.XENA_SUCCESS
+                            ) == Result.SUCCESS
                    )
                 {
                     objPacketDataProcessor.InterpretPacket( bulkData._byteArray, (int)dwTotalBytesRead);
@@ -720,7 +725,7 @@ namespace ObsaRia
         /// <returns>SystemMsgResponseFields</returns>
         public SystemMsgResponseFields ExecuteSystemMessageRequest()
         {
-            Result res = Result.XENA_SUCCESS;
+            Result res = Result.SUCCESS;
             // WARNING is returned when the device is not connected, when the write or read fails,
             // and when an exception is thrown.
             SystemMsgResponseFields devStatusFields = SystemMsgResponseFields.WARNING;
@@ -734,11 +739,11 @@ namespace ObsaRia
                         return devStatusFields;
                     }
                     res = SendSystemMsgRequest();
-                    if (res == Result.XENA_SUCCESS)
+                    if (res == Result.SUCCESS)
                     {
                         UInt32 dwTotalBytesRead = 0;
                         res = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                        if (res == Result.XENA_SUCCESS)
+                        if (res == Result.SUCCESS)
                         {
                             MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
                             if (objResponse != null)
@@ -750,7 +755,7 @@ namespace ObsaRia
                             }
                         }
                     }
-                    else if (res == Result.XENA_ERR_NOT_CONNECTED)
+                    else if (res == Result.DEVICE_NOT_CONNECTED)
                     {
                         if (eventDeviceNotResponding != null)
                         {
@@ -775,7 +780,7 @@ namespace ObsaRia
             // Zero is returned both on failure and for a true reading of zero, so the two cannot
             // be told apart here.
             int systemTime = 0;
-            Result res = Result.XENA_SUCCESS;
+            Result res = Result.SUCCESS;
             lock (dataLock)
             {
                 if (IsConnected() == false)
@@ -785,14 +790,14 @@ namespace ObsaRia
                 }
 
                 res = SendGetRtcValueRequest();
-                if (res == Result.XENA_SUCCESS)
+                if (res == Result.SUCCESS)
                 {
                     UInt32 dwTotalBytesRead = 0;
 
                     //read GetSoftstarterTime response from the hardware through Bulk In Endpoint 2
                     res = this.objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
 
-                    if (res == Result.XENA_SUCCESS)
+                    if (res == Result.SUCCESS)
                     {
                         MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -802,7 +807,7 @@ namespace ObsaRia
                         }
                     }
                 }
-                else if (res == Result.XENA_ERR_NOT_CONNECTED)
+                else if (res == Result.DEVICE_NOT_CONNECTED)
                 {
                     if (eventDeviceNotResponding != null)
                     {
@@ -819,8 +824,8 @@ namespace ObsaRia
         /// <returns></returns>
         public ResultCodeType SetSoftStarterTime(int timestamp)
         {
-            Result res = Result.XENA_SUCCESS;
-            ResultCodeType result = ResultCodeType.GENERIC_ERROR;
+            Result res = Result.SUCCESS;
+            ResultCodeType result = ResultCodeType.ERROR;
             lock (dataLock)
             {
                 if (IsConnected() == false)
@@ -833,13 +838,13 @@ namespace ObsaRia
                 // non-negative number of seconds.
                 res = SendSetRtcValueRequest(timestamp);
 
-                if (res == Result.XENA_SUCCESS)
+                if (res == Result.SUCCESS)
                 {
                     UInt32 dwTotalBytesRead = 0;
 
                     //read SetSoftstarterTime response from the hardware through Bulk In Endpoint 2
                     res = this.objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                    if (res == Result.XENA_SUCCESS)
+                    if (res == Result.SUCCESS)
                     {
                         MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
                         if (objResponse != null)
@@ -848,7 +853,7 @@ namespace ObsaRia
                         }
                     }
                 }
-                else if (res == Result.XENA_ERR_NOT_CONNECTED)
+                else if (res == Result.DEVICE_NOT_CONNECTED)
                 {
                     if (eventDeviceNotResponding != null)
                     {
@@ -867,7 +872,7 @@ namespace ObsaRia
         public Result SendDatalogInfoResponse()
         {
             // Sends only. Nothing is read back afterwards.
-            Result Res = Result.XENA_FAIL;
+            Result Res = Result.FAILURE;
             lock (dataLock)
             {
                 if (IsConnected() == false)
@@ -884,14 +889,14 @@ namespace ObsaRia
                     Byte[] pBuf = pktSendCommand.PacketBuffer;
 
                     // Carries no arguments, so null is passed for the argument list.
-                    objPacketDataProcessor.CreatePacket(ref pBuf, (UInt16)MessageID.CMD_DATALOG_INFO_RESPONSE_MSG, null, out nPacketLength);
+                    objPacketDataProcessor.CreatePacket(ref pBuf, (UInt16)MessageID.DATLOG_INFO_RESPONSE, null, out nPacketLength);
 
                     Res = SendPacket(pBuf);
-                    if (Res == Result.XENA_SUCCESS)
+                    if (Res == Result.SUCCESS)
                     {
                         Logger.WriteMessage("Sent the Data log info response.");
                     }
-                    else if (Res == Result.XENA_ERR_NOT_CONNECTED)
+                    else if (Res == Result.DEVICE_NOT_CONNECTED)
                     {
                         if (eventDeviceNotResponding != null)
                         {
@@ -921,7 +926,7 @@ namespace ObsaRia
         /// <returns></returns>
         public Result GetUnreadEvent()
         {
-            Result Res = Result.XENA_FAIL;
+            Result Res = Result.FAILURE;
             lock (dataLock)
             {
                 if (IsConnected() == false)
@@ -944,25 +949,25 @@ namespace ObsaRia
 
 
                     Argument awList = new Argument();
-                    awList.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
-                    awList.Data = (short)EventFieldTypes.EVNT_FIELD_UNREAD_EVENTS;
+                    awList.cDataType = (ushort)CDataType.INT16;
+                    awList.Data = (short)EventFieldTypes.UNREAD_EVENT;
                     argumentDefinitions.Add(awList);
 
-                    objPacketDataProcessor.CreatePacket(ref pBuf, (UInt16)MessageID.CMD_EVENT_REQUEST, argumentDefinitions, out nPacketLength);
+                    objPacketDataProcessor.CreatePacket(ref pBuf, (UInt16)MessageID.EVENT_LOG_REQUEST, argumentDefinitions, out nPacketLength);
 
                     Res = SendPacket(pBuf);
-                    if (Res == Result.XENA_SUCCESS)
+                    if (Res == Result.SUCCESS)
                     {
                         UInt32 dwTotalBytesRead = 0;
 
                         Res = this.objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
 
-                        if (Res == Result.XENA_SUCCESS)
+                        if (Res == Result.SUCCESS)
                         {
                             MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
                         }
                     }
-                    else if (Res == Result.XENA_ERR_NOT_CONNECTED)
+                    else if (Res == Result.DEVICE_NOT_CONNECTED)
                     {
                         if (eventDeviceNotResponding != null)
                         {
@@ -989,20 +994,20 @@ namespace ObsaRia
         {
             
             Logger.WriteMessage("Initiated Firmware Update..");
-            Result res = Result.XENA_SUCCESS;
-            ResultCodeType result = ResultCodeType.GENERIC_ERROR;
+            Result res = Result.SUCCESS;
+            ResultCodeType result = ResultCodeType.ERROR;
             // Unlike the other public requests, this one makes no IsConnected check. A failed
             // write still comes back as XENA_ERR_NOT_CONNECTED and raises the handler.
             lock (dataLock)
             {
                 res = SendFirmwareUpdateInitiateRequest();
-                if (res == Result.XENA_SUCCESS)
+                if (res == Result.SUCCESS)
                 {
                     UInt32 dwTotalBytesRead = 0;
 
                     res = this.objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
 
-                    if (res == Result.XENA_SUCCESS)
+                    if (res == Result.SUCCESS)
                     {
                         MsgResponse objResponse = objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
                         if (objResponse != null)
@@ -1011,7 +1016,7 @@ namespace ObsaRia
                         }
                     }
                 }
-                else if (res == Result.XENA_ERR_NOT_CONNECTED)
+                else if (res == Result.DEVICE_NOT_CONNECTED)
                 {
                     if (eventDeviceNotResponding != null)
                     {
@@ -1042,7 +1047,7 @@ namespace ObsaRia
                     // Stores a copy of the command line so the caller's string is not shared.
                     objCommandCollection.CmdResponse.CommandLine = new string(strCommandLine.ToCharArray());
                     objCommandCollection.CmdResponse.SyntaxError = true;
-                    objCommandCollection.CmdResponse.ReturnValueType = (byte)ConsoleCmdOutputTypes.CONSOLE_CMD_OUTPUT_STRING;
+                    objCommandCollection.CmdResponse.ReturnValueType = (byte)ReturnType.CHAR_PTR;
                     objCommandCollection.CmdResponse.ReturnValue = "One of Command,Symbol,Parameter and Datalogtask Lists are Empty";
                     return false;
                 }
@@ -1058,7 +1063,7 @@ namespace ObsaRia
                 ErrorHandler.LogError(ex);
                 objCommandCollection.CmdResponse.CommandLine = new string(strCommandLine.ToCharArray());
                 objCommandCollection.CmdResponse.SyntaxError = true;
-                objCommandCollection.CmdResponse.ReturnValueType = (byte)ConsoleCmdOutputTypes.CONSOLE_CMD_OUTPUT_STRING;
+                objCommandCollection.CmdResponse.ReturnValueType = (byte)ReturnType.CHAR_PTR;
                 objCommandCollection.CmdResponse.ReturnValue = "One of Command,Symbol,Parameter and Datalogtask Lists are Empty";
 
                 return false;
@@ -1068,7 +1073,7 @@ namespace ObsaRia
 
         private Result RetrieveAllMessageLists()
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             
             try
             {
@@ -1079,21 +1084,24 @@ namespace ObsaRia
                 objSymbolCollection.Clear();
                 lstParameterSignalGroups.Clear();
                 objParamNSymbolEnumValueNamesCollection.Clear();
+                objParameterCollection.ParameterSubElementList.Clear();
+                objLanguageSupportHandler.LanguagesList.Clear();
+                objLanguageSupportHandler.LanguageSupportedListTypes.Clear();
                 #region Language Information retrieval
                 // Language data is fetched first, because the description and enum-string requests
                 // below send CurrentLanguage.
                 result = GetLanguageSupportList();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
                 result = GetLanguageDescriptionList();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
                 result = GetDescriptionString((int)DescriptionListID.DESC_ID_LIST_OF_LANGUAGE_ID,0, 0);
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1111,7 +1119,7 @@ namespace ObsaRia
                 #region Symbol related messages
 
                 result = GetSymbolList();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1119,7 +1127,7 @@ namespace ObsaRia
 
                 #region Version information related messages
                 result = GetVersionInfo();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1130,7 +1138,7 @@ namespace ObsaRia
                 // Cleared so GetEventIDList sends start position 0 and the whole list is loaded.
                 objEventCollection.EventIDList.Clear();//Call  GetEventIDList for new device initialization.
                 result = GetEventIDList();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1141,7 +1149,7 @@ namespace ObsaRia
                 // Must come after the symbol list, and before sub-elements and values. Each value
                 // request looks up the parameter's index in this list.
                 result = GetParameterList();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1149,7 +1157,7 @@ namespace ObsaRia
                 #region Parameter sub element list
 
                 result = GetParameterSubElementList();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1175,7 +1183,7 @@ namespace ObsaRia
 
 
                 result = GetParameterNSymbolEnumStrings(0, 0); //USLTraw,REFraw can be 0,or 1 as it doesn't make sense.
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }               
@@ -1187,7 +1195,7 @@ namespace ObsaRia
                 lstUnit.Clear();
 
                 result = GetUnitList();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1202,7 +1210,7 @@ namespace ObsaRia
                 // ProcessConsoleCommand refuses commands while this list is empty.
                 objCommandCollection.CommandList.Clear();//Call get Console Commands for new device initialization.
                 result = GetConsoleCommandList();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1216,7 +1224,7 @@ namespace ObsaRia
                 // non-empty.
                 objDatalogTaskCollection.TaskList.Clear();//Call GetDatalog Task for new device initialization. 
                 result = GetDatalogTaskList();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1224,21 +1232,21 @@ namespace ObsaRia
 
                 #region Getting rest of the descriptor strings
                 result = GetDescriptionString((int)DescriptionListID.DESC_ID_LIST_OF_COM_ERR_CODE, 0,0);
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
 
 
                 result = GetDescriptionString((int)DescriptionListID.DESC_ID_LIST_OF_SYMBOL_ENUM, 0, 0);
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
 
 
                 result = GetDescriptionString((int)DescriptionListID.DESC_ID_LIST_OF_JOB_ID, 0, 0);
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1250,7 +1258,7 @@ namespace ObsaRia
                 // filled.
                 objEventCollection.ClearLog();//Call GetEventLog for new device initialization. 
                 result = GetEventLog();
-                if (result != Result.XENA_SUCCESS)
+                if (result != Result.SUCCESS)
                 {
                     return result;
                 }
@@ -1265,7 +1273,7 @@ namespace ObsaRia
                 ErrorHandler.LogError(ex); 
                 // Any exception during loading is reported as a plain failure, and Connect then
                 // disconnects.
-                result = Result.XENA_FAIL;
+                result = Result.FAILURE;
             }
 
 
@@ -1274,14 +1282,14 @@ namespace ObsaRia
 
         internal Result GetEventIDList()
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Int32 packetLength = 0;
 
             List<Argument> argumentDefinitions = new List<Argument>();
 
 
             Argument awStartPostion = new Argument();
-            awStartPostion.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awStartPostion.cDataType = (ushort)CDataType.INT16;
             // The start position is the index after the last known entry. For example, if the last
             // held entry has Index 41, then 42 is sent. An empty list sends 0 for a full download.
             if (objEventCollection.EventIDList.Count == 0)
@@ -1298,14 +1306,14 @@ namespace ObsaRia
 
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_GET_EVENT_ID_LIST_REQUEST, argumentDefinitions, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.EVENT_ID_LIST_REQUEST, argumentDefinitions, out packetLength);
             result = SendPacket(pSendPacketBuf);
 
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;                
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -1316,14 +1324,14 @@ namespace ObsaRia
 
         internal Result GetSymbolList()
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Int32 packetLength = 0;
 
             List<Argument> argumentDefinitions = new List<Argument>();
 
 
             Argument awNumOfSymbols = new Argument();
-            awNumOfSymbols.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awNumOfSymbols.cDataType = (ushort)CDataType.INT16;
             // Uses the number of symbols already held as the cursor, not a last index plus one.
             // This is 0 right after Clear.
             awNumOfSymbols.Data = (short)objSymbolCollection.Count;
@@ -1331,15 +1339,15 @@ namespace ObsaRia
 
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_SYMBOL_LIST_REQUEST, argumentDefinitions, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.SYMBOL_LIST_REQ, argumentDefinitions, out packetLength);
 
             result = SendPacket(pSendPacketBuf);
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
                 }
@@ -1350,14 +1358,14 @@ namespace ObsaRia
         }
         internal Result GetUnitList()
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Int32 packetLength = 0;
 
             List<Argument> argumentDefinitions = new List<Argument>();
 
 
             Argument awStartPostion = new Argument();
-            awStartPostion.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awStartPostion.cDataType = (ushort)CDataType.INT16;
             if (lstUnit.Count == 0)
             {
                 awStartPostion.Data = (short)0;//The information about all units will be downloaded if 0 is passed in start position.
@@ -1372,14 +1380,14 @@ namespace ObsaRia
 
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_UNIT_LIST_REQUEST, argumentDefinitions, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.UNIT_LIST_REQ, argumentDefinitions, out packetLength);
             result = SendPacket(pSendPacketBuf);
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -1390,18 +1398,18 @@ namespace ObsaRia
 
         private Result GetLanguageDescriptionList()
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
             Int32 packetLength = 0;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_GET_LANG_DESCR, null, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.DESCRIPTION_LISTS_REQ, null, out packetLength);
             result = SendPacket(pSendPacketBuf);
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -1412,18 +1420,18 @@ namespace ObsaRia
 
         private Result GetLanguageSupportList()
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
             Int32 packetLength = 0;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_GET_LANG_SUPPORT_LIST, null, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.LANGUAGE_SUPPORT_REQ, null, out packetLength);
             result = SendPacket(pSendPacketBuf);
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -1438,44 +1446,44 @@ namespace ObsaRia
         /// </summary>
         internal Result GetDescriptionString(int DescriptionListId,int index, int descStringSeqNr)
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Int32 packetLength = 0;
 
             List<Argument> argumentDefinitions = new List<Argument>();
 
 
             Argument awDescriptionStrID = new Argument();
-            awDescriptionStrID.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awDescriptionStrID.cDataType = (ushort)CDataType.INT16;
             awDescriptionStrID.Data = (short)DescriptionListId;
             argumentDefinitions.Add(awDescriptionStrID);
 
             Argument awDescriptionId = new Argument();
-            awDescriptionId.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awDescriptionId.cDataType = (ushort)CDataType.INT16;
             awDescriptionId.Data = (short)index;
             argumentDefinitions.Add(awDescriptionId);
 
             Argument awPartindex = new Argument();
-            awPartindex.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awPartindex.cDataType = (ushort)CDataType.INT16;
             awPartindex.Data = (short)descStringSeqNr;
             argumentDefinitions.Add(awPartindex);
 
             Argument awLanguageID = new Argument();
-            awLanguageID.cDataType = (ushort)CDataType.CTYPE_CHAR_STRING;
+            awLanguageID.cDataType = (ushort)CDataType.CHAR_PTR;
             awLanguageID.Data = objLanguageSupportHandler.CurrentLanguage;
             argumentDefinitions.Add(awLanguageID);
             
 
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_GET_DESCRIPTION_STRING, argumentDefinitions, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.DESCRIPTION_STRING_REQ, argumentDefinitions, out packetLength);
 
             result = SendPacket(pSendPacketBuf);
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -1486,14 +1494,14 @@ namespace ObsaRia
 
         internal Result GetDatalogTaskList()
         {
-        	Result result = Result.XENA_SUCCESS;
+        	Result result = Result.SUCCESS;
             Int32 packetLength = 0;
 
             List<Argument> argumentDefinitions = new List<Argument>();
 
 
             Argument awDatalogListCursor = new Argument();
-            awDatalogListCursor.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awDatalogListCursor.cDataType = (ushort)CDataType.INT16;
            
             if (objDatalogTaskCollection.TaskList.Count == 0)
             {
@@ -1508,15 +1516,15 @@ namespace ObsaRia
 
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_GET_DATALOG_TASK_LIST, argumentDefinitions, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.DATALOG_TASK_LIST_REQUEST, argumentDefinitions, out packetLength);
 
             result = SendPacket(pSendPacketBuf);
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
                 }
@@ -1525,14 +1533,14 @@ namespace ObsaRia
         }
         internal Result GetConsoleCommandList()
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Int32 packetLength = 0;
 
             List<Argument> argumentDefinitions = new List<Argument>();
 
 
             Argument awConsoleCommandCursor = new Argument();
-            awConsoleCommandCursor.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awConsoleCommandCursor.cDataType = (ushort)CDataType.INT16;
             if (objCommandCollection.CommandList.Count == 0)
             {
                 awConsoleCommandCursor.Data = (short)0;
@@ -1546,16 +1554,16 @@ namespace ObsaRia
 
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_GET_CMD_TBL_REQUEST, argumentDefinitions, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CONSOLE_COMMAND_LIST_REQUEST, argumentDefinitions, out packetLength);
 
             result = SendPacket(pSendPacketBuf);
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
 
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {                    
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -1566,31 +1574,31 @@ namespace ObsaRia
 
         internal Result GetParameterList()
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Int32 packetLength = 0;
 
             List<Argument> argumentDefinitions = new List<Argument>();
 
 
             Argument awParameterNumCursor = new Argument();
-            awParameterNumCursor.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awParameterNumCursor.cDataType = (ushort)CDataType.INT16;
             // Like the symbol list, this uses the count already held as the cursor.
             awParameterNumCursor.Data = (short)objParameterCollection.Count;
             argumentDefinitions.Add(awParameterNumCursor);
 
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_PARAMETERLIST_REQUEST, argumentDefinitions, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.PARAMETER_LIST_REQ, argumentDefinitions, out packetLength);
 
 
             result = SendPacket(pSendPacketBuf);
 
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -1601,14 +1609,14 @@ namespace ObsaRia
 
         internal Result GetParameterSubElementList()
         {
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Int32 packetLength = 0;
 
             List<Argument> argumentDefinitions = new List<Argument>();
 
 
             Argument awParameterSubElemetsNumCursor = new Argument();
-            awParameterSubElemetsNumCursor.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awParameterSubElemetsNumCursor.cDataType = (ushort)CDataType.INT16;
             if (objParameterCollection.ParameterSubElementList.Count == 0)
             {
                 awParameterSubElemetsNumCursor.Data = (short )0;
@@ -1624,14 +1632,14 @@ namespace ObsaRia
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
 
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_PARAM_ELEMENTS_LIST_REQUEST, argumentDefinitions, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.PARAMETER_SUB_ELEMENT_LIST_REQ, argumentDefinitions, out packetLength);
             result = SendPacket(pSendPacketBuf);
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -1645,26 +1653,26 @@ namespace ObsaRia
             // The result is never used, so removing this line changes nothing sent.
             Array cTypesArray = Enum.GetValues(typeof(CDataType));
 
-            Result result = Result.XENA_SUCCESS;
+            Result result = Result.SUCCESS;
             Int32 packetLength = 0;
 
             List<Argument> argumentDefinitions = new List<Argument>();
 
 
             Argument awCtypeIndex = new Argument();
-            awCtypeIndex.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awCtypeIndex.cDataType = (ushort)CDataType.INT16;
             awCtypeIndex.Data = (short)cTypeIndex;
             argumentDefinitions.Add(awCtypeIndex);
 
             Argument awEnumStrIndex = new Argument();
-            awEnumStrIndex.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+            awEnumStrIndex.cDataType = (ushort)CDataType.INT16;
             // Passed as int, not cast to short like the other 16-bit arguments, so the packet
             // builder has to accept either width.
             awEnumStrIndex.Data = enumStringIndex;
             argumentDefinitions.Add(awEnumStrIndex);
 
             Argument awLanguageID = new Argument();
-            awLanguageID.cDataType = (ushort)CDataType.CTYPE_CHAR_STRING;
+            awLanguageID.cDataType = (ushort)CDataType.CHAR_PTR;
             awLanguageID.Data = objLanguageSupportHandler.CurrentLanguage;
             argumentDefinitions.Add(awLanguageID);
             
@@ -1672,14 +1680,14 @@ namespace ObsaRia
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
             
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_GET_PARAM_SYMBOL_ENUM_STRINGS, argumentDefinitions, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.ENUMTYPES_LIST_REQ, argumentDefinitions, out packetLength);
             result = SendPacket(pSendPacketBuf);
-            if (result == Result.XENA_SUCCESS)
+            if (result == Result.SUCCESS)
             {
                 UInt32 dwTotalBytesRead = 0;
 
                 result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
 
@@ -1702,23 +1710,23 @@ namespace ObsaRia
                 {
 
                     
-                    case (ushort)CDataType.CTYPE_SIGNED_CHAR_8:
-                    case (ushort)CDataType.CTYPE_UNSIGNED_CHAR_8:
+                    case (ushort)CDataType.INT8:
+                    case (ushort)CDataType.UINT8:
                     case (ushort)CDataType.CTYPE_EVENT_8:
                         return byte.Parse(strData);
 
-                    case (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16:
+                    case (ushort)CDataType.INT16:
                          // This 16-bit type is parsed as a signed short, so values above 32767
                          // fail and give null.
                          return short.Parse(strData);                        
 
-                    case (ushort)CDataType.CTYPE_UNSIGNED_PSHORT_16:
+                    case (ushort)CDataType.UINT16:
                          return ushort.Parse(strData);
 
-                    case (ushort)CDataType.CTYPE_UNSIGNED_LONG_32:
+                    case (ushort)CDataType.UINT32:
                         return uint.Parse(strData);
 
-                    case (ushort)CDataType.CTYPE_UNSIGNED_INT_32:
+                    case (ushort)CDataType.INT32:
                     case (ushort)CDataType.CTYPE_EVENT_32:
                     case (ushort)CDataType.CTYPE_BITFIELD_32:
                     case (ushort)CDataType.VTYPE_ENUM_32:
@@ -1728,10 +1736,10 @@ namespace ObsaRia
                     case (ushort)CDataType.CTYPE_DISPLAY_32:
                         return int.Parse(strData);
 
-                    case (ushort)CDataType.CTYPE_FLOAT_32:                        
+                    case (ushort)CDataType.FLOAT32:                        
                         return float.Parse(strData);
 
-                    case (ushort)CDataType.CTYPE_CHAR_STRING:
+                    case (ushort)CDataType.CHAR_PTR:
                         {
                             return strData;
                            
@@ -1771,6 +1779,7 @@ namespace ObsaRia
                   // Set before any branch runs, so every outcome below reports the command line
                   // that was typed.
                   objCommandCollection.CmdResponse.CommandLine = new String(strCommandLine.ToCharArray());                
+                  objCommandCollection.CmdResponse.ReturnValue = null;
 
                 if (commandIndex >= 0)
                 {
@@ -1781,7 +1790,7 @@ namespace ObsaRia
                     if ((tokenCollection.Count - 1) != numOfArgs)//Excluding command itself from the counting..
                     {
                         objCommandCollection.CmdResponse.SyntaxError = true;
-                        objCommandCollection.CmdResponse.ReturnValueType = (byte)ConsoleCmdOutputTypes.CONSOLE_CMD_OUTPUT_STRING;
+                        objCommandCollection.CmdResponse.ReturnValueType = (byte)ReturnType.CHAR_PTR;
                         objCommandCollection.CmdResponse.ReturnValue = "Mismatch in the number of arguments typed";
                         return false;
 
@@ -1809,15 +1818,15 @@ namespace ObsaRia
                         List<Argument> argumentDefinitions = new List<Argument>();
 
                         Argument consoleCordID = new Argument();
-                        consoleCordID.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+                        consoleCordID.cDataType = (ushort)CDataType.INT16;
                         consoleCordID.Data = (short)commandIndex;
                         argumentDefinitions.Add(consoleCordID);
 
 
 
-                        objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_CONSOLE_CMD, argumentDefinitions, out packetLength);
+                        objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CONSOLE_COMMAND, argumentDefinitions, out packetLength);
 
-                        if (SendPacket(pSendPacketBuf) == Result.XENA_SUCCESS)
+                        if (SendPacket(pSendPacketBuf) == Result.SUCCESS)
                         {
                             return true;
                         }
@@ -1831,7 +1840,7 @@ namespace ObsaRia
                 else
                 {
                     objCommandCollection.CmdResponse.SyntaxError = true;
-                    objCommandCollection.CmdResponse.ReturnValueType = (byte)ConsoleCmdOutputTypes.CONSOLE_CMD_OUTPUT_STRING;
+                    objCommandCollection.CmdResponse.ReturnValueType = (byte)ReturnType.CHAR_PTR;
                     // Splitting on an empty separator set splits on whitespace, so the message
                     // shows the first word of the line in upper case.
                     objCommandCollection.CmdResponse.ReturnValue = String.Format("Command \"{0}\" not found", strCommandLine.Split("".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)[0].ToUpper());
@@ -1843,11 +1852,50 @@ namespace ObsaRia
             {
                 ErrorHandler.LogError(ex); 
                 objCommandCollection.CmdResponse.SyntaxError = true;
-                objCommandCollection.CmdResponse.ReturnValueType = (byte)ConsoleCmdOutputTypes.CONSOLE_CMD_OUTPUT_STRING;
+                objCommandCollection.CmdResponse.ReturnValueType = (byte)ReturnType.CHAR_PTR;
                 objCommandCollection.CmdResponse.ReturnValue = "Error in Syntax";
                 return false;
             }
 
+        }
+
+        /// <summary>
+        /// Parses each argument token with the C type that the command table gives it and sends
+        /// the command as [command index][arguments]. A token that does not parse fills
+        /// CmdResponse with a syntax error and nothing is sent.
+        /// </summary>
+        private bool ValidateArgumentsAndSendCommand(ArrayList tokenCollection, int commandIndex)
+        {
+            ConsoleCommand command = objCommandCollection.CommandList[commandIndex];
+            List<Argument> argumentDefinitions = new List<Argument>();
+
+            Argument consoleCordID = new Argument();
+            consoleCordID.cDataType = (ushort)CDataType.INT16;
+            consoleCordID.Data = (short)commandIndex;
+            argumentDefinitions.Add(consoleCordID);
+
+            for (int i = 0; i < command.NumArguments; i++)
+            {
+                string token = ((TokenInfo)tokenCollection[i + 1]).token;
+                Argument argument = new Argument();
+                argument.cDataType = command.ArrayArguments[i];
+                argument.Data = ParseStringForData(token, argument.cDataType);
+                if (argument.Data == null)
+                {
+                    objCommandCollection.CmdResponse.SyntaxError = true;
+                    objCommandCollection.CmdResponse.ReturnValueType = (byte)ReturnType.CHAR_PTR;
+                    objCommandCollection.CmdResponse.ReturnValue = String.Format("Invalid argument \"{0}\"", token);
+                    return false;
+                }
+                argumentDefinitions.Add(argument);
+            }
+            objCommandCollection.CmdUnderProgress = command;
+
+            Int32 packetLength = 0;
+            Packet packetPacketSend = new Packet();
+            Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CONSOLE_COMMAND, argumentDefinitions, out packetLength);
+            return SendPacket(pSendPacketBuf) == Result.SUCCESS;
         }
 
         #endregion
@@ -1858,7 +1906,7 @@ namespace ObsaRia
             Packet packetPacketSend = new Packet();
             Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
             Int32 packetLength = 0;
-            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_SYSTEMSTATUS_REQUEST, null, out packetLength);
+            objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.SYSTEM_MSG_REQ, null, out packetLength);
             return SendPacket(pSendPacketBuf);
 
         }
@@ -1870,7 +1918,7 @@ namespace ObsaRia
         /// <returns>Result</returns>
         internal Result SendGetSymbolRequest(String symbolName)
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
             try
             {                
                 // Symbol lookup uses the upper-cased name, so lookups ignore the caller's casing.
@@ -1888,11 +1936,11 @@ namespace ObsaRia
                 List<Argument> argumentDefinitions = new List<Argument>();
 
                 Argument awSymbolId = new Argument();
-                awSymbolId.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+                awSymbolId.cDataType = (ushort)CDataType.INT16;
                 awSymbolId.Data = (short)index;
                 argumentDefinitions.Add(awSymbolId);
 
-                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_SYMBOL_REQUEST, argumentDefinitions, out packetLength);
+                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.GET_SYMOBL_REQ, argumentDefinitions, out packetLength);
                 result = SendPacket(pSendPacketBuf);
             }
             catch (Exception ex)
@@ -1911,7 +1959,7 @@ namespace ObsaRia
         /// <returns>Result</returns>
         internal Result SendGetParameterRequest(String name)
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
             try
             {
                 // Lookup is by upper-cased name. An unknown parameter gives XENA_FAIL and nothing
@@ -1930,14 +1978,14 @@ namespace ObsaRia
                 List<Argument> argumentDentitions = new List<Argument>();
 
                 Argument awParameterId = new Argument();
-                awParameterId.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+                awParameterId.cDataType = (ushort)CDataType.INT16;
                 awParameterId.Data = index;
                 argumentDentitions.Add(awParameterId);
 
 
 
 
-                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_PARAM_REQUEST, argumentDentitions, out packetLength);
+                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.GET_PARAMETER_REQ, argumentDentitions, out packetLength);
                 result = SendPacket(pSendPacketBuf);
             }
             catch (Exception ex)
@@ -1955,7 +2003,7 @@ namespace ObsaRia
         /// <returns>Result</returns>
         internal Result SendSetParameterRequest(String name, Object[] values)
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
             try
             {
                 String paramName = name.ToUpper();
@@ -1976,7 +2024,7 @@ namespace ObsaRia
                 List<Argument> argumentDefinitions = new List<Argument>();
 
                 Argument awParameterId = new Argument();
-                awParameterId.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+                awParameterId.cDataType = (ushort)CDataType.INT16;
                 awParameterId.Data = index;
                 argumentDefinitions.Add(awParameterId);
 
@@ -1995,7 +2043,7 @@ namespace ObsaRia
 
                 }
 
-                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_PARAM_SET, argumentDefinitions, out packetLength);
+                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.SET_PARAMETER_REQ, argumentDefinitions, out packetLength);
                 result = SendPacket(pSendPacketBuf);
             }
             catch (Exception ex)
@@ -2007,7 +2055,7 @@ namespace ObsaRia
         
         private Result GetVersionInfo()
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
 
             try
             {
@@ -2015,10 +2063,10 @@ namespace ObsaRia
 
                 Packet packetPacketSend = new Packet();
                 Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
-                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_VERSION_INFO_REQUEST, null, out packetLength);
+                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.VERSION_REQUEST, null, out packetLength);
 
                 result = SendPacket(pSendPacketBuf);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     UInt32 dwTotalBytesRead = 0;
 
@@ -2026,22 +2074,22 @@ namespace ObsaRia
                     //If detecting the application device after the bootloader, there might not be a response to the first version 
                     //request.  Send it again in this case.
 
-                    if (result == Result.XENA_FAIL)
+                    if (result == Result.FAILURE)
                     {
                         // On a failed first read, a product-id request is sent using the same
                         // buffer and length variables, then read once. A second failure is
                         // returned as is.
-                        objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_PRODUCT_ID_REQUEST, null, out packetLength);
+                        objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.OLD_VERSION_REQUEST, null, out packetLength);
 
                         result = SendPacket(pSendPacketBuf);
-                        if (result != Result.XENA_SUCCESS)
+                        if (result != Result.SUCCESS)
                         {
                             return result;
                         }
                         result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
                     }
 
-                    if (result == Result.XENA_SUCCESS)
+                    if (result == Result.SUCCESS)
                     {                        
                         objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
                     }
@@ -2061,7 +2109,7 @@ namespace ObsaRia
         /// <returns></returns>
         private Result GetEventLog()
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
 
             try
             {
@@ -2075,22 +2123,22 @@ namespace ObsaRia
 
 
                 Argument awList = new Argument();
-                awList.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
+                awList.cDataType = (ushort)CDataType.INT16;
                 // During initialisation only events that were logged and cleared are requested,
                 // not the unread set used by GetUnreadEvent.
-                awList.Data = (short)EventFieldTypes.EVNT_FIELD_ONLY_LOGGED_AND_CLEARED_EVENTS;
+                awList.Data = (short)EventFieldTypes.EVENT_LOG;
                 argumentDefinitions.Add(awList);
 
-                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_EVENT_REQUEST, argumentDefinitions, out packetLength);
+                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.EVENT_LOG_REQUEST, argumentDefinitions, out packetLength);
 
                 result = SendPacket(pSendPacketBuf);
-                if (result == Result.XENA_SUCCESS)
+                if (result == Result.SUCCESS)
                 {
                     UInt32 dwTotalBytesRead = 0;
 
                     result = objUSBCommHandler.ReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length), ref dwTotalBytesRead);
 
-                    if (result == Result.XENA_SUCCESS)
+                    if (result == Result.SUCCESS)
                     {   
                         objPacketDataProcessor.InterpretPacket(blkDataEndPoint2._byteArray, (int)dwTotalBytesRead);
                     }
@@ -2112,7 +2160,7 @@ namespace ObsaRia
         /// <returns></returns>
         internal Result SendClearEventLogRequest()
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
 
             try
             {
@@ -2126,11 +2174,11 @@ namespace ObsaRia
 
 
                 Argument awList = new Argument();
-                awList.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_SHORT_16;
-                awList.Data = (short)EventFieldTypes.EVNT_FIELD_CLEAR_ALL_EVENTS;
+                awList.cDataType = (ushort)CDataType.INT16;
+                awList.Data = (short)EventFieldTypes.CLEAR_EVENT_LOG;
                 argumentDefinitions.Add(awList);
 
-                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_EVENT_REQUEST, argumentDefinitions, out packetLength);
+                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.EVENT_LOG_REQUEST, argumentDefinitions, out packetLength);
 
                 // Sends only. ClearEventLog reads and checks the reply under dataLock.
                 result = SendPacket(pSendPacketBuf);               
@@ -2151,7 +2199,7 @@ namespace ObsaRia
                
         internal Result SendGetRtcValueRequest()
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
 
             try
             {
@@ -2159,7 +2207,7 @@ namespace ObsaRia
 
                 Packet packetPacketSend = new Packet();
                 Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
-                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_GET_RTC_VALUE, null, out packetLength);
+                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.GET_RTC_REQ, null, out packetLength);
                 result = SendPacket(pSendPacketBuf);
 
             }
@@ -2172,7 +2220,7 @@ namespace ObsaRia
 
         internal Result SendSetRtcValueRequest(int timestamp)
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
 
             try
             {
@@ -2184,11 +2232,11 @@ namespace ObsaRia
 
                 Argument awRTCValue = new Argument();
                 // The timestamp is sent as a 32-bit unsigned integer.
-                awRTCValue.cDataType = (ushort)CDataType.CTYPE_UNSIGNED_INT_32;
+                awRTCValue.cDataType = (ushort)CDataType.INT32;
                 awRTCValue.Data = timestamp;
                 argumentDefinitions.Add(awRTCValue);
 
-                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.CMD_SET_RTC_VALUE, argumentDefinitions, out packetLength);
+                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.SET_RTC_REQ, argumentDefinitions, out packetLength);
 
                 result = SendPacket(pSendPacketBuf);
 
@@ -2206,7 +2254,7 @@ namespace ObsaRia
         /// <returns></returns>
         internal Result SendFirmwareUpdateInitiateRequest()
         {
-            Result result = Result.XENA_FAIL;
+            Result result = Result.FAILURE;
 
             try
             {
@@ -2216,7 +2264,7 @@ namespace ObsaRia
                 Byte[] pSendPacketBuf = packetPacketSend.PacketBuffer;
                 // Carries no arguments. The reply is read and interpreted by
                 // InitiateFirmwareUpdate.
-                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.INVOKE_BTLDR_F2_REQUEST, null, out packetLength);                
+                objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.FIRMWARE_UPDATE_REQUEST, null, out packetLength);                
                 result = SendPacket(pSendPacketBuf);
 
             }
@@ -2229,7 +2277,7 @@ namespace ObsaRia
 
         private Result SendPacket(byte[] buffer)
         {
-            Result returnCode = Result.XENA_FAIL;
+            Result returnCode = Result.FAILURE;
 
             if (buffer == null)
             {
@@ -2243,11 +2291,11 @@ namespace ObsaRia
                 // as the signal to raise the device-not-responding handler.
                 if (!objUSBCommHandler.WriteBulkOutData(buffer))
                 {
-                    returnCode = Result.XENA_ERR_NOT_CONNECTED;
+                    returnCode = Result.DEVICE_NOT_CONNECTED;
                 }
                 else
                 {
-                    returnCode = Result.XENA_SUCCESS;
+                    returnCode = Result.SUCCESS;
                 }
             }
             return returnCode;

@@ -102,7 +102,7 @@ namespace ObsaRia
             }
             else
             {
-                Logger.WriteMessage(LogType.WARN, "Trying to create duplicate Symbol Group");
+                Logger.WriteMessage(LogType.Warning, "Trying to create duplicate Symbol Group");
             }
         }
 
@@ -214,7 +214,7 @@ namespace ObsaRia
             // null. Groups are looked up in the protocol singleton's list, not in this collection.
             if (objDeviceStr == "PSE")
             {
-                foreach (ParameterSymbolGroup inSymObject in SSCommunicationProtocolPSE.Instance.ParameterSignalGroupsList)
+                foreach (ParameterSymbolGroup inSymObject in SSCommunicationProtocol.Instance.ParameterSignalGroupsList)
                 {
                     if (inSymObject.Index == id)
                     {

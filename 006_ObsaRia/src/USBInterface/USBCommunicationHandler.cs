@@ -4,6 +4,8 @@ using System.Linq;
 using ObsaRia.USBInterface;
 using Common;
 using System.Threading;
+using System.Runtime.InteropServices;
+using ObsaRia.WindowsDeviceManagementRoutines;
 
 namespace ObsaRia.USBInterface
 {
@@ -74,17 +76,17 @@ namespace ObsaRia.USBInterface
         /// </summary>
         public Result Connect(string device_str)
         {
-            Result result = Result.FAIL;
+            Result result = Result.FAILURE;
 
             if (usbComm.IsConnected())
             {
-               return Result.ALREADY_EXISTS;
+               return Result.DEVICE_ALREADY_CONNECTED;
             }
 
             result = usbComm.SetUPDevice(device_str);
-            if(result == Result.PASS)
+            if(result == Result.SUCCESS)
             {
-                if(result == Result.PASS)
+                if(result == Result.SUCCESS)
                 {
                     result = Initialize();
                 }
@@ -103,6 +105,29 @@ namespace ObsaRia.USBInterface
            // Aborts pipe transfers, so pending overlapped reads complete with an error and their
            // chains stop.
            return usbComm.Deinitialize();            
+        }
+
+        /// <summary>
+        /// Disconnects when the device that a removal notice (the lParam of WM_DEVICECHANGE) names
+        /// is the connected one.
+        /// </summary>
+        public Common.Result Disconnect(IntPtr lParam)
+        {
+            DeviceManagementAPI.DEV_BROADCAST_DEVICEINTERFACE notice = new DeviceManagementAPI.DEV_BROADCAST_DEVICEINTERFACE();
+            Marshal.PtrToStructure(lParam, notice);
+            if (string.Compare(notice.dbcc_name, usbComm.DevInfo.DevicePath, true) != 0)
+            {
+                return Result.NOT_MATCHING_DEVICE;
+            }
+            return Disconnect();
+        }
+
+        internal string DevicePath
+        {
+            get
+            {
+                return usbComm.DevInfo.DevicePath;
+            }
         }
 
         public string DeviceName
@@ -146,7 +171,7 @@ namespace ObsaRia.USBInterface
         /// </summary>
         Result Initialize()
         {
-            Result result = Result.FAIL;
+            Result result = Result.FAILURE;
 
             try
             {
@@ -157,7 +182,7 @@ namespace ObsaRia.USBInterface
                 //Create callback methods for async bulk transaction processing
                 pfnCallBack2 = new AsyncCallback(OnReadBulkDataEndPoint21);
                 pfnCallBack4 = new AsyncCallback(OnReadBulkDataEndPoint22);
-                result = Result.PASS;
+                result = Result.SUCCESS;
             }
             catch (Exception e)
             {
@@ -252,7 +277,7 @@ namespace ObsaRia.USBInterface
 
                 // Must finish before the re-post below, because the next read writes into the same
                 // byte array.
-                SSCommunicationProtocolPSE.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
+                SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
 
                 // re-arm the read pending to retrieve for additional status messages from the device
                 if (this.pfnCallBack1 == null)
@@ -291,7 +316,7 @@ namespace ObsaRia.USBInterface
                 // End the read request with data
                 int bytesTransferred = usbComm.EndReadBulkInEndPoint1(ar);
 
-                SSCommunicationProtocolPSE.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
+                SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
 
                 // re-arm the read pending to retrieve for additional status messages from the device
                 if (this.pfnCallBack3 == null)
@@ -333,7 +358,7 @@ namespace ObsaRia.USBInterface
                 }
                 // Processed before the re-post because the next read reuses blkDataEndPoint2's
                 // array.
-                SSCommunicationProtocolPSE.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
+                SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
                 // re-arm the read pending to retrieve for additional status messages from the device
                 usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length),
                                             ref lengthTransferred, pfnCallBack2, blkDataEndPoint2);
@@ -365,7 +390,7 @@ namespace ObsaRia.USBInterface
                     pfnCallBack4 = new AsyncCallback(OnReadBulkDataEndPoint22);
                 }
 
-                SSCommunicationProtocolPSE.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
+                SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
                 // re-arm the read pending to retrieve for additional status messages from the device
 
                 usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint22._byteArray, Convert.ToUInt32(blkDataEndPoint22._byteArray.Length),
@@ -428,14 +453,14 @@ namespace ObsaRia.USBInterface
 
         internal Result ReadBulkInEndPoint2(ref byte[] byteArray, UInt32 length, ref UInt32 lengthTransferred)
         {
-            Result procedureResult = Result.FAIL;
+            Result procedureResult = Result.FAILURE;
 
 
             // Checked before taking the lock so a disconnected device fails fast with
             // USB_NOT_CONNECTED.
             if (!usbComm.IsConnected())
             {
-                procedureResult = Result.USB_NOT_CONNECTED;
+                procedureResult = Result.DEVICE_NOT_CONNECTED;
                 return procedureResult;
             }
                         
@@ -469,7 +494,7 @@ namespace ObsaRia.USBInterface
                 if (windowHandle != IntPtr.Zero)
                 {
                     result = usbComm.DeviceMgr.RegisterDeviceNotification(usbComm.DevInfo.DevicePath, windowHandle,
-                                                                    usbComm.DevInfo.ClassID, ref this._deviceNotificationHandle);
+                                                                    usbComm.DevInfo.ClassGuid, ref this._deviceNotificationHandle);
 
                 }
             }

@@ -77,26 +77,26 @@ namespace ObsaRia.USBInterface
         {
             // Stays FAIL unless Intialize passes; ConfigureDevice runs only after a PASS, and its
             // failure turns the whole setup into FAIL.
-            Result procedureResult = Result.FAIL;
+            Result procedureResult = Result.FAILURE;
             try
             {
                 // Order matters: ConfigureDevice needs the WinUSB interface handle that Intialize
                 // stores in DevInfo, so configuring first would find a zero handle and query
                 // nothing.
-                if ((procedureResult = Intialize(device_str)) == Result.PASS)
+                if ((procedureResult = Intialize(device_str)) == Result.SUCCESS)
                 {
                     if (!ConfigureDevice())
                     {
-                        procedureResult = Result.FAIL;
-                        return Result.FAIL;
+                        procedureResult = Result.FAILURE;
+                        return Result.FAILURE;
                     }
                 }
             }
             catch (Exception excp)
             {
-                procedureResult = Result.FAIL;
+                procedureResult = Result.FAILURE;
                 ErrorHandler.LogError(excp,false);
-                return Result.FAIL;
+                return Result.FAILURE;
             }
             return procedureResult;
         }
@@ -108,12 +108,9 @@ namespace ObsaRia.USBInterface
         /// </summary>
         internal Result Intialize(string device_str)
         {
-            Result procedureResult = Result.FAIL;
+            Result procedureResult = Result.FAILURE;
             try
             {
-                // Set before the handle is opened, so a failed open still leaves the object
-                // reporting connected until Deinitialize clears the flag.
-                bConnected = true;
                 this.DevInfo.DevicePath = device_str;
 
                 //Creating a device handle by opening device file using Win32API-CreateFile
@@ -132,7 +129,7 @@ namespace ObsaRia.USBInterface
 
                 if (DevInfo.DeviceHandle == null)
                 {
-                    return Result.FAIL;
+                    return Result.FAILURE;
                 }
 
                 //Create USB Native Interface to WInUSB layer using the device handle created
@@ -159,11 +156,12 @@ namespace ObsaRia.USBInterface
                 {
                     // Without a WinUSB handle the device handle is never bound to the thread pool,
                     // and no overlapped request can complete through the callbacks.
-                    return Result.FAIL;
+                    return Result.FAILURE;
                 }
                 // Reached only after the device handle opened, WinUSB initialized and the handle
                 // was bound.
-                procedureResult = Result.PASS;
+                bConnected = true;
+                procedureResult = Result.SUCCESS;
             }
             catch (Exception e)
             {
@@ -180,7 +178,7 @@ namespace ObsaRia.USBInterface
         {
             // Remains FAIL when not connected, so calling this twice returns FAIL the second time
             // with no native calls.
-            Result procedureResult = Result.FAIL;
+            Result procedureResult = Result.FAILURE;
             try
             {
                 // Pipe aborts come first so any read or write blocked in the driver returns before
@@ -207,18 +205,18 @@ namespace ObsaRia.USBInterface
                     }
                     else
                     {
-                        Logger.WriteMessage(LogType.WARN,"WinUsb Free Failed");
+                        Logger.WriteMessage(LogType.Warning,"WinUsb Free Failed");
                     }
                     // PASS is reported even when WinUsb_Free fails; that case is only logged as a
                     // warning.
-                    procedureResult = Result.PASS;
+                    procedureResult = Result.SUCCESS;
                 }
 
             }
             catch (Exception e)
             {
                 ErrorHandler.LogError(e,false);
-                procedureResult = Result.FAIL;
+                procedureResult = Result.FAILURE;
             }
             finally
             {
@@ -328,15 +326,15 @@ namespace ObsaRia.USBInterface
                     ptrTimeout = new IntPtr(Convert.ToUInt32(20000));
                     // Policy calls run even if pipe discovery failed and their results are not
                     // checked, so a pipe ID that was never found is passed as is.
-                    WinUSBNativeInterface.WinUsb_SetPipePolicy(objDeviceInfo.WinUsbInterfaceHandle, Convert.ToSByte(objDeviceInfo.BulkInPipe1),
+                    WinUSBNativeInterface.WinUsb_SetPipePolicy(objDeviceInfo.WinUsbInterfaceHandle, (sbyte)(objDeviceInfo.BulkInPipe1),
                                                             WinUSBNativeInterface.PIPE_TRANSFER_TIMEOUT, Timeout, ref ptrTimeout);
 
                     ptrTimeout = new IntPtr(Convert.ToUInt32(2000));
-                    WinUSBNativeInterface.WinUsb_SetPipePolicy(objDeviceInfo.WinUsbInterfaceHandle, Convert.ToSByte(objDeviceInfo.BulkInPipe2),
+                    WinUSBNativeInterface.WinUsb_SetPipePolicy(objDeviceInfo.WinUsbInterfaceHandle, (sbyte)(objDeviceInfo.BulkInPipe2),
                                                             WinUSBNativeInterface.PIPE_TRANSFER_TIMEOUT, Timeout, ref ptrTimeout);
 
                     ptrTimeout = new IntPtr(Convert.ToUInt32(2000));
-                    WinUSBNativeInterface.WinUsb_SetPipePolicy(objDeviceInfo.WinUsbInterfaceHandle, Convert.ToSByte(objDeviceInfo.BulkOutPipe),
+                    WinUSBNativeInterface.WinUsb_SetPipePolicy(objDeviceInfo.WinUsbInterfaceHandle, (sbyte)(objDeviceInfo.BulkOutPipe),
                                                             WinUSBNativeInterface.PIPE_TRANSFER_TIMEOUT, Timeout, ref ptrTimeout);
 
 
@@ -344,7 +342,7 @@ namespace ObsaRia.USBInterface
                     UInt32 lengthAcquire = 3;
                     // Reads back the first IN pipe's policy; the values read are not used after
                     // this call.
-                    WinUSBNativeInterface.WinUsb_GetPipePolicy(objDeviceInfo.WinUsbInterfaceHandle, Convert.ToSByte(objDeviceInfo.BulkInPipe1),
+                    WinUSBNativeInterface.WinUsb_GetPipePolicy(objDeviceInfo.WinUsbInterfaceHandle, (sbyte)(objDeviceInfo.BulkInPipe1),
                                                             lengthAcquire, out Timeout, out ptrAcquire);
 
                 }
@@ -371,7 +369,7 @@ namespace ObsaRia.USBInterface
                 // Failure is only logged; the caller gets no result.
                 if (!WinUSBWrapper.WinUsb_AbortPipe(UsbInterfaceHandle, (sbyte)PipeID))
                 {
-                    Logger.WriteMessage(LogType.ERROR, "Abort EndPoint1 Datalog Pipe Failed");
+                    Logger.WriteMessage(LogType.Error, "Abort EndPoint1 Datalog Pipe Failed");
                 }
 
             }
@@ -403,7 +401,7 @@ namespace ObsaRia.USBInterface
         internal Result ReadBulkInEndPoint2(ref byte[] byteArray, UInt32 length, ref UInt32 lengthTransferred)
         {
 
-            Result procedureResult = Result.FAIL;
+            Result procedureResult = Result.FAILURE;
 
             IntPtr deviceHandle = objDeviceInfo.WinUsbInterfaceHandle;
             byte PipeID = objDeviceInfo.BulkInPipe2;
@@ -417,11 +415,11 @@ namespace ObsaRia.USBInterface
                 if (WinUSBNativeInterface.WinUsb_ReadPipe(deviceHandle, PipeID, byteArray, length, ref lengthTransferred,
                                                            IntPtr.Zero))
                 {
-                    procedureResult = Result.PASS;
+                    procedureResult = Result.SUCCESS;
                 }
                 else if (Marshal.GetLastWin32Error() == 289)
                 {
-                    procedureResult = Result.PIPE_ABORT_RECEIVED;
+                    procedureResult = Result.USB_READ_FAILED;
                 }
             }
 
@@ -676,7 +674,7 @@ namespace ObsaRia.USBInterface
                 if (!WinUSBNativeInterface.WinUsb_WritePipe(DeviceHandle, PipeId, sByteArray,
                             Convert.ToUInt32(sByteArray.Length), ref nBytesWritten, (IntPtr)aThis))
                 {
-                    Logger.WriteMessage(LogType.ERROR,"Write to the USB is failed");
+                    Logger.WriteMessage(LogType.Error,"Write to the USB is failed");
                     Int32 error = Marshal.GetLastWin32Error();
 
                     // 991 is logged as pending; every other code is logged with its number. In
@@ -758,7 +756,7 @@ namespace ObsaRia.USBInterface
             {
                 if (errorcode != 0)
                 {
-                    Logger.WriteMessage(LogType.ERROR,"Write to USB Failed"); 
+                    Logger.WriteMessage(LogType.Error,"Write to USB Failed"); 
                     throw new Win32Exception(Convert.ToInt32(errorcode));
                 }
                 // Not null-checked, unlike the read callbacks; a null pointer ends in the catch

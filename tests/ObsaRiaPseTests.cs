@@ -1,0 +1,225 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Common;
+using ObsaRia;
+using PseUsb;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The PSE protocol path as the program reaches it, SSCommunicationProtocol.GetInstance("PSE"),
+    /// over the simulated unit of stubs/PseUsb fed with a copy of data/PseUnit.xml.
+    /// </summary>
+    public class ObsaRiaPseTests : IDisposable
+    {
+        readonly ISSCommunicationProtocol protocol = SSCommunicationProtocol.GetInstance("PSE");
+        readonly string table = Path.GetTempFileName();
+
+        Result Connect(Action<XElement> edit = null)
+        {
+            XElement unitTable = XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "PseUnit.xml"));
+            edit?.Invoke(unitTable);
+            unitTable.Save(table);
+            return protocol.Connect(SimulatedPseUnit.Load(table).DevicePath);
+        }
+
+        public void Dispose()
+        {
+            protocol.Disconnect();
+            File.Delete(table);
+        }
+
+        [Fact]
+        public void ConnectLoadsEveryListOfTheUnit()
+        {
+            Assert.Equal(Result.SUCCESS, Connect());
+            Assert.True(protocol.IsConnected());
+            var groups = protocol.ParameterCollection.ParametersDictionary;
+            Assert.Equal(new[] { "Settings", "Protections of the motor and the soft starter" }, groups.Keys.Select(g => g.Name));
+            Assert.Equal(new[] { "Ie", "Start Ramp" }, groups.Values.First().Select(p => p.Name));
+            Assert.Equal(new[] { "Overload Class", "Underload", "Rated Size" }, groups.Values.Last().Select(p => p.Name));
+            Assert.Equal("Rated operational current of the connected motor", protocol.GetParameter("Ie").Description);
+            Assert.Equal(2, protocol.SymbolCollection.GetSymbolsCount());
+            Assert.Equal(new[] { "Ampere", "Seconds" }, protocol.UnitList.Select(u => u.Description));
+            Assert.Equal("Phase unbalance between the motor phases", protocol.EventCollection.EventIDList[1].Description);
+            Assert.Equal(new[] { "Class 10A", "Class 10", "Class 20", "Class 30" },
+                protocol.ParameterCollection.GetParameterObject("Overload Class").GetEnumValueNames().Select(e => e.enumString));
+            Assert.Equal(new[] { "getp", "setp", "ver" }, protocol.CommandCollection.CommandList.Select(c => c.CommandString));
+            Assert.Equal(new[] { "1Hz", "ADC" }, protocol.DatalogTaskCollection.TaskList.Select(t => t.TaskName));
+            Assert.Equal(new[] { "EN" }, protocol.LangSupportHandler.LanguagesList);
+        }
+        [Fact]
+        public void ReadsAParameterWithItsSubElements()
+        {
+            Connect();
+            Parameter ie = protocol.GetParameter("Ie");
+            Assert.Equal(40.5f, ie.Value);
+            Assert.Equal(9f, ie.MinValue);
+            Assert.Equal(105f, ie.MaxValue);
+            Assert.Equal(0.1f, ie.StepSize);
+            Assert.Equal((short)CDataType.FLOAT32, ie.CType);
+            Assert.True(ie.IsWritable);
+        }
+
+        [Fact]
+        public void SetsAParameterAndReadsItBack()
+        {
+            Connect();
+            Assert.Equal(ResultCodeType.OK, protocol.SetParameter("Start Ramp", ParameterSubElementNameId.VALUE, 25));
+            Assert.Equal(25, protocol.GetParameter("Start Ramp").Value);
+            Assert.Equal(ResultCodeType.OK, protocol.SetParameter("Start Ramp", ParameterSubElementNameId.MIN_VALUE, 5));
+            Assert.Equal(5, protocol.GetParameter("Start Ramp").MinValue);
+            Assert.Equal(25, protocol.GetParameter("Start Ramp").Value);
+        }
+
+        [Fact]
+        public void TheUnitsErrorCodeComesBackForAValueItRefuses()
+        {
+            Connect();
+            Assert.Equal(ResultCodeType.PARAMETER_BAD_VALUE, protocol.SetParameter("Start Ramp", ParameterSubElementNameId.VALUE, 31));
+            Assert.Equal(ResultCodeType.PARAMETER_BAD_VALUE, protocol.SetParameter("Start Ramp", ParameterSubElementNameId.MAX_VALUE, 45));
+            Assert.Equal(ResultCodeType.NOT_WRITABLE, protocol.SetParameter("Rated Size", ParameterSubElementNameId.VALUE, 105));
+            Assert.Equal(10, protocol.GetParameter("Start Ramp").Value);
+        }
+
+        [Fact]
+        public void ReadsSymbols()
+        {
+            Connect();
+            Symbol current = protocol.GetSymbol("current");
+            Assert.Equal(12.5f, current.Value);
+            Assert.True(current.IsReadOnly);
+            Assert.Equal(31, protocol.GetSymbol("Heat Sink Temp").Value);
+            Assert.Null(protocol.GetSymbol("Voltage"));
+        }
+
+        [Fact]
+        public void ReadsTheEventLogAndThenTheUnreadEvents()
+        {
+            Connect();
+            Assert.Equal(new ushort[] { 32779, 32778 }, protocol.EventCollection.EventLog.Select(e => e.ID));
+            Event phaseUnbalance = protocol.EventCollection.EventLog[1];
+            Assert.Equal("Phase unbalance between the motor phases", phaseUnbalance.Description);
+            Assert.Equal("EF33", phaseUnbalance.EventCodeText);
+            Assert.Equal(EventType.Fault, phaseUnbalance.Type);
+            Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1599995000).Ticks, phaseUnbalance.TimeStamp);
+
+            Assert.Equal(Result.SUCCESS, protocol.GetUnreadEvent());
+            var unread = new List<Event>();
+            Assert.Equal(1, protocol.EventCollection.GetUnreadEventList(ref unread));
+            Assert.Equal("Start test failed", unread[0].Description);
+            Assert.Equal(3, protocol.EventCollection.EventLog.Count);
+        }
+
+        [Fact]
+        public void ClearsTheUnitsEventLog()
+        {
+            Connect();
+            Assert.True(protocol.ClearEventLog());
+            protocol.Disconnect();
+            Assert.Equal(Result.SUCCESS, protocol.Connect());
+            Assert.Empty(protocol.EventCollection.EventLog);
+        }
+
+        [Fact]
+        public void SetsAndReadsTheClock()
+        {
+            Connect();
+            int unitTime = protocol.GetSoftstarterTime();
+            Assert.InRange(unitTime, 1600000000, 1600000005);
+            Assert.Equal(ResultCodeType.OK, protocol.SetSoftStarterTime(1234567890));
+            Assert.InRange(protocol.GetSoftstarterTime(), 1234567890, 1234567895);
+        }
+
+        ConsoleCommandResponse Run(string commandLine)
+        {
+            var parser = new TokenParser();
+            parser.SetSource(commandLine + " ", 0);
+            parser.ParseScriptLine();
+            return protocol.ExecuteConsoleCommand(commandLine, parser.arlTokenCollection);
+        }
+
+        [Fact]
+        public void RunsConsoleCommandsWithArguments()
+        {
+            Connect();
+            Assert.Equal("40.5", Run("getp 0 0").ReturnValueString);
+            Assert.Equal("3.14", Run("ver").ReturnValueString);
+            ConsoleCommandResponse set = Run("setp 1 0 12");
+            Assert.Equal(ResultCodeType.OK, set.ResultCode);
+            Assert.Equal("", set.ReturnValueString);
+            Assert.Equal("12", Run("getp 1 0").ReturnValueString);
+        }
+
+        [Fact]
+        public void AWrongConsoleArgumentIsRefused()
+        {
+            Connect();
+            ConsoleCommandResponse response = Run("getp Ie 0");
+            Assert.True(response.SyntaxError);
+            Assert.Equal("Invalid argument \"Ie\"", response.ReturnValueString);
+            Assert.True(Run("getp 0").SyntaxError);
+            response = Run("setp 1 0 99");
+            Assert.False(response.SyntaxError);
+            Assert.Equal("Parameter value is invalid", response.ReturnValueString);
+            Assert.Equal("Error: Index Out of Bounds", Run("getp 9 0").ReturnValueString);
+        }
+
+        [Fact]
+        public void TheSystemMessageTellsOfAChangedSetup()
+        {
+            Connect();
+            Assert.Equal(SystemMsgResponseFields.NONE, protocol.ExecuteSystemMessageRequest());
+            protocol.SetParameter("Ie", ParameterSubElementNameId.VALUE, 50);
+            Assert.Equal(SystemMsgResponseFields.PARAMETER_HAS_CHANGED, protocol.ExecuteSystemMessageRequest());
+            Assert.Equal(SystemMsgResponseFields.NONE, protocol.ExecuteSystemMessageRequest());
+        }
+
+        [Fact]
+        public void ReadsTheVersionInformation()
+        {
+            Connect();
+            VersionInfo version = protocol.VersionInformation;
+            Assert.Equal(new object[] { 7u, "SN-4711", "R2", "1.5", "3.14" }, new object[] { version.CommunicationInterfaceVersion,
+                version.MainBoardSerialNumber, version.MainBoardRevision, version.BootFirmwareVersion, version.ApplicationFirmwareVersion });
+        }
+
+        [Fact]
+        public void DisconnectsFromTheUnit()
+        {
+            Connect();
+            Assert.Equal(Result.SUCCESS, protocol.Disconnect());
+            Assert.False(protocol.IsConnected());
+            Assert.Null(protocol.GetParameter("Ie"));
+        }
+
+        [Fact]
+        public void AnsweredTheFirmwareUpdateRequest()
+        {
+            Connect();
+            Assert.Equal(ResultCodeType.OK, protocol.InitiateFirmwareUpdate());
+        }
+
+        [Fact]
+        public void APacketCarriesSeveralMessages()
+        {
+            Assert.Equal(Result.SUCCESS, Connect());
+            Assert.Equal("PSE ready", protocol.EventCollection.PrintOutMessage.PrintoutString);
+            Assert.Equal(new[] { "EN" }, protocol.LangSupportHandler.LanguagesList);
+        }
+
+        [Fact]
+        public void AFailedOpenLeavesTheProtocolDisconnected()
+        {
+            Connect();
+            protocol.Disconnect();
+            Assert.Equal(Result.FAILURE, protocol.Connect(@"\\?\usb#vid_fff0&pid_0001#none"));
+            Assert.False(protocol.IsConnected());
+        }
+    }
+}
