@@ -1,9 +1,8 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Xml.Linq;
+using System.Runtime.InteropServices;
 using Common;
 using ObsaRia;
 using PseUsb;
@@ -19,13 +18,13 @@ namespace Tests
     {
         readonly ISSCommunicationProtocol protocol = SSCommunicationProtocol.GetInstance("PSE");
         readonly string table = Path.GetTempFileName();
+        string devicePath;
 
-        Result Connect(Action<XElement> edit = null)
+        Result Connect()
         {
-            XElement unitTable = XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "PseUnit.xml"));
-            edit?.Invoke(unitTable);
-            unitTable.Save(table);
-            return protocol.Connect(SimulatedPseUnit.Load(table).DevicePath);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "PseUnit.xml"), table, true);
+            devicePath = SimulatedPseUnit.Load(table).DevicePath;
+            return protocol.Connect(devicePath);
         }
 
         public void Dispose()
@@ -220,6 +219,31 @@ namespace Tests
             protocol.Disconnect();
             Assert.Equal(Result.FAILURE, protocol.Connect(@"\\?\usb#vid_fff0&pid_0001#none"));
             Assert.False(protocol.IsConnected());
+        }
+        [Fact]
+        public void ARemovalNoticeDisconnectsOnlyItsOwnDevice()
+        {
+            Connect();
+            var notice = new ObsaRia.WindowsDeviceManagementRoutines.DeviceManagementAPI.DEV_BROADCAST_DEVICEINTERFACE();
+            IntPtr lParam = Marshal.AllocHGlobal(Marshal.SizeOf(notice));
+            notice.dbcc_name = @"\\?\usb#vid_fff0&pid_0001#other";
+            Marshal.StructureToPtr(notice, lParam, false);
+            Assert.Equal(Result.NOT_MATCHING_DEVICE, SSCommunicationProtocol.Instance.Disconnect(lParam));
+            Assert.True(protocol.IsConnected());
+            notice.dbcc_name = devicePath.ToUpper();
+            Marshal.StructureToPtr(notice, lParam, true);
+            Assert.Equal(Result.SUCCESS, SSCommunicationProtocol.Instance.Disconnect(lParam));
+            Marshal.FreeHGlobal(lParam);
+            Assert.False(protocol.IsConnected());
+        }
+
+        [Fact]
+        public void RegistersAWindowForDeviceNotices()
+        {
+            Connect();
+            Assert.False(protocol.NotifyDeviceStatus(IntPtr.Zero));
+            Assert.True(protocol.NotifyDeviceStatus(new IntPtr(0x1234)));
+            Assert.True(protocol.UnregisterDevice());
         }
     }
 }

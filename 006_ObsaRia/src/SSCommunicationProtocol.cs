@@ -275,7 +275,7 @@ namespace ObsaRia
             Result result = Result.FAILURE;
             try
             {
-                // Returns XENA_ERR_NOT_CONNECTED without touching the endpoint if the link is
+                // Returns DEVICE_NOT_CONNECTED without touching the endpoint if the link is
                 // down.
                 if( !IsConnected() )
                 {
@@ -294,7 +294,7 @@ namespace ObsaRia
                 
 
                 // On any exception, result keeps its last value. A throw before this call
-                // therefore returns XENA_FAIL.
+                // therefore returns FAILURE.
                 result = RetrieveAllMessageLists();
             }            
             catch (Exception ex)
@@ -410,7 +410,7 @@ namespace ObsaRia
                             if (objResponse.ResultCode == ResultCodeType.OK)
                             {
                                 // The parameter comes from the decoded reply. Any result code
-                                // other than SUCCESSFUL leaves the return value null.
+                                // other than OK leaves the return value null.
                                 objParameter = (Parameter)objResponse.ReturnData;
                             }
                         }
@@ -485,7 +485,7 @@ namespace ObsaRia
 
                         if (objResponse != null)
                         {
-                            // A reply with any other message id leaves retVal at GENERIC_ERROR,
+                            // A reply with any other message id leaves retVal at ERROR,
                             // even if the reply itself is valid.
                             if (objResponse.MsgID == MessageID.SET_PARAMETER_RESPONSE)
                             {
@@ -523,7 +523,7 @@ namespace ObsaRia
                     return objSymbol;
                 }
 
-                // An unknown symbol name gives XENA_FAIL without sending anything, so no read is
+                // An unknown symbol name gives FAILURE without sending anything, so no read is
                 // attempted and null is returned.
                 res = SendGetSymbolRequest(symbolName);
                 if (res == Result.SUCCESS)
@@ -997,7 +997,7 @@ namespace ObsaRia
             Result res = Result.SUCCESS;
             ResultCodeType result = ResultCodeType.ERROR;
             // Unlike the other public requests, this one makes no IsConnected check. A failed
-            // write still comes back as XENA_ERR_NOT_CONNECTED and raises the handler.
+            // write still comes back as DEVICE_NOT_CONNECTED and raises the handler.
             lock (dataLock)
             {
                 res = SendFirmwareUpdateInitiateRequest();
@@ -1108,8 +1108,8 @@ namespace ObsaRia
                 #endregion
 
                 #region defining device related messages
-                // Always true here, since the list was cleared above, so a default group is
-                // created on every load.
+                // True when the unit named no categories above; then every symbol and parameter
+                // goes into this one default group.
                 if (lstParameterSignalGroups.Count == 0)
                 {
                     objPacketDataProcessor.CreateDefaultParameterSymbolGroup();
@@ -1924,7 +1924,7 @@ namespace ObsaRia
                 // Symbol lookup uses the upper-cased name, so lookups ignore the caller's casing.
                 String n = symbolName.ToUpper();
                 Int16 index = objSymbolCollection.GetSymbolIndex(n);
-                // A negative index means the symbol is unknown. The method returns XENA_FAIL
+                // A negative index means the symbol is unknown. The method returns FAILURE
                 // without sending anything.
                 if (index < 0)
                 {
@@ -1962,7 +1962,7 @@ namespace ObsaRia
             Result result = Result.FAILURE;
             try
             {
-                // Lookup is by upper-cased name. An unknown parameter gives XENA_FAIL and nothing
+                // Lookup is by upper-cased name. An unknown parameter gives FAILURE and nothing
                 // is sent.
                 String paramName = name.ToUpper();
 
@@ -2029,7 +2029,7 @@ namespace ObsaRia
                 argumentDefinitions.Add(awParameterId);
 
                 // One value is sent per entry in the sub-element list. If values is shorter, the
-                // index exception is caught and XENA_FAIL is returned without sending.
+                // index exception is caught and FAILURE is returned without sending.
                 for (int i = 0; i < objParameterCollection.ParameterSubElementList.Count; i++)
                 {
                     Argument awParameterValue = new Argument();
@@ -2287,7 +2287,7 @@ namespace ObsaRia
 
             lock (WriteLock)
             {
-                // Any write failure is reported as XENA_ERR_NOT_CONNECTED. Callers treat that code
+                // Any write failure is reported as DEVICE_NOT_CONNECTED. Callers treat that code
                 // as the signal to raise the device-not-responding handler.
                 if (!objUSBCommHandler.WriteBulkOutData(buffer))
                 {

@@ -457,7 +457,7 @@ namespace ObsaRia.USBInterface
 
 
             // Checked before taking the lock so a disconnected device fails fast with
-            // USB_NOT_CONNECTED.
+            // DEVICE_NOT_CONNECTED.
             if (!usbComm.IsConnected())
             {
                 procedureResult = Result.DEVICE_NOT_CONNECTED;

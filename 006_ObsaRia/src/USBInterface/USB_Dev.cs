@@ -75,8 +75,8 @@ namespace ObsaRia.USBInterface
         /// </summary>
         internal Result SetUPDevice(string device_str)
         {
-            // Stays FAIL unless Intialize passes; ConfigureDevice runs only after a PASS, and its
-            // failure turns the whole setup into FAIL.
+            // Stays FAILURE unless Intialize passes; ConfigureDevice runs only after a SUCCESS, and its
+            // failure turns the whole setup into FAILURE.
             Result procedureResult = Result.FAILURE;
             try
             {
@@ -176,7 +176,7 @@ namespace ObsaRia.USBInterface
         ///</summary>
         internal Result Deinitialize()
         {
-            // Remains FAIL when not connected, so calling this twice returns FAIL the second time
+            // Remains FAILURE when not connected, so calling this twice returns FAILURE the second time
             // with no native calls.
             Result procedureResult = Result.FAILURE;
             try
@@ -207,7 +207,7 @@ namespace ObsaRia.USBInterface
                     {
                         Logger.WriteMessage(LogType.Warning,"WinUsb Free Failed");
                     }
-                    // PASS is reported even when WinUsb_Free fails; that case is only logged as a
+                    // SUCCESS is reported even when WinUsb_Free fails; that case is only logged as a
                     // warning.
                     procedureResult = Result.SUCCESS;
                 }
