@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using Microsoft.Deployment.Compression.Cab;
 using Microsoft.Deployment.Compression;
 using System.Reflection;
-using Op = DRAVEVIO.NordeNo.ProgLib.ProgLibMessageResource;
 
 namespace DRAVEVIO.NordeNo.ProgLib
 {
@@ -17,7 +16,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
         private PseHidDevicesInterface hidDevices;
         private String _pse_root_folder_path;
 
-        public ProgrammerPse(Boolean useDemoCert, String temp_folder = null)
+        public ProgrammerPse(Boolean useDemoCert = false, String temp_folder = null)
         {
             _use_demo_certificate = useDemoCert;
             CreateTempFolders(temp_folder);

@@ -1782,7 +1782,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			int bytes_sent = 0;
 
-			var intermediate_progress = new Progress<ProgressInfo>(info =>
+			IProgress<ProgressInfo> intermediate_progress = new Progress<ProgressInfo>(info =>
 			{
 				if (info.Value == -1)
 				{

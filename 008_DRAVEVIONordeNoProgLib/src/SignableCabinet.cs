@@ -127,6 +127,11 @@ namespace DRAVEVIO.NordeNo.ProgLib
                 { 
                     tcs.TrySetResult(null);
                 };
+                // signtool has often exited before the handler is attached, and then no event comes.
+                if (p.HasExited)
+                {
+                    tcs.TrySetResult(null);
+                }
 
                 // None can never be cancelled, so no callback is registered for it. With a real
                 // token, cancelling makes the Wait below throw, and the catch turns that into a

@@ -217,7 +217,7 @@ namespace SoftstarterServiceTool
                             ProgrammerBase.ResultCodeType result = ProgramWork.VerifyAndUnpackPstxCbCabFile(strFirmwareFilePath, _cts.Token);
                             if (result != ProgrammerBase.ResultCodeType.OK)
                             {
-                                if (result == ProgrammerBase.ResultCodeType.INVALID_FILE_SIGNATURE)
+                                if (result == ProgrammerBase.ResultCodeType.CAB_FILE_INVALID_SIGNATURE)
                                 {
                                     MessageBox.Show("The selected CB-file has an invalid signature. Please select another file.", "Firmware Upgrade", MessageBoxButton.OK, MessageBoxImage.Information);
                                     ((WizardPage)m_Wizard.SelectedItem).NextStepSize = 0;
@@ -266,7 +266,7 @@ namespace SoftstarterServiceTool
                             ProgrammerBase.ResultCodeType result = ProgramWork.VerifyAndUnpackPstxHmiCabFile(strHMIFirmwareFilePath, _cts.Token);
                             if (result != ProgrammerBase.ResultCodeType.OK)
                             {
-                                if (result == ProgrammerBase.ResultCodeType.INVALID_FILE_SIGNATURE)
+                                if (result == ProgrammerBase.ResultCodeType.CAB_FILE_INVALID_SIGNATURE)
                                 {
                                     MessageBox.Show("The selected HMI-file has an invalid signature. Please select another file.", "Firmware Upgrade", MessageBoxButton.OK, MessageBoxImage.Information);
                                     ((WizardPage)m_Wizard.SelectedItem).NextStepSize = 0;
@@ -311,9 +311,9 @@ namespace SoftstarterServiceTool
                 StaticClass.FirmwareUpdateInProgressFlag = true; 
 
 
-                ProgrammerPstx.ExecutionMode nStatus = ProgramWork.GetExecutionMode(ProgrammerPstx.Device.CONTROL_BOARD, dummy_progress_handler, _cts.Token);
+                ProgrammerPstx.ExecutionMode nStatus = ProgramWork.GetExecutionMode(ProgrammerPstx.Device.CB_DEVICE, dummy_progress_handler, _cts.Token);
 
-                if (nStatus == ProgrammerPstx.ExecutionMode.BOOT || strHMIFirmwareFilePath == null)
+                if (nStatus == ProgrammerPstx.ExecutionMode.BOOTLOADER_MODE || strHMIFirmwareFilePath == null)
                 {
                     ((WizardPage)m_Wizard.SelectedItem).NextStepSize = 2;
                     BeginDownloadFirmware();
@@ -327,9 +327,9 @@ namespace SoftstarterServiceTool
                 ProgramWork.Disconnect();
 
                 ProgramWork.Connect(btComPort);
-                ProgrammerPstx.ExecutionMode nStatus = ProgramWork.GetExecutionMode(ProgrammerPstx.Device.CONTROL_BOARD, dummy_progress_handler, _cts.Token);        // Check to see if we are in Boot mode; otherwise stay on this page
+                ProgrammerPstx.ExecutionMode nStatus = ProgramWork.GetExecutionMode(ProgrammerPstx.Device.CB_DEVICE, dummy_progress_handler, _cts.Token);        // Check to see if we are in Boot mode; otherwise stay on this page
 
-                if (nStatus == ProgrammerPstx.ExecutionMode.UNKNOWN || nStatus == ProgrammerPstx.ExecutionMode.APPLICATION)
+                if (nStatus == ProgrammerPstx.ExecutionMode.UNKNOWN_MODE || nStatus == ProgrammerPstx.ExecutionMode.APPLICATION_MODE)
                 {
                     ((WizardPage)m_Wizard.SelectedItem).NextStepSize = 0;
                 }
@@ -493,63 +493,63 @@ namespace SoftstarterServiceTool
         {
             if (progLibResult != ProgrammerBase.ResultCodeType.OK)
             {
-                if (progLibResult == ProgrammerBase.ResultCodeType.INVALID_FILE_SIGNATURE)
+                if (progLibResult == ProgrammerBase.ResultCodeType.CAB_FILE_INVALID_SIGNATURE)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to upgrade because firmware CAB-file has an invalid signature.\n");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.FILE_REJECTED)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.HMI_NOT_IN_BOOT_MODE)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to initiate firmware upgrade because HMI runs in application mode.\r\rPlease try again and set the HMI in boot mode.\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.HMI_START_APP_FAULT)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.HMI_REBOOT_ERROR)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to restart HMI after firmware upgrade.\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.HMI_PROGRAM_FAULT)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.HMI_FIRMWARE_UPDATE_ERROR)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to update HMI firmware.\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.CONTROL_BOARD_PROGRAM_FAULT)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.CB_FIRMWARE_UPDATE_ERROR)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to update CB firmware.\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.CONTROL_BOARD_RESOURCE_FILE_TRANSFER_ERROR)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.HMI_UPLOAD_RESOURCE_FILES_ERROR)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to upload resource file to HMI.\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.INTERNAL_FAULT_1)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.INVALID_ARGUMENT)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Internal fault (-1).\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.INTERNAL_FAULT_2)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.ACTION_DENIED)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Internal fault (-2).\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.INTERNAL_FAULT_3)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.FILE_NOT_FOUND)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Internal fault (-3).\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.INTERNAL_FAULT_4)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.DEVICE_NOT_CONNECTED)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Internal fault (-4).\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.INTERNAL_FAULT_5)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.NOT_INITIALIZED)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Internal fault (-5).\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.HMI_FAILED_TO_CONNECT_TO_CONTROL_BOARD_AFTER_FILE_UPGRADE)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.HMI_ERROR)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to program HMI.\r\rPlease try again.\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.CONTROL_BOARD_FAILED_TO_CONNECT_TO_HMI_AFTER_FILE_UPGRADE)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.CB_ERROR)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to program CB.\r\rPlease try again.\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.HOST_FAILED_TO_CONNECT_TO_HMI_AFTER_FILE_UPGRADE)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.CB_NOT_CONNECTED)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to contact CB.\r\rPlease try again.\r");
                 }
-                else if (progLibResult == ProgrammerBase.ResultCodeType.RESTORE_PARAMETERS_AFTER_FILE_UPGRADE_FAILED)
+                else if (progLibResult == ProgrammerBase.ResultCodeType.CB_PARAMETER_FAILURE)
                 {
                     strFirmwareUpgradeErrorMessages.Append("Failed to reset parameters after firmware upgrade.\r");
                 }
@@ -573,8 +573,8 @@ namespace SoftstarterServiceTool
             string deviceID = null;
             int total_progress = 0;
 
-            ProgrammerBase.ResultCodeType progLibResultFw = ProgrammerBase.ResultCodeType.UNKNOWN_ERROR;
-            ProgrammerBase.ResultCodeType progLibRestart = ProgrammerBase.ResultCodeType.UNKNOWN_ERROR;
+            ProgrammerBase.ResultCodeType progLibResultFw = ProgrammerBase.ResultCodeType.ERROR;
+            ProgrammerBase.ResultCodeType progLibRestart = ProgrammerBase.ResultCodeType.ERROR;
 
             // Check if we have device ID
             try
@@ -758,7 +758,7 @@ namespace SoftstarterServiceTool
                 ErrorHandler.LogError(e_prog, false);
                 this.nFirmwareUpgradeErrorStatus = FirmwareUpgradeErrorStates.FirmwareUpgradeFailure;
                 this.strFirmwareUpgradeErrorMessages.Append("Failed to reboot device into application mode.\n");
-                progLibRestart = ProgrammerBase.ResultCodeType.UNKNOWN_ERROR;
+                progLibRestart = ProgrammerBase.ResultCodeType.ERROR;
                 this.ProgramWork.Disconnect();
                 this.ProgramWork.Connect(btComPort);
             }
@@ -778,7 +778,7 @@ namespace SoftstarterServiceTool
                         ErrorHandler.LogError(e_prog, false);
                         this.nFirmwareUpgradeErrorStatus = FirmwareUpgradeErrorStates.FirmwareUpgradeFailure;
                         this.strFirmwareUpgradeErrorMessages.Append("Failed to reboot device into application mode.\n");
-                        progLibRestart = ProgrammerBase.ResultCodeType.UNKNOWN_ERROR;
+                        progLibRestart = ProgrammerBase.ResultCodeType.ERROR;
                         this.ProgramWork.Disconnect();
                         this.ProgramWork.Connect(btComPort);
                     }

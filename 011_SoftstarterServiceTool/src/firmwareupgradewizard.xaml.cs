@@ -552,7 +552,7 @@ namespace SoftstarterServiceTool
             // as aborted even when DownloadFile reported success.
             if (!MainWindow.ApplicationDriverLoaded.WaitOne(10 * 1000))
             {
-                result = ProgrammerPse.ResultCodeType.OperationAborted;
+                result = ProgrammerPse.ResultCodeType.ACTION_CANCELLED;
             }
             MainWindow.ApplicationDriverLoaded.Reset();
 
@@ -570,7 +570,7 @@ namespace SoftstarterServiceTool
             StaticClass.FirmwareUpdateInProgressFlag = false;
             BLInterface.Instance.FirmwareInProgress = false;
 
-            if (result != ProgrammerPse.ResultCodeType.Success)
+            if (result != ProgrammerPse.ResultCodeType.OK)
             {
                 // The failure bit is OR-ed in, so a backup failure recorded earlier is kept
                 // alongside it.
