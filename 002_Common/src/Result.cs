@@ -33,6 +33,8 @@ namespace Common
         COMM_INIT_FAIL,
         DEVICE_IN_BOOT_MODE,
         OLD_FIRMWARE_INSTALLED,
-        CAB_FILE_INVALID_SIGNATURE
+        CAB_FILE_INVALID_SIGNATURE,
+        HANDBAG_CONNECT_FAILED,
+        NOT_YET_IMPL_E
     };
 }

@@ -124,14 +124,34 @@ namespace ObsaRia
             {
                 lstSortedEvents.Add(lstEventsLog[nIndex]);
             }
+            lstReadEvents = new List<EventPSTX>(lstEventsLog);
 
             return 0;
         }   // End of GetEventLog method
 
+        /// <summary>
+        /// Adds the events of the log that neither GetEventLog nor this method has handed out yet
+        /// (the log is read anew from the unit each time), and counts them as read.
+        /// Returns:		number of unread events
+        /// </summary>
         public int GetUnreadEventList(ref List<EventPSTX> SortedUnreadEvents)
         {
-            return 0;
-        }   
+            int nEventCount = 0;
+            lock (EventLogLock)
+            {
+                foreach (EventPSTX objEvent in lstEventsLog)
+                {
+                    if (!lstReadEvents.Exists(read => read.EventLogCategoryID == objEvent.EventLogCategoryID && read.EventID == objEvent.EventID
+                        && read.TimeStamp == objEvent.TimeStamp && read.EventCount == objEvent.EventCount))
+                    {
+                        SortedUnreadEvents.Add(objEvent);
+                        nEventCount++;
+                    }
+                }
+                lstReadEvents = new List<EventPSTX>(lstEventsLog);
+            }
+            return nEventCount;
+        }
 
         public void RegisterResponseHandler(IResponseHandler handler)
         {
@@ -142,6 +162,7 @@ namespace ObsaRia
 
         private List<EventPSTX> lstEventsLog;
         private List<EventPSTX> lstEventIDs;               // list to hold all the IDs
+        private List<EventPSTX> lstReadEvents = new List<EventPSTX>();   // events already handed out
         private int nLogWriteIndex = 0;
         public const int MAX_LOG_SIZE = 535;
         private IResponseHandler objResponseHandler;

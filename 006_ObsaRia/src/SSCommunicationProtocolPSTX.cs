@@ -345,7 +345,7 @@ namespace ObsaRia
         /// </param>
         /// <returns>Result.SUCCESS if connect is successful, otherwise an error result</returns>
         public Result Connect(string com_port) {
-            Result result = Result.CONNECT_FAILED;
+            Result result = Result.COMM_INIT_FAIL;
             if (isConnected) {
                 return Result.DEVICE_ALREADY_CONNECTED;
             }
@@ -369,13 +369,14 @@ namespace ObsaRia
                         result = CheckForOldFirmware(result);
                         // An old-firmware result returns at once. That skips the handbag-mode
                         // update below, and isConnected stays false.
-                        if (result == Result.OLD_FIRMWARE_NO_PSTX) {
+                        if (result == Result.OLD_FIRMWARE_INSTALLED) {
                             return result;
                         }
 
                         if (objCommHandler.init_ext() >= 0) {
                             this.isConnected = true;
                             result = RetrieveAllMessageLists();
+                            this.isConnected = result == Result.SUCCESS;
 
                         }
                     }
@@ -396,16 +397,14 @@ namespace ObsaRia
 
         /// <summary>
         /// Checks if the savebook's firmware is not old. If it's old, 
-        /// returns OLD_FIRMWARE_NO_PSTX.
+        /// returns OLD_FIRMWARE_INSTALLED.
         /// </summary>
         /// <param name="result"></param>
         /// <returns></returns>
         private Result CheckForOldFirmware(Result result) {
-            // GetVersionControlBoard stores the version in the static cb_version, and the next
-            // line reads it back. On a read failure the value left from an earlier call, or null,
-            // is used. A null makes the Version constructor throw, which gives 0.0.0.
-            GetVersionControlBoard();
-            cb_version = ControlBoardVersion;
+            // GetVersionControlBoard stores the version in the static cb_version. On a read
+            // failure it is null, which makes the Version constructor throw and gives 0.0.0.
+            cb_version = GetVersionControlBoard() == Result.SUCCESS ? ControlBoardVersion : null;
             string firmware_version = "1.22.0";
             System.Version v;
             try {
@@ -424,7 +423,7 @@ namespace ObsaRia
                     // The version details are still read for old firmware, so they can be shown
                     // even though the connection stops.
                     GetVersionInfo();
-                    return Result.OLD_FIRMWARE_NO_PSTX;
+                    return Result.OLD_FIRMWARE_INSTALLED;
                 }
             }
             return result;
@@ -529,17 +528,17 @@ namespace ObsaRia
                             this.ConvertDoubleData(paramItem.default_max_value, parameter.CType));
                         parameter.SetSubElementValue(ParameterSubElementNameId.DEFAULT_MIN,
                             this.ConvertDoubleData(paramItem.default_min_value, parameter.CType));
-                        parameter.SetSubElementValue(ParameterSubElementNameId.STEP_SIZE_DEF,
+                        parameter.SetSubElementValue(ParameterSubElementNameId.DEFAULT_STEP,
                             this.ConvertDoubleData(paramItem.default_step_size_value, parameter.CType));
-                        parameter.SetSubElementValue(ParameterSubElementNameId.DEFAULT,
+                        parameter.SetSubElementValue(ParameterSubElementNameId.DEFAULT_VALUE,
                             this.ConvertDoubleData(paramItem.default_value, parameter.CType));
                         parameter.SetSubElementValue(ParameterSubElementNameId.FACTORY_MAX,
                             this.ConvertDoubleData(paramItem.factory_max_value, parameter.CType));
                         parameter.SetSubElementValue(ParameterSubElementNameId.FACTORY_MIN,
                             this.ConvertDoubleData(paramItem.factory_min_value, parameter.CType));
-                        parameter.SetSubElementValue(ParameterSubElementNameId.STEP_SIZE_FACT,
+                        parameter.SetSubElementValue(ParameterSubElementNameId.FACTORY_STEP,
                             this.ConvertDoubleData(paramItem.factory_step_size_value, parameter.CType));
-                        parameter.SetSubElementValue(ParameterSubElementNameId.FACTORY,
+                        parameter.SetSubElementValue(ParameterSubElementNameId.FACTORY_VALUE,
                             this.ConvertDoubleData(paramItem.factory_value, parameter.CType));
                         parameter.SetSubElementValue(ParameterSubElementNameId.MAX_VALUE,
                             this.ConvertDoubleData(paramItem.max_value, parameter.CType));
@@ -578,7 +577,7 @@ namespace ObsaRia
                     }
 
                     // Parameter i is paired with parameter_items[i], so the collection order must
-                    // match the device order. If conversion fails, Value is null and the CURR
+                    // match the device order. If conversion fails, Value is null and the VALUE
                     // sub-element keeps its old value.
                     for (result = 0; result < this.ParameterCollection.GetParametersCount(); result++) {
                         objParameter = this.ParameterCollection.GetParameterObject(result);
@@ -586,7 +585,7 @@ namespace ObsaRia
                             objParameter.ParamAttributes = ParameterItemsList[result].attribute;
                             objParameter.Value = this.ConvertDoubleData(ParameterItemsList[result].value, objParameter.CType);
                             if (objParameter.Value != null) {
-                                objParameter.SetSubElementValue(ParameterSubElementNameId.CURR, objParameter.Value);
+                                objParameter.SetSubElementValue(ParameterSubElementNameId.VALUE, objParameter.Value);
                             }
                         }
                     }
@@ -604,7 +603,7 @@ namespace ObsaRia
         /// <param name="newValue">New Value you wan to set</param>
         /// <returns>ResultCodeType</returns>
         public ResultCodeType SetParameter(String paramName, ParameterSubElementNameId paramSubElemNameId, object newValue) {
-            // -100 is the failure value for this method, including when not connected. NONE means
+            // -100 is the failure value for this method, including when not connected. OK means
             // the device accepted the write.
             ResultCodeType result = unchecked((ResultCodeType)(-100));
 
@@ -616,7 +615,7 @@ namespace ObsaRia
 
                 int count = this.objCommHandler.set_parameter(paramName, Convert.ToDouble(newValue));
                 if (count >= 0) {
-                    result = ResultCodeType.NONE;
+                    result = ResultCodeType.OK;
                 }
             }
             return result;
@@ -637,7 +636,7 @@ namespace ObsaRia
 
                 int count = this.objCommHandler.production_reset();
                 if (count >= 0) {
-                    result = ResultCodeType.NONE;
+                    result = ResultCodeType.OK;
                 }
             }
             return result;
@@ -658,7 +657,7 @@ namespace ObsaRia
 
                 int count = this.objCommHandler.reset_fault();
                 if (count >= 0) {
-                    result = ResultCodeType.NONE;
+                    result = ResultCodeType.OK;
                 }
             }
             return result;
@@ -679,7 +678,7 @@ namespace ObsaRia
 
                 int count = this.objCommHandler.reboot("");
                 if (count >= 0) {
-                    result = ResultCodeType.NONE;
+                    result = ResultCodeType.OK;
                 }
 
             }
@@ -757,15 +756,15 @@ namespace ObsaRia
 
                 // All five logs are cleared on every call. The result is true if any single clear
                 // succeeded.
-                if (this.objCommHandler.clear_event_log("FAULT") >= 0)
+                if (this.objCommHandler.clear_event_log("fault") >= 0)
                     result = true;
-                if (this.objCommHandler.clear_event_log("PROTECTION") >= 0)
+                if (this.objCommHandler.clear_event_log("protection") >= 0)
                     result = true;
-                if (this.objCommHandler.clear_event_log("WARNING") >= 0)
+                if (this.objCommHandler.clear_event_log("warning") >= 0)
                     result = true;
-                if (this.objCommHandler.clear_event_log("PARAMETER_CHANGE") >= 0)
+                if (this.objCommHandler.clear_event_log("parameter_change") >= 0)
                     result = true;
-                if (this.objCommHandler.clear_event_log("STATE_TRANSITION") >= 0)
+                if (this.objCommHandler.clear_event_log("state_transition") >= 0)
                     result = true;
             }
             return result;
@@ -797,18 +796,18 @@ namespace ObsaRia
                             result |= SystemMsgResponseFields.UNREAD_EVENT;
                         }
                         if (sysmsg_result.parameter_changed) {
-                            result |= SystemMsgResponseFields.PARAMETER_CHANGED;
+                            result |= SystemMsgResponseFields.PARAMETER_HAS_CHANGED;
                         }
                         if (sysmsg_result.access_level_changed) {
                             result |= SystemMsgResponseFields.ACCESS_LEVEL_CHANGED;
                             if (sysmsg_result.access_level == (byte)AccessLevel.OBSERVER) {
-                                result |= SystemMsgResponseFields.OBSERVER;
+                                result |= SystemMsgResponseFields.USER_LEVEL;
                             }
                             if (sysmsg_result.access_level == (byte)AccessLevel.OPERATOR) {
-                                result |= SystemMsgResponseFields.OPERATOR;
+                                result |= SystemMsgResponseFields.ADVANCED_LEVEL;
                             }
                             if (sysmsg_result.access_level == (byte)AccessLevel.ENGINEER) {
-                                result |= SystemMsgResponseFields.ENGINEER;
+                                result |= SystemMsgResponseFields.SERVICE_LEVEL;
                             }
                         }
                     }
@@ -846,7 +845,7 @@ namespace ObsaRia
             lock (this.dataLock) {
                 // There is no connection check here. -100 is returned on failure.
                 if(this.objCommHandler.set_rtc_time(timestamp) >= 0) {
-                    result = ResultCodeType.NONE;
+                    result = ResultCodeType.OK;
                 }
             }
             return result;
@@ -857,7 +856,7 @@ namespace ObsaRia
         /// </summary>
         /// <returns></returns>
         public Result SendDatalogInfoResponse() {
-            return Result.UNDEFINED;
+            return Result.FAILURE;
         }
 
         /// <summary>
@@ -876,7 +875,7 @@ namespace ObsaRia
 
             // The resource files are read again on each call, then the log is emptied and read
             // fresh from the device.
-            Result result = Result.UNDEFINED;
+            Result result = Result.FAILURE;
             GetXmlData();
             GetParameterXmlData();
             GetRunXmlData();
@@ -899,7 +898,7 @@ namespace ObsaRia
                     // thread. Passing false keeps the handler alive for the firmware update, and
                     // the lock is held during the two-second pause.
                     this.Disconnect(false);
-                    result = ResultCodeType.NONE;
+                    result = ResultCodeType.OK;
                     Thread.Sleep(2000);
                 }
             }
@@ -925,6 +924,7 @@ namespace ObsaRia
                 this.objDatalogTaskCollection = new DatalogTaskCollection();
                 this.objParameterCollection = new ParameterCollection(deviceStr);
                 this.objLanguageSupportHandler = new LanguageSupportHandler();
+                this.objEventCollection = new EventCollection();
                 this.objEventCollectionPSTX = new EventCollectionPSTX();
                 this.lstParameterSignalGroups = new List<ParameterSymbolGroup>();
                 this.objParamNSymbolEnumValueNamesCollection = new ParamNSymbolEnumValueNamesCollection();
@@ -957,7 +957,7 @@ namespace ObsaRia
         /// </summary>
         /// <returns></returns>
         private Result RetrieveAllMessageLists() {
-            Result result = Result.UNDEFINED;
+            Result result = Result.FAILURE;
             try {
 
                 // The collections are cleared first so that a reconnect rebuilds them rather than
@@ -969,7 +969,7 @@ namespace ObsaRia
                 this.objParamNSymbolEnumValueNamesCollection.Clear();
 
                 // Get Category descriptions
-                result = this.GetDescriptionString((int)LangDescriptionList.CATEGORY_DESCRIPTION);
+                result = this.GetDescriptionString((int)LangDescriptionList.CATEGORY_LIST);
                 if (result != Result.SUCCESS) {
                     return result;
                 }
@@ -993,7 +993,7 @@ namespace ObsaRia
                 }
 
                 // Get all Parameter Description Strings
-                result = this.GetDescriptionString((int)LangDescriptionList.PARAMETER_DESCRIPTION);
+                result = this.GetDescriptionString((int)LangDescriptionList.PARAMETER_LIST);
                 if (result != Result.SUCCESS) {
                     return result;
                 }
@@ -1025,7 +1025,7 @@ namespace ObsaRia
                 }
 
                 // Get all Unit Description Strings
-                result = this.GetDescriptionString((int)LangDescriptionList.UNIT_DESCRIPTION);
+                result = this.GetDescriptionString((int)LangDescriptionList.UNIT_LIST);
                 if (result != Result.SUCCESS) {
                     return result;
                 }
@@ -1046,7 +1046,7 @@ namespace ObsaRia
 
             } catch (Exception e) {
                 ErrorHandler.LogError(e, false);
-                result = Result.UNDEFINED;
+                result = Result.FAILURE;
             }
             return result;
         }
@@ -1059,7 +1059,7 @@ namespace ObsaRia
         ///     Internal method for the initialize() method. Retrieves all the symbols available in the device. 
         /// </summary>
         internal Result GetSymbolList() {
-            Result result = Result.UNDEFINED;
+            Result result = Result.FAILURE;
             try {
 
                 lock (dataLock) {
@@ -1069,7 +1069,7 @@ namespace ObsaRia
                     foreach (string symbolname in symbols) {
                         // symbol_list and symbol_items are matched by position. The list of names
                         // gives the count, so symbol_items must be at least as long, or the
-                        // indexer throws and the method returns UNDEFINED.
+                        // indexer throws and the method returns FAILURE.
                         Symbol symbolResponse = new Symbol(iCount, SymbolItemsList[iCount].attribute,
                             SymbolItemsList[iCount].unit_type, SymbolItemsList[iCount].c_type, symbolname);
                         iCount++;
@@ -1136,10 +1136,10 @@ namespace ObsaRia
         /// </summary>
         internal Result GetDescriptionString(int DescriptionListId) {
             Int16 iCount = 0;
-            Result isSuccess = Result.UNDEFINED;
+            Result isSuccess = Result.FAILURE;
             lock (dataLock) 
             {
-                if (DescriptionListId == Convert.ToInt32(LangDescriptionList.CATEGORY_DESCRIPTION))
+                if (DescriptionListId == Convert.ToInt32(LangDescriptionList.CATEGORY_LIST))
                 {
                     List<String> CategoryDesString = this.objCommHandler.category_description_list;
                     if (CategoryDesString == null)
@@ -1165,7 +1165,7 @@ namespace ObsaRia
                     isSuccess = Result.SUCCESS;
 
                 }
-                else if (DescriptionListId == Convert.ToInt32(LangDescriptionList.PARAMETER_DESCRIPTION))
+                else if (DescriptionListId == Convert.ToInt32(LangDescriptionList.PARAMETER_LIST))
                 {
                     List<String> ParamaDesString = this.objCommHandler.parameter_description_list;
                     if (ParamaDesString == null)
@@ -1189,7 +1189,7 @@ namespace ObsaRia
                     isSuccess = Result.SUCCESS;
                 }
                     // Get all Unit Description Strings
-                else if (DescriptionListId == Convert.ToInt32(LangDescriptionList.UNIT_DESCRIPTION)) {
+                else if (DescriptionListId == Convert.ToInt32(LangDescriptionList.UNIT_LIST)) {
 
                     foreach (String UniDesString in this.objCommHandler.unit_description_list) {
                         {
@@ -1224,7 +1224,7 @@ namespace ObsaRia
         ///     Internal method for the initialize() method. Retrieves the list of Parameters available in the device.
         /// </summary>
         internal Result GetParameterList() {
-            Result result = Result.UNDEFINED;
+            Result result = Result.FAILURE;
             try {
                 lock (dataLock)
                 {
@@ -1355,7 +1355,7 @@ namespace ObsaRia
         /// </summary>
         /// <returns>Result</returns>
         Result GetVersionControlBoard() {
-            Result result = Result.UNDEFINED;
+            Result result = Result.FAILURE;
             // Read CB firmware version
             try {
                 string strCBVer = null;
@@ -1381,7 +1381,7 @@ namespace ObsaRia
         /// </summary>
         /// <returns>Result.SUCCESS if retrieve is successful.</returns>
         private Result GetVersionInfo() {
-            Result result = Result.UNDEFINED;
+            Result result = Result.FAILURE;
 
             try {
                 int tmp_res;
@@ -1464,7 +1464,7 @@ namespace ObsaRia
         }
 
         private Result GetEventLog() {
-            Result result = Result.UNDEFINED;
+            Result result = Result.FAILURE;
 
             try {
                 int temp_value = 0;
@@ -1475,6 +1475,8 @@ namespace ObsaRia
                 int ret = -1;
                 EventPSTX newEvent = null;
                 lock (this.dataLock) {
+                    // An empty log, as clear_event_log leaves it, is read as an empty list.
+                    result = Result.SUCCESS;
                     for (int i = 0; i < events.Length; i++)
                     {
                         // Each log is read with a first/next cursor. A negative return from
@@ -1492,11 +1494,6 @@ namespace ObsaRia
                             startTick = new DateTime(1970, 1, 1, 0, 0, 0, 0, myCal).Ticks;                           
                             newEvent = SetEventData(new EventPSTX(temp_value, temp_type), i, temp_value, temp_type, timestamp, temp_addinfo, evcount);
                             objEventCollectionPSTX.AddEventToLog(newEvent);
-                            // SUCCESS means at least one log returned a first event. If all logs
-                            // are empty, the result is UNDEFINED. RetrieveAllMessageLists then
-                            // returns that UNDEFINED to Connect, which treats it as a failed
-                            // connect.
-                            result = Result.SUCCESS;
                             // Reading continues until get_next_event returns a negative value. The
                             // failure of one event's lookup does not stop the log.
                             do

@@ -227,6 +227,11 @@ namespace DRAVEVIO.NordeNo
                 return HostTargetLib.E_SET_PARAM;
             }
             parameter.SetAttributeValue("value", value);
+            // The unit logs the change under the parameter's number and flags an unread event.
+            named("log", "parameter_change", out ret)?.Add(new XElement("event",
+                new XAttribute("value", ((int)parameter.Attribute("group") << 8) | (int)parameter.Attribute("index")),
+                new XAttribute("type", 4), new XAttribute("timestamp", clock()), new XAttribute("addinfo", 0), new XAttribute("evcount", 1)));
+            table(3).SetElementValue("unread_event", true);
             save();
             return HostTargetLib.S_SUCCESS;
         }
@@ -384,9 +389,11 @@ namespace DRAVEVIO.NordeNo
             {
                 return HostTargetLib.E_INIT;
             }
-            time = (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() + (long)table(3).Element("rtc_offset"));
+            time = clock();
             return HostTargetLib.S_SUCCESS;
         }
+
+        int clock() => (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() + (long)table(3).Element("rtc_offset"));
 
         public int set_rtc_time(int time)
         {
