@@ -9,13 +9,13 @@ namespace Tests
     public class TokenParserTests
     {
         [Fact]
-        public void SplitsALineIntoTypedTokensWithoutWhitespace()
+        public void SplitsALineIntoTypedTokensWithoutWhitespaceUpToItsLastCharacter()
         {
             var parser = new TokenParser();
-            parser.SetSource("setparam motor_current = 42 ", 0);
+            parser.SetSource("setparam motor_current = 4", 0);
             parser.ParseScriptLine();
             var tokens = parser.arlTokenCollection.Cast<TokenInfo>().ToList();
-            Assert.Equal(new[] { "setparam", "motor_current", "=", "42" }, tokens.Select(t => t.token));
+            Assert.Equal(new[] { "setparam", "motor_current", "=", "4" }, tokens.Select(t => t.token));
             Assert.Equal(new[] { Tokentype.Identifier, Tokentype.Identifier, Tokentype.Operator, Tokentype.Number }, tokens.Select(t => t.tokentype).ToArray());
         }
     }

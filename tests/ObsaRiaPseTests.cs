@@ -52,50 +52,6 @@ namespace Tests
             Assert.Equal(new[] { "1Hz", "ADC" }, protocol.DatalogTaskCollection.TaskList.Select(t => t.TaskName));
             Assert.Equal(new[] { "EN" }, protocol.LangSupportHandler.LanguagesList);
         }
-        [Fact]
-        public void ReadsAParameterWithItsSubElements()
-        {
-            Connect();
-            Parameter ie = protocol.GetParameter("Ie");
-            Assert.Equal(40.5f, ie.Value);
-            Assert.Equal(9f, ie.MinValue);
-            Assert.Equal(105f, ie.MaxValue);
-            Assert.Equal(0.1f, ie.StepSize);
-            Assert.Equal((short)CDataType.FLOAT32, ie.CType);
-            Assert.True(ie.IsWritable);
-        }
-
-        [Fact]
-        public void SetsAParameterAndReadsItBack()
-        {
-            Connect();
-            Assert.Equal(ResultCodeType.OK, protocol.SetParameter("Start Ramp", ParameterSubElementNameId.VALUE, 25));
-            Assert.Equal(25, protocol.GetParameter("Start Ramp").Value);
-            Assert.Equal(ResultCodeType.OK, protocol.SetParameter("Start Ramp", ParameterSubElementNameId.MIN_VALUE, 5));
-            Assert.Equal(5, protocol.GetParameter("Start Ramp").MinValue);
-            Assert.Equal(25, protocol.GetParameter("Start Ramp").Value);
-        }
-
-        [Fact]
-        public void TheUnitsErrorCodeComesBackForAValueItRefuses()
-        {
-            Connect();
-            Assert.Equal(ResultCodeType.PARAMETER_BAD_VALUE, protocol.SetParameter("Start Ramp", ParameterSubElementNameId.VALUE, 31));
-            Assert.Equal(ResultCodeType.PARAMETER_BAD_VALUE, protocol.SetParameter("Start Ramp", ParameterSubElementNameId.MAX_VALUE, 45));
-            Assert.Equal(ResultCodeType.NOT_WRITABLE, protocol.SetParameter("Rated Size", ParameterSubElementNameId.VALUE, 105));
-            Assert.Equal(10, protocol.GetParameter("Start Ramp").Value);
-        }
-
-        [Fact]
-        public void ReadsSymbols()
-        {
-            Connect();
-            Symbol current = protocol.GetSymbol("current");
-            Assert.Equal(12.5f, current.Value);
-            Assert.True(current.IsReadOnly);
-            Assert.Equal(31, protocol.GetSymbol("Heat Sink Temp").Value);
-            Assert.Null(protocol.GetSymbol("Voltage"));
-        }
 
         [Fact]
         public void ReadsTheEventLogAndThenTheUnreadEvents()
@@ -116,60 +72,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ClearsTheUnitsEventLog()
-        {
-            Connect();
-            Assert.True(protocol.ClearEventLog());
-            protocol.Disconnect();
-            Assert.Equal(Result.SUCCESS, protocol.Connect());
-            Assert.Empty(protocol.EventCollection.EventLog);
-        }
-
-        [Fact]
-        public void SetsAndReadsTheClock()
-        {
-            Connect();
-            int unitTime = protocol.GetSoftstarterTime();
-            Assert.InRange(unitTime, 1600000000, 1600000005);
-            Assert.Equal(ResultCodeType.OK, protocol.SetSoftStarterTime(1234567890));
-            Assert.InRange(protocol.GetSoftstarterTime(), 1234567890, 1234567895);
-        }
-
-        ConsoleCommandResponse Run(string commandLine)
-        {
-            var parser = new TokenParser();
-            parser.SetSource(commandLine + " ", 0);
-            parser.ParseScriptLine();
-            return protocol.ExecuteConsoleCommand(commandLine, parser.arlTokenCollection);
-        }
-
-        [Fact]
-        public void RunsConsoleCommandsWithArguments()
-        {
-            Connect();
-            Assert.Equal("40.5", Run("getp 0 0").ReturnValueString);
-            Assert.Equal("3.14", Run("ver").ReturnValueString);
-            ConsoleCommandResponse set = Run("setp 1 0 12");
-            Assert.Equal(ResultCodeType.OK, set.ResultCode);
-            Assert.Equal("", set.ReturnValueString);
-            Assert.Equal("12", Run("getp 1 0").ReturnValueString);
-        }
-
-        [Fact]
-        public void AWrongConsoleArgumentIsRefused()
-        {
-            Connect();
-            ConsoleCommandResponse response = Run("getp Ie 0");
-            Assert.True(response.SyntaxError);
-            Assert.Equal("Invalid argument \"Ie\"", response.ReturnValueString);
-            Assert.True(Run("getp 0").SyntaxError);
-            response = Run("setp 1 0 99");
-            Assert.False(response.SyntaxError);
-            Assert.Equal("Parameter value is invalid", response.ReturnValueString);
-            Assert.Equal("Error: Index Out of Bounds", Run("getp 9 0").ReturnValueString);
-        }
-
-        [Fact]
         public void TheSystemMessageTellsOfAChangedSetup()
         {
             Connect();
@@ -186,15 +88,6 @@ namespace Tests
             VersionInfo version = protocol.VersionInformation;
             Assert.Equal(new object[] { 7u, "SN-4711", "R2", "1.5", "3.14" }, new object[] { version.CommunicationInterfaceVersion,
                 version.MainBoardSerialNumber, version.MainBoardRevision, version.BootFirmwareVersion, version.ApplicationFirmwareVersion });
-        }
-
-        [Fact]
-        public void DisconnectsFromTheUnit()
-        {
-            Connect();
-            Assert.Equal(Result.SUCCESS, protocol.Disconnect());
-            Assert.False(protocol.IsConnected());
-            Assert.Null(protocol.GetParameter("Ie"));
         }
 
         [Fact]

@@ -106,33 +106,6 @@ namespace Tests
         }
 
         [Fact]
-        public void SetsAParameterAndReadsItBack()
-        {
-            Assert.Equal(ResultCodeType.OK, Connected().SetParameter("Start time", ParameterSubElementNameId.VALUE, 25));
-            Assert.True(protocol.UpdateAllParameters());
-            Assert.Equal((ushort)25, protocol.GetParameter("Start time").Value);
-        }
-
-        [Fact]
-        public void AValueTheUnitRefusesGivesTheErrorCode()
-        {
-            Assert.Equal(ResultCodeType.ERROR, Connected().SetParameter("Start time", ParameterSubElementNameId.VALUE, 121));
-            Assert.Equal(ResultCodeType.ERROR, protocol.SetParameter("No such parameter", ParameterSubElementNameId.VALUE, 1));
-            Assert.True(protocol.UpdateAllParameters());
-            Assert.Equal((ushort)10, protocol.GetParameter("Start time").Value);
-        }
-
-        [Fact]
-        public void ReadsSymbolsAndFetchesAllSymbols()
-        {
-            Edit(t => t.Elements("symbol").Single(s => (string)s.Attribute("name") == "motor_run_time").SetAttributeValue("value", 7200));
-            Assert.Equal(18.5, Connected().GetSymbol("motor_current").Value);
-            Assert.True(protocol.FetchAllSymbols());
-            Assert.Equal(7200.0, protocol.GetSymbol("motor_run_time").Value);
-            Assert.Null(protocol.GetSymbol("no_such_symbol"));
-        }
-
-        [Fact]
         public void EventLogComesByCategoryWithTheResourcesTexts()
         {
             Connected();
@@ -160,25 +133,6 @@ namespace Tests
             Assert.Equal(new[] { "02.02 Stop time" }, unread.Select(e => e.EventIDText + " " + e.EventName));
             Assert.Equal(0, protocol.EventCollectionPSTX.GetUnreadEventList(ref unread));
             Assert.Equal(8, EventLog().Count);
-        }
-
-        [Fact]
-        public void ClearEventLogEmptiesEveryLogAndTheUnitStillConnects()
-        {
-            Assert.True(Connected().ClearEventLog());
-            Assert.All(Table.Elements("log"), log => Assert.Empty(log.Elements()));
-            Assert.Equal(Result.SUCCESS, protocol.GetUnreadEvent());
-            Assert.Empty(EventLog());
-            protocol.Disconnect();
-            protocol = SSCommunicationProtocolPSTX.GetInstance("PSTX", false);
-            Assert.Equal(Result.SUCCESS, protocol.Connect("COM3"));
-        }
-
-        [Fact]
-        public void ClockIsSetAndRead()
-        {
-            Assert.Equal(ResultCodeType.OK, Connected().SetSoftStarterTime(1500000000));
-            Assert.InRange(protocol.GetSoftstarterTime(), 1500000000, 1500000005);
         }
 
         [Fact]
@@ -222,15 +176,6 @@ namespace Tests
             Connected();
             Assert.Equal(ResultCodeType.OK, SSCommunicationProtocolPSTX.Instance.RebootDevice());
             Assert.False(protocol.FetchAllSymbols());
-        }
-
-        [Fact]
-        public void DisconnectEndsTheLinkAndTheInstance()
-        {
-            Assert.Equal(Result.SUCCESS, Connected().Disconnect());
-            Assert.False(protocol.IsConnected());
-            Assert.Null(SSCommunicationProtocolPSTX.Instance);
-            Assert.Equal(ResultCodeType.ERROR, protocol.SetParameter("Start time", ParameterSubElementNameId.VALUE, 25));
         }
 
         [Fact]

@@ -68,9 +68,9 @@ namespace Common
             int nIndex = startIndex;
             try
             {
-                // The last character of the line is never started as a token, and an empty or
-                // one-character line yields no tokens.
-                if (nIndex < strLine.Length - 1)
+                // A token may start at any character of the line, the last one too; an empty line
+                // yields no tokens.
+                if (nIndex < strLine.Length)
                 {
                     bRetVal = true;
                     tokenInfo.StartIndex = nIndex;

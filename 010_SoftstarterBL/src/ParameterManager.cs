@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ObsaRia;
 using Common;
-using ProgLib;
 
 namespace SoftstarterBL
 {
@@ -293,7 +292,7 @@ namespace SoftstarterBL
         {
             // Writes the live value sub-element; the min and max setters below go through the same
             // parse-and-set path.
-            return SetParameterSubElementValue(parameterName, ParameterSubElementNameId.CHANNEL_VALUE, value);
+            return SetParameterSubElementValue(parameterName, ParameterSubElementNameId.VALUE, value);
         }
 
         /// <summary>
@@ -344,10 +343,10 @@ namespace SoftstarterBL
         private ResultCodeType SetParameterSubElementValue(string parameterName,
             ParameterSubElementNameId subElementNameId, string value)
         {
-            // Stays OS_NOT_CONNECTED when the set call throws, so exceptions are reported as not
+            // Stays DEVICE_NOT_CONNECTED when the set call throws, so exceptions are reported as not
             // connected.
             ResultCodeType result =
-                ResultCodeType.OS_NOT_CONNECTED;
+                ResultCodeType.DEVICE_NOT_CONNECTED;
 
 
             object parsedValue = null;
@@ -362,13 +361,13 @@ namespace SoftstarterBL
                     parsedValue = ParseParameterSubElementValue(parameterName, value);
 
                     // Parse failure, including a disconnected device, is reported as
-                    // OS_NOT_CONNECTED, the same code as a real disconnect.
+                    // DEVICE_NOT_CONNECTED, the same code as a real disconnect.
                     if (parsedValue == null)
                     {
                         Logger.WriteMessage("Parameter Parsing error.....");
                         // Returning inside the lock is allowed; the lock is released on the way
                         // out.
-                        return ResultCodeType.OS_NOT_CONNECTED;
+                        return ResultCodeType.DEVICE_NOT_CONNECTED;
                     }
 
                     //Now set the value
