@@ -60,8 +60,6 @@ namespace Tests
             Assert.True(bl.IsConnected && bl.IsOnLine && !bl.IsInBootMode);
             Assert.Equal(devicePath, bl.DeviceComunicationHandle);
             Assert.Same(SSCommunicationProtocol.Instance, bl.CommunicationMgr);
-            Assert.NotNull(bl.EvntLogger);
-            Assert.Null(bl.EvntLoggerPSTX);
         }
 
         [Fact]
@@ -166,9 +164,26 @@ namespace Tests
         {
             bl.Connect("PSE");
             var refreshed = new ManualResetEvent(false);
-            bl.ParameterMgr.OnParameterChangedHandler += () => refreshed.Set();
+            Action handler = () => refreshed.Set();
+            bl.ParameterMgr.OnParameterChangedHandler += handler;
             bl.ParameterMgr.SetParameterValue("Start Ramp", "20");
             Assert.True(refreshed.WaitOne(5000));
+            bl.ParameterMgr.OnParameterChangedHandler -= handler;
+        }
+
+        [Fact]
+        public void UnreadEventsAreToldOfThroughTheLogger()
+        {
+            bl.Connect("PSE");
+            int told = 0;
+            Action handler = () => told++;
+            bl.EvntLogger.OnNewEventHandler += handler;
+            Assert.Equal(Result.SUCCESS, bl.CommunicationMgr.GetUnreadEvent());
+            bl.EvntLogger.OnNewEventHandler -= handler;
+            Assert.Equal(1, told);
+            var unread = new List<Event>();
+            bl.CommunicationMgr.EventCollection.GetUnreadEventList(ref unread);
+            Assert.Equal("Start test failed", unread.Single().Description);
         }
 
         [Fact]
@@ -179,7 +194,6 @@ namespace Tests
             Assert.Equal(Result.SUCCESS, bl.Disconnect());
             Assert.False(bl.IsConnected || protocol.IsConnected());
             Assert.Null(bl.CommunicationMgr);
-            Assert.Null(bl.EvntLogger);
         }
 
         [Fact]
@@ -240,7 +254,6 @@ namespace Tests
             Assert.Equal("COM3", bl.DeviceComunicationHandle);
             Assert.Equal("1.24.1", bl.ControlBoardVersion);
             Assert.Same(SSCommunicationProtocolPSTX.Instance, bl.CommunicationMgr);
-            Assert.Same(bl.EvntLoggerPSTX, bl.EvntLogger);
         }
 
         [Fact]
@@ -308,7 +321,7 @@ namespace Tests
             bl.Connect("PSTX");
             var unread = new List<EventPSTX>();
             var stopTimeChanged = new ManualResetEvent(false);
-            bl.EvntLoggerPSTX.OnNewEventHandler += () =>
+            Action handler = () =>
             {
                 bl.CommunicationMgr.EventCollectionPSTX.GetUnreadEventList(ref unread);
                 if (unread.Any(e => e.EventName == "Stop time"))
@@ -316,8 +329,10 @@ namespace Tests
                     stopTimeChanged.Set();
                 }
             };
+            bl.EvntLoggerPSTX.OnNewEventHandler += handler;
             Assert.Equal(ResultCodeType.OK, bl.ParameterMgr.SetParameterValue("Stop time", "5"));
             Assert.True(stopTimeChanged.WaitOne(5000));
+            bl.EvntLoggerPSTX.OnNewEventHandler -= handler;
             Assert.Equal("02.02", unread.Single(e => e.EventName == "Stop time").EventIDText);
         }
 
@@ -326,9 +341,11 @@ namespace Tests
         {
             Edit(t => t.SetElementValue("parameter_changed", true));
             var refreshed = new ManualResetEvent(false);
-            bl.ParameterMgr.OnParameterChangedHandler += () => refreshed.Set();
+            Action handler = () => refreshed.Set();
+            bl.ParameterMgr.OnParameterChangedHandler += handler;
             bl.Connect("PSTX");
             Assert.True(refreshed.WaitOne(5000));
+            bl.ParameterMgr.OnParameterChangedHandler -= handler;
         }
 
         [Fact]

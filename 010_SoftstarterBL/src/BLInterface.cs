@@ -7,7 +7,7 @@ namespace SoftstarterBL
 {
     /// <summary>
     /// The business layer's single instance: Connect finds the unit of the family in use, connects
-    /// the protocol for it and starts the event logger; the managers reach the unit through
+    /// the protocol for it and starts the family's event logger; the managers reach the unit through
     /// SSCommManager.
     /// </summary>
     public class BLInterface : IBLInterface
@@ -26,8 +26,8 @@ namespace SoftstarterBL
         private SymbolManager objSymbolMgr = new SymbolManager();
         private ConsoleCommandManager objConsoleCmdMgr = new ConsoleCommandManager();
         private DeviceRtc objDeviceRtc = new DeviceRtc();
-        private EventLogger objEventLogger = null;
-        private EventLoggerPSTX objEventLoggerPSTX = null;
+        private EventLogger objEventLogger = new EventLogger();
+        private EventLoggerPSTX objEventLoggerPSTX = new EventLoggerPSTX();
 
         private BLInterface()
         {
@@ -75,8 +75,8 @@ namespace SoftstarterBL
         }
 
         /// <summary>
-        /// The logger of the connected unit, of either family (for a PSTX the same object as
-        /// EvntLoggerPSTX); null while no unit is connected.
+        /// The logger that watches a connected PSE; its ClearEventLog clears the log of the unit
+        /// connected, of either family.
         /// </summary>
         public EventLogger EvntLogger
         {
@@ -84,7 +84,7 @@ namespace SoftstarterBL
         }
 
         /// <summary>
-        /// The logger of a connected PSTX; null otherwise.
+        /// The logger that watches a connected PSTX.
         /// </summary>
         public EventLoggerPSTX EvntLoggerPSTX
         {
@@ -154,10 +154,9 @@ namespace SoftstarterBL
             Logger.WriteMessage("Connect " + device + " : " + result);
 
             IsConnected = result == Result.SUCCESS || result == Result.DEVICE_ALREADY_CONNECTED;
-            if (IsConnected && objEventLogger == null)
+            if (IsConnected)
             {
-                objEventLoggerPSTX = objCommManager is SSCommunicationProtocolPSTX ? new EventLoggerPSTX() : null;
-                objEventLogger = objEventLoggerPSTX ?? new EventLogger();
+                (objCommManager is SSCommunicationProtocolPSTX ? objEventLoggerPSTX : objEventLogger).Start();
             }
             return IsConnected;
         }
@@ -204,16 +203,12 @@ namespace SoftstarterBL
         }
 
         /// <summary>
-        /// Stops the logger and disconnects the protocol, which a PSTX also discards.
+        /// Stops the loggers and disconnects the protocol, which a PSTX also discards.
         /// </summary>
         public Result Disconnect()
         {
-            if (objEventLogger != null)
-            {
-                objEventLogger.Stop();
-                objEventLogger = null;
-                objEventLoggerPSTX = null;
-            }
+            objEventLogger.Stop();
+            objEventLoggerPSTX.Stop();
             IsConnected = false;
             if (objCommManager == null)
             {

@@ -6,10 +6,10 @@ using ObsaRia;
 namespace SoftstarterBL
 {
     /// <summary>
-    /// Watches the connected unit: polls its system message, refreshes the parameters when the unit
-    /// reports a changed setup and reads the unread events when it reports them. It is the handler
-    /// that the PSE event collection calls once the unread events are read, and tells its
-    /// subscribers of them on the poll's thread.
+    /// Watches the connected unit between Start and Stop: polls its system message, refreshes the
+    /// parameters when the unit reports a changed setup and reads the unread events when it reports
+    /// them. It is the handler that the PSE event collection calls once the unread events are read,
+    /// and tells its subscribers of them on the poll's thread.
     /// </summary>
     public class EventLogger : IResponseHandler
     {
@@ -21,26 +21,19 @@ namespace SoftstarterBL
         public event Action OnNewEventHandler;
 
         /// <summary>
-        /// The protocol that the logger was started on; a poll after Disconnect finds it
-        /// disconnected.
+        /// Null while stopped. Each poll gets its timer as state, so a poll of a timer since
+        /// stopped does nothing.
         /// </summary>
-        protected readonly ISSCommunicationProtocol objProtocol = BLInterface.SSCommManager;
-        private readonly Timer objPollTimer;
-        private readonly object pollLock = new object();
-        private volatile bool bStopped = false;
-
-        internal EventLogger()
-        {
-            objProtocol.EventCollection.RegisterResponseHandler(this);
-            objPollTimer = new Timer(Poll, null, PollPeriod, PollPeriod);
-        }
+        private volatile Timer objPollTimer = null;
+        private object pollLock = new object();
 
         /// <summary>
-        /// Clears the unit's event log (every log of a PSTX).
+        /// Clears the connected unit's event log (every log of a PSTX).
         /// </summary>
         public bool ClearEventLog()
         {
-            return objProtocol.ClearEventLog();
+            ISSCommunicationProtocol protocol = BLInterface.SSCommManager;
+            return protocol != null && protocol.ClearEventLog();
         }
 
         /// <summary>
@@ -67,31 +60,46 @@ namespace SoftstarterBL
         /// <summary>
         /// Reads the unread events; the PSE event collection reports them through OnResponse.
         /// </summary>
-        protected virtual void ReadUnreadEvents()
+        protected virtual void ReadUnreadEvents(ISSCommunicationProtocol protocol)
         {
-            objProtocol.GetUnreadEvent();
+            protocol.GetUnreadEvent();
         }
 
         /// <summary>
-        /// Ends the polling; a poll under way finishes without waiting for it here.
+        /// Starts watching the unit that BLInterface has just connected.
+        /// </summary>
+        internal void Start()
+        {
+            Stop();
+            BLInterface.SSCommManager.EventCollection.RegisterResponseHandler(this);
+            objPollTimer = new Timer(Poll);
+            objPollTimer.Change(PollPeriod, PollPeriod);
+        }
+
+        /// <summary>
+        /// Ends the polling; a poll under way finishes without being waited for.
         /// </summary>
         internal void Stop()
         {
-            bStopped = true;
-            objPollTimer.Dispose();
+            if (objPollTimer != null)
+            {
+                objPollTimer.Dispose();
+                objPollTimer = null;
+            }
         }
 
-        private void Poll(object state)
+        private void Poll(object timer)
         {
             // A poll that is still running when the timer fires again is left to finish.
-            if (bStopped || !Monitor.TryEnter(pollLock))
+            if (timer != objPollTimer || !Monitor.TryEnter(pollLock))
             {
                 return;
             }
             try
             {
-                SystemMsgResponseFields fields = objProtocol.ExecuteSystemMessageRequest();
-                if (bStopped || (fields & SystemMsgResponseFields.WARNING) != 0)
+                ISSCommunicationProtocol protocol = BLInterface.SSCommManager;
+                SystemMsgResponseFields fields = protocol.ExecuteSystemMessageRequest();
+                if (timer != objPollTimer || (fields & SystemMsgResponseFields.WARNING) != 0)
                 {
                     return;
                 }
@@ -101,7 +109,7 @@ namespace SoftstarterBL
                 }
                 if ((fields & SystemMsgResponseFields.UNREAD_EVENT) != 0)
                 {
-                    ReadUnreadEvents();
+                    ReadUnreadEvents(protocol);
                 }
             }
             catch (Exception ex)

@@ -1,4 +1,5 @@
 using Common;
+using ObsaRia;
 
 namespace SoftstarterBL
 {
@@ -8,9 +9,9 @@ namespace SoftstarterBL
     /// </summary>
     public class EventLoggerPSTX : EventLogger
     {
-        protected override void ReadUnreadEvents()
+        protected override void ReadUnreadEvents(ISSCommunicationProtocol protocol)
         {
-            if (objProtocol.GetUnreadEvent() == Result.SUCCESS)
+            if (protocol.GetUnreadEvent() == Result.SUCCESS)
             {
                 ReportNewEvents();
             }
