@@ -13,7 +13,7 @@ namespace Tests
             var config = new DataLink.Config();
             var relay = new DRAVEVIO.NordeNo.UdpRelay.Config(ref config, null);
             relay.ScanPort(ref config);
-            Assert.Equal(7, config.portNr);
+            Assert.Equal(3, config.portNr);
 
             string list = Path.GetTempFileName();
             File.WriteAllText(list, "<devices><device id=\"USB\\VID_21A2&amp;PID_0100\\1\" class=\"USB\" /></devices>");

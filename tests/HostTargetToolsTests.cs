@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Xml.Linq;
+using DRAVEVIO.NordeNo;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// 007's PSTX port search over the units that DevicesDbIf lists, reading each unit's serial
+    /// through HostTargetLib from the simulated PSTX of pstx_unit.xml.
+    /// </summary>
+    public class HostTargetToolsTests : IDisposable
+    {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "ncom-" + Guid.NewGuid().ToString("N"));
+        readonly string directory = Environment.CurrentDirectory;
+
+        public HostTargetToolsTests()
+        {
+            // The port database lives in a folder that the setup makes; Mono takes its Windows path
+            // relative to the working directory.
+            Directory.CreateDirectory(folder);
+            Environment.CurrentDirectory = folder;
+            Directory.CreateDirectory("C:/ProgramData/DRAVEVIO NordeNo/PSTX NCom");
+        }
+
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = directory;
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void ThePortSearchFindsTheSimulatedPstxBySerialAndRecordsIt()
+        {
+            string serial = (string)XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pstx_unit.xml"))
+                .Root.Element("cb_hw_serial_number");
+            HostTargetTools.ComPort port = Assert.Single(HostTargetTools.GetPstxComPorts());
+            Assert.Equal("COM3", port.Port);
+            Assert.Equal("USB\\VID_C1CA&PID_BABE\\PSTX0001", port.DeviceId);
+
+            Assert.Equal("COM3", HostTargetTools.GetPstxComPortBySerial(serial));
+            Assert.Equal("COM3", HostTargetTools.PSTX_database.Get_by_serial(serial).Com_port);
+            Assert.True(HostTargetTools.PSTX_database.Get_by_serial(serial).Online);
+            Assert.Equal("", HostTargetTools.GetPstxComPortBySerial("1SIM9999999"));
+        }
+    }
+}
