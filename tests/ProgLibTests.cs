@@ -31,7 +31,7 @@ namespace Tests
             Run("openssl", "req -newkey rsa:2048 -nodes -keyout test.key -out test.csr -subj \"/CN=DRAVEVIO Test (DRAVEVIO internal use only)\"");
             Run("openssl", "x509 -req -days 2 -in test.csr -CA root.crt -CAkey root.key -CAcreateserial -extfile codesigning.ext -out test.crt");
             Run("gcab", "-c unsigned.cab PSE.bootable.enc_mem.bin");
-            Run("osslsigncode", "sign -certs test.crt -key test.key -in unsigned.cab -out signed.cab");
+            Sign("unsigned.cab", "signed.cab");
             byte[] altered = File.ReadAllBytes(Signed);
             altered[1000] ^= 0xFF;
             File.WriteAllBytes(PathOf("altered.cab"), altered);
@@ -44,6 +44,17 @@ namespace Tests
         public string Bin => PathOf("PSE.bootable.enc_mem.bin");
 
         public string PathOf(string name) => Path.Combine(Folder, name);
+
+        /// <summary>Signs a cab with the test certificate, which chains to the demo root.</summary>
+        void Sign(string cab, string signed) => Run("osslsigncode", "sign -certs test.crt -key test.key -in " + cab + " -out " + signed);
+
+        /// <summary>A cab of the named files of the folder, signed; returns its path.</summary>
+        public string SignedCab(string name, params string[] files)
+        {
+            Run("gcab", "-c " + name + ".unsigned " + string.Join(" ", files.Select(f => "\"" + f + "\"")));
+            Sign(name + ".unsigned", name);
+            return PathOf(name);
+        }
 
         void Run(string program, string arguments)
         {
@@ -63,11 +74,20 @@ namespace Tests
         }
     }
 
+    /// <summary>Keeps the reports, which may come from several threads, and runs Then on each.</summary>
     class ProgressRecorder : IProgress<ProgressInfo>
     {
         public readonly List<ProgressInfo> Reports = new List<ProgressInfo>();
+        public Action<ProgressInfo> Then;
 
-        public void Report(ProgressInfo value) => Reports.Add(value);
+        public void Report(ProgressInfo value)
+        {
+            lock (Reports)
+            {
+                Reports.Add(value);
+            }
+            Then?.Invoke(value);
+        }
     }
 
     public class SignableCabinetTests : IClassFixture<FirmwareCabs>

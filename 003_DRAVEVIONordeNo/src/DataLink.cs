@@ -12,6 +12,22 @@ namespace DRAVEVIO.NordeNo
         unsafe RawNetIf* _pRawNetIf;
         Boolean _disposed = false;
 
+        #region Constructor
+        public unsafe DataLink(Config config)
+        {
+            // The native serial port, the token bus over it and the raw network interface over the
+            // bus; _cleanup releases them.
+            _pSerial = NewSerial(config.portNr, config.baudrate, config.interOctetTmoMs);
+            _pTokenBus = NewTokenBus(_pSerial, config.slotTime, config.tokenHoldTime, config.tokenPassDelay, config.macAddress);
+            _pRawNetIf = NewRawNetIf(_pTokenBus);
+        }
+
+        ~DataLink()
+        {
+            Dispose(false);
+        }
+        #endregion Constructor
+
         #region Dispose
         private void _dispose()
         {

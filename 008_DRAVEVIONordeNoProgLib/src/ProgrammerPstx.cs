@@ -1779,6 +1779,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			total_bytes += GetFilesSize(_hmi_root_folder_path, "rs_*");
 			total_bytes += GetFilesSize(_hmi_root_folder_path, "rf_*");
 			total_bytes += GetFilesSize(_hmi_root_folder_path, "OutputView.cfg");
+			total_bytes += GetFilesSize(_hmi_root_folder_path, "index");
+			total_bytes += GetFilesSize(_hmi_root_folder_path, "RF_1033.dat#????????");
 
 			int bytes_sent = 0;
 

@@ -1,8 +1,8 @@
 // Stand-in for DataLink's native half: the C++ serial port (ISerial), token bus (TokenBus) and raw
-// network interface (RawNetIf) that the managed DataLink class wraps, with the constructor that
-// creates them and the calls that DataLink.Send, Recv and Dispose make. The simulated PSTX on the
-// far end of the link (the frames that DataLinkCom sends, TFTP and PC-COM) comes with the PSTX
-// firmware upgrade; until then sending and reading frames are not written.
+// network interface (RawNetIf) that the managed DataLink class creates and wraps, and the calls that
+// DataLink.Send, Recv and Dispose make. The raw network interface carries IPv4 frames; instead of a
+// serial port, the frames written go to the simulated PSTX of SimulatedPstx.cs on the COM port that
+// the config names, and reads return the frames it answers with.
 using System;
 using System.Runtime.InteropServices;
 
@@ -27,34 +27,59 @@ namespace DRAVEVIO.NordeNo
     unsafe struct RawNetIf
     {
         public TokenBus* tokenBus;
+        public IntPtr farEnd; // a GCHandle of the SimulatedPstx on the serial port
     }
 
     public partial class DataLink
     {
-        public unsafe DataLink(Config config)
+        static unsafe ISerial* NewSerial(byte portNr, uint baudrate, ushort interOctetTmoMs)
         {
-            _pSerial = (ISerial*)Marshal.AllocHGlobal(sizeof(ISerial));
-            *_pSerial = new ISerial { portNr = config.portNr, baudrate = config.baudrate, interOctetTmoMs = config.interOctetTmoMs };
-            _pTokenBus = (TokenBus*)Marshal.AllocHGlobal(sizeof(TokenBus));
-            *_pTokenBus = new TokenBus { serial = _pSerial, slotTime = config.slotTime, tokenHoldTime = config.tokenHoldTime,
-                tokenPassDelay = config.tokenPassDelay, macAddress = config.macAddress };
-            _pRawNetIf = (RawNetIf*)Marshal.AllocHGlobal(sizeof(RawNetIf));
-            _pRawNetIf->tokenBus = _pTokenBus;
+            ISerial* serial = (ISerial*)Marshal.AllocHGlobal(sizeof(ISerial));
+            *serial = new ISerial { portNr = portNr, baudrate = baudrate, interOctetTmoMs = interOctetTmoMs };
+            return serial;
         }
 
-        ~DataLink()
+        static unsafe TokenBus* NewTokenBus(ISerial* serial, uint slotTime, ushort tokenHoldTime, uint tokenPassDelay, ushort macAddress)
         {
-            Dispose(false);
+            TokenBus* tokenBus = (TokenBus*)Marshal.AllocHGlobal(sizeof(TokenBus));
+            *tokenBus = new TokenBus { serial = serial, slotTime = slotTime, tokenHoldTime = tokenHoldTime,
+                tokenPassDelay = tokenPassDelay, macAddress = macAddress };
+            return tokenBus;
         }
 
+        static unsafe RawNetIf* NewRawNetIf(TokenBus* tokenBus)
+        {
+            RawNetIf* netIf = (RawNetIf*)Marshal.AllocHGlobal(sizeof(RawNetIf));
+            netIf->tokenBus = tokenBus;
+            netIf->farEnd = GCHandle.ToIntPtr(GCHandle.Alloc(new SimulatedPstx(tokenBus->serial->portNr)));
+            return netIf;
+        }
+
+        static unsafe SimulatedPstx FarEnd(RawNetIf* netIf)
+        {
+            return (SimulatedPstx)GCHandle.FromIntPtr(netIf->farEnd).Target;
+        }
+
+        /// <summary>Sends one frame; returns the bytes sent.</summary>
         static unsafe int RawNetIfWrite(RawNetIf* netIf, byte* data, int bytes)
         {
-            throw new NotImplementedException("The simulated PSTX on the far end of the link is not written yet.");
+            byte[] frame = new byte[bytes];
+            Marshal.Copy((IntPtr)data, frame, 0, bytes);
+            FarEnd(netIf).Take(frame);
+            return bytes;
         }
 
+        /// <summary>Reads one frame within tmoMs; returns its length, or 0 when none came.</summary>
         static unsafe int RawNetIfRead(RawNetIf* netIf, byte* data, int bytes, uint tmoMs)
         {
-            throw new NotImplementedException("The simulated PSTX on the far end of the link is not written yet.");
+            byte[] frame;
+            if (!FarEnd(netIf).Answers.TryTake(out frame, (int)tmoMs))
+            {
+                return 0;
+            }
+            int length = Math.Min(bytes, frame.Length);
+            Marshal.Copy(frame, 0, (IntPtr)data, length);
+            return length;
         }
 
         unsafe void _cleanup()
@@ -63,6 +88,7 @@ namespace DRAVEVIO.NordeNo
             {
                 return;
             }
+            GCHandle.FromIntPtr(_pRawNetIf->farEnd).Free();
             Marshal.FreeHGlobal((IntPtr)_pRawNetIf);
             Marshal.FreeHGlobal((IntPtr)_pTokenBus);
             Marshal.FreeHGlobal((IntPtr)_pSerial);
