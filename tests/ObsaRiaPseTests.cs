@@ -110,7 +110,7 @@ namespace Tests
         {
             Connect();
             protocol.Disconnect();
-            Assert.Equal(Result.FAILURE, protocol.Connect(@"\\?\usb#vid_fff0&pid_0001#none"));
+            Assert.Equal(Result.FAILURE, protocol.Connect(@"\\?\usb#vid_21a2&pid_0100#none"));
             Assert.False(protocol.IsConnected());
         }
         [Fact]
@@ -119,7 +119,7 @@ namespace Tests
             Connect();
             var notice = new ObsaRia.WindowsDeviceManagementRoutines.DeviceManagementAPI.DEV_BROADCAST_DEVICEINTERFACE();
             IntPtr lParam = Marshal.AllocHGlobal(Marshal.SizeOf(notice));
-            notice.dbcc_name = @"\\?\usb#vid_fff0&pid_0001#other";
+            notice.dbcc_name = @"\\?\usb#vid_21a2&pid_0100#other";
             Marshal.StructureToPtr(notice, lParam, false);
             Assert.Equal(Result.NOT_MATCHING_DEVICE, SSCommunicationProtocol.Instance.Disconnect(lParam));
             Assert.True(protocol.IsConnected());
