@@ -403,7 +403,7 @@ namespace SoftstarterServiceTool
         {
             // The grid is reloaded only when fetching unread events returns Ok; otherwise nothing
             // happens.
-            if ((int)BLInterface.Instance.CommunicationMgr.GetUnreadEvent() == (int)Common.Result.Ok)
+            if ((int)BLInterface.Instance.CommunicationMgr.GetUnreadEvent() == (int)Common.Result.SUCCESS)
             {
                 FillEventlog(true);
                 // Force UI Layout Update

@@ -634,7 +634,7 @@ namespace SoftstarterServiceTool
                 try
                 {
                     this.Dispatcher.Invoke(new Action(() => { this.lblProgressProgLib.Content = "Downloading firmware... (1-2 minutes)"; }));
-                    Logger.WriteMessage(LogType.VERBOSE, "proglib version is " + this.ProgramWork.GetProgrammerVersion());
+                    Logger.WriteMessage(LogType.Info, "proglib version is " + this.ProgramWork.GetProgrammerVersion());
                     progLibResultFw = this.ProgramWork.UpdateFirmware(strFirmwareFilePath, strHMIFirmwareFilePath,  progLibRelativeProgress);
                 }
                 catch (Exception e_prog)
@@ -825,7 +825,7 @@ namespace SoftstarterServiceTool
             sscommPSTX.ResetToFactory();            // Init parameters on the device to default value (factory settings)
             sscommPSTX.ResetFaults();
 
-            if (BLInterface.Instance.CommunicationMgr.Connect() == Result.OK || BLInterface.Instance.CommunicationMgr.Connect() == Result.RESET_PERFORMED)
+            if (BLInterface.Instance.CommunicationMgr.Connect() == Result.SUCCESS || BLInterface.Instance.CommunicationMgr.Connect() == Result.DEVICE_ALREADY_CONNECTED)
             {
                 if (!WaitForIndexation())
                 {
@@ -889,7 +889,7 @@ namespace SoftstarterServiceTool
 
             if (SoftstarterBL.BLInterface.Instance.CommunicationMgr.GetSymbol("hmi_supv_started") != null)
             {
-                while (extraSymbol.Value.Equals(0))
+                while (Convert.ToDouble(extraSymbol.Value) == 0)
                 {
                     extraSymbol = SoftstarterBL.BLInterface.Instance.CommunicationMgr.GetSymbol("hmi_supv_started");
                     System.Threading.Thread.Sleep(1000);
@@ -902,8 +902,8 @@ namespace SoftstarterServiceTool
         private bool RestorePstxParameters(BackgroundWorker worker, DoWorkEventArgs e)
         {
 
-            if (SoftstarterBL.BLInterface.Instance.CommunicationMgr.Connect() == Result.OK ||
-                SoftstarterBL.BLInterface.Instance.CommunicationMgr.Connect() == Result.RESET_PERFORMED)
+            if (SoftstarterBL.BLInterface.Instance.CommunicationMgr.Connect() == Result.SUCCESS ||
+                SoftstarterBL.BLInterface.Instance.CommunicationMgr.Connect() == Result.DEVICE_ALREADY_CONNECTED)
             {
                 if (bBackupParametersOK == true)
                 {

@@ -379,7 +379,7 @@ namespace SoftstarterServiceTool
             StringBuilder message = new StringBuilder();
             // A failed download lists three kinds of rejected parameters. A successful one lists
             // only the safety and access-level kinds, and only when either is non-empty.
-            if ((ResultCodeType)args.Result != ResultCodeType.Success)
+            if ((ResultCodeType)args.Result != ResultCodeType.OK)
             {
                 message.Append("Parameter download failed!");
                 AppendParameterList(message, SafetyReasonsHeader, objParamUIObjectsCollection.ListParametersNotDownloadable, false);

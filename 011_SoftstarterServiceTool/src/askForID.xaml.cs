@@ -32,8 +32,8 @@ namespace SoftstarterServiceTool
 
         private void comboPSTXModel_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            // The combo holds only "Select..." as the placeholder, so OK stays disabled until
-            // another model is chosen.
+            // The first item, "Select...", is a placeholder, so OK stays disabled until a rating
+            // is chosen.
             if (((System.Windows.Controls.ComboBoxItem)comboPSTXModel.SelectedItem).Content.ToString() == "Select...")
             {
                 askOkButton.IsEnabled = false;

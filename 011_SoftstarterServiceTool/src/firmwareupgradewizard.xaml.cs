@@ -237,16 +237,16 @@ namespace SoftstarterServiceTool
                 if (extn.Equals(".cab"))
                 {
                     // Verify the signature on the CAB file.
-                    if (Result.Success != VerifyCabFile(txtFirmwareFile.Text, false))
+                    if (Result.SUCCESS != VerifyCabFile(txtFirmwareFile.Text, false))
                     {
-                        Logger.WriteMessage(Common.LogType.ERR, "CAB file has an invalid signature.");
+                        Logger.WriteMessage(Common.LogType.Error, "CAB file has an invalid signature.");
                         MessageBox.Show("CAB file has an invalid signature.", "Firmware Upgrade", MessageBoxButton.OK, MessageBoxImage.Error);
                         ((WizardPage)m_Wizard.SelectedItem).NextStepSize = 0;
                         return;
                     }
                     else
                     {
-                        Logger.WriteMessage(Common.LogType.INFO, "CAB file verified.");
+                        Logger.WriteMessage(Common.LogType.Info, "CAB file verified.");
                     }
                     // The path is stored only after the signature check passes. Page 1 refuses to
                     // go on while it is null or empty.
@@ -496,10 +496,11 @@ namespace SoftstarterServiceTool
             {
                 // InitiateFirmwareUpdate asks the device in HID mode to restart into boot mode.
                 // The wait below covers the boot driver loading for that restart.
-                if (ResultCodeType.Success != BLInterface.Instance.CommunicationMgr.InitiateFirmwareUpdate())
+                if (ResultCodeType.OK != BLInterface.Instance.CommunicationMgr.InitiateFirmwareUpdate())
                 {
                     MessageBox.Show("Softstarter is not in a state to start the firmware upgrade!", "Firmware Upgrade", MessageBoxButton.OK, MessageBoxImage.Error);
-                    ((WizardPage)m_Wizard.SelectedItem).NextStepSize = 0;
+                    nErrorOccuredStates |= FirmwareUpgradeErrorStates.FirmwareUpgradeFailure;
+                    return false;
                 }
 
                 // Wait for the driver to load in boot mode.
@@ -652,7 +653,7 @@ namespace SoftstarterServiceTool
                     return;
                 }
 
-                if (parametersList.DownloadParameters() != ResultCodeType.Success)
+                if (parametersList.DownloadParameters() != ResultCodeType.OK)
                 {
                     if (parametersList.ListParametersFailedDuringDownload != null && parametersList.ListParametersFailedDuringDownload.Length > 0)
                     {
@@ -869,19 +870,19 @@ namespace SoftstarterServiceTool
                 SignableCabinet cabinet = new SignableCabinet(file_name);
                 if (true == cabinet.VerifyCabinet(cts.Token, use_demo_certificate))
                 {
-                    return Common.Result.Success;
+                    return Common.Result.SUCCESS;
                 }
                 else
                 {
-                    Common.Logger.WriteMessage(Common.LogType.ERR, "VerifyCabinet failed.");
-                    return Common.Result.ShellCabCorrupt;
+                    Common.Logger.WriteMessage(Common.LogType.Error, "VerifyCabinet failed.");
+                    return Common.Result.CAB_FILE_INVALID_SIGNATURE;
                 }
 
             }
             catch (Exception ex)
             {
-                Common.Logger.WriteMessage(Common.LogType.ERR, string.Format("SignableCabinet threw exception: {0}", ex.Message));
-                return Common.Result.Fail;
+                Common.Logger.WriteMessage(Common.LogType.Error, string.Format("SignableCabinet threw exception: {0}", ex.Message));
+                return Common.Result.FAILURE;
             }
         }
 
@@ -904,12 +905,12 @@ namespace SoftstarterServiceTool
 
                 SignableCabinet cabinet = new SignableCabinet(file_name);
                 cabinet.UnpackCabinet(destination);
-                return Common.Result.Success;
+                return Common.Result.SUCCESS;
 
             }
             catch
             {
-                return Common.Result.Fail;
+                return Common.Result.FAILURE;
             }
         }
 

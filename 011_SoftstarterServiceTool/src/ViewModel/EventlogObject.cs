@@ -45,7 +45,7 @@ namespace SoftstarterServiceTool.ViewModel
             set 
             { 
                 objEventType = value;
-                if (objEventType == EventType.InformationEvent)
+                if (objEventType == EventType.Information)
                 {
                     strImagePath = @"/SoftstarterServiceTool;component/Images/Information.ico";
                     OnPropertyChanged("ImagePath");

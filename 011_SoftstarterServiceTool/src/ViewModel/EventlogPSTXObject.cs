@@ -18,7 +18,7 @@ namespace SoftstarterServiceTool.ViewModel
         /// Assigned to the field directly, so no image or type text is derived until EventCodeName
         /// or EventType is set.
         /// </summary>
-        ObsaRia.EventTypePSTX objEventType = EventTypePSTX.Info;
+        ObsaRia.EventTypePSTX objEventType = EventTypePSTX.State_transition;
         string strEventLogCategory = string.Empty;
         string strSortCategory = string.Empty;
         string strEventType;
@@ -120,7 +120,7 @@ namespace SoftstarterServiceTool.ViewModel
             set 
             { 
                 objEventType = value;
-                if (objEventType == EventTypePSTX.Parameter)
+                if (objEventType == EventTypePSTX.Parameter_change)
                 {
                     strImagePath = @"/SoftstarterServiceTool;component/Images/Pencil.ico";
                     strEventType = "Parameter Change";

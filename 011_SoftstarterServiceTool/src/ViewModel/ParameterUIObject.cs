@@ -542,7 +542,7 @@ namespace SoftstarterServiceTool.ViewModel
                         int index = lstEnumNames.FindIndex(s => s == value.ToString());
                         if (index < 0 || index > (lstEnumValues.Count - 1))
                         {
-                            Logger.WriteMessage(LogType.ErrorLog, "Index for Parameter Set value is " + index.ToString(CultureInfo.CurrentCulture));
+                            Logger.WriteMessage(LogType.Error, "Index for Parameter Set value is " + index.ToString(CultureInfo.CurrentCulture));
                             return;
                         }
                         ob = lstEnumValues[index];
@@ -552,7 +552,7 @@ namespace SoftstarterServiceTool.ViewModel
                             // failure GenerateErrorMessage throws, and the catch below only logs
                             // it.
                             ResultCodeType ret = objParameterMgr.SetParameterValue(strName, ob.ToString());
-                            if (ResultCodeType.Successful != ret)
+                            if (ResultCodeType.OK != ret)
                             {
                                 GenerateErrorMessage(ret, strName, "Value");
                             }
@@ -619,7 +619,7 @@ namespace SoftstarterServiceTool.ViewModel
                                 if (StaticClass.DeviceOnlineFlag)
                                 {
                                     ResultCodeType ret = objParameterMgr.SetParameterValue(strName, ob.ToString());
-                                    if (ResultCodeType.Successful != ret)
+                                    if (ResultCodeType.OK != ret)
                                     {
                                         GenerateErrorMessage(ret, strName, "Value");
                                     }
@@ -694,7 +694,7 @@ namespace SoftstarterServiceTool.ViewModel
                     {
                         //Call the device driver and set minvalue on the device
                         ResultCodeType ret = objParameterMgr.SetParameterMinValue(strName, ob.ToString());
-                        if (ResultCodeType.Successful != ret)
+                        if (ResultCodeType.OK != ret)
                         {
                             GenerateErrorMessage(ret, strName, "Min");
                         }
@@ -736,7 +736,7 @@ namespace SoftstarterServiceTool.ViewModel
                     {
                         //Call the device driver and set maxvalue on the device
                         ResultCodeType ret = objParameterMgr.SetParameterMaxValue(strName, ob.ToString());
-                        if (ResultCodeType.Successful != ret)
+                        if (ResultCodeType.OK != ret)
                         {
                             GenerateErrorMessage(ret, strName, "Max");
                         }
@@ -911,19 +911,19 @@ namespace SoftstarterServiceTool.ViewModel
         /// </summary>
         private void GenerateErrorMessage(ResultCodeType resCode, string paramName, string paramSubElementName)
         {
-            if (resCode == ResultCodeType.InvalidData)
+            if (resCode == ResultCodeType.PARAMETER_BAD_VALUE)
             {
                 strErrorMessage = string.Format(CultureInfo.CurrentCulture, "Parameter \"{0}\" {1} entered is invalid", paramName, paramSubElementName);
             }
-            else if (resCode == ResultCodeType.ParameterLocked)
+            else if (resCode == ResultCodeType.PARAMETER_LOCKED)
             {
                 strErrorMessage = string.Format(CultureInfo.CurrentCulture, "Parameter \"{0}\" {1} locked for editing", paramName, paramSubElementName);
             }
-            else if (resCode == ResultCodeType.AccessDenied)
+            else if (resCode == ResultCodeType.ACTION_DENIED)
             {
                 strErrorMessage = string.Format(CultureInfo.CurrentCulture, "Not allowed to set this Parameter \"{0}\" {1} data", paramName, paramSubElementName);
             }
-            else if (resCode != ResultCodeType.Successful)
+            else if (resCode != ResultCodeType.OK)
             {
                 strErrorMessage = string.Format(CultureInfo.CurrentCulture, "Error in setting the Parameter \"{0}\" {1} data", paramName, paramSubElementName);
             }
