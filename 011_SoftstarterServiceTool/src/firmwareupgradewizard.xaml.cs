@@ -860,8 +860,9 @@ namespace SoftstarterServiceTool
         }
 
         /// <summary>
-        /// Any exception from SignableCabinet becomes Fail, and a false result becomes
-        /// ShellCabCorrupt. The caller treats every non-Success value as an invalid signature.
+        /// Any exception from SignableCabinet becomes FAILURE, and a false result becomes
+        /// CAB_FILE_INVALID_SIGNATURE. The caller treats every non-SUCCESS value as an invalid
+        /// signature.
         /// </summary>
         private static Common.Result VerifyCabFile(string file_name, bool use_demo_certificate)
         {
@@ -888,7 +889,7 @@ namespace SoftstarterServiceTool
 
         /// <summary>
         /// An existing destination is emptied first so that no leftover files mix with the unpacked
-        /// ones. Any failure returns Fail.
+        /// ones. Any failure returns FAILURE.
         /// </summary>
         private static Common.Result UnpackCabFile(string file_name, string destination)
         {

@@ -112,7 +112,7 @@ namespace SoftstarterServiceTool.ViewModel
         /// <summary>
         /// Maps the enum to the same text and icon that EventCodeName uses. Parameter, Fault,
         /// Warning and Protection get their own icon. Every other value, including the initial
-        /// Info, gets Run and the information icon. Only ImagePath is raised.
+        /// State_transition, gets Run and the information icon. Only ImagePath is raised.
         /// </summary>
         public ObsaRia.EventTypePSTX EventType
         {
