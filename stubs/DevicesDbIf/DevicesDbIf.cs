@@ -63,6 +63,11 @@ namespace DRAVEVIO.NordeNo.DevicesDbIf
             return _devices.Where(d => GetDeviceId(d).ToUpperInvariant().Contains(hardwareId)).ToList();
         }
 
+        public DeviceListItem GetDeviceById(string deviceId)
+        {
+            return _devices.FirstOrDefault(d => string.Equals(GetDeviceId(d), deviceId, StringComparison.OrdinalIgnoreCase));
+        }
+
         public List<DeviceListItem> GetUsbDevicesByClass(string className)
         {
             return _devices.Where(d => (string)d.Node.Attribute("class") == className).ToList();
