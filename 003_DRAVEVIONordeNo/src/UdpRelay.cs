@@ -23,22 +23,16 @@ namespace DRAVEVIO.NordeNo.UdpRelay
         private const uint PstxPID = 0xBABE;
 
         /// <summary>
-        /// Fills dlConfig with the link's default settings; no caller gives a settings file, so
-        /// configFile is null.
+        /// Sets dlConfig's baud rate; no caller gives a settings file, so configFile is null.
         /// </summary>
         public Config(ref DataLink.Config dlConfig, string configFile)
         {
-            dlConfig.baudrate = 115200;
-            dlConfig.interOctetTmoMs = 5;
-            dlConfig.slotTime = 100;
-            dlConfig.tokenHoldTime = 10;
-            dlConfig.tokenPassDelay = 0;
-            dlConfig.macAddress = 1;
+            dlConfig.baudrate = 4500000; // the rate 006 connects the PSTX at
         }
 
         /// <summary>
         /// Sets dlConfig.portNr to the COM port of the first connected PSTX, found as the serial
-        /// port child of a USB device with the PSTX VID and PID, or to NO_PORT when there is none.
+        /// port child of a USB device with the PSTX VID and PID, or to 255 when there is none.
         /// </summary>
         public void ScanPort(ref DataLink.Config dlConfig)
         {

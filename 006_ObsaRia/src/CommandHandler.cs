@@ -140,7 +140,7 @@ namespace ObsaRia
         }
 
         /// <summary>
-        /// For success the return value's text is shown, or nothing for VOID. Known error codes get
+        /// For success the return value's text is shown, or nothing for ReturnType.NO_RETURN_VALUE. Known error codes get
         /// fixed text; any other code falls back to the return value's text, or empty if it is
         /// null.
         /// </summary>

@@ -1783,6 +1783,7 @@ namespace ObsaRia
 
                 if (commandIndex >= 0)
                 {
+                    objCommandCollection.CmdUnderProgress = objCommandCollection.CommandList[commandIndex];
                     int numOfArgs = objCommandCollection.CommandList[commandIndex].NumArguments;
 
                     // Token 0 is the command itself. For example, a command defined with 2
@@ -1889,7 +1890,6 @@ namespace ObsaRia
                 }
                 argumentDefinitions.Add(argument);
             }
-            objCommandCollection.CmdUnderProgress = command;
 
             Int32 packetLength = 0;
             Packet packetPacketSend = new Packet();

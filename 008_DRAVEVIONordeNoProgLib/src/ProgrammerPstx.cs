@@ -1936,8 +1936,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				{
 					// Wait for hmi kernel to start indexing
 					var timer = DateTime.Now - start;
-					// hmi_supv_started stays 0 while indexing runs; a failed read keeps the
-					// previous value, so the loop polls again instead of exiting.
+					// hmi_supv_started stays 0 while indexing runs; a failed read gives 0,
+					// so the loop polls again instead of exiting.
 					while (symbol_value == 0)
 					{
 						_data_link_com.GetSymbolValue("hmi_supv_started", out symbol_value);

@@ -286,7 +286,7 @@ namespace SoftstarterBL
         /// ResultSuccess on success
         /// Whatever value is returned by device/driver.
         /// InContactor,InDominate,OutContactor,OutDominate on Failure
-        /// OS_NOT_CONNECTED,MEMNOTALLOCATED,CONNECTIONTIMEOUT,NODOSERROR on Fail</returns>
+        /// DEVICE_NOT_CONNECTED,MEMNOTALLOCATED,CONNECTIONTIMEOUT,NODOSERROR on Fail</returns>
 
         public ResultCodeType SetParameterValue(string parameterName, string value)
         {
@@ -304,7 +304,7 @@ namespace SoftstarterBL
         /// ResultSuccess on success
         /// Whatever value is returned by device/driver.
         /// InContactor,InDominate,OutContactor,OutDominate on Failure
-        /// OS_NOT_CONNECTED,MEMNOTALLOCATED,CONNECTIONTIMEOUT,NODOSERROR on Fail</returns>
+        /// DEVICE_NOT_CONNECTED,MEMNOTALLOCATED,CONNECTIONTIMEOUT,NODOSERROR on Fail</returns>
         public ResultCodeType SetParameterMinValue(string parameterName, string minValue)
         {
             return SetParameterSubElementValue(parameterName, ParameterSubElementNameId.MIN_VALUE, minValue);
@@ -319,7 +319,7 @@ namespace SoftstarterBL
         /// ResultSuccess on success
         /// Whatever value is returned by device/driver.
         /// InContactor,InDominate,OutContactor,OutDominate on Failure
-        /// OS_NOT_CONNECTED,MEMNOTALLOCATED,CONNECTIONTIMEOUT,NODOSERROR on Fail</returns>
+        /// DEVICE_NOT_CONNECTED,MEMNOTALLOCATED,CONNECTIONTIMEOUT,NODOSERROR on Fail</returns>
         public ResultCodeType SetParameterMaxValue(string parameterName, string maxValue)
         {
             return SetParameterSubElementValue(parameterName, ParameterSubElementNameId.MAX_VALUE, maxValue);
@@ -339,7 +339,7 @@ namespace SoftstarterBL
         /// ResultSuccess on success
         /// Whatever value is returned by device/driver.
         /// InContactor,InDominate,OutContactor,OutDominate on Failure
-        /// OS_NOT_CONNECTED,MEMNOTALLOCATED,CONNECTIONTIMEOUT,NODOSERROR on Fail</returns>
+        /// DEVICE_NOT_CONNECTED,MEMNOTALLOCATED,CONNECTIONTIMEOUT,NODOSERROR on Fail</returns>
         private ResultCodeType SetParameterSubElementValue(string parameterName,
             ParameterSubElementNameId subElementNameId, string value)
         {

@@ -401,7 +401,7 @@ namespace SoftstarterServiceTool
 
         private void btnRefreshLog_Click(object sender, RoutedEventArgs e)
         {
-            // The grid is reloaded only when fetching unread events returns Ok; otherwise nothing
+            // The grid is reloaded only when fetching unread events returns SUCCESS; otherwise nothing
             // happens.
             if ((int)BLInterface.Instance.CommunicationMgr.GetUnreadEvent() == (int)Common.Result.SUCCESS)
             {

@@ -196,10 +196,7 @@ namespace SoftstarterServiceTool
 
         private void EventlogClear_Click(object sender, RoutedEventArgs e)
         {
-            if (StaticClass.DeviceOnlineFlag)
-            {
-                eventlogWindow.Clear();
-            }
+            eventlogWindow.Clear();
         }
 
         private void Troubleshooting_Click(object sender, RoutedEventArgs e)
@@ -226,6 +223,7 @@ namespace SoftstarterServiceTool
             ((IFirmwareUpgradeWizard)wizard).ParametersBackupEvent += SaveParameters;
             wizard.Owner = this;
             wizard.ShowDialog();
+            DeviceChangeEvent?.Invoke(this, new DeviceChangeEventArgs(BLInterface.Instance.IsConnected));
             ((IDisposable)wizard).Dispose();
         }
     }

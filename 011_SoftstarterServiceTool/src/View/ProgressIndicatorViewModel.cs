@@ -9,12 +9,30 @@ namespace SoftstarterServiceTool.View
     public class ProgressIndicatorViewModel : INotifyPropertyChanged
     {
         private int nProgress;
+        private string strTitle;
+        private string strText;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public string Title { get; set; }
+        public string Title
+        {
+            get { return strTitle; }
+            set
+            {
+                strTitle = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Title"));
+            }
+        }
 
-        public string Text { get; set; }
+        public string Text
+        {
+            get { return strText; }
+            set
+            {
+                strText = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Text"));
+            }
+        }
 
         public bool Done { get; set; }
 

@@ -36,7 +36,7 @@ namespace SoftstarterServiceTool.ViewModel
             set { strEventType = value; }
         }
         /// <summary>
-        /// Only InformationEvent gets the information icon. Every other value gets the error icon.
+        /// Only Information gets the information icon. Every other value gets the error icon.
         /// EventTypeText is left as it was.
         /// </summary>
         public EventType EventType
