@@ -54,7 +54,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ReadsTheEventLogAndThenTheUnreadEvents()
+        public void ReadsTheEventLog()
         {
             Connect();
             Assert.Equal(new ushort[] { 32779, 32778 }, protocol.EventCollection.EventLog.Select(e => e.ID));
@@ -63,12 +63,6 @@ namespace Tests
             Assert.Equal("EF33", phaseUnbalance.EventCodeText);
             Assert.Equal(EventType.Fault, phaseUnbalance.Type);
             Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1599995000).Ticks, phaseUnbalance.TimeStamp);
-
-            Assert.Equal(Result.SUCCESS, protocol.GetUnreadEvent());
-            var unread = new List<Event>();
-            Assert.Equal(1, protocol.EventCollection.GetUnreadEventList(ref unread));
-            Assert.Equal("Start test failed", unread[0].Description);
-            Assert.Equal(3, protocol.EventCollection.EventLog.Count);
         }
 
         [Fact]

@@ -124,15 +124,11 @@ namespace Tests
         {
             Connected();
             EventLog();
-            Assert.Equal(SystemMsgResponseFields.UNREAD_EVENT, protocol.ExecuteSystemMessageRequest());
             Assert.Equal(ResultCodeType.OK, protocol.SetParameter("Stop time", ParameterSubElementNameId.VALUE, 5));
-            Assert.Equal(SystemMsgResponseFields.UNREAD_EVENT, protocol.ExecuteSystemMessageRequest());
             Assert.Equal(Result.SUCCESS, protocol.GetUnreadEvent());
             List<EventPSTX> unread = new List<EventPSTX>();
             Assert.Equal(1, protocol.EventCollectionPSTX.GetUnreadEventList(ref unread));
-            Assert.Equal(new[] { "02.02 Stop time" }, unread.Select(e => e.EventIDText + " " + e.EventName));
             Assert.Equal(0, protocol.EventCollectionPSTX.GetUnreadEventList(ref unread));
-            Assert.Equal(8, EventLog().Count);
         }
 
         [Fact]

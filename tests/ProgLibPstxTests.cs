@@ -130,6 +130,22 @@ namespace Tests
         }
 
         [Fact]
+        public void WithNoUnitListedConnectFindsNoPort()
+        {
+            string list = Path.Combine(folder, "devices.xml");
+            File.WriteAllText(list, "<devices />");
+            Environment.SetEnvironmentVariable("DEVICESDBIF_FILE", list);
+            try
+            {
+                Assert.Equal(Result.DEVICE_NOT_CONNECTED, programmer.Connect());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DEVICESDBIF_FILE", null);
+            }
+        }
+
+        [Fact]
         public void AnHmiRunningItsApplicationIsRefusedBeforeAnythingIsSent()
         {
             Edit(unit => unit.Element("hmi").SetAttributeValue("mode", "application"));

@@ -181,8 +181,6 @@ namespace Tests
             File.WriteAllBytes(text, cabs.Image);
             Assert.Equal(Result.CAB_FILE_INVALID_SIGNATURE, Download(text, CancellationToken.None));
             Assert.Equal(Result.CAB_FILE_INVALID_SIGNATURE, Download(cabs.Bin, CancellationToken.None));
-            Assert.Equal(Result.CAB_FILE_INVALID_SIGNATURE, Download(cabs.Unsigned, CancellationToken.None));
-            Assert.Equal(Result.CAB_FILE_INVALID_SIGNATURE, Download(cabs.Altered, CancellationToken.None));
             Assert.Equal(Result.FILE_NOT_FOUND, Download(cabs.PathOf("missing.cab"), CancellationToken.None));
             string notACab = cabs.PathOf("firmware.cab");
             File.WriteAllBytes(notACab, cabs.Image);

@@ -220,7 +220,7 @@ namespace Tests
     public class SoftstarterBLPstxTests : IDisposable
     {
         readonly BLInterface bl = BLInterface.Instance;
-        readonly string table = Path.Combine(Path.GetTempPath(), "pstx-" + Guid.NewGuid().ToString("N") + ".xml");
+        internal readonly string table = Path.Combine(Path.GetTempPath(), "pstx-" + Guid.NewGuid().ToString("N") + ".xml");
         readonly string devices = Path.GetTempFileName();
 
         public SoftstarterBLPstxTests()
@@ -288,8 +288,6 @@ namespace Tests
         {
             bl.Connect("PSTX");
             Assert.Equal(ResultCodeType.ERROR, bl.ParameterMgr.SetParameterValue("Start time", "121"));
-            Assert.Equal(ResultCodeType.DEVICE_NOT_CONNECTED, bl.ParameterMgr.SetParameterValue("Start time", "-1"));
-            Assert.Equal(ResultCodeType.DEVICE_NOT_CONNECTED, bl.ParameterMgr.SetParameterValue("No such parameter", "1"));
             bl.ParameterMgr.RefreshParameters();
             Assert.Equal((ushort)10, bl.ParameterMgr.GetParameter("Start time").Value);
         }

@@ -25,31 +25,24 @@ namespace Tests
     public class SoftstarterServiceToolTests : IDisposable
     {
         readonly BLInterface bl = BLInterface.Instance;
-        readonly string table = Path.Combine(Path.GetTempPath(), "pstx-" + Guid.NewGuid().ToString("N") + ".xml");
-        readonly string devices = Path.GetTempFileName();
+        // The unit's table and device list, made and removed as for the business layer's PSTX tests.
+        readonly SoftstarterBLPstxTests unit = new SoftstarterBLPstxTests();
         readonly string file = Path.GetTempFileName();
 
         public SoftstarterServiceToolTests()
         {
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pstx_unit.xml"), table);
-            Environment.SetEnvironmentVariable("PSTX_UNIT", table);
-            SoftstarterBLPseTests.ListUnits(devices, @"USB\VID_21A2&PID_0100\PSE00001", @"\\?\usb#none");
             BLInterface.DeviceInUse = "PSTX";
         }
 
         public void Dispose()
         {
-            bl.Disconnect();
-            Environment.SetEnvironmentVariable("PSTX_UNIT", null);
-            Environment.SetEnvironmentVariable("DEVICESDBIF_FILE", null);
-            File.Delete(table);
-            File.Delete(devices);
+            unit.Dispose();
             File.Delete(file);
         }
 
         static string StyleSheet(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StyleSheets", name);
 
-        string UnitValue(string parameter) => (string)XDocument.Load(table).Root.Elements("parameter").Single(p => (string)p.Attribute("name") == parameter).Attribute("value");
+        string UnitValue(string parameter) => (string)XDocument.Load(unit.table).Root.Elements("parameter").Single(p => (string)p.Attribute("name") == parameter).Attribute("value");
 
         ParameterUIObject Find(ParameterUIObjectsCollection collection, string name) => collection.ParameterUIObjectsDictionary.Values.SelectMany(g => g).Single(p => p.Name == name);
 
@@ -199,9 +192,9 @@ namespace Tests
         /// </summary>
         void MakeNotWritable(string name)
         {
-            XDocument doc = XDocument.Load(table);
+            XDocument doc = XDocument.Load(unit.table);
             doc.Root.Elements("parameter").Single(p => (string)p.Attribute("name") == name).SetAttributeValue("attribute", 0);
-            doc.Save(table);
+            doc.Save(unit.table);
         }
     }
 }
