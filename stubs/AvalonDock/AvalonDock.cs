@@ -4,10 +4,9 @@
 // DocumentPane is a TabControl that holds the panes as its tabs, and a DockableContent is one tab
 // (a TabItem, so a ContentControl) with the members the windows set and read: Title, HideOnClose,
 // DockableStyle, IsActiveContent and the Closing event. Close() does what a tab's close button
-// does: it raises Closing and, unless a handler cancels, hides or removes the pane.
+// does: it raises Closing and, unless a handler cancels, removes the pane.
 using System;
 using System.ComponentModel;
-using System.Windows;
 using System.Windows.Controls;
 
 namespace AvalonDock
@@ -45,7 +44,7 @@ namespace AvalonDock
         }
 
         /// <summary>
-        /// True: Close only hides the pane. False: Close removes it from its pane.
+        /// The windows set it false: Close removes the pane.
         /// </summary>
         public bool HideOnClose { get; set; }
 
@@ -71,15 +70,7 @@ namespace AvalonDock
                 return false;
             }
 
-            if (HideOnClose)
-            {
-                Visibility = Visibility.Collapsed;
-            }
-            else
-            {
-                ItemsControl.ItemsControlFromItemContainer(this)?.Items.Remove(this);
-            }
-
+            ItemsControl.ItemsControlFromItemContainer(this)?.Items.Remove(this);
             return true;
         }
     }
