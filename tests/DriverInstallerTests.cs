@@ -40,10 +40,12 @@ namespace Tests
         }
 
         [Fact]
-        public void CommitFailsWhenDpinstIsMissing()
+        public void CommitFailsWhenDpinstOrTheInfIsMissing()
         {
             File.Delete(target + "Installer" + Path.DirectorySeparatorChar + "dpinst.exe");
             Assert.Throws<InstallException>(() => Setup().Commit(new Hashtable()));
+            File.Delete(inf);
+            Assert.Equal("The inf file was not found.", Assert.Throws<InstallException>(() => Setup().Commit(new Hashtable())).Message);
         }
 
         [Fact]

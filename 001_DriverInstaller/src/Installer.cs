@@ -24,9 +24,8 @@ namespace DriverInstaller
         {
             base.Commit(savedState);                                                            // Call the base method.
             var targetdir = Context.Parameters["TargetDir"].ToString();                         // Retrieve the TargetDir system variable set by the setup.
-            // Only the first .inf found anywhere under the install folder is used. If none exists,
-            // indexing the empty array throws before the File.Exists check below is reached.
-            var inf = Directory.GetFiles(targetdir,"*.inf", SearchOption.AllDirectories)[0];    // Inf path.
+            // Only the first .inf found anywhere under the install folder is used.
+            var inf = Directory.GetFiles(targetdir,"*.inf", SearchOption.AllDirectories).FirstOrDefault();    // Inf path.
             var infdir = Path.GetDirectoryName(inf);                                            // Inf directory.
             if (!File.Exists(inf))
             {
@@ -75,12 +74,11 @@ namespace DriverInstaller
         public override void Uninstall(System.Collections.IDictionary savedState)
         {
             base.Uninstall(savedState); // Call the base method.
-            // Any failure, including a missing TargetDir or no .inf file, is swallowed so that
-            // removal always goes on.
+            // Any failure, such as a missing TargetDir, is swallowed so that removal always goes on.
             try
             {
                 var targetdir = Context.Parameters["TargetDir"].ToString();                             // Retrieve the TargetDir system variable set by the setup.
-                var inf = Directory.GetFiles(targetdir, "*.inf", SearchOption.AllDirectories)[0];       // Get inf path.
+                var inf = Directory.GetFiles(targetdir, "*.inf", SearchOption.AllDirectories).FirstOrDefault();       // Get inf path.
                 var installer = targetdir + "Installer\\dpinst.exe";                                    // Get uninstaller path aka dpinst.exe
                 // ERRORS
                 if (!File.Exists(inf))
