@@ -153,9 +153,11 @@ namespace Tests
         public void ResetToFactoryRestoresTheFactoryValues()
         {
             Assert.Equal(ResultCodeType.OK, Connected().SetParameter("Start time", ParameterSubElementNameId.VALUE, 25));
+            Assert.Equal(ResultCodeType.OK, protocol.SetParameter("ID", ParameterSubElementNameId.VALUE, 5));
             Assert.Equal(ResultCodeType.OK, SSCommunicationProtocolPSTX.Instance.ResetToFactory());
             Assert.True(protocol.UpdateAllParameters());
             Assert.Equal((ushort)10, protocol.GetParameter("Start time").Value);
+            Assert.Equal((byte)5, protocol.GetParameter("ID").Value);
         }
 
         [Fact]

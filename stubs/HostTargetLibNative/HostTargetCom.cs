@@ -227,11 +227,12 @@ namespace DRAVEVIO.NordeNo
                 return HostTargetLib.E_SET_PARAM;
             }
             parameter.SetAttributeValue("value", value);
-            // The unit logs the change under the parameter's number and flags an unread event.
+            // The unit logs the change under the parameter's number and flags an unread event and a changed setup.
             named("log", "parameter_change", out ret)?.Add(new XElement("event",
                 new XAttribute("value", ((int)parameter.Attribute("group") << 8) | (int)parameter.Attribute("index")),
                 new XAttribute("type", 4), new XAttribute("timestamp", clock()), new XAttribute("addinfo", 0), new XAttribute("evcount", 1)));
             table(3).SetElementValue("unread_event", true);
+            table(3).SetElementValue("parameter_changed", true);
             save();
             return HostTargetLib.S_SUCCESS;
         }
@@ -293,7 +294,8 @@ namespace DRAVEVIO.NordeNo
             {
                 return HostTargetLib.E_INIT;
             }
-            foreach (XElement parameter in table(3).Elements("parameter"))
+            // The unit keeps its bus ID over a factory reset.
+            foreach (XElement parameter in table(3).Elements("parameter").Where(p => (string)p.Attribute("name") != "ID"))
             {
                 parameter.SetAttributeValue("value", (string)parameter.Attribute("factory_value"));
             }
