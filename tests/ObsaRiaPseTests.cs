@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Xml.Linq;
 using Common;
 using ObsaRia;
 using PseUsb;
@@ -131,6 +132,29 @@ namespace Tests
             Assert.False(protocol.NotifyDeviceStatus(IntPtr.Zero));
             Assert.True(protocol.NotifyDeviceStatus(new IntPtr(0x1234)));
             Assert.True(protocol.UnregisterDevice());
+        }
+
+        [Fact]
+        public void DetectsTheFamiliesThatTheDeviceListHolds()
+        {
+            Assert.Equal("TWODEVICE", DriverLayer.DetectDeviceType.GetDeviceType());
+            XDocument shipped = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DevicesDbIf.xml"));
+            string list = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("DEVICESDBIF_FILE", list);
+            try
+            {
+                // The list keeps the USB devices whose id names the family's VID.
+                foreach (var family in new Dictionary<string, string> { { "PSTX", "VID_C1CA" }, { "PSE", "VID_21A2" }, { "NODEVICE", "none" } })
+                {
+                    new XElement("devices", shipped.Root.Elements("device").Where(d => ((string)d.Attribute("id")).Contains(family.Value))).Save(list);
+                    Assert.Equal(family.Key, DriverLayer.DetectDeviceType.GetDeviceType());
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DEVICESDBIF_FILE", null);
+                File.Delete(list);
+            }
         }
     }
 }

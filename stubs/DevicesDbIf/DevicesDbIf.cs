@@ -7,7 +7,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Xml.Linq;
+
+[assembly: InternalsVisibleTo("Wmi")]
 
 namespace DRAVEVIO.NordeNo.DevicesDbIf
 {
@@ -32,6 +35,12 @@ namespace DRAVEVIO.NordeNo.DevicesDbIf
         }
 
         readonly List<DeviceListItem> _devices;
+
+        /// <summary>Every device that the list took, for the WMI stand-in.</summary>
+        internal List<DeviceListItem> Devices
+        {
+            get { return _devices; }
+        }
 
         /// <summary>
         /// Takes the devices whose class or interface GUID is classGuid and whose instance id starts
