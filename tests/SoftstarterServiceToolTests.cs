@@ -126,19 +126,21 @@ namespace Tests
         {
             MakeNotWritable("Rated current");
             bl.Connect("PSTX");
-            var online = new ParameterUIObjectsCollection();
-            ParameterUIObjectsCollection offline = SaveAndOpen();
-            Find(offline, "Stop time").Value = "5";
-            Assert.Equal(ResultCodeType.OK, offline.DownloadParameters());
-            Assert.Equal(new[] { "Rated current" }, offline.ListParametersNotWritable);
-            Assert.Empty(offline.ListParametersNotDownloadable.Concat(offline.ListParametersFailedDuringDownload));
-            Assert.Equal("5", UnitValue("Stop time"));
-            // The online pane shows the file's values once the event logger has polled the changed setup.
-            for (int wait = 0; wait < 50 && Find(online, "Stop time").Value.ToString() != "5"; wait++)
+            using (var online = new ParameterUIObjectsCollection())
             {
-                Thread.Sleep(100);
+                ParameterUIObjectsCollection offline = SaveAndOpen();
+                Find(offline, "Stop time").Value = "5";
+                Assert.Equal(ResultCodeType.OK, offline.DownloadParameters());
+                Assert.Equal(new[] { "Rated current" }, offline.ListParametersNotWritable);
+                Assert.Empty(offline.ListParametersNotDownloadable.Concat(offline.ListParametersFailedDuringDownload));
+                Assert.Equal("5", UnitValue("Stop time"));
+                // The online pane shows the file's values once the event logger has polled the changed setup.
+                for (int wait = 0; wait < 50 && Find(online, "Stop time").Value.ToString() != "5"; wait++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.Equal("5", Find(online, "Stop time").Value.ToString());
             }
-            Assert.Equal("5", Find(online, "Stop time").Value.ToString());
         }
 
         [Fact]
