@@ -1,8 +1,8 @@
 // Stand-in for WMI as System.Management reaches it (ConnectionOptions, ManagementScope, ObjectQuery,
 // ManagementObjectSearcher and the objects it finds), whose Mono build throws NotImplementedException.
 // It answers root\CIMV2's Win32_PnPEntity from the simulated device list of the DevicesDbIf stand-in,
-// read through its own code: one object per device node, its description as Caption and its instance
-// id as DeviceID; every listed node works (ConfigManagerErrorCode 0). A WHERE clause of the form
+// read through its own code: one object per device node, its description as Caption; every listed
+// node works (ConfigManagerErrorCode 0). A WHERE clause of the form
 // "Property = value" keeps the objects whose property reads as that value.
 using System.Collections;
 using System.Collections.Generic;
@@ -108,7 +108,6 @@ namespace System.Management
             IEnumerable<ManagementObject> objects = list.Devices.Select(device => new ManagementObject(new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
             {
                 { "Caption", list.GetProperty(device, DevicesDbIf.SPDRP.SPDRP_DEVICEDESC) },
-                { "DeviceID", list.GetDeviceId(device) },
                 { "ConfigManagerErrorCode", 0u }
             }));
             if (match.Groups[2].Success)
