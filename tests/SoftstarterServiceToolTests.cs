@@ -81,6 +81,36 @@ namespace Tests
         }
 
         [Fact]
+        public void AValueAboveTheMaximumIsWrittenAsTheMaximumAndShown()
+        {
+            bl.Connect("PSTX");
+            using (var parameters = new ParameterUIObjectsCollection())
+            {
+                ParameterUIObject startTime = Find(parameters, "Start time");
+                var raised = new List<string>();
+                startTime.PropertyChanged += (sender, e) => raised.Add(e.PropertyName);
+                startTime.Value = "150";
+                Assert.Contains("Value", raised.ToArray());
+                Assert.Equal((ushort)120, startTime.Value);
+                Assert.Equal("120", UnitValue("Start time"));
+            }
+        }
+
+        [Fact]
+        public void AValueTheUnitRefusesIsReportedAndNotKept()
+        {
+            SetInTable("Overload class", "max_value", 2);
+            bl.Connect("PSTX");
+            using (var parameters = new ParameterUIObjectsCollection())
+            {
+                Exception refused = Assert.Throws<Exception>(() => Find(parameters, "Overload class").Value = "30");
+                Assert.Contains("\"Overload class\"", refused.Message);
+                Assert.Equal("10", Find(parameters, "Overload class").Value);
+                Assert.Equal("1", UnitValue("Overload class"));
+            }
+        }
+
+        [Fact]
         public void ASavedFileOpensOfflineWithTheSameValues()
         {
             bl.Connect("PSTX");
@@ -202,8 +232,16 @@ namespace Tests
         /// </summary>
         void MakeNotWritable(string name)
         {
+            SetInTable(name, "attribute", 0);
+        }
+
+        /// <summary>
+        /// Sets an attribute of the parameter in the unit's table, e.g. its max_value.
+        /// </summary>
+        void SetInTable(string name, string attribute, object value)
+        {
             XDocument doc = XDocument.Load(unit.table);
-            doc.Root.Elements("parameter").Single(p => (string)p.Attribute("name") == name).SetAttributeValue("attribute", 0);
+            doc.Root.Elements("parameter").Single(p => (string)p.Attribute("name") == name).SetAttributeValue(attribute, value);
             doc.Save(unit.table);
         }
     }

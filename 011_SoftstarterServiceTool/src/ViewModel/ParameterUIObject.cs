@@ -549,8 +549,8 @@ namespace SoftstarterServiceTool.ViewModel
                         if (StaticClass.DeviceOnlineFlag)
                         {
                             // The device receives the numeric enum value as text, not the name. On
-                            // failure GenerateErrorMessage throws, and the catch below only logs
-                            // it.
+                            // failure GenerateErrorMessage throws, and the catch below logs it and
+                            // passes it on.
                             ResultCodeType ret = objParameterMgr.SetParameterValue(strName, ob.ToString());
                             if (ResultCodeType.OK != ret)
                             {
@@ -626,6 +626,7 @@ namespace SoftstarterServiceTool.ViewModel
                                     else
                                     {   //set local value only if write to device is success
                                         objValue = ob;
+                                        OnPropertyChanged("Value");
                                         if (cObj.CompareTo(objDefaultValue) != 0)
                                         {
                                             ChangedFromDefaultValue = true;
@@ -641,7 +642,7 @@ namespace SoftstarterServiceTool.ViewModel
                                     //if device is not online new value is to be set in XML file
                                     //set only the local value and not download to Device
                                     objValue = ob;
-                                    
+                                    OnPropertyChanged("Value");
                                 }
                             }
                         }
@@ -650,9 +651,10 @@ namespace SoftstarterServiceTool.ViewModel
                 catch (Exception ex)
                 {
                     // Every failure, including device write errors thrown by GenerateErrorMessage,
-                    // is logged and swallowed. The caller never sees an exception, and the value
-                    // stays as it was.
+                    // is logged and passed on, so the binding (ValidatesOnExceptions) shows its
+                    // message. The value stays as it was.
                     ErrorHandler.LogError(ex, false);
+                    throw;
                 }
             }
         }
