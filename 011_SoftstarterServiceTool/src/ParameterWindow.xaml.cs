@@ -46,10 +46,10 @@ namespace SoftstarterServiceTool
         private List<DataGrid> lstDataGrids;
         private bool bDisposed;
         /// <summary>
-        /// Static, so every ParameterWindow reads the device id and style sheet set by the most
-        /// recently constructed window.
+        /// Each window keeps its own device id. The style sheet is static, so every ParameterWindow
+        /// reads the one set by the online window.
         /// </summary>
-        private static string objDeviceStr;
+        private string objDeviceStr;
         private static string styleSheetFileName;
 
         /// <summary>
@@ -237,8 +237,11 @@ namespace SoftstarterServiceTool
                                 dataGrid.ItemsSource = objParamUIObjectsCollection.GetParameterUIObjectCollection(groupName);
                                 dataGrid.SelectedItem = null;
                                 dataGrid.SelectedIndex = -1;
-                                // These handlers are added each time a grid is filled, including
-                                // every refill after a device change.
+                                // A refill after a device change removes the handlers of the
+                                // earlier fill first, so each runs once.
+                                dataGrid.CellEditEnding -= dataGrid_CellEditEnding;
+                                dataGrid.SelectionChanged -= dataGrid_SelectionChanged;
+                                dataGrid.BeginningEdit -= dataGrid_BeginningEdit;
                                 dataGrid.CellEditEnding += dataGrid_CellEditEnding;
                                 dataGrid.SelectionChanged += dataGrid_SelectionChanged;
                                 dataGrid.BeginningEdit += dataGrid_BeginningEdit;
@@ -377,9 +380,10 @@ namespace SoftstarterServiceTool
         {
             Cursor = Cursors.Arrow;
             StringBuilder message = new StringBuilder();
-            // A failed download lists three kinds of rejected parameters. A successful one lists
-            // only the safety and access-level kinds, and only when either is non-empty.
-            if ((ResultCodeType)args.Result != ResultCodeType.OK)
+            // A failed download, or one that threw, lists three kinds of rejected parameters. A
+            // successful one lists only the safety and access-level kinds, and only when either is
+            // non-empty.
+            if (args.Error != null || (ResultCodeType)args.Result != ResultCodeType.OK)
             {
                 message.Append("Parameter download failed!");
                 AppendParameterList(message, SafetyReasonsHeader, objParamUIObjectsCollection.ListParametersNotDownloadable, false);
@@ -865,11 +869,11 @@ namespace SoftstarterServiceTool
             if (objParamUIObjectsCollection.IsCollectionChanged)
             {
                 MessageBoxResult result = MessageBox.Show("There are unsaved changes to the parameters. Do you want to save the changes ?.\n\nClicking on Yes will save to the same file,else if you want to save with a different file name then click on Cancel and then select Save As from menu.", ApplicationTitle, MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
-                // Yes saves to the same file and lets the window close even if saving fails. No
-                // closes and discards the changes. Cancel keeps the window open.
+                // Yes saves to the same file and keeps the window open if saving fails, after Save
+                // has shown why. No closes and discards the changes. Cancel keeps the window open.
                 if (result == MessageBoxResult.Yes)
                 {
-                    Save(strFilePath);
+                    e.Cancel = !Save();
                     return;
                 }
 
