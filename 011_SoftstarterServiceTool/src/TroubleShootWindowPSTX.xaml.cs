@@ -264,8 +264,8 @@ namespace SoftstarterServiceTool
 
         /// <summary>
         /// Full-text check on LostFocus. The error icon shows only for non-empty text that fails
-        /// the pattern, and an empty field always hides it. This lets optional email fields stay
-        /// blank, while CheckRegexFields reads the icons as the error state.
+        /// the pattern, and an empty field or a matching text hides it. This lets optional email
+        /// fields stay blank, while CheckRegexFields reads the icons as the error state.
         /// </summary>
         private void CompletionValidation(object sender, RoutedEventArgs e)
         {
@@ -275,11 +275,8 @@ namespace SoftstarterServiceTool
             if (regex.IsMatch(targetTextbox.Text))
             {
                 validationStates[targetTextbox.Name] = ValidationStates.OK;
-
-                return;
             }
-
-            if ((ValidationStates)validationStates[targetTextbox.Name] != ValidationStates.ERROR
+            else if ((ValidationStates)validationStates[targetTextbox.Name] != ValidationStates.ERROR
                 && !string.IsNullOrEmpty(targetTextbox.Text))
             {
                 if (targetTextbox.Name == "txtCustomerEmail")
@@ -308,9 +305,9 @@ namespace SoftstarterServiceTool
             }
 
 
-            // Empty text hides the icon again, even if it was shown before, so a blank field never
-            // counts as a regex error.
-            if (string.IsNullOrEmpty(targetTextbox.Text))
+            // Empty or matching text hides the icon again, even if it was shown before, so a blank
+            // or corrected field never counts as a regex error.
+            if (string.IsNullOrEmpty(targetTextbox.Text) || regex.IsMatch(targetTextbox.Text))
             {
                 if (targetTextbox.Name == "txtCustomerEmail") imgCustomerEmailError.Visibility = Visibility.Hidden;
 
@@ -443,8 +440,8 @@ namespace SoftstarterServiceTool
         }
 
         /// <summary>
-        /// Only for a live, non-draft form. motor_run_time is divided by 3600 and shown with two
-        /// significant digits, so 5400 gives "1.5" and 12345 gives "3.4".
+        /// Only for a live, non-draft form. motor_run_time is divided by 3600 and shown with at most
+        /// one decimal, so 5400 gives "1.5", 12345 gives "3.4" and 450000 gives "125".
         /// </summary>
         private void FillKnownDataFields()
         {
@@ -452,7 +449,7 @@ namespace SoftstarterServiceTool
             {
                 cbSoftstarterType.SelectedValue = cbSoftstarterType.Items[0];
                 cbSoftstarterID.Text = BLInterface.Instance.ParameterMgr.GetParameter("ID").Value.ToString();
-                txtOperationTime.Text = ((Convert.ToDouble(BLInterface.Instance.SymblManager.GetSymbol("motor_run_time").Value, CultureInfo.CurrentCulture) / 3600)).ToString("G2",CultureInfo.InvariantCulture);
+                txtOperationTime.Text = ((Convert.ToDouble(BLInterface.Instance.SymblManager.GetSymbol("motor_run_time").Value, CultureInfo.CurrentCulture) / 3600)).ToString("0.#",CultureInfo.InvariantCulture);
             }
 
         }
@@ -587,8 +584,10 @@ namespace SoftstarterServiceTool
 
                 var blnResult = objSFD.ShowDialog().Value;
 
-                // storing the report directory path to a variable
-                strReportDir = Path.GetDirectoryName(objSFD.FileName);
+                // storing the report directory path to a variable; a cancelled dialog keeps the
+                // report folder made above
+                if (blnResult)
+                    strReportDir = Path.GetDirectoryName(objSFD.FileName);
                 // Path for xml file
                 xmlFilePath = strReportDir + "\\" + objSFD.SafeFileName;
 
@@ -797,6 +796,10 @@ namespace SoftstarterServiceTool
             }
             catch (Exception ex)
             {
+                // xlFilepath is set just before the switch to en-US, so the local culture is
+                // restored whenever the switch was made.
+                if (!string.IsNullOrEmpty(xlFilepath))
+                    SetLocalCulture();
                 Common.ErrorHandler.LogError(ex, false);
                 MessageBox.Show("Failed to generate the Troubleshooting report", "SoftstarterCare™ - Service Engineer Tool", MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -1512,7 +1515,7 @@ namespace SoftstarterServiceTool
             }
             else if (rbProfibus.IsChecked == true)
             {
-                strSelection = "Profibus " + ((ComboBoxItem)cbProfibusDPVersion.SelectedItem).Content.ToString();
+                strSelection = "Profibus " + ((ComboBoxItem)cbProfibusDPVersion.SelectedItem)?.Content;
             }
             else if (rbModbus.IsChecked == true)
             {
@@ -1524,7 +1527,7 @@ namespace SoftstarterServiceTool
             }
             else if (rbAnybus.IsChecked == true)
             {
-                strSelection = "Anybus " + ((ComboBoxItem)cbAnybusVersion.SelectedItem).Content.ToString();
+                strSelection = "Anybus " + ((ComboBoxItem)cbAnybusVersion.SelectedItem)?.Content;
             }
             else if (rbFieldbusOthers.IsChecked == true)
             {
@@ -2453,7 +2456,7 @@ namespace SoftstarterServiceTool
             {
                 rbDeviceNet.IsChecked = true;
             }
-            else if (strSelection == "Profibus DP-V0" || strSelection == "Profibus DP-V1" || strSelection == "Profibus DP-V2")
+            else if (strSelection == "Profibus DP-V0" || strSelection == "Profibus DP-V1" || strSelection == "Profibus DP-V2" || strSelection == "Profibus ")
             {
                 rbProfibus.IsChecked = true;
                 strSelection = strSelection.Replace("Profibus ", "");
@@ -2482,8 +2485,8 @@ namespace SoftstarterServiceTool
 
             var strABType = troubleShootData.FieldBusData.FieldbusType;
             // For Anybus the saved upper green value is a left LED caption of that module, matched
-            // against the radio Content text.
-            if (strABType.Contains("Anybus"))
+            // against the radio Content text. Without a module ("Anybus ") it is a plain state.
+            if (strABType.Contains("Anybus") && strABType != "Anybus ")
             {
                 strABType = strABType.Replace("Anybus ", "");
 
@@ -2526,7 +2529,7 @@ namespace SoftstarterServiceTool
 
             var strABType = troubleShootData.FieldBusData.FieldbusType;
             // For Anybus the saved upper red value is a right LED caption of that module.
-            if (strABType.Contains("Anybus"))
+            if (strABType.Contains("Anybus") && strABType != "Anybus ")
             {
                 strABType = strABType.Replace("Anybus ", "");
 
@@ -2907,6 +2910,10 @@ namespace SoftstarterServiceTool
             if (!string.IsNullOrEmpty(strCktDiagramFileName))
             {
                 objGeneral.CktDiagramPath = strDestFolderPath + "\\" + strCktDiagramFileName;
+            }
+            else if (!string.IsNullOrEmpty(txtCktImgPath.Text))
+            {
+                objGeneral.CktDiagramPath = strDestFolderPath + "\\" + Path.GetFileName(txtCktImgPath.Text);
             }
             objTroubleShootData.GeneralInfoData = objGeneral;
 
