@@ -886,11 +886,16 @@ namespace SoftstarterServiceTool
         {
             Symbol extraSymbol = new Symbol();
             extraSymbol.Value = 0;
+            int timeout = 300; // 5 minute timeout, the time that indexation is given.
 
             if (SoftstarterBL.BLInterface.Instance.CommunicationMgr.GetSymbol("hmi_supv_started") != null)
             {
                 while (Convert.ToDouble(extraSymbol.Value) == 0)
                 {
+                    if (timeout-- <= 0)
+                    {
+                        return false;
+                    }
                     extraSymbol = SoftstarterBL.BLInterface.Instance.CommunicationMgr.GetSymbol("hmi_supv_started");
                     System.Threading.Thread.Sleep(1000);
                 }

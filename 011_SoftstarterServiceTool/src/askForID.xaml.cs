@@ -22,9 +22,9 @@ namespace SoftstarterServiceTool
 
         private void idText_KeyDown(object sender, KeyEventArgs e)
         {
-            // Return accepts the dialog the same way as the OK button, even while the model is
-            // still on "Select...".
-            if (e.Key == Key.Return)
+            // Return accepts the dialog the same way as the OK button, so only once a model is
+            // chosen and OK is enabled.
+            if (e.Key == Key.Return && askOkButton.IsEnabled)
             {
                 this.DialogResult = true;                
             }

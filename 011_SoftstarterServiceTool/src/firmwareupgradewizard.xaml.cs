@@ -480,6 +480,9 @@ namespace SoftstarterServiceTool
                 {
                     Logger.WriteMessage("Timed out while waiting for the driver to load in Windows.");
                     strErrorMessage.Append("Timed out while waiting for the driver to load in Windows.");
+                    nErrorOccuredStates |= FirmwareUpgradeErrorStates.FirmwareUpgradeFailure;
+                    StaticClass.FirmwareUpdateInProgressFlag = false;
+                    BLInterface.Instance.FirmwareInProgress = false;
                     return false;
                 }
 
