@@ -177,10 +177,10 @@ namespace SoftstarterServiceTool
                 // Capped at MAX_DATAGRID_ITEMS. New events go in at index 0, so the last index
                 // holds the entry that has been in the collection longest, and it is removed to
                 // make room. The check runs before each insert, so the count never passes 500
-                // here.
+                // here. The removal, like the insert below, is made on the dispatcher thread.
                 if (this.eventCollectionPSTX.Count == MAX_DATAGRID_ITEMS)
                 {
-                    this.eventCollectionPSTX.RemoveAt((this.eventCollectionPSTX.Count - 1));
+                    this.Dispatcher.Invoke(new Action(() => this.eventCollectionPSTX.RemoveAt((this.eventCollectionPSTX.Count - 1))));
                 }
 
                 EventlogPSTXObject eventObj = new EventlogPSTXObject(eventList[i].EventID);

@@ -19,9 +19,9 @@ namespace SoftstarterServiceTool
         private bool bDisposed = false;
 
         /// <summary>
-        /// Static, so every instance reads the device id most recently passed to any constructor.
+        /// The device id passed to this panel's constructor.
         /// </summary>
-        private static string objDeviceStr;
+        private string objDeviceStr;
 
         #endregion
 
@@ -321,6 +321,7 @@ namespace SoftstarterServiceTool
 
             if (!this.bDisposed)
             {
+                MainWindow.DeviceChangeEvent -= OnDeviceChange;
             }
             bDisposed = true;
 

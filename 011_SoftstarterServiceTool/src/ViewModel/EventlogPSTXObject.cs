@@ -52,7 +52,7 @@ namespace SoftstarterServiceTool.ViewModel
             set 
             { 
                 strEventCodeText = value;
-                OnPropertyChanged("EventLogCategory");
+                OnPropertyChanged("EventCodeText");
             }
         }
         /// <summary>
@@ -177,7 +177,7 @@ namespace SoftstarterServiceTool.ViewModel
             set 
             { 
                 strSortCategory = value;
-                OnPropertyChanged("EventLogCategory");
+                OnPropertyChanged("EventSortCategory");
             }
         }
         public DateTime DateTime
