@@ -100,7 +100,10 @@ namespace Tests
         public void ACabSignedWithTheDemoCertificateVerifiesAndUnpacks()
         {
             var cabinet = new SignableCabinet(cabs.Signed);
-            Assert.True(cabinet.VerifyCabinet(CancellationToken.None, true));
+            var cts = new CancellationTokenSource();
+            Assert.True(cabinet.VerifyCabinet(cts.Token, true));
+            // A cancel once the check is done changes nothing.
+            cts.Cancel();
             string target = cabs.PathOf("unpacked");
             cabinet.UnpackCabinet(target);
             Assert.Equal(cabs.Image, File.ReadAllBytes(Path.Combine(target, "PSE.bootable.enc_mem.bin")));
@@ -146,7 +149,11 @@ namespace Tests
         {
             using (var programmer = new ProgrammerPse(true, temp) { AllowUnsignedCABFiles = allowUnsigned })
             {
-                return programmer.DownloadFile(OpenBootLoader(), file, progress, ct);
+                var device = OpenBootLoader();
+                Result result = programmer.DownloadFile(device, file, progress, ct);
+                // Whatever the outcome, the device it was handed is closed.
+                Assert.False(device.IsOpen);
+                return result;
             }
         }
 

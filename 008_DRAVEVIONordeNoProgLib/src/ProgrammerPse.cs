@@ -59,17 +59,19 @@ namespace DRAVEVIO.NordeNo.ProgLib
                  if (!File.Exists(filePath))
                  {
                      total_progress.Report(new ProgressInfo(-1, "Firmware CAB does not exist."));
+                     hidDevice.Close();
                      return ResultCodeType.FILE_NOT_FOUND;
                  }
              }
             // When filePath is null the existence check is skipped, and GetExtension returns null,
-            // so Equals throws here.
-            String extension = System.IO.Path.GetExtension(filePath);
+            // which no extension below matches.
+            String extension = System.IO.Path.GetExtension(filePath) ?? String.Empty;
             if (extension.Equals(".cab"))
             {
                 var result = VerifyAndUnpackCAB(filePath, _pse_root_folder_path,_use_demo_certificate, AllowUnsignedCABFiles, ct);
                 if (result != ResultCodeType.OK)
                 {
+                    hidDevice.Close();
                     return result;
                 }
                 // The CAB is unpacked into the PSE folder; the image written to the device is
@@ -82,6 +84,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
             }
             else
             {
+                hidDevice.Close();
                 return ResultCodeType.CAB_FILE_INVALID_SIGNATURE;    
             }
              // The write address is set before the first block is sent.

@@ -135,10 +135,10 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
                 // None can never be cancelled, so no callback is registered for it. With a real
                 // token, cancelling makes the Wait below throw, and the catch turns that into a
-                // failed check.
+                // failed check; a cancel after the check leaves the completed source as it is.
                 if(ct != CancellationToken.None)
                 {
-                    ct.Register(tcs.SetCanceled);
+                    ct.Register(() => tcs.TrySetCanceled());
                 }
 
                 tcs.Task.Wait(ct);

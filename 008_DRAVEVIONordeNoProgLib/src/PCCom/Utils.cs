@@ -50,7 +50,8 @@ namespace DRAVEVIO.NordeNo.ProgLib.PCCom
                 case Constants.CTypes.FB_DP_ENUM:
                 case Constants.CTypes.FB_FLT_ENUM:
                 case Constants.CTypes.ENUM_TYPE:
-                    retVal = (uint)value;
+                    // Negatives go as their signed 32-bit pattern, as ConvertToDouble reads them.
+                    retVal = value < 0 ? (uint)((int)value) : (uint)value;
                     break;
             }
             return retVal;

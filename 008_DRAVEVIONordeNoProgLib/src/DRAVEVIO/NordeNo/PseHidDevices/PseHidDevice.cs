@@ -218,11 +218,11 @@ namespace DRAVEVIO.NordeNo.PseHidDevices
         // Each chunk is at most SendPackLength bytes; a 130-byte block with a 60-byte pack length
         // goes out as 60, 60 and 10.
         byte maxsize = (byte)((length < packsize) ? length : packsize);
-        do
+        // A pack length that truncates to 0 in the byte cast (256, or 0) sends nothing.
+        if (maxsize == 0)
         {
-          ;
+          return false;
         }
-        while (maxsize == 0);
         Array.Copy(data, totallen, tmpdata, 0, maxsize);
         if (HIDSend(tmpdata, maxsize) != true)
         {
