@@ -492,6 +492,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			// One-shot watchdog. After UPLOAD_PROGRESS_TIMEOUT_MS (500 s), it cancels the whole
 			// run unless some upload has reported transferred bytes by then. UploadIsWorking is
 			// reset to false at the start of each run for this check.
+			// The timer cancels only this run's source, and is stopped when the run returns.
+			CancellationTokenSource upload_cts = _cts;
 			System.Timers.Timer upload_watcher_timer = new System.Timers.Timer(
 				UPLOAD_PROGRESS_TIMEOUT_MS);
 			upload_watcher_timer.AutoReset = false;
@@ -505,9 +507,9 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				else
 				{
 					Log.Info("No upload within limit, cancelling.");
-					if (!_cts.IsCancellationRequested)
+					if (!upload_cts.IsCancellationRequested)
 					{
-						_cts.Cancel();
+						upload_cts.Cancel();
 					}
 				}
 			};
@@ -527,6 +529,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 						Log.Info("Step 1 failed, cancelling.");
 					}
 				}
+				upload_watcher_timer.Enabled = false;
 				return result;
 			}
 
@@ -543,6 +546,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 						Log.Info("Step 2 failed, cancelling.");
 					}
 				}
+				upload_watcher_timer.Enabled = false;
 				return result;
 			}
 
@@ -560,6 +564,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					}
 				}
 
+				upload_watcher_timer.Enabled = false;
 				return result;
 			}
 
@@ -577,9 +582,11 @@ namespace DRAVEVIO.NordeNo.ProgLib
 						Log.Info("Step 4 failed, cancelling.");
 					}
 				}
+				upload_watcher_timer.Enabled = false;
 				return result;
 			}
 
+			upload_watcher_timer.Enabled = false;
 			return ResultCodeType.OK;
 		}
 
@@ -847,8 +854,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 		/// <summary>
 		/// Starts every task in the group and polls every 100 ms until all complete, the timeout
 		/// passes, or ct is cancelled. A faulted task, or a cancel through the WaitAll token,
-		/// cancels the shared source so sibling tasks stop, and then rethrows. When the loop ends,
-		/// AnyTaskFailed reads Result, which blocks until each task ends.
+		/// cancels the shared source so sibling tasks stop, and then rethrows. When the timeout
+		/// passes first, the shared source is cancelled and TIME_OUT returned.
 		/// </summary>
 		private ResultCodeType RunTasks(Task<ResultCodeType>[] tasks, TimeSpan timeout, CancellationToken ct, string group_name = "unnamed")
 		{
@@ -869,6 +876,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			Log.DebugFormat("Waiting for {0} tasks, timeout is {1}ms.", group_name, timeout.TotalMilliseconds);
 			DateTime start_time = DateTime.Now;
+			bool finished = false;
 			try
 			{
 				while (DateTime.Now - start_time < timeout)
@@ -882,6 +890,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					}
 					if (Task.WaitAll(tasks, SHUTDOWN_DELAY_MS, ct))
 					{
+						finished = true;
 						break;
 					}
 				}
@@ -890,6 +899,14 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			{
 				_cts.Cancel();
 				throw;
+			}
+
+			// The tasks still running are cancelled and not waited for.
+			if (!finished)
+			{
+				Log.ErrorFormat("{0} tasks timed out.", group_name);
+				_cts.Cancel();
+				return ResultCodeType.TIME_OUT;
 			}
 
 			// A cancel requested during the wait surfaces here as OperationCanceledException
@@ -1081,7 +1098,12 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				{
 					result = ResultCodeType.CB_ERROR;
 				}
-				Log.Info("Program CB failed, cancelling programming.");
+				// The HMI task may wait for this one at the barrier in ProgramDevice.
+				if (!_cts.IsCancellationRequested)
+				{
+					_cts.Cancel();
+					Log.Info("Program CB failed, cancelling programming.");
+				}
 			}
 			else
 			{
@@ -1161,6 +1183,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				if (ResultCodeType.FIRMWARE_UPDATE_ERROR == result)
 				{
 					result = ResultCodeType.HMI_FIRMWARE_UPDATE_ERROR;
+					// Failed before the barrier in ProgramDevice, where the CB task may wait for it.
+					_cts.Cancel();
 				}
 				else if (ResultCodeType.HMI_REBOOT_ERROR == result)
 				{
@@ -1925,6 +1949,10 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					// 100 / 93000 = 50. After 93 s the value goes past 100, and only the
 					// per-report cap in ProgramSoftstarter bounds what reaches the total.
 					progress.Report(new ProgressInfo(Convert.ToInt32(duration.TotalMilliseconds) * SHUTDOWN_DELAY_MS / (93 * 1000), string.Empty));
+					if (ct.IsCancellationRequested)
+					{
+						return ResultCodeType.ACTION_CANCELLED;
+					}
 				}
 				// The value of 93 seconds that the progress update is 
 				// based upon is simply what has been observed to be the

@@ -58,6 +58,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 		private bool _upload_is_working;
 
+		private readonly ReaderWriterLockSlim _link_lock = new ReaderWriterLockSlim();
+
 		public bool UseExtraSafeTimeouts { get; set; }
 
 		private event ConnectionStatusChanged OnConnected;
@@ -96,10 +98,19 @@ namespace DRAVEVIO.NordeNo.ProgLib
 		private ResultCodeType Reconnect()
 		{
 			// Disconnect disposes both link objects, so Connect builds new ones; the existing
-			// cancellation token is kept.
-			Disconnect();
-			MySleep(500, _cts.Token);
-			return Connect(_com_port);
+			// cancellation token is kept. A firmware transfer of the other board, which uses the
+			// link, ends first.
+			_link_lock.EnterWriteLock();
+			try
+			{
+				Disconnect();
+				MySleep(500, _cts.Token);
+				return Connect(_com_port);
+			}
+			finally
+			{
+				_link_lock.ExitWriteLock();
+			}
 		}
 
 		private ResultCodeType GetSymbolValue(string symbol_name, out double value)
@@ -283,6 +294,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			}
 				
 			_cts = new CancellationTokenSource();
+			UploadIsWorking = false;
 
 			// Forward progress info to parent
 			var cb_progress = new Progress<ProgressInfo>(info => 
@@ -370,6 +382,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			//Start stop upload timer, TIMEOUT_MS available for upload to start or 
 			//Cancel the process to avoid stuck at the connected state
+			// The timer cancels only this operation's source, and is stopped when it returns.
+			var upload_cts = _cts;
 			var upload_timer = new System.Timers.Timer(FIRMWARE_UPGRADE_PROGRESS_TIMEOUT_MS) { AutoReset = false, Enabled = true };
 			upload_timer.Elapsed += delegate (Object source, ElapsedEventArgs e)
 			{
@@ -380,9 +394,9 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				else
 				{
 					Log.Info("No upload within limit, cancelling.");
-					if (!_cts.IsCancellationRequested)
+					if (!upload_cts.IsCancellationRequested)
 					{
-						_cts.Cancel();
+						upload_cts.Cancel();
 					}
 				}
 			};
@@ -405,6 +419,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					}
 				}
 
+				upload_timer.Dispose();
 				return result;
 			}
 
@@ -423,6 +438,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					}
 				}
 
+				upload_timer.Dispose();
 				return result;
 			}
 
@@ -441,9 +457,11 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					}
 				}
 
+				upload_timer.Dispose();
 				return result;
 			}
 
+			upload_timer.Dispose();
 			return ResultCodeType.OK;
 		}
         
@@ -461,6 +479,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			}
 
 			_cts = new CancellationTokenSource();
+			UploadIsWorking = false;
 
 			var hmi_files_task = new Task<ResultCodeType>(() => TransferHMIResourcesTask(total_progress, _cts.Token));
 
@@ -468,6 +487,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			//Start stop upload timer UPLOAD_RESORCEFILES_PROGRESS_TIMEOUT_MS, UPLOAD_RESORCEFILES_PROGRESS_TIMEOUT_MS available for upload to start or 
 			//Cancel the process to avoid stuck at the connected state
+			// The timer cancels only this operation's source, and is stopped when it returns.
+			var upload_cts = _cts;
 			var upload_timer = new System.Timers.Timer(UPLOAD_RESORCEFILES_PROGRESS_TIMEOUT_MS) { AutoReset = false, Enabled = true };
 			upload_timer.Elapsed += delegate (Object source, ElapsedEventArgs e)
 			{
@@ -478,9 +499,9 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				else
 				{
 					Log.Info("No upload within limit, cancelling.");
-					if (!_cts.IsCancellationRequested)
+					if (!upload_cts.IsCancellationRequested)
 					{
-						_cts.Cancel();
+						upload_cts.Cancel();
 					}
 				}
 			};
@@ -501,9 +522,11 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					}
 				}
 
+				upload_timer.Dispose();
 				return result;
 			}
 
+			upload_timer.Dispose();
 			return ResultCodeType.OK;
 		}
         
@@ -521,6 +544,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			}            
 			
 			_cts = new CancellationTokenSource();
+			UploadIsWorking = false;
 
 			var reboot_cb_task = new Task<ResultCodeType>(() => RebootCBTask(total_progress, _cts.Token));
 			var reboot_hmi_task = new Task<ResultCodeType>(() => RebootHMITask(true, total_progress, _cts.Token));
@@ -533,6 +557,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			//Start stop upload timer, TIMEOUT_MS available for upload to start or 
 			//Cancel the process to avoid stuck at the connected state
+			// The timer cancels only this operation's source, and is stopped when it returns.
+			var upload_cts = _cts;
 			var upload_timer = new System.Timers.Timer(REBOOT_INTO_APPLICATION_MODE_PROGRESS_TIMEOUT_MS) { AutoReset = false, Enabled = true };
 			upload_timer.Elapsed += delegate (Object source, ElapsedEventArgs e)
 			{
@@ -543,9 +569,9 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				else
 				{
 					Log.Info("No upload within limit, cancelling.");
-					if (!_cts.IsCancellationRequested)
+					if (!upload_cts.IsCancellationRequested)
 					{
-						_cts.Cancel();
+						upload_cts.Cancel();
 					}
 				}
 			};
@@ -568,6 +594,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 						}
 					}
 
+					upload_timer.Dispose();
 					return result;
 				}
 			}
@@ -587,6 +614,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					}
 				}
 
+				upload_timer.Dispose();
 				return result;
 			}
 
@@ -594,7 +622,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			{
 				if ((result = RunTasks(
 										reboot_wait_tasks,
-										new TimeSpan(0, REBOOT_SOFTSTARTER_TIMEOUT_IN_MINUTES, 0),
+										new TimeSpan(0, INDEX_SOFTSTARTER_TIMEOUT_IN_MINUTES, 0),
 										_cts.Token,
 										"wait_for_indexation")) != ResultCodeType.OK)
 				{
@@ -607,10 +635,12 @@ namespace DRAVEVIO.NordeNo.ProgLib
 						}
 					}
 
+					upload_timer.Dispose();
 					return result;
 				}
 			}
 
+			upload_timer.Dispose();
 			return ResultCodeType.OK;
 		}
 
@@ -827,7 +857,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 		/// <summary>
 		/// Polls every SHUTDOWN_DELAY_MS so faults surface early. A faulted task or cancellation
 		/// cancels the shared source and rethrows, so callers see an exception rather than a result
-		/// code. A null array means there is nothing to run and returns OK.
+		/// code. When the timeout passes first, the shared source is cancelled and TIME_OUT returned.
+		/// A null array means there is nothing to run and returns OK.
 		/// </summary>
 		private ResultCodeType RunTasks(Task<ResultCodeType>[] tasks, TimeSpan timeout, CancellationToken ct, string group_name = "unnamed")
 		{
@@ -850,11 +881,10 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			Log.DebugFormat("Waiting for {0} tasks, timeout is {1}ms.", group_name, timeout.TotalMilliseconds);
 
 			var start = DateTime.Now;
+			var finished = false;
 
 			try
 			{
-				// When the timeout passes, the loop just ends and task.Result is read in
-				// AnyTaskFailed, which blocks until the task finishes.
 				while (DateTime.Now - start < timeout)
 				{
 					// Rethrow any exceptions caught in threads
@@ -868,6 +898,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 					if (Task.WaitAll(tasks, SHUTDOWN_DELAY_MS, ct))
 					{
+						finished = true;
 						break;
 					}
 				}
@@ -876,6 +907,14 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			{
 				_cts.Cancel();
 				throw;
+			}
+
+			// The tasks still running are cancelled and not waited for.
+			if (!finished)
+			{
+				Log.ErrorFormat("{0} tasks timed out.", group_name);
+				_cts.Cancel();
+				return ResultCodeType.TIME_OUT;
 			}
 
 			// Cancellation that arrives after all tasks finish still throws
@@ -1459,6 +1498,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			Log.DebugFormat("Uploading " + localPath + " to server:" + remotePath);
 
 			TFTPClient.Upload(GetServerEndPoint(device), localPath, remotePath, settings);
+			// Any upload that completes shows the channel works, also those without progress.
+			UploadIsWorking = true;
 		}
 
 		private ResultCodeType TransferFirmware(Device device, string firmware_path, IProgress<ProgressInfo> progress, CancellationToken ct)
@@ -1486,6 +1527,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			{
 				var tftp_success = false;
 
+				// CB and HMI may transfer at once; a reconnect waits for both.
+				_link_lock.EnterReadLock();
 				try
 				{
 					Upload(device, firmware_path, "/firmware", progress);
@@ -1499,6 +1542,10 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					}
 					Log.DebugFormat("Tftp Put failed with {0}.", exception.Message);
 					Log.Error("TFTPClient exception", exception);
+				}
+				finally
+				{
+					_link_lock.ExitReadLock();
 				}
 
 				if (tftp_success)
