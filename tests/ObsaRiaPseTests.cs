@@ -67,6 +67,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AFullEventLogOverwritesItsOldestEventsWhole()
+        {
+            XDocument unit = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "PseUnit.xml"));
+            XElement log = unit.Root.Element("log");
+            log.Add(Enumerable.Repeat(new XElement(log.Elements().ElementAt(1)), EventCollection.MAX_LOG_SIZE - 1));
+            unit.Save(table);
+            Assert.Equal(Result.SUCCESS, protocol.Connect(SimulatedPseUnit.Load(table).DevicePath));
+            Event overwritten = protocol.EventCollection.EventLog[0];
+            Assert.Equal(new object[] { (ushort)32778, EventType.Fault, "EF33" }, new object[] { overwritten.ID, overwritten.Type, overwritten.EventCodeText });
+        }
+
+        [Fact]
         public void TheSystemMessageTellsOfAChangedSetup()
         {
             Connect();
@@ -123,6 +135,17 @@ namespace Tests
             Assert.Equal(Result.SUCCESS, SSCommunicationProtocol.Instance.Disconnect(lParam));
             Marshal.FreeHGlobal(lParam);
             Assert.False(protocol.IsConnected());
+        }
+
+        [Fact]
+        public void AStateChangeThatTheClassInstallerRefusesFails()
+        {
+            XDocument unit = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "PseUnit.xml"));
+            unit.Root.SetAttributeValue("description", "PSE Softstarter, not disableable");
+            unit.Root.SetAttributeValue("disableable", false);
+            unit.Save(table);
+            SimulatedPseUnit.Load(table);
+            Assert.False(new ObsaRia.USBInterface.DeviceStateChange().ChangeDeviceState(new[] { "PSE Softstarter, not disableable" }, false));
         }
 
         [Fact]

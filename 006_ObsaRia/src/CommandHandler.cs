@@ -371,7 +371,7 @@ namespace ObsaRia
                         // Gap minus one interval, in whole intervals. E.g. with a 5000-tick
                         // interval and a gap of 20000 ticks this gives 3 missing samples. A gap
                         // shorter than one interval gives a negative count.
-                        nNumOfMissingSamples = (int)((sample.TimeStamp - lPreviousSampleTimeStamp - lSamplesTimestampDiffInTicks) / lSamplesTimestampDiffInTicks);
+                        nNumOfMissingSamples = (int)Math.Floor((double)(sample.TimeStamp - lPreviousSampleTimeStamp - lSamplesTimestampDiffInTicks) / lSamplesTimestampDiffInTicks);
                     }
                 }
 

@@ -108,21 +108,13 @@ namespace ObsaRia
                     {
                         if (nLogWriteIndex <= 149)
                         {
-                            lstEventsLog[nLogWriteIndex].ID = objEvent.ID;
-                            lstEventsLog[nLogWriteIndex].EventInfo = objEvent.EventInfo;
-                            lstEventsLog[nLogWriteIndex].TimeStamp = objEvent.TimeStamp;
-                            lstEventsLog[nLogWriteIndex].Description = objEvent.Description;
-                            lstEventsLog[nLogWriteIndex].SerialNum = objEvent.SerialNum;
+                            lstEventsLog[nLogWriteIndex] = objEvent;
                             nLogWriteIndex++;
                         }
                         else
                         {
                             nLogWriteIndex = 0;
-                            lstEventsLog[nLogWriteIndex].ID = objEvent.ID;
-                            lstEventsLog[nLogWriteIndex].EventInfo = objEvent.EventInfo;
-                            lstEventsLog[nLogWriteIndex].TimeStamp = objEvent.TimeStamp;
-                            lstEventsLog[nLogWriteIndex].Description = objEvent.Description;
-                            lstEventsLog[nLogWriteIndex].SerialNum = objEvent.SerialNum;
+                            lstEventsLog[nLogWriteIndex] = objEvent;
                             nLogWriteIndex++;
                         }
                     }
@@ -279,19 +271,13 @@ namespace ObsaRia
                     {
                         if (nUnreadEventListWriteIndex <= 149)
                         {
-                            lstUnreadEvents[nUnreadEventListWriteIndex].ID = objEvent.ID;
-                            lstUnreadEvents[nUnreadEventListWriteIndex].EventInfo = objEvent.EventInfo;
-                            lstUnreadEvents[nUnreadEventListWriteIndex].TimeStamp = objEvent.TimeStamp;
-                            lstUnreadEvents[nUnreadEventListWriteIndex].Description = objEvent.Description;
+                            lstUnreadEvents[nUnreadEventListWriteIndex] = objEvent;
                             nUnreadEventListWriteIndex++;
                         }
                         else
                         {
                             nUnreadEventListWriteIndex = 0;
-                            lstUnreadEvents[nUnreadEventListWriteIndex].ID = objEvent.ID;
-                            lstUnreadEvents[nUnreadEventListWriteIndex].EventInfo = objEvent.EventInfo;
-                            lstUnreadEvents[nUnreadEventListWriteIndex].TimeStamp = objEvent.TimeStamp;
-                            lstUnreadEvents[nUnreadEventListWriteIndex].Description = objEvent.Description;
+                            lstUnreadEvents[nUnreadEventListWriteIndex] = objEvent;
                             nUnreadEventListWriteIndex++;
                         }
                     }

@@ -1103,8 +1103,6 @@ namespace ObsaRia
                 intCurrentMessageIndex + 2 + 4, strLength);
             Unit currentUnit = new Unit(index, unitString);
             objProtocolInstance.UnitList.Add(currentUnit);
-            intBytesForInterpretation -= (packetLength + 2);
-            intCurrentMessageIndex += (packetLength + 2);
         }
 
         private MsgResponse HandleGetParameterResponse
@@ -1274,8 +1272,6 @@ namespace ObsaRia
 
             ParameterSubElement parameterSubElement = new ParameterSubElement(index, parameterSubElementString);
                 objProtocolInstance.ParameterCollection.ParameterSubElementList.Add(parameterSubElement);
-                intBytesForInterpretation -= (packetLength + 2);
-                intCurrentMessageIndex += (packetLength + 2);
         }
 
 
@@ -1344,8 +1340,6 @@ namespace ObsaRia
                 }
             }
 
-            intBytesForInterpretation -= (packetLength + 2);
-            intCurrentMessageIndex += (packetLength + 2);
         }
 
         private MsgResponse HandleGetSymbolResponse(byte[] packet, ref int intCurrentMessageIndex,
@@ -1435,8 +1429,6 @@ namespace ObsaRia
             DatalogTask taskItem = new DatalogTask(index, command);
 
             objProtocolInstance.DatalogTaskCollection.TaskList.Add(taskItem);
-            intBytesForInterpretation -= (packetLength + 2);
-            intCurrentMessageIndex += (packetLength + 2);
         }
 
 
@@ -1640,8 +1632,6 @@ namespace ObsaRia
             ConsoleCommand consoleCommand = new ConsoleCommand(index, retType, argCount, command, argDataTypes);
 
             objProtocolInstance.CommandCollection.CommandList.Add(consoleCommand);
-            intBytesForInterpretation -= (packetLength + 2);
-            intCurrentMessageIndex += (packetLength + 2);
         }
 
         private void HandleSymbolListResponse(byte[] packet, ref int intCurrentMessageIndex,
@@ -1710,8 +1700,6 @@ namespace ObsaRia
                 }
             }
 
-            intBytesForInterpretation -= (packetLength + 2);
-            intCurrentMessageIndex += (packetLength + 2);
         }
 
         private void HandleDatalogMessagePacket(byte[] packet, ref int intCurrentMessageIndex,

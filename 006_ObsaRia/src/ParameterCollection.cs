@@ -270,7 +270,7 @@ namespace ObsaRia
         /// Builds the complete sub-element array and sends it through the PSE protocol, whatever
         /// device string this collection holds. Every sub-element must already have a value, which
         /// GetParameter supplies. Any failure, including an unknown parameter name, is logged and
-        /// still returns SUCCESS.
+        /// returns FAILURE.
         /// </summary>
         internal Result SetParameterSubElementValue(string parameterName, ParameterSubElementNameId subElementNameId, object newValue)
         {
@@ -311,6 +311,7 @@ namespace ObsaRia
             catch (Exception ex)
             {
                 ErrorHandler.LogError(ex);
+                retVal = Result.FAILURE;
             }
             return retVal;
         }

@@ -2076,10 +2076,10 @@ namespace ObsaRia
 
                     if (result == Result.FAILURE)
                     {
-                        // On a failed first read, a product-id request is sent using the same
-                        // buffer and length variables, then read once. A second failure is
+                        // On a failed first read, the version request is sent again using the
+                        // same buffer and length variables, then read once. A second failure is
                         // returned as is.
-                        objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.OLD_VERSION_REQUEST, null, out packetLength);
+                        objPacketDataProcessor.CreatePacket(ref pSendPacketBuf, (UInt16)MessageID.VERSION_REQUEST, null, out packetLength);
 
                         result = SendPacket(pSendPacketBuf);
                         if (result != Result.SUCCESS)

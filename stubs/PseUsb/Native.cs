@@ -1,6 +1,7 @@
 // Stand-in for the setupapi calls with which DeviceStateChange disables and enables a device:
 // the device information set lists the attached simulated units, property 0 is a unit's
-// description, and a DIF_PROPERTYCHANGE disables or enables the unit.
+// description, and a DIF_PROPERTYCHANGE disables or enables the unit; the class installer refuses
+// to disable a unit whose table marks it not disableable.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -101,7 +102,8 @@ namespace ObsaRia.USBInterface
             Marshal.PtrToStructure(deviceInfoData, data);
             SimulatedPseUnit unit = Member(deviceInfoSet, data.devInst);
             SP_PROPCHANGE_PARAMS change;
-            if (unit == null || installFunction != DIF_PROPERTYCHANGE || !pending.TryGetValue(data.devInst, out change))
+            if (unit == null || installFunction != DIF_PROPERTYCHANGE || !pending.TryGetValue(data.devInst, out change)
+                || change.StateChange == DICS_DISABLE && !unit.Disableable)
             {
                 return false;
             }

@@ -90,6 +90,11 @@ namespace PseUsb
             get { return (byte)(int)table.Attribute("speed"); }
         }
 
+        internal bool Disableable
+        {
+            get { return (bool?)table.Attribute("disableable") ?? true; }
+        }
+
         /// <summary>
         /// The attached units; the default table's unit is plugged in when none is.
         /// </summary>

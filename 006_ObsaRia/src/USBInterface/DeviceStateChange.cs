@@ -17,9 +17,10 @@ namespace ObsaRia.USBInterface
         /// <returns>true if successful otherwise false</returns>
         public bool ChangeDeviceState(string[] match, bool bEnable)
         {
-            // The method returns true after any completed scan, whether or not a device matched
-            // and whatever ChangeState returned. It returns false only when the device list cannot
-            // be opened.
+            // The method returns true after a completed scan in which no device matched or the
+            // matched device changed its state. It returns false when the device list cannot be
+            // opened or the state change fails.
+            bool bResult = true;
             try
             {
                 // Creat nil GUID to request for all device information
@@ -31,7 +32,7 @@ namespace ObsaRia.USBInterface
 
                 // SetupDiGetClassDevs returns INVALID_HANDLE_VALUE (-1) on failure. No list exists
                 // in that case, so there is nothing to destroy.
-                if (hDevInfo.ToInt32() == -1)
+                if (hDevInfo == new IntPtr(-1))
                 {
                     return false;
                 }
@@ -82,7 +83,7 @@ namespace ObsaRia.USBInterface
 
                     if (bFound)
                     {
-                        ChangeState(hDevInfo, DeviceInfoData, bEnable);
+                        bResult = ChangeState(hDevInfo, DeviceInfoData, bEnable);
                         Logger.WriteMessage("PSE device changes state to : " + bEnable.ToString());
                         // Only the first matching device is changed.
                         break;
@@ -99,7 +100,7 @@ namespace ObsaRia.USBInterface
                 throw new Exception("Failed to enumerate device tree!", ex);
             }
 
-            return true;
+            return bResult;
         }
 
 
@@ -134,6 +135,8 @@ namespace ObsaRia.USBInterface
                     pParam = System.Runtime.InteropServices.Marshal.AllocHGlobal(
                         System.Runtime.InteropServices.Marshal.SizeOf(devInfoData));
 
+                    System.Runtime.InteropServices.Marshal.StructureToPtr(devInfoData, pParam, true);
+
                     // Change state
                     if (Native.SetupDiSetClassInstallParams(
                         hDevInfo, pParam, pHeader,
@@ -142,6 +145,8 @@ namespace ObsaRia.USBInterface
                     {
                         Native.SetupDiCallClassInstaller(Native.DIF_PROPERTYCHANGE, hDevInfo, pParam);
                     }
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pHeader);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pParam);
 
                     // Prepare parameter structure to set the device properties, scope=config-specific
                     PSE_Propchange.ClassInstallHeader.cbSize = System.Runtime.InteropServices.Marshal.SizeOf(
@@ -182,6 +187,8 @@ namespace ObsaRia.USBInterface
                 // logged false by the catch.
                 bool bCallClassInstaller = Native.SetupDiCallClassInstaller(
                     Native.DIF_PROPERTYCHANGE, hDevInfo, pParam);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pHeader);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pParam);
 
                 if (!bSetClassInstall || !bCallClassInstaller)
                 {

@@ -101,6 +101,7 @@ namespace ObsaRia.USBInterface
             if (!_IsDisposed)
             {
                 Dispose(true);
+                _IsDisposed = true;
                 GC.SuppressFinalize(this);
             }
         }
@@ -139,7 +140,7 @@ namespace ObsaRia.USBInterface
                     }
 
                     //Free bytearray
-                    gcHandle.Free();
+                    UnpinBuffer();
 
                 } //end if
             }
@@ -170,6 +171,7 @@ namespace ObsaRia.USBInterface
             {
                 //Free bytearray
                 gcHandle.Free();
+                bBufferPinned = false;
             }
         }
     }

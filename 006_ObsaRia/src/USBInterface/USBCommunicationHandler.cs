@@ -286,8 +286,8 @@ namespace ObsaRia.USBInterface
                 }
 
                 // Checked after processing, so a stop request lets the current packet through but
-                // posts no further read.
-                if (this.bStopBulkInEndPoint1Read == false)
+                // posts no further read; a read that ended with an error posts none either.
+                if (this.bStopBulkInEndPoint1Read == false && ar1.ErrorCode == 0)
                 {
                     usbComm.BeginReadBulkInEndPoint1(ref blkDataEndPoint1._byteArray, Convert.ToUInt32(blkDataEndPoint1._byteArray.Length),
                                                     ref lengthTransferred, pfnCallBack1, blkDataEndPoint1);
@@ -324,7 +324,7 @@ namespace ObsaRia.USBInterface
                     pfnCallBack3 = new AsyncCallback(OnReadBulkDataEndPoint12);
                 }
 
-                if (this.bStopBulkInEndPoint1Read == false)
+                if (this.bStopBulkInEndPoint1Read == false && ar1.ErrorCode == 0)
                 {
                     usbComm.BeginReadBulkInEndPoint1(ref blkDataEndPoint12._byteArray, Convert.ToUInt32(blkDataEndPoint12._byteArray.Length),
                                                     ref lengthTransferred, pfnCallBack3, blkDataEndPoint12);
@@ -360,8 +360,9 @@ namespace ObsaRia.USBInterface
                 // array.
                 SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
                 // re-arm the read pending to retrieve for additional status messages from the device
-                usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length),
-                                            ref lengthTransferred, pfnCallBack2, blkDataEndPoint2);
+                if (ar1.ErrorCode == 0)
+                    usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length),
+                                                ref lengthTransferred, pfnCallBack2, blkDataEndPoint2);
 
             }
             catch (Exception e)
@@ -393,8 +394,9 @@ namespace ObsaRia.USBInterface
                 SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
                 // re-arm the read pending to retrieve for additional status messages from the device
 
-                usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint22._byteArray, Convert.ToUInt32(blkDataEndPoint22._byteArray.Length),
-                                            ref lengthTransferred, pfnCallBack4, blkDataEndPoint22);
+                if (ar1.ErrorCode == 0)
+                    usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint22._byteArray, Convert.ToUInt32(blkDataEndPoint22._byteArray.Length),
+                                                ref lengthTransferred, pfnCallBack4, blkDataEndPoint22);
 
             }
             catch (Exception e)

@@ -451,8 +451,8 @@ namespace ObsaRia.USBInterface
             try
             {
 
-                // Created before the argument checks, so even when a check throws the caller still
-                // gets a result object, with no read posted.
+                // Created before the argument checks; a check that throws reaches the caller
+                // through the catch below, so no result object stands for a read never posted.
                 AsyncResult = new USBAsyncResult(userCallBackForBulkInData, BulkInData);
 
                 if (DeviceHandle == IntPtr.Zero)
@@ -485,22 +485,27 @@ namespace ObsaRia.USBInterface
                     if (!WinUSBNativeInterface.WinUsb_ReadPipe(DeviceHandle, PipeId, byteArray, Convert.ToUInt32(byteArray.Length),
                                                             ref nBytesRead, (IntPtr)overlappedBuffer))
                     {
-                        // With overlapped I/O a false return with 991 means the request was
-                        // posted, so only a log line is written and the result is returned
-                        // normally.
-                        if (Marshal.GetLastWin32Error() == 991)
+                        // With overlapped I/O a false return with 997 (ERROR_IO_PENDING) means the
+                        // request was posted, so only a log line is written and the result is
+                        // returned normally. Any other error completes the read at once with it.
+                        Int32 error = Marshal.GetLastWin32Error();
+                        if (error == 997)
                         {
                             Logger.WriteMessage("IO Pending waiting for data..."); 
                           
+                        }
+                        else
+                        {
+                            ioCompletionCallback((uint)error, 0, overlappedBuffer);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                // Exceptions here are swallowed; the caller still receives AsyncResult, which may
-                // be null if its own constructor threw.
+                // Rethrown, so the caller learns that no read was posted.
                 System.Int32 errorcode = Marshal.GetLastWin32Error();
+                throw;
             }
             return AsyncResult;
         }
@@ -550,9 +555,11 @@ namespace ObsaRia.USBInterface
             try
             {
 
+                // A failed read is logged and still handed to the user callback with its error
+                // code, so the caller learns that the read ended.
                 if (errorcode != 0)
                 {
-                    throw new Win32Exception(Convert.ToInt32(errorcode));
+                    ErrorHandler.LogError(new Win32Exception(Convert.ToInt32(errorcode)), false);
                 }
 
 
@@ -592,7 +599,7 @@ namespace ObsaRia.USBInterface
 
                 if (errorcode != 0)
                 {
-                    throw new Win32Exception(Convert.ToInt32(errorcode));
+                    ErrorHandler.LogError(new Win32Exception(Convert.ToInt32(errorcode)), false);
                 }
 
 
@@ -868,7 +875,7 @@ namespace ObsaRia.USBInterface
 
                 // A nonzero handle means registration succeeded and must later be passed to
                 // UnregisterDeviceNotification.
-                if (deviceNotificaitonHandle.ToInt32() != IntPtr.Zero.ToInt32())
+                if (deviceNotificaitonHandle != IntPtr.Zero)
                 {
                     return true;
                 }
