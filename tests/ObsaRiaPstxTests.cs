@@ -120,6 +120,26 @@ namespace Tests
         }
 
         [Fact]
+        public void AnEventMissingFromTheResourcesLeavesTheRestOfTheLogs()
+        {
+            Edit(t => t.Element("log").Element("event").SetAttributeValue("value", 99));
+            Connected();
+            Assert.Equal(new[] { "Faults", "Protections", "Warnings", "Run", "Run", "Parameter changed" }, EventLog().Select(e => e.EventLogCategory));
+        }
+
+        [Fact]
+        public void AFullEventLogOverwritesItsOldestEventsWhole()
+        {
+            Edit(t => t.Element("log").Add(Enumerable.Repeat(new XElement(t.Element("log").Element("event")), EventCollectionPSTX.MAX_LOG_SIZE - 2)));
+            Connected();
+            List<EventPSTX> events = EventLog();
+            Assert.Equal(EventCollectionPSTX.MAX_LOG_SIZE, events.Count);
+            Assert.Equal(new[] { "P 2B01", "W 3100", "-", "-", "01.01" }, events.Take(5).Select(e => e.EventIDText));
+            Assert.Equal(new[] { "Phase reversal", "High current", "Start", "Top of ramp", "Rated current" }, events.Take(5).Select(e => e.EventName));
+            Assert.Equal(EventTypePSTX.Protection, events[0].Type);
+        }
+
+        [Fact]
         public void UnreadEventsAreTheOnesLoggedSinceTheLogWasRead()
         {
             Connected();

@@ -83,19 +83,13 @@ namespace ObsaRia
                     {
                         if (nLogWriteIndex <= 534)
                         {
-                            lstEventsLog[nLogWriteIndex].EventID = objEvent.EventID;
-                            lstEventsLog[nLogWriteIndex].TimeStamp = objEvent.TimeStamp;
-                            lstEventsLog[nLogWriteIndex].Description = objEvent.Description;
-                            lstEventsLog[nLogWriteIndex].EventCount = objEvent.EventCount;
+                            lstEventsLog[nLogWriteIndex] = objEvent;
                             nLogWriteIndex++;
                         }
                         else
                         {
                             nLogWriteIndex = 0;
-                            lstEventsLog[nLogWriteIndex].EventID = objEvent.EventID;
-                            lstEventsLog[nLogWriteIndex].TimeStamp = objEvent.TimeStamp;
-                            lstEventsLog[nLogWriteIndex].Description = objEvent.Description;
-                            lstEventsLog[nLogWriteIndex].EventCount = objEvent.EventCount;
+                            lstEventsLog[nLogWriteIndex] = objEvent;
                             nLogWriteIndex++;
                         }
                     }
@@ -120,11 +114,14 @@ namespace ObsaRia
 
         public int GetEventLog(ref List<EventPSTX> lstSortedEvents)
         {
-            for (int nIndex = 0; nIndex < lstEventsLog.Count; nIndex++)
+            lock (EventLogLock)
             {
-                lstSortedEvents.Add(lstEventsLog[nIndex]);
+                for (int nIndex = 0; nIndex < lstEventsLog.Count; nIndex++)
+                {
+                    lstSortedEvents.Add(lstEventsLog[nIndex]);
+                }
+                lstReadEvents = new List<EventPSTX>(lstEventsLog);
             }
-            lstReadEvents = new List<EventPSTX>(lstEventsLog);
 
             return 0;
         }   // End of GetEventLog method

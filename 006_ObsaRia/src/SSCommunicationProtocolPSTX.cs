@@ -1492,10 +1492,18 @@ namespace ObsaRia
                             // it. It is set inside the loop, so it is always assigned before the
                             // first SetEventData call.
                             startTick = new DateTime(1970, 1, 1, 0, 0, 0, 0, myCal).Ticks;                           
-                            newEvent = SetEventData(new EventPSTX(temp_value, temp_type), i, temp_value, temp_type, timestamp, temp_addinfo, evcount);
-                            objEventCollectionPSTX.AddEventToLog(newEvent);
+                            try
+                            {
+                                newEvent = SetEventData(new EventPSTX(temp_value, temp_type), i, temp_value, temp_type, timestamp, temp_addinfo, evcount);
+                                objEventCollectionPSTX.AddEventToLog(newEvent);
+                            }
+                            catch (Exception ex)
+                            {
+                                ErrorHandler.LogError(ex, false);
+                            }
                             // Reading continues until get_next_event returns a negative value. The
-                            // failure of one event's lookup does not stop the log.
+                            // failure of one event's lookup, the first one's too, does not stop
+                            // the log.
                             do
                             {
                                 ret = this.USBCommHandler.get_next_event(events[i], ref temp_value, ref temp_type, ref timestamp, ref temp_addinfo, ref evcount);
@@ -1548,9 +1556,7 @@ namespace ObsaRia
             if (type == 1)
             {   // Fault event
                 // First() throws InvalidOperationException when no loaded record has this event
-                // id. For events after the first in a log, the catch around the call skips that
-                // one event. For the first event of a log, the outer catch in GetEventLog stops
-                // reading all remaining logs.
+                // id. The catch around the call in GetEventLog skips that one event.
                 newEvent.EventName = eventlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().short_name_1033;
                 newEvent.Description = eventlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().help_1033;
                 // The text is the type letter, then the event id in hex, then addinfo padded to
@@ -1623,6 +1629,7 @@ namespace ObsaRia
             // A record is stored only when text_1033 was seen before help_1033. Every field of the
             // pending record carries over until it is stored.
             bool doSave = false;
+            eventlist.Clear();
             using (XmlReader reader = XmlReader.Create("resources\\event_resources.xml"))
             {
                 while (reader.Read())
@@ -1640,9 +1647,8 @@ namespace ObsaRia
                                 newEvent.help_1033 = reader.ReadString();
                                 if (doSave)
                                 { 
-                                    // eventlist is never cleared here, so each call appends the
-                                    // whole file again. First() then returns the earliest copy.
-                                    // The same holds for eventParamlist and eventRunlist.
+                                    // eventlist is cleared first, so each call reads the file
+                                    // anew. The same holds for eventParamlist and eventRunlist.
                                     eventlist.Add(newEvent);
                                     doSave = false;
                                     newEvent = new EventData();
@@ -1660,6 +1666,7 @@ namespace ObsaRia
             bool doSave = false;
             int group=0;
             int index=0;
+            eventParamlist.Clear();
             using (XmlReader reader = XmlReader.Create("resources\\parameters.xml"))
             {
                 while (reader.Read())
@@ -1701,6 +1708,7 @@ namespace ObsaRia
         {
             EventRunData newEvent = new EventRunData();
             bool doSave = false;
+            eventRunlist.Clear();
             using (XmlReader reader = XmlReader.Create("resources\\text_resources.xml"))
             {
                 while (reader.Read())
