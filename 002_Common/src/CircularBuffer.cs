@@ -146,6 +146,12 @@ namespace Common
                     {
                         tBuffer[iWritePos] = TItem;
                         iWritePos++;
+                        // Filling the last slot wraps to 0, as in AddItems.
+                        if (iWritePos == iBufferSize)
+                        {
+                            bWrapOccured = true;
+                            iWritePos = 0;
+                        }
                     }
                     return true;
                 }
@@ -341,6 +347,7 @@ namespace Common
                     if (updateReadPosition)
                     {
                         iReadPos = iWritePos;
+                        bWrappedUnreadItemsReadComplete = bWrapOccured;
                     }
 
                     return true;
@@ -386,9 +393,11 @@ namespace Common
                                 //This case represents the initial stage when the unread items yet to fill at
                                 //the end of buffer
                                 readCount = iBufferSize;
-                                // The first read after a wrap consumes the whole buffer, and later
-                                // reads count only from the read position.
+                                // The first read after a wrap consumes the whole buffer and leaves
+                                // the read position at the write position; later reads count only
+                                // from there.
                                 bWrappedUnreadItemsReadComplete = true;
+                                bReadPosUpdated = true;
                             }
                             else
                             {

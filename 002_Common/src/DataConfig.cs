@@ -354,7 +354,7 @@ namespace Common
         public ParamGroup GetParamGroup(int id)
         {
             // Return the Param Group corresponding to the ID given                                                            
-            return this.objDeviceConfig.SettingsPage.ParamGroup[id];
+            return Array.Find(this.objDeviceConfig.SettingsPage.ParamGroup, paramGroup => paramGroup.ID == id);
         }
 
         public ParamGroup[] GetParamGroups()

@@ -16,7 +16,7 @@ namespace Common
             if (e != null)
             {
                 Logger.WriteMessage(LogType.Error, e.Message);
-                Logger.WriteMessage("Stack Trace  : " + e.StackTrace.ToString().Trim());
+                Logger.WriteMessage("Stack Trace  : " + e.StackTrace?.Trim());
             }
         }
 

@@ -22,9 +22,9 @@ namespace Common
         {
             List<CultureInfo> listCultureInfo = new List<CultureInfo>();
 
-            // Scans the current working directory, which may differ from the executable's folder.
-            // A subfolder counts only if its name exactly equals a culture name.
-            DirectoryInfo di = new DirectoryInfo(System.IO.Directory.GetCurrentDirectory());
+            // Scans the executable's folder, whatever the working directory. A subfolder counts
+            // only if its name exactly equals a culture name.
+            DirectoryInfo di = new DirectoryInfo(System.AppDomain.CurrentDomain.BaseDirectory);
             DirectoryInfo[] directories = di.GetDirectories();
             CultureInfo[] culture = CultureInfo.GetCultures(CultureTypes.AllCultures);
             // Invariant culture is always first in the list, whatever directories exist.

@@ -65,7 +65,7 @@ namespace Common
                 throw ex;
             }
 
-            return true;
+            return bLogEnabled;
         }
 
         // Public Function to stop logging and close the LogFile
@@ -79,18 +79,22 @@ namespace Common
             // Close the file writing and the file
             WriteMessage("=== Logging Stopped ===");
 
-            if (swLog != null)
+            // Under the writers' lock, so no message is written to a closed file
+            lock (thisLock)
             {
-                swLog.Close();
-            }
+                if (swLog != null)
+                {
+                    swLog.Close();
+                }
 
-            if (fsLog != null)
-            {
-                fsLog.Close();
-            }
+                if (fsLog != null)
+                {
+                    fsLog.Close();
+                }
 
-            // Log Message disabled
-            bLogEnabled = false;
+                // Log Message disabled
+                bLogEnabled = false;
+            }
             return true;
         }
 

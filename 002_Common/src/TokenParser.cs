@@ -106,15 +106,15 @@ namespace Common
                     else
                     {
                         // The run continues through letters, digits, '-', '_' and any character
-                        // that is neither punctuation nor whitespace, and stops at other
-                        // punctuation such as '='.
+                        // that is neither punctuation, whitespace nor '=', and stops at other
+                        // punctuation and at '='.
                         do
                         {
                             ++nIndex;
                         } while (nIndex < strLine.Length &&
                                  (Char.IsLetterOrDigit(strLine[nIndex]) || strLine[nIndex] == '-' ||
                                  strLine[nIndex] == '_' ||
-                                 !(Char.IsPunctuation(strLine[nIndex]) || Char.IsWhiteSpace(strLine[nIndex]))));
+                                 !(Char.IsPunctuation(strLine[nIndex]) || Char.IsWhiteSpace(strLine[nIndex]) || strLine[nIndex] == '=')));
 
                         tokenInfo.tokentype = Tokentype.Identifier;
                         tokenInfo.EndIndex = nIndex - 1;
