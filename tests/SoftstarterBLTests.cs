@@ -96,6 +96,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ASignedByteTakesANegativeValue()
+        {
+            XDocument doc = XDocument.Load(table);
+            XElement ramp = doc.Descendants("parameter").Single(p => (string)p.Attribute("name") == "Start Ramp");
+            ramp.SetAttributeValue("ctype", (int)CDataType.INT8);
+            ramp.SetAttributeValue("values", "10 10 30 1 1 10 30 1 1 30 -10 30 -10 1");
+            doc.Save(table);
+            SimulatedPseUnit.Load(table);
+            bl.Connect("PSE");
+            Assert.Equal(ResultCodeType.OK, bl.ParameterMgr.SetParameterValue("Start Ramp", "-5"));
+            Assert.Equal((sbyte)-5, bl.ParameterMgr.GetParameter("Start Ramp").Value);
+        }
+
+        [Fact]
         public void ABadValueIsRefusedWithItsCode()
         {
             bl.Connect("PSE");
@@ -281,6 +295,23 @@ namespace Tests
             Assert.Equal(ResultCodeType.OK, bl.ParameterMgr.SetParameterValue("Start time", "25"));
             bl.ParameterMgr.RefreshParameters();
             Assert.Equal((ushort)25, bl.ParameterMgr.GetParameter("Start time").Value);
+        }
+
+        [Fact]
+        public void ASignedByteTakesANegativeValue()
+        {
+            Edit(t =>
+            {
+                XElement stop = t.Elements("parameter").Single(p => (string)p.Attribute("name") == "Stop time");
+                stop.SetAttributeValue("c_type", (int)CDataType.INT8);
+                stop.SetAttributeValue("min_value", -10);
+            });
+            bl.Connect("PSTX");
+            Assert.Equal(ResultCodeType.OK, bl.ParameterMgr.SetParameterValue("Stop time", "-5"));
+            bl.ParameterMgr.RefreshParameters();
+            Assert.Equal((sbyte)-5, bl.ParameterMgr.GetParameter("Stop time").Value);
+            Assert.Equal((sbyte)-5, ParameterManager.ParseParameterSubElementValue((short)CDataType.INT8, "-5"));
+            Assert.Equal((sbyte)-5, SymbolManager.ParseValue("-5", (short)CDataType.INT8));
         }
 
         [Fact]

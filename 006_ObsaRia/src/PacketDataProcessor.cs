@@ -35,6 +35,8 @@ namespace ObsaRia
             switch (cDataType)
             {
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_UCHAR_T:
+                    returnValue = (sbyte)srcByteArray[index];
+                    break;
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_UINT8_T:
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_BOOL_T:
                     returnValue = srcByteArray[index];
@@ -107,7 +109,7 @@ namespace ObsaRia
             switch (cDataType)
             {
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_UCHAR_T:
-                    destByteArray[destIndex] = (byte)source;
+                    destByteArray[destIndex] = (byte)(sbyte)source;
                     break;
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_UINT8_T:
                     destByteArray[destIndex] = (byte)source;

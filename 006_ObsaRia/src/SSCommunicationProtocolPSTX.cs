@@ -1326,7 +1326,6 @@ namespace ObsaRia
                 // range throws OverflowException, and the method then returns null. CType 4 and
                 // any unlisted code fall to the Int32 default.
                 switch (CType) {
-                    case 0:
                     case 1:
                     case 8:
                         return Convert.ToByte(value);
@@ -1338,6 +1337,7 @@ namespace ObsaRia
                         return Convert.ToUInt32(value);
                     case 6:
                         return Convert.ToSingle(value);
+                    case 0:
                     case 7:
                         return Convert.ToSByte(value);
                     default:

@@ -151,10 +151,10 @@ namespace SoftstarterBL
                 switch (dataType)
                 {
                     case (int)(ParameterSymbolParseTypes.UINT8):
-                    case (int)(ParameterSymbolParseTypes.INT8):
-                        // UINT8 and INT8 both parse as Byte, so a negative INT8 text such as "-5"
-                        // throws and returns null.
                         parsedValue = System.Byte.Parse(value);
+                        break;
+                    case (int)(ParameterSymbolParseTypes.INT8):
+                        parsedValue = System.SByte.Parse(value);
                         break;
                     case (int)(ParameterSymbolParseTypes.BIT):
                         // BIT accepts only 0 or 1; "2" parses as a byte but is turned into null.
@@ -218,8 +218,10 @@ namespace SoftstarterBL
                 switch (parameterCType)
                 {
                     case (int)(ParameterSymbolParseTypes.UINT8):
-                    case (int)(ParameterSymbolParseTypes.INT8):
                         parsedValue = System.Byte.Parse(value);
+                        break;
+                    case (int)(ParameterSymbolParseTypes.INT8):
+                        parsedValue = System.SByte.Parse(value);
                         break;
                     case (int)(ParameterSymbolParseTypes.BIT):
                         {

@@ -168,10 +168,12 @@ namespace SoftstarterBL
                 switch (cType)
                 {
                     case (int)(ParameterSymbolParseTypes.UINT8):
-                    case (int)(ParameterSymbolParseTypes.INT8):
                         // Convert.ToByte returns 0 for a null string, so null input gives 0 rather
                         // than a failure.
                         parsedValue = Convert.ToByte(value);
+                        break;
+                    case (int)(ParameterSymbolParseTypes.INT8):
+                        parsedValue = Convert.ToSByte(value);
                         break;
                     case (int)(ParameterSymbolParseTypes.BIT):
                         // Unlike the parameter parser, BIT is not limited to 0 or 1 here; any byte
