@@ -44,5 +44,18 @@ namespace Tests
             Assert.True(HostTargetTools.PSTX_database.Get_by_serial(serial).Online);
             Assert.Equal("", HostTargetTools.GetPstxComPortBySerial("1SIM9999999"));
         }
+
+        [Fact]
+        public void ADatabaseThatCannotBeReadIsNotWrittenOver()
+        {
+            string db = "C:/ProgramData/DRAVEVIO NordeNo/PSTX NCom/PSTX_devices.db";
+            File.WriteAllText(db, "COM9 1SIM0000999 0 Offline\n");
+            // Held for reading and shared for writing only: the search cannot read the file but could write it.
+            using (new FileStream(db, FileMode.Open, FileAccess.Read, FileShare.Write))
+            {
+                Assert.Equal("COM3", HostTargetTools.GetPstxComPortBySerial("1SIM0000123"));
+            }
+            Assert.Equal("COM9", HostTargetTools.PSTX_database.Get_by_serial("1SIM0000999").Com_port);
+        }
     }
 }

@@ -123,11 +123,12 @@ namespace DRAVEVIO.NordeNo
                 {
                     serial_from_cb = "";
                 }
-                // exit is called only after a successful connect and init; if either fails,
-                // nothing is closed here.
                 hostTargetLib_PSTX.exit();
                 return serial_from_cb;
             }
+            // A connect whose init failed is closed too, so the port is not left held; exit does
+            // nothing when the connect failed.
+            hostTargetLib_PSTX.exit();
             return "";
         }
 
@@ -175,7 +176,7 @@ namespace DRAVEVIO.NordeNo
 
             public static PSTX_info Get_by_serial(string serial)
             {
-                var pstx_devices = Load_database();
+                var pstx_devices = Load_database() ?? new List<PSTX_info>();
                 foreach (var pstx_device in pstx_devices)
                 {
                     if (pstx_device.Serial == serial)
@@ -189,6 +190,10 @@ namespace DRAVEVIO.NordeNo
             public static void Update(string comport, string serial, ushort port = 0, bool online = false)
             {
                 var pstx_devices = Load_database();
+                if (pstx_devices == null)
+                {
+                    return;
+                }
                 List<PSTX_info> _remove = new List<PSTX_info>();
                 bool wrt = false;
                 bool found = false;
@@ -275,14 +280,21 @@ namespace DRAVEVIO.NordeNo
                     }
                     sr.Close();
                 }
-                catch { }
+                catch (FileNotFoundException) { }
+                catch (DirectoryNotFoundException) { }
+                catch
+                {
+                    // A file that is there but cannot be read, e.g. while another writer holds it,
+                    // is no empty database: null keeps Update from writing over its devices.
+                    return null;
+                }
 
                 return pstx_devices;
             }
 
             public static bool Comport_exists(string com_port)
             {
-                var pstx_devices = Load_database();
+                var pstx_devices = Load_database() ?? new List<PSTX_info>();
                 foreach (var device in pstx_devices)
                 {
                     if (device.Com_port == com_port)
