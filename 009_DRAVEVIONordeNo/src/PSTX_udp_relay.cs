@@ -171,7 +171,7 @@ namespace DRAVEVIO.NordeNo
                     if (hostTarget.get_cb_hw_serial_number(ref check_sn) != 0)
                     {
                         hostTarget.exit();
-                        relay.Dispose();
+                        relay?.Dispose();
                         return null;
                     }
                     if (serial == check_sn)
@@ -183,7 +183,7 @@ namespace DRAVEVIO.NordeNo
                     else
                     {
                         hostTarget.exit();
-                        relay.Dispose();
+                        relay?.Dispose();
                         PSTX_database.Update(com_port, serial, pc_com_port, false);
                     }
                 }
@@ -237,6 +237,8 @@ namespace DRAVEVIO.NordeNo
             // host link are released before returning, so tmp_port can be reused for the next
             // probe.
             UdpRelay.UdpRelay relay=start_udp_relay(com_port, tmp_port);
+            // No relay, no answer: the port is given up as unread.
+            if (relay == null) return "";
             HostTargetLib hostTarget = new HostTargetLib(HostTargetLib.HOST_TARGET_PSTX);
             hostTarget.init(tmp_port);
             string serial="";
