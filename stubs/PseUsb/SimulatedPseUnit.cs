@@ -190,7 +190,6 @@ namespace PseUsb
                     clockOffset = r.UInt() - Now();
                     p.Short(ResultCodeType.OK);
                     break;
-                case MessageID.OLD_VERSION_REQUEST:
                 case MessageID.VERSION_REQUEST:
                     XElement v = table.Element("version");
                     p.UInt((uint)v.Attribute("interface"));
