@@ -503,6 +503,8 @@ namespace SoftstarterServiceTool
                 {
                     MessageBox.Show("Softstarter is not in a state to start the firmware upgrade!", "Firmware Upgrade", MessageBoxButton.OK, MessageBoxImage.Error);
                     nErrorOccuredStates |= FirmwareUpgradeErrorStates.FirmwareUpgradeFailure;
+                    StaticClass.FirmwareUpdateInProgressFlag = false;
+                    BLInterface.Instance.FirmwareInProgress = false;
                     return false;
                 }
 
