@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 007's PSTX port search over the units that DevicesDbIf lists, reading each unit's serial
+    /// HostTargetTools' PSTX port search over the units that DevicesDbIf lists, reading each unit's serial
     /// through HostTargetLib from the simulated PSTX of pstx_unit.xml.
     /// </summary>
     public class HostTargetToolsTests : IDisposable

@@ -27,7 +27,7 @@ namespace DRAVEVIO.NordeNo.UdpRelay
         /// </summary>
         public Config(ref DataLink.Config dlConfig, string configFile)
         {
-            dlConfig.baudrate = 4500000; // the rate 006 connects the PSTX at
+            dlConfig.baudrate = 4500000; // the rate ObsaRia connects the PSTX at
         }
 
         /// <summary>

@@ -1,5 +1,5 @@
 // Stand-in for the native half of HostTargetLib: the C++ classes HostTargetComBase, HostTargetComPSE
-// and HostTargetComPSTX, the module functions (NativeModule) and release_native, which 004 calls
+// and HostTargetComPSTX, the module functions (NativeModule) and release_native, which HostTargetLib calls
 // through its native pointer. Behind it sits a simulated PSTX unit instead of a serial link: its
 // table is an XML file, pstx_unit.xml beside HostTargetLib.dll, or the files that the PSTX_UNIT
 // environment variable names (separated by the path separator, one unit each). connect(com) opens
