@@ -54,7 +54,7 @@ namespace DRAVEVIO.NordeNo
             // data must hold at least bytes elements, or Marshal.Copy throws.
             IntPtr handle = Marshal.AllocHGlobal(bytes);
             Marshal.Copy(data, 0, handle, bytes);
-            int res = RawNetIfWrite(_pRawNetIf, (byte*)(void*)handle, bytes);
+            int res = RawNetIfWrite(_pRawNetIf, (byte*)handle, bytes);
             Marshal.FreeHGlobal(handle);
             return res;
         }
@@ -65,7 +65,7 @@ namespace DRAVEVIO.NordeNo
                 return -1;
             }
             IntPtr handle = Marshal.AllocHGlobal(bytes);
-            int res = RawNetIfRead(_pRawNetIf, (byte*)(void*)handle, bytes, tmoMs);
+            int res = RawNetIfRead(_pRawNetIf, (byte*)handle, bytes, tmoMs);
             // The whole bytes-sized buffer is copied back into data whatever res holds, so data
             // needs at least bytes elements.
             Marshal.Copy(handle, data, 0, bytes);
