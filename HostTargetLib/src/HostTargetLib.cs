@@ -190,42 +190,42 @@ namespace DRAVEVIO.NordeNo
             {
                 // The size given to new must match the size given to delete at 184 for the PSE
                 // object, so change both together.
-                HostTargetComPSE* com_instance_psE = (HostTargetComPSE*) NativeModule.@new(22176u);
-                HostTargetComPSE* constructed_psE;
-                bool flag = false;
+                HostTargetComPSE* com_instance_pse = (HostTargetComPSE*) NativeModule.@new(22176u);
+                HostTargetComPSE* constructed_pse;
+                bool construct_completed = false;
                 try
                 {
                     // If new returns null, construction is skipped and _com_instance_ptr stays
                     // null.
-                    constructed_psE = com_instance_psE != null ? NativeModule.construct_pse(com_instance_psE) : null;
-                    flag = true;
+                    constructed_pse = com_instance_pse != null ? NativeModule.construct_pse(com_instance_pse) : null;
+                    construct_completed = true;
                 }
                 finally
                 {
                     // The raw block is freed only when the native constructor throws; after a
                     // successful construction the object is kept in _com_instance_ptr.
-                    if (flag == false)
+                    if (construct_completed == false)
                     {
-                        NativeModule.delete((void*) com_instance_psE, 22176u);
+                        NativeModule.delete((void*) com_instance_pse, 22176u);
                     }
                 }
 
-                _com_instance_ptr = (HostTargetComBase*) constructed_psE;
+                _com_instance_ptr = (HostTargetComBase*) constructed_pse;
             }
             else if (HOST_TARGET_PSTX == host_target_id)
             {
                 // The size here must match the size given to delete at 204 for the PSTX object.
                 HostTargetComPSTX* com_instance_ptr = (HostTargetComPSTX*) NativeModule.@new(10324u);
                 HostTargetComPSTX* constructed_ptr;
-                bool flag2 = false;
+                bool construct_completed = false;
                 try
                 {
                     constructed_ptr = com_instance_ptr != null ? NativeModule.construct_pstx(com_instance_ptr) : null;
-                    flag2 = true;
+                    construct_completed = true;
                 }
                 finally
                 {
-                    if (flag2 == false)
+                    if (construct_completed == false)
                     {
                         NativeModule.delete((void*) com_instance_ptr, 10324u);
                     }
