@@ -206,7 +206,7 @@ namespace DRAVEVIO.NordeNo
                     // successful construction the object is kept in _com_instance_ptr.
                     if (construct_completed == false)
                     {
-                        NativeModule.delete((void*) com_instance_pse, 22176u);
+                        NativeModule.delete(com_instance_pse, 22176u);
                     }
                 }
 
@@ -227,7 +227,7 @@ namespace DRAVEVIO.NordeNo
                 {
                     if (construct_completed == false)
                     {
-                        NativeModule.delete((void*) com_instance_ptr, 10324u);
+                        NativeModule.delete(com_instance_ptr, 10324u);
                     }
                 }
 
@@ -260,7 +260,7 @@ namespace DRAVEVIO.NordeNo
         {
             this.Dispose(true);
             // Native resources are already released at this point, so the finalizer is not needed.
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
     }
 }
