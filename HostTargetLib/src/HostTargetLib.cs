@@ -188,7 +188,7 @@ namespace DRAVEVIO.NordeNo
 
             if (HOST_TARGET_PSE == host_target_id)
             {
-                // The size given to new must match the size given to delete at 184 for the PSE
+                // The size given to new must match the size given to delete in release_native for the PSE
                 // object, so change both together.
                 HostTargetComPSE* com_instance_pse = (HostTargetComPSE*) NativeModule.@new(22176u);
                 HostTargetComPSE* constructed_pse;
@@ -214,7 +214,7 @@ namespace DRAVEVIO.NordeNo
             }
             else if (HOST_TARGET_PSTX == host_target_id)
             {
-                // The size here must match the size given to delete at 204 for the PSTX object.
+                // The size here must match the size given to delete in release_native for the PSTX object.
                 HostTargetComPSTX* com_instance_ptr = (HostTargetComPSTX*) NativeModule.@new(10324u);
                 HostTargetComPSTX* constructed_ptr;
                 bool construct_completed = false;
