@@ -84,15 +84,15 @@ namespace DRAVEVIO.NordeNo
             }
 
             var com_ports_pstx = GetPstxComPorts();
-            List<string> plug1 = new List<string>();
+            List<string> plugged_ports = new List<string>();
             foreach (var c in com_ports_pstx)
             {
-                plug1.Add(c.Port);
+                plugged_ports.Add(c.Port);
             }
 
             // The cached port is trusted only if it is currently enumerated and the device on it
             // still reports the requested serial; otherwise every enumerated port is probed.
-            if (com_port != "" && plug1.Exists(value => value == com_port))
+            if (com_port != "" && plugged_ports.Exists(value => value == com_port))
             {
                 if (PSTX_ReadSerial(com_port) == serial)
                 {
@@ -102,7 +102,7 @@ namespace DRAVEVIO.NordeNo
 
             // Search_cb refreshes the database for every port it reads, so a miss still leaves the
             // file more current than before.
-            com_port = Search_cb(serial, plug1);
+            com_port = Search_cb(serial, plugged_ports);
             if (com_port != "")
             {
                 return com_port;
