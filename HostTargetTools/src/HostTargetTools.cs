@@ -119,7 +119,7 @@ namespace DRAVEVIO.NordeNo
                 string serial_from_cb = "";
                 // A nonzero return from the serial query means failure; the empty string is what
                 // callers treat as "no answer", so a partial value must not leak out.
-                if (hostTargetLib_PSTX.get_cb_hw_serial_number(ref serial_from_cb) != 0)
+                if (hostTargetLib_PSTX.get_cb_hw_serial_number(ref serial_from_cb) != HostTargetLib.S_SUCCESS)
                 {
                     serial_from_cb = "";
                 }
