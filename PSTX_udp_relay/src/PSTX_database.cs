@@ -104,7 +104,7 @@ namespace DRAVEVIO.NordeNo
                     return info;
                 }
             }
-            return new PSTX_info((byte)0, "", (ushort)0, false);
+            return new PSTX_info(0, "", 0, false);
 
         }
         /// <summary>
