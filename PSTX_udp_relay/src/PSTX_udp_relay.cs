@@ -168,7 +168,7 @@ namespace DRAVEVIO.NordeNo
                     string check_sn=""; 
                     // A nonzero result is a read failure; null is returned here without falling
                     // back to the search.
-                    if (hostTarget.get_cb_hw_serial_number(ref check_sn) != 0)
+                    if (hostTarget.get_cb_hw_serial_number(ref check_sn) != HostTargetLib.S_SUCCESS)
                     {
                         hostTarget.exit();
                         relay?.Dispose();
@@ -244,7 +244,7 @@ namespace DRAVEVIO.NordeNo
             string serial="";
             // An empty string signals failure to callers, so a failed read is never mistaken for a
             // device serial.
-            if (hostTarget.get_cb_hw_serial_number(ref serial) != 0)
+            if (hostTarget.get_cb_hw_serial_number(ref serial) != HostTargetLib.S_SUCCESS)
             {
                 serial = "";
             }
