@@ -132,11 +132,9 @@ namespace Common
             {
                 try
                 {
-                    int i = iWritePos;
-                    int j = i + (1);
                     // The write position is kept below the size, so this branch is reached only if
                     // that rule was broken elsewhere. In that case the item goes to slot 0.
-                    if (j > iBufferSize)
+                    if (iWritePos + 1 > iBufferSize)
                     {
                         bWrapOccured = true;
                         tBuffer[0] = TItem;
