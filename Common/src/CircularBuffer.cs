@@ -372,7 +372,7 @@ namespace Common
                 {
                     int readCount = 0;
 
-                    int j = 0;
+                    int itemsAtEnd = 0;
                     bool bReadPosUpdated = false;
 
                     // This cap applies to the local count only. A count of -1 means no limit, as
@@ -454,11 +454,11 @@ namespace Common
                     }
                     else
                     {
-                        // Example: with size 10, write position 2 and readCount 5, j is 3, so
+                        // Example: with size 10, write position 2 and readCount 5, itemsAtEnd is 3, so
                         // slots 7-9 then 0-1 are copied.
-                        j = readCount - iWritePos;
-                        Array.Copy(tBuffer, iBufferSize - j, TBuffer, 0, j);
-                        Array.Copy(tBuffer, 0, TBuffer, j, iWritePos);
+                        itemsAtEnd = readCount - iWritePos;
+                        Array.Copy(tBuffer, iBufferSize - itemsAtEnd, TBuffer, 0, itemsAtEnd);
+                        Array.Copy(tBuffer, 0, TBuffer, itemsAtEnd, iWritePos);
                     }
 
                     if (bReadPosUpdated == true)
