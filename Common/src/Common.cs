@@ -34,7 +34,7 @@ namespace Common
                 BinaryFormatter bf = new BinaryFormatter();
                 bf.Serialize(ms, obj);
                 ms.Position = 0;
-                retVal = (T)bf.Deserialize(ms);
+                retVal = bf.Deserialize(ms);
                 ms.Close();
             }
             return (T)retVal;
