@@ -382,11 +382,11 @@ namespace Common
         {
             #region Dedicated Zip Writing as one file in zip
 
-            using (Package outputStream = Package.Open(zipFilePath, FileMode.OpenOrCreate))
+            using (Package zipPackage = Package.Open(zipFilePath, FileMode.OpenOrCreate))
             {
                 Uri partUriDocument = PackUriHelper.CreatePartUri(new Uri(fileNameToAdd, UriKind.Relative));
 
-                Stream partStream = outputStream.CreatePart(partUriDocument, "file/file").GetStream();
+                Stream partStream = zipPackage.CreatePart(partUriDocument, "file/file").GetStream();
                 using (FileStream inputStream = new FileStream(fileNameToAdd, FileMode.Open, FileAccess.Read))
                 {
                     CopyStream(inputStream, partStream);
