@@ -148,8 +148,8 @@ namespace Common
                 {
                     if (tokenInfo.tokentype != Tokentype.WhiteSpace)
                     {
-                        // TokenInfo is copied by value here only if it is a struct, and the same
-                        // instance is reused on every pass.
+                        // TokenInfo is a struct, so Add stores a copy and the same local can be
+                        // reused on every pass.
                         arlTokenCollection.Add(tokenInfo);
                     }
                 }
