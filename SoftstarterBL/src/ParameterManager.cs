@@ -26,7 +26,12 @@ namespace SoftstarterBL
         /// Parameter types whose values are parsed as 32 bit integers
         /// when converting by parameter type
         /// </summary>
-        private static readonly short[] Int32ParsedCTypes = { 4, 10, 11, 12, 13, 14, 16, 17, 18 };
+        private static readonly short[] Int32ParsedCTypes =
+        {
+            (short)CDataType.INT32, (short)CDataType.ENABLE_ENUM, (short)CDataType.EOL_ENUM,
+            (short)CDataType.OP_ENUM, (short)CDataType.FB_DP_ENUM, (short)CDataType.FB_FLT_ENUM,
+            (short)CDataType.FB_IF_ENUM, (short)CDataType.MB_BR_ENUM, (short)CDataType.MB_FMT_ENUM
+        };
 
         public ParameterManager()
         {
