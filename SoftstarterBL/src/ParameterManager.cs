@@ -89,7 +89,6 @@ namespace SoftstarterBL
         /// <returns>String. Unit corresponds to parameter</returns>
         public string GetParameterUnit(string parameterName)
         {
-            string unit = "";
             try
             {
                 // A missing parameter or a null collection lands in the catch below and returns
@@ -101,7 +100,7 @@ namespace SoftstarterBL
             {
                 ErrorHandler.LogError(ex, false);
             }
-            return unit;
+            return "";
         }
 
         /// <summary>

@@ -113,7 +113,6 @@ namespace SoftstarterBL
         /// <returns>String. Unit corresponds to Symbol</returns>
         public string GetSymbolUnit(string symbolName)
         {
-            string unit = "";
             try
             {
                 // An unknown name ends in the catch below through GetSymbolUnit and comes back as
@@ -125,7 +124,7 @@ namespace SoftstarterBL
             {
                 ErrorHandler.LogError(ex, false);
             }
-            return unit;
+            return "";
         }
 
         /// <summary>
