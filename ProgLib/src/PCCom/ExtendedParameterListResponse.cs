@@ -42,7 +42,7 @@ namespace DRAVEVIO.NordeNo.ProgLib.PCCom
             {
                 ParameterData p = new ParameterData();
                 // The third item (i = 2) starts at 11 + 2 * 56 = 123.
-                int base_idx = (LIST_DATA_INDEX + 6) + (i * PARAM_SIZE);
+                int base_idx = IDX_PAYLOAD + (i * PARAM_SIZE);
                 p.attribute = BitConverter.ToInt16(packet, base_idx + ATTRIBUTE_IDX);
                 p.c_type = packet[base_idx + CTYPE_IDX];
                 p.enum_type = packet[base_idx + ENUM_TYPE_IDX];

@@ -40,7 +40,7 @@ namespace DRAVEVIO.NordeNo.ProgLib.PCCom
             {
                 SymbolData s = new SymbolData();
                 // The third item (i = 2) starts at 11 + 2 * 56 = 123.
-                int base_idx = (LIST_DATA_INDEX + 6) + (i*SYMBOL_SIZE);
+                int base_idx = IDX_PAYLOAD + (i*SYMBOL_SIZE);
                 s.attribute = BitConverter.ToInt16(packet, base_idx + ATTRIBUTE_IDX);
                 s.c_type = packet[base_idx + CTYPE_IDX];
                 s.unit_type = BitConverter.ToInt16(packet, base_idx + UNIT_TYPE_IDX);

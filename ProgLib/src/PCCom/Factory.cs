@@ -58,9 +58,9 @@ namespace DRAVEVIO.NordeNo.ProgLib.PCCom
 
             byte[] message_data = new byte[Constants.PACKET_SIZE];
 
-            message_data[0] = message_length;
-            message_data[1] = msg_id;
-            message_data[2] = payload_length;
+            message_data[Constants.PACKET_LENGTH_INDEX] = message_length;
+            message_data[Constants.MSG_ID_INDEX] = msg_id;
+            message_data[Constants.MSG_LENGTH_INDEX] = payload_length;
             // The payload starts right after the 3-byte standard header.
             Array.Copy(payload, 0, message_data, 3, payload.Length);
             return message_data;
