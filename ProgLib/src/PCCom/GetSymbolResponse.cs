@@ -27,13 +27,13 @@ namespace DRAVEVIO.NordeNo.ProgLib.PCCom
             switch ((byte)(payload_length - 4))
             {
                 case 1:
-                    integer_value = (ulong)packet[IDX_VALUE];
+                    integer_value = packet[IDX_VALUE];
                     break;
                 case 2:
-                    integer_value = (ulong)BitConverter.ToUInt16(packet, IDX_VALUE);
+                    integer_value = BitConverter.ToUInt16(packet, IDX_VALUE);
                     break;
                 case 4:
-                    integer_value = (ulong)BitConverter.ToUInt32(packet, IDX_VALUE);
+                    integer_value = BitConverter.ToUInt32(packet, IDX_VALUE);
                     break;
                 case 8:
                     integer_value = BitConverter.ToUInt64(packet, IDX_VALUE);

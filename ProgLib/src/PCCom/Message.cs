@@ -126,7 +126,7 @@ namespace DRAVEVIO.NordeNo.ProgLib.PCCom
                 {
                     throw new ArgumentException("extended packet does not contain full header");
                 }
-                message_length = (int)BitConverter.ToUInt16(packet, 0);
+                message_length = BitConverter.ToUInt16(packet, Constants.PACKET_LENGTH_INDEX);
                 message_id = packet[Constants.LIST_MSG_ID_INDEX];
                 payload_length = BitConverter.ToUInt16(packet, Constants.LIST_MSG_LENGTH_INDEX);
 

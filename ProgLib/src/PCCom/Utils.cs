@@ -67,13 +67,13 @@ namespace DRAVEVIO.NordeNo.ProgLib.PCCom
             {
                 case Constants.CTypes.INT8_CTYPE:
                 case Constants.CTypes.CHAR_CTYPE:
-                    return (double)((sbyte)integer_value);
+                    return (sbyte)integer_value;
                 case Constants.CTypes.UINT8_CTYPE:
-                    return (double)((byte)integer_value);
+                    return (byte)integer_value;
                 case Constants.CTypes.INT16_CTYPE:
-                    return (double)((Int16)integer_value);
+                    return (Int16)integer_value;
                 case Constants.CTypes.UINT16_CTYPE:
-                    return (double)((UInt16)integer_value);
+                    return (UInt16)integer_value;
                 case Constants.CTypes.INT32_CTYPE:
                 // Fixed-point and enum values are read as signed 32-bit integers.
                 case Constants.CTypes.FIXED_P_CTYPE:
@@ -83,13 +83,13 @@ namespace DRAVEVIO.NordeNo.ProgLib.PCCom
                 case Constants.CTypes.FB_DP_ENUM:
                 case Constants.CTypes.FB_FLT_ENUM:
                 case Constants.CTypes.ENUM_TYPE:
-                    return (double)((int)integer_value);
+                    return (int)integer_value;
                 case Constants.CTypes.UINT32_CTYPE:
-                    return (double)integer_value;
+                    return integer_value;
                 case Constants.CTypes.FLOAT32_CTYPE:
                     // Convert.ToUInt32 throws OverflowException if the raw value does not fit in
                     // 32 bits.
-                    return (double)BitConverter.ToSingle(BitConverter.GetBytes(Convert.ToUInt32(integer_value)), 0);
+                    return BitConverter.ToSingle(BitConverter.GetBytes(Convert.ToUInt32(integer_value)), 0);
                 case Constants.CTypes.BOOL_CTYPE:
                     if (integer_value == 0)
                     {
