@@ -1070,7 +1070,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			Log.Info("Rebooting CB into application mode.");
 
-			var result = AttemptN(2, delegate
+			var result = AttemptN((int)MaxAttempts.REBOOT_CB, delegate
 			{
 				var local_result = RebootCB(ExecutionMode.APPLICATION_MODE, progress, ct);
 				if (local_result != ResultCodeType.OK)
@@ -1523,7 +1523,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			// One attempt only; OperationCanceledException maps to ACTION_CANCELLED and any other
 			// exception leaves ERROR.
-			return AttemptN(1, delegate (int attempt)
+			return AttemptN((int)MaxAttempts.UPLOAD, delegate (int attempt)
 			{
 				var tftp_success = false;
 
@@ -1710,7 +1710,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 		{
 			Log.Info("Formatting HMI.");
 
-			var result = AttemptN(1, delegate (int attempt)
+			var result = AttemptN((int)MaxAttempts.FORMATTING, delegate (int attempt)
 			{
 				bool success = false;
 
@@ -1780,7 +1780,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			progress.Report(new ProgressInfo(0, string.Empty));// For showing empty line
 			Log.InfoFormat("Uploading resource file {0}.", Path.GetFileName(resource_path));
 
-			var result = AttemptN(1, delegate (int attempt)
+			var result = AttemptN((int)MaxAttempts.UPLOAD, delegate (int attempt)
 			{
 				bool success = false;
 
@@ -2070,7 +2070,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			var start = DateTime.Now;
 			Log.InfoFormat("Rebooting CB to {0}.", target_mode.ToString());
 
-			var result = AttemptN(1, delegate (int attempt)
+			var result = AttemptN((int)MaxAttempts.REBOOT, delegate (int attempt)
 			{
 				// A failed send is not final: the link is reconnected and the mode is still
 				// confirmed, because the device may have rebooted anyway.
@@ -2121,7 +2121,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 		{
 			Log.InfoFormat("Rebooting HMI to {0}.", target_mode);
 
-			var result = AttemptN(1, delegate (int attempt)
+			var result = AttemptN((int)MaxAttempts.REBOOT, delegate (int attempt)
 			{
 				var local_result = SendHMIReboot(target_mode, is_service_mode, ct);
 				if (local_result != ResultCodeType.OK)
@@ -2378,7 +2378,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			try
 			{
-				var result = AttemptN(1, delegate (int attempt)
+				var result = AttemptN((int)MaxAttempts.DOWNLOAD, delegate (int attempt)
 				{
 					if (ct.IsCancellationRequested)
 					{
