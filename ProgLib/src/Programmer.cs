@@ -209,7 +209,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 		private ResultCodeType SetParameterDefault()
 		{
-			if (_data_link_com.SetParameterDefault() == 0)
+			if (_data_link_com.SetParameterDefault() == PCCom.Constants.ResCodeTypes.RESCODE_OK)
 			{
 				return ResultCodeType.OK;
 			}
@@ -218,7 +218,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 		private ResultCodeType Reboot()
 		{
-			if (_data_link_com.Reboot(false) == 0)
+			if (_data_link_com.Reboot(false) == PCCom.Constants.ResCodeTypes.RESCODE_OK)
 			{
 				return ResultCodeType.OK;
 			}

@@ -135,7 +135,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 		ResultCodeType SetParameterDefault()
 		{
-			if (_data_link_com.SetParameterDefault() == 0)
+			if (_data_link_com.SetParameterDefault() == PCCom.Constants.ResCodeTypes.RESCODE_OK)
 			{
 				return ResultCodeType.OK;
 			}
@@ -145,7 +145,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 		ResultCodeType Reboot()
 		{
-			if (_data_link_com.Reboot(false) == 0)
+			if (_data_link_com.Reboot(false) == PCCom.Constants.ResCodeTypes.RESCODE_OK)
 			{
 				return ResultCodeType.OK;
 			}
