@@ -365,7 +365,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					// the last report, and the result is capped at weight × 100. Example: with
 					// weight 80, a step from 30 to 55 reports 80 × 25 = 2000. A Value of -1
 					// carries only a message and is passed on unchanged.
-					total_progress.Report(new ProgressInfo(Math.Min(cb_progress_weight * SHUTDOWN_DELAY_MS, cb_progress_weight * (info.Value - last_cb_progress)), info.Message));
+					total_progress.Report(new ProgressInfo(Math.Min(cb_progress_weight * 100, cb_progress_weight * (info.Value - last_cb_progress)), info.Message));
 					last_cb_progress = info.Value;
 				}
 			});
@@ -379,7 +379,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				else
 				{
 
-					total_progress.Report(new ProgressInfo(Math.Min(hmi_progress_weight * SHUTDOWN_DELAY_MS, hmi_progress_weight * (info.Value - last_hmi_progress)), info.Message));
+					total_progress.Report(new ProgressInfo(Math.Min(hmi_progress_weight * 100, hmi_progress_weight * (info.Value - last_hmi_progress)), info.Message));
 					last_hmi_progress = info.Value;
 				}
 			});
@@ -393,7 +393,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				else
 				{
 
-					total_progress.Report(new ProgressInfo(Math.Min(indexation_progress_weight * SHUTDOWN_DELAY_MS, indexation_progress_weight * (info.Value - last_indexation_progress)), info.Message));
+					total_progress.Report(new ProgressInfo(Math.Min(indexation_progress_weight * 100, indexation_progress_weight * (info.Value - last_indexation_progress)), info.Message));
 					last_indexation_progress = info.Value;
 				}
 			});
@@ -1585,11 +1585,11 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					}
 					bytes_sent += info.Value - last_progress_value;
 					last_progress_value = info.Value;
-					// SHUTDOWN_DELAY_MS (100) is used here as the percent scale. Example: 500000
+					// Percent of the bytes in the folder. Example: 500000
 					// bytes sent of 2000000 gives 500000 × 100 / 2000000 = 25. bytes_sent
 					// accumulates over the firmware and every resource file, so the total must
 					// include all of them.
-					int progress_value = bytes_sent * SHUTDOWN_DELAY_MS / total_bytes;
+					int progress_value = bytes_sent * 100 / total_bytes;
 					progress.Report(
 						new ProgressInfo(
 							progress_value,
@@ -1672,7 +1672,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				Log.InfoFormat("{0} resources files uploaded successfully.", device.ToString());
 			}
 
-			progress.Report(new ProgressInfo(SHUTDOWN_DELAY_MS, string.Empty));
+			progress.Report(new ProgressInfo(100, string.Empty));
 			return ResultCodeType.OK;
 		}
 
@@ -1948,7 +1948,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 					// Progress is estimated from elapsed time against 93 s. Example: 46500 ms ×
 					// 100 / 93000 = 50. After 93 s the value goes past 100, and only the
 					// per-report cap in ProgramSoftstarter bounds what reaches the total.
-					progress.Report(new ProgressInfo(Convert.ToInt32(duration.TotalMilliseconds) * SHUTDOWN_DELAY_MS / (93 * 1000), string.Empty));
+					progress.Report(new ProgressInfo(Convert.ToInt32(duration.TotalMilliseconds) * 100 / (93 * 1000), string.Empty));
 					if (ct.IsCancellationRequested)
 					{
 						return ResultCodeType.ACTION_CANCELLED;
@@ -1960,7 +1960,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				// Nothing fancy.
 
 				result = ResultCodeType.OK;
-				progress.Report(new ProgressInfo(SHUTDOWN_DELAY_MS, string.Format("Indexation took {0:mm\\:ss}", duration)));
+				progress.Report(new ProgressInfo(100, string.Format("Indexation took {0:mm\\:ss}", duration)));
 			}
 			else
 			{
