@@ -1337,25 +1337,25 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 		private void Download(Device device, string local_path, string remote_path)
 		{
-			TFTPClient.Settings upSettings = new TFTPClient.Settings();
-			upSettings.OnTrace = delegate (object obj, TFTPClient.TraceEventArgs tea)
+			TFTPClient.Settings settings = new TFTPClient.Settings();
+			settings.OnTrace = delegate (object obj, TFTPClient.TraceEventArgs tea)
 			{
 				Log.DebugFormat("tftpDowntrace({0}): {1}", device, tea.Message);
 			};
 
-			upSettings.ToTokenBusQueue = _data_link_com.QueueToPSTX;
-			upSettings.FromTokenBusQueue = GetReceiveQueue(device);
-			upSettings.LocalIP = GetLocalIP(device);
-			upSettings.CancelToken = _cts.Token;
-			upSettings.Retries = 10;
-			ConfigureTftpTimeout(ref upSettings);
+			settings.ToTokenBusQueue = _data_link_com.QueueToPSTX;
+			settings.FromTokenBusQueue = GetReceiveQueue(device);
+			settings.LocalIP = GetLocalIP(device);
+			settings.CancelToken = _cts.Token;
+			settings.Retries = 10;
+			ConfigureTftpTimeout(ref settings);
 
 			Log.InfoFormat("Downloading server:{0} to {1}", remote_path, local_path);
 			TFTPClient.Download(
 				GetServerEndPoint(device),
 				local_path,
 				remote_path,
-				upSettings
+				settings
 			);
 			MySleep(1000, _cts.Token);
 		}
@@ -1487,7 +1487,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 		/// </summary>
 		private Tuple<ResultCodeType, bool> RebootToBootloader(Device device, IProgress<ProgressInfo> progress, CancellationToken ct)
 		{
-			bool bootloader_flag = true;
+			bool using_old_boot_loader = true;
 			ExecutionMode execution_mode = GetExecutionMode(device, progress, ct);
 			if (ct.IsCancellationRequested)
 			{
@@ -1507,33 +1507,33 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			if (execution_mode == ExecutionMode.UNKNOWN_MODE)
 			{
 				// Execution mode not known, assume old boot-loader for now.
-				bootloader_flag = true;
+				using_old_boot_loader = true;
 			}
 			else if (execution_mode == ExecutionMode.BOOTLOADER_MODE)
 			{
 				// We're already in boot-loader mode, skip the reboot
-				bootloader_flag = false;
+				using_old_boot_loader = false;
 			}
 			else
 			{
 				ResultCodeType result = ResultCodeType.NOT_INITIALIZED;
-				bootloader_flag = true;
+				using_old_boot_loader = true;
 				if ((result = reboot_function(ExecutionMode.BOOTLOADER_MODE, progress, ct))
 					!= ResultCodeType.OK)
 				{
 					Log.ErrorFormat("Failed to reboot {0} to boot-loader mode.", device);
-					return new Tuple<ResultCodeType, bool>(result, bootloader_flag);
+					return new Tuple<ResultCodeType, bool>(result, using_old_boot_loader);
 				}
 
 				if (GetExecutionMode(device, progress, ct) == ExecutionMode.BOOTLOADER_MODE)
 				{
 					// new bootloader confirmed
-					bootloader_flag = false;
+					using_old_boot_loader = false;
 				}
 				Log.Info("Rebooted device to boot-loader mode.");
 			}
-			Log.InfoFormat("Device uses {0} boot-loader.", bootloader_flag ? "old" : "new");
-			return new Tuple<ResultCodeType, bool>(ResultCodeType.OK, bootloader_flag);
+			Log.InfoFormat("Device uses {0} boot-loader.", using_old_boot_loader ? "old" : "new");
+			return new Tuple<ResultCodeType, bool>(ResultCodeType.OK, using_old_boot_loader);
 		}
 
 		private void SetUsesOldBootloader(Device device, bool value)
@@ -2286,11 +2286,11 @@ namespace DRAVEVIO.NordeNo.ProgLib
 							// TFTP errors wrapped in an AggregateException are logged and count as
 							// a failed attempt. Any other inner exception is rethrown by Handle
 							// and is caught by the outer catch.
-							e.Handle(delegate (Exception doit)
+							e.Handle(delegate (Exception inner_exception)
 							{
-								if (doit is TFTPException)
+								if (inner_exception is TFTPException)
 								{
-									Log.WarnFormat("Error from tftp client is: {0}.", doit.Message);
+									Log.WarnFormat("Error from tftp client is: {0}.", inner_exception.Message);
 									return true;
 								}
 								return false;
