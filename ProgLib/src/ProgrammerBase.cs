@@ -148,12 +148,12 @@ namespace DRAVEVIO.NordeNo.ProgLib
         public string GetProgrammerVersion()
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
-            string s = assembly.Location;
+            string location = assembly.Location;
 
-            if (s == null)
+            if (location == null)
                 return "unknown";
             
-            return FileVersionInfo.GetVersionInfo(s).FileVersion;
+            return FileVersionInfo.GetVersionInfo(location).FileVersion;
         }
 
         protected void InitializeLogging(string log_file_name = null)
@@ -175,8 +175,8 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
         private void InitializeLoggingProgrammatically(string log_file_name = null)
         {
-            Hierarchy rootLogger = (Hierarchy)LogManager.GetRepository();
-            if (rootLogger.Configured)
+            Hierarchy hierarchy = (Hierarchy)LogManager.GetRepository();
+            if (hierarchy.Configured)
             {
                 // Already configured ... probably through the .config file.
                 return;
@@ -206,14 +206,14 @@ namespace DRAVEVIO.NordeNo.ProgLib
             // The active file keeps its configured name, and rolled files get numbered suffixes.
             roller.StaticLogFileName = true;
             roller.ActivateOptions();
-            rootLogger.Root.AddAppender(roller);
+            hierarchy.Root.AddAppender(roller);
 
 
             // Setup the root logger.
-            rootLogger.Root.Level = Level.Warn;
+            hierarchy.Root.Level = Level.Warn;
             // Marking the repository configured makes later calls return early instead of adding a
             // second appender.
-            rootLogger.Configured = true;
+            hierarchy.Configured = true;
         }
 
         protected void CreateTempFolders(string tempFolderPath)
