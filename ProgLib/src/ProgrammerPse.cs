@@ -112,7 +112,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
                     current_count = current_count + numBytesRead;
                     // Percent of bytes sent, truncated: 512 of 2048 bytes gives 25. Reports go out
                     // only when the whole percent changes, so there are at most 101 of them.
-                    current_progress_percentage = (int)((((float)current_count / total_size) * (float)100));
+                    current_progress_percentage = (int)((((float)current_count / total_size) * 100));
                     if (last_progress_percentage != current_progress_percentage)
                     {
                         last_progress_percentage = current_progress_percentage;

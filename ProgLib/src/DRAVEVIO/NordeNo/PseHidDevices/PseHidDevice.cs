@@ -186,9 +186,9 @@ namespace DRAVEVIO.NordeNo.PseHidDevices
     {
       // The command sits in obuf itself; sending with length 0 copies nothing, so bytes 2 to 8 go
       // out as set here, with the address most significant byte first.
-      obuf[2] = (byte)(0x00);
-      obuf[3] = (byte)(0x00);
-      obuf[4] = (byte)(0x00);
+      obuf[2] = 0x00;
+      obuf[3] = 0x00;
+      obuf[4] = 0x00;
       obuf[5] = (byte)(addr >> 24);
       obuf[6] = (byte)(addr >> 16);
       obuf[7] = (byte)(addr >> 8);
@@ -200,7 +200,7 @@ namespace DRAVEVIO.NordeNo.PseHidDevices
     public void HIDStart_App()
     {
       // Same layout as HIDSet_Addr with length 0, but byte 2 is 1 instead of 0.
-      obuf[2] = (byte)(0x01);
+      obuf[2] = 0x01;
       HIDSend(obuf, 0x00);
     }
 
