@@ -38,10 +38,10 @@ namespace DRAVEVIO.NordeNo.PseHidDevices
     {
       get
       {
-        uint k = (uint)(_deviceCapabilities.FeatureReportByteLength);
+        uint reportLength = (uint)(_deviceCapabilities.FeatureReportByteLength);
         // Payload per packet: the report minus report number and length byte, rounded down to a
         // multiple of 4. Example: 65 gives 65 - 2 = 63, and 63 - 3 = 60.
-        return k - 2 - ((k - 2) % 4);
+        return reportLength - 2 - ((reportLength - 2) % 4);
       }
     }
     #endregion
