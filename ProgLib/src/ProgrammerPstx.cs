@@ -1714,11 +1714,11 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			{
 				bool success = false;
 
-				string dircmdPath = GetDummyCmdPath();
+				string cmd_path = GetDummyCmdPath();
 
 				try
 				{
-					Upload(Device.HMI_DEVICE, dircmdPath, "/cmd/format.cmd");
+					Upload(Device.HMI_DEVICE, cmd_path, "/cmd/format.cmd");
 					success = true;
 				}
 				catch (Exception e)
@@ -1729,7 +1729,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 				finally
 				{
 					// Remove dummy cmd file
-					DeleteFileOrDirectory(dircmdPath);
+					DeleteFileOrDirectory(cmd_path);
 				}
 
 				if (ct.IsCancellationRequested)
@@ -2171,11 +2171,11 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			bool transfer_success = false;
 
-			string dircmdPath = GetDummyCmdPath();
+			string cmd_path = GetDummyCmdPath();
 
 			try
 			{
-				Upload(Device.CB_DEVICE, dircmdPath, command);
+				Upload(Device.CB_DEVICE, cmd_path, command);
 				transfer_success = true;
 			}
 			catch (Exception e)
@@ -2186,7 +2186,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			finally
 			{
 				// Remove dummy cmd file
-				DeleteFileOrDirectory(dircmdPath);
+				DeleteFileOrDirectory(cmd_path);
 			}
 
 			if (ct.IsCancellationRequested)
@@ -2239,11 +2239,11 @@ namespace DRAVEVIO.NordeNo.ProgLib
 
 			bool transfer_success = false;
 
-			string dircmdPath = GetDummyCmdPath();
+			string cmd_path = GetDummyCmdPath();
 
 			try
 			{
-				Upload(Device.HMI_DEVICE, dircmdPath, command);
+				Upload(Device.HMI_DEVICE, cmd_path, command);
 				transfer_success = true;
 			}
 			catch (Exception e)
@@ -2254,7 +2254,7 @@ namespace DRAVEVIO.NordeNo.ProgLib
 			finally
 			{
 				// Remove dummy cmd file
-				DeleteFileOrDirectory(dircmdPath);
+				DeleteFileOrDirectory(cmd_path);
 			}
 
 			if (ct.IsCancellationRequested)
