@@ -39,7 +39,7 @@ namespace SoftstarterServiceTool
         /// <summary>
         /// Escape also reaches here, because this button is marked IsCancel.
         /// </summary>
-        private void button1_Click(object sender, RoutedEventArgs e)
+        private void btnClose_Click(object sender, RoutedEventArgs e)
         {
             Close();
         }

@@ -18,7 +18,7 @@ namespace SoftstarterServiceTool
         /// <summary>
         /// Clicking the PSE image returns true.
         /// </summary>
-        private void Image_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void imgPSE_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             this.DialogResult = true;
         }
@@ -26,7 +26,7 @@ namespace SoftstarterServiceTool
         /// <summary>
         /// Clicking the PSTX image returns false, so callers read false as PSTX, not as cancel.
         /// </summary>
-        private void Image_MouseLeftButtonUp_1(object sender, MouseButtonEventArgs e)
+        private void imgPSTX_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             this.DialogResult = false;
         }
