@@ -26,7 +26,7 @@ namespace SoftstarterServiceTool
             this.device_id = device;
             this.type = objDeviceStr;
 
-            DevicesDbIf devices_db = new DevicesDbIf((string)null, "USB", true);
+            DevicesDbIf devices_db = new DevicesDbIf(null, "USB", true);
 
             DeviceListItem objDevice = devices_db.GetDeviceById(device);
 

@@ -403,7 +403,7 @@ namespace SoftstarterServiceTool
         {
             // The grid is reloaded only when fetching unread events returns SUCCESS; otherwise nothing
             // happens.
-            if ((int)BLInterface.Instance.CommunicationMgr.GetUnreadEvent() == (int)Common.Result.SUCCESS)
+            if (BLInterface.Instance.CommunicationMgr.GetUnreadEvent() == Common.Result.SUCCESS)
             {
                 FillEventlog(true);
                 // Force UI Layout Update

@@ -482,7 +482,7 @@ namespace SoftstarterServiceTool
             bool? askID = askForID.ShowDialog();
             if (askID == true)
             {
-                return (string)((ComboBoxItem)askForID.comboPSTXModel.SelectedItem).Content.ToString();
+                return ((ComboBoxItem)askForID.comboPSTXModel.SelectedItem).Content.ToString();
             }
             askForID.Close();
 
