@@ -373,7 +373,6 @@ namespace SoftstarterServiceTool
 
         private void GenerateFileName()
         {
-            DateTimeFormatInfo dtinfo = Thread.CurrentThread.CurrentCulture.DateTimeFormat;
             string strDeviceNameAndDate = string.Empty;
 
             if (StaticClass.GetDeviceNameAndID() != string.Empty)

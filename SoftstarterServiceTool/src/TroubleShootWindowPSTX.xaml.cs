@@ -2758,8 +2758,7 @@ namespace SoftstarterServiceTool
             {
                 // "as" gives null for another root type. LoadTroubleShootDataFromDraftXML checks
                 // for null.
-                TroubleShootData result = xs.Deserialize(fs) as TroubleShootData;
-                return result;
+                return xs.Deserialize(fs) as TroubleShootData;
             }
         }
 

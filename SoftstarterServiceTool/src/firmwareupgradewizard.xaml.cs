@@ -316,7 +316,6 @@ namespace SoftstarterServiceTool
         /// </summary>
         private void GenerateFileName()
         {
-            DateTimeFormatInfo dateInfo = System.Threading.Thread.CurrentThread.CurrentCulture.DateTimeFormat;
             string fileNameSuffix = string.Empty;
 
             // The base name is "{device name and id} Parameters {ddMMMyyyy}", or "PSE Parameters
