@@ -500,7 +500,7 @@ namespace SoftstarterServiceTool
             String xmlFilePath = "";
             // Starts with both error flags set, so if the save dialog is cancelled the final
             // message reports both files as not saved.
-            SaveResult stgrRes = SaveResult.ParameterError | SaveResult.EventlogError;
+            SaveResult saveResult = SaveResult.ParameterError | SaveResult.EventlogError;
 
             try
             {
@@ -602,7 +602,7 @@ namespace SoftstarterServiceTool
                     CreateSoftstarterXmlElement(strReportDir);
                     CreateFieldbusXmlElement();
 
-                    stgrRes = SaveParameterEventlogCktDiagramFiles(strReportDir, strCurrentDateTime);
+                    saveResult = SaveParameterEventlogCktDiagramFiles(strReportDir, strCurrentDateTime);
 
                     Serialize(objTroubleShootData, xmlFilePath);
                 }
@@ -769,15 +769,15 @@ namespace SoftstarterServiceTool
                 // Show Troubleshooting Report Message
                 var stbErrors = new StringBuilder();
 
-                if (stgrRes != SaveResult.OK)
+                if (saveResult != SaveResult.OK)
                 {
                     stbErrors.AppendLine("The Following errors occured while generating report: ");
-                    if (Convert.ToBoolean(stgrRes & SaveResult.ParameterError))
+                    if (Convert.ToBoolean(saveResult & SaveResult.ParameterError))
                     {
                         stbErrors.AppendLine("\t Error in saving the parameters to report directory");
                     }
 
-                    if (Convert.ToBoolean(stgrRes & SaveResult.EventlogError))
+                    if (Convert.ToBoolean(saveResult & SaveResult.EventlogError))
                     {
                         stbErrors.AppendLine("\t Error in saving the event log to report directory");
                     }
@@ -1266,11 +1266,11 @@ namespace SoftstarterServiceTool
 
             if (rbAnybus.IsChecked == true && cbAnybusVersion.SelectedIndex != -1)
             {
-                foreach (var tmpb in abLeft[((ComboBoxItem)cbAnybusVersion.SelectedItem).Content.ToString()])
+                foreach (var ledButton in abLeft[((ComboBoxItem)cbAnybusVersion.SelectedItem).Content.ToString()])
                 {
-                    if (tmpb.IsChecked == true)
+                    if (ledButton.IsChecked == true)
                     {
-                        strSelection = tmpb.Content.ToString();
+                        strSelection = ledButton.Content.ToString();
                         break;
                     }
                 }
@@ -1306,11 +1306,11 @@ namespace SoftstarterServiceTool
 
             if (rbAnybus.IsChecked == true && cbAnybusVersion.SelectedIndex != -1)
             {
-                foreach (var tmpb in abRight[((ComboBoxItem)cbAnybusVersion.SelectedItem).Content.ToString()])
+                foreach (var ledButton in abRight[((ComboBoxItem)cbAnybusVersion.SelectedItem).Content.ToString()])
                 {
-                    if (tmpb.IsChecked == true)
+                    if (ledButton.IsChecked == true)
                     {
-                        strSelection = tmpb.Content.ToString();
+                        strSelection = ledButton.Content.ToString();
                         break;
                     }
                 }
@@ -1844,7 +1844,7 @@ namespace SoftstarterServiceTool
 
                     // The draft also copies the parameter, event log and circuit files, so the
                     // paths saved in the draft point into the draft folder.
-                    SaveResult stgrRes = SaveParameterEventlogCktDiagramFiles(strReportDir, strCurrentDateTime);
+                    SaveResult saveResult = SaveParameterEventlogCktDiagramFiles(strReportDir, strCurrentDateTime);
 
                     Serialize(objTroubleShootData, xmlFilePath);
 
@@ -1852,15 +1852,15 @@ namespace SoftstarterServiceTool
 
                     var stbErrors = new StringBuilder();
 
-                    if (stgrRes != SaveResult.OK)
+                    if (saveResult != SaveResult.OK)
                     {
                         stbErrors.AppendLine("The Following errors occured while generating report: ");
-                        if (Convert.ToBoolean(stgrRes & SaveResult.ParameterError))
+                        if (Convert.ToBoolean(saveResult & SaveResult.ParameterError))
                         {
                             stbErrors.AppendLine("\t Error in saving the parameters to report directory");
                         }
 
-                        if (Convert.ToBoolean(stgrRes & SaveResult.EventlogError))
+                        if (Convert.ToBoolean(saveResult & SaveResult.EventlogError))
                         {
                             stbErrors.AppendLine("\t Error in saving the event log to report directory");
                         }
@@ -2490,11 +2490,11 @@ namespace SoftstarterServiceTool
             {
                 strABType = strABType.Replace("Anybus ", "");
 
-                foreach (var tmpb in abLeft[strABType])
+                foreach (var ledButton in abLeft[strABType])
                 {
-                    if (tmpb.Content.ToString() == strSelection)
+                    if (ledButton.Content.ToString() == strSelection)
                     {
-                        tmpb.IsChecked = true;
+                        ledButton.IsChecked = true;
                         break;
                     }
                 }
@@ -2533,11 +2533,11 @@ namespace SoftstarterServiceTool
             {
                 strABType = strABType.Replace("Anybus ", "");
 
-                foreach (var tmpb in abRight[strABType])
+                foreach (var ledButton in abRight[strABType])
                 {
-                    if (tmpb.Content.ToString() == strSelection)
+                    if (ledButton.Content.ToString() == strSelection)
                     {
-                        tmpb.IsChecked = true;
+                        ledButton.IsChecked = true;
                         break;
                     }
                 }
@@ -2621,7 +2621,7 @@ namespace SoftstarterServiceTool
 
             String strDestFilePath = "";
             String strDestEventlogFilePath = "";
-            var strResult = SaveResult.OK;
+            var saveResult = SaveResult.OK;
 
             // checks if device is online
             if (!offlineDraft && StaticClass.DeviceOnlineFlag)
@@ -2639,7 +2639,7 @@ namespace SoftstarterServiceTool
                     ParametersBackupEvent.Invoke(this, objParamSFE);
                     if (!objParamSFE.SaveSuccess)
                     {
-                        strResult |= SaveResult.ParameterError;
+                        saveResult |= SaveResult.ParameterError;
                     }
                 }
 
@@ -2655,7 +2655,7 @@ namespace SoftstarterServiceTool
                     EventlogBackupEvent.Invoke(this, objEventSFE);
                     if (!objEventSFE.SaveSuccess)
                     {
-                        strResult |= SaveResult.EventlogError;
+                        saveResult |= SaveResult.EventlogError;
                     }
                 }
             }
@@ -2682,7 +2682,7 @@ namespace SoftstarterServiceTool
                 catch (IOException ex)
                 {
                     Common.ErrorHandler.LogError(ex, false);
-                    strResult |= SaveResult.ParameterError;
+                    saveResult |= SaveResult.ParameterError;
                 }
 
                 try
@@ -2704,7 +2704,7 @@ namespace SoftstarterServiceTool
                 catch (IOException ex)
                 {
                     Common.ErrorHandler.LogError(ex, false);
-                    strResult |= SaveResult.EventlogError;
+                    saveResult |= SaveResult.EventlogError;
                 }
 
             }
@@ -2726,7 +2726,7 @@ namespace SoftstarterServiceTool
             objTroubleShootData.SoftstarterData.EventlogReportPath = strDestEventlogFilePath;
 
 
-            return strResult;
+            return saveResult;
 
         }
 
@@ -2791,8 +2791,8 @@ namespace SoftstarterServiceTool
 
                 // Each draft opens in a new document tab with its own window instance.
                 var troubleShootWindow =  new TroubleShootWindowPSTX(strReportFilePath);
-                var idx1 = StaticClass.ContainerWindow.documentPane.Items.Add(troubleShootWindow);
-                StaticClass.ContainerWindow.documentPane.SelectedIndex = idx1;
+                var paneIndex = StaticClass.ContainerWindow.documentPane.Items.Add(troubleShootWindow);
+                StaticClass.ContainerWindow.documentPane.SelectedIndex = paneIndex;
 
             }
             catch (Exception ex)
