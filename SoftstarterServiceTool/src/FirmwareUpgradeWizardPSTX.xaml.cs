@@ -1069,18 +1069,18 @@ namespace SoftstarterServiceTool
                     }
                     else
                     {
-                        VersionInfo tmpFwVersionStruct = SoftstarterBL.BLInterface.Instance.CommunicationMgr.VersionInformation;
+                        VersionInfo versionInfo = SoftstarterBL.BLInterface.Instance.CommunicationMgr.VersionInformation;
 
                         lblFinalPageHeader.Content = "Firmware Upgrade Completed Successfully"; 
 
                         rtbSummary.AppendText("New Control Board Firmware Version: ");
-                        rtbSummary.AppendText(tmpFwVersionStruct.ApplicationFirmwareVersion);
+                        rtbSummary.AppendText(versionInfo.ApplicationFirmwareVersion);
                         rtbSummary.AppendText("\n");
 
                         if (strHMIFirmwareFilePath != null)
                         {
                             rtbSummary.AppendText("New HMI Firmware version: ");
-                            rtbSummary.AppendText(tmpFwVersionStruct.HMIApplicationFirmwareVersion);
+                            rtbSummary.AppendText(versionInfo.HMIApplicationFirmwareVersion);
                             rtbSummary.AppendText("\n");
                         }
 
