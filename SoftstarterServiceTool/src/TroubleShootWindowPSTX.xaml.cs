@@ -1554,14 +1554,14 @@ namespace SoftstarterServiceTool
         {
             // Null check because Checked can fire while XAML is still loading, before the later
             // named elements exist.
-            if (gridFieldbus1 != null)
-                gridFieldbus1.IsEnabled = true;
+            if (gridFieldbus != null)
+                gridFieldbus.IsEnabled = true;
         }
 
         private void rbFieldbusNo_Checked(object sender, RoutedEventArgs e)
         {
-            if (gridFieldbus1 != null)
-                gridFieldbus1.IsEnabled = false;
+            if (gridFieldbus != null)
+                gridFieldbus.IsEnabled = false;
 
             // Clearing the combos removes stale protocol and module choices. With no module
             // selected, the Anybus LED getters fall back to the plain LED radios.
