@@ -603,9 +603,9 @@ namespace ObsaRia
         /// <param name="newValue">New Value you wan to set</param>
         /// <returns>ResultCodeType</returns>
         public ResultCodeType SetParameter(String paramName, ParameterSubElementNameId paramSubElemNameId, object newValue) {
-            // -100 is the failure value for this method, including when not connected. OK means
+            // ERROR is the failure value for this method, including when not connected. OK means
             // the device accepted the write.
-            ResultCodeType result = unchecked((ResultCodeType)(-100));
+            ResultCodeType result = ResultCodeType.ERROR;
 
             lock (this.dataLock) {
                 if (!this.IsConnected()) {
@@ -626,7 +626,7 @@ namespace ObsaRia
         /// </summary>
         /// <returns>ResultCodeType</returns>
         public ResultCodeType ResetToFactory() {
-            ResultCodeType result = unchecked((ResultCodeType)(-100));
+            ResultCodeType result = ResultCodeType.ERROR;
 
             lock (this.dataLock) {
                 if (!this.IsConnected()) {
@@ -647,7 +647,7 @@ namespace ObsaRia
         /// </summary>
         /// <returns>ResultCodeType</returns>
         public ResultCodeType ResetFaults() {
-            ResultCodeType result = unchecked((ResultCodeType)(-100));
+            ResultCodeType result = ResultCodeType.ERROR;
             
             lock (this.dataLock) {
                 if (!this.IsConnected()) {
@@ -668,7 +668,7 @@ namespace ObsaRia
         /// </summary>
         /// <returns>ResultCodeType</returns>
         public ResultCodeType RebootDevice() {
-            ResultCodeType result = unchecked((ResultCodeType)(-100));
+            ResultCodeType result = ResultCodeType.ERROR;
 
             lock (this.dataLock) {
                 if (!this.IsConnected()) {
@@ -840,10 +840,10 @@ namespace ObsaRia
         /// <param name="timestamp">timestamp</param>
         /// <returns>ResultCodeType</returns>
         public ResultCodeType SetSoftStarterTime(int timestamp) {
-            ResultCodeType result = unchecked((ResultCodeType)(-100));
+            ResultCodeType result = ResultCodeType.ERROR;
 
             lock (this.dataLock) {
-                // There is no connection check here. -100 is returned on failure.
+                // There is no connection check here. ERROR is returned on failure.
                 if(this.objCommHandler.set_rtc_time(timestamp) >= 0) {
                     result = ResultCodeType.OK;
                 }
@@ -889,7 +889,7 @@ namespace ObsaRia
         /// </summary>
         /// <returns></returns>
         public ResultCodeType InitiateFirmwareUpdate() {
-            ResultCodeType result = unchecked((ResultCodeType)(-100));
+            ResultCodeType result = ResultCodeType.ERROR;
 
             Logger.WriteMessage("Initiated Firmware Update..");
             lock (this.dataLock) {
