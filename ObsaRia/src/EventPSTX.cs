@@ -31,27 +31,27 @@ namespace ObsaRia
             // Only evType values 1 to 5 set a type; any other value keeps State_transition and
             // leaves the type text null.
             this.intEventID = id;
-            if (evType == 1)
+            if (evType == (int)EventTypePSTX.Fault)
             {
                 this._evType = EventTypePSTX.Fault;
                 strEventType = "Fault";
             }
-            if (evType == 2)
+            if (evType == (int)EventTypePSTX.Protection)
             {
                 this._evType = EventTypePSTX.Protection;
                 strEventType = "Protection";
             }
-            if (evType == 3)
+            if (evType == (int)EventTypePSTX.Warning)
             {
                 this._evType = EventTypePSTX.Warning;
                 strEventType = "Warning";
             }
-            if (evType == 4)
+            if (evType == (int)EventTypePSTX.Parameter_change)
             {
                 this._evType = EventTypePSTX.Parameter_change;
                 strEventType = "Parameter change";
             }
-            if (evType == 5)
+            if (evType == (int)EventTypePSTX.State_transition)
             {
                 this._evType = EventTypePSTX.State_transition;
                 strEventType = "Run";

@@ -1553,7 +1553,7 @@ namespace ObsaRia
             newEvent.TimeStamp = startTick + ((long)timestamp * (long)10000000);
             newEvent.EventCount = evcount;
             newEvent.EventAddInfo = addinfo;
-            if (type == 1)
+            if (type == (int)EventTypePSTX.Fault)
             {   // Fault event
                 // First() throws InvalidOperationException when no loaded record has this event
                 // id. The catch around the call in GetEventLog skips that one event.
@@ -1564,19 +1564,19 @@ namespace ObsaRia
                 // 100 or more prints three digits.
                 newEvent.EventIDText = "F " + value.ToString("X") + addinfo.ToString("D2");
             }
-            else if (type == 2)
+            else if (type == (int)EventTypePSTX.Protection)
             {   // Protection event
                 newEvent.EventName = eventlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().short_name_1033;
                 newEvent.Description = eventlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().help_1033;
                 newEvent.EventIDText = "P " + value.ToString("X") + addinfo.ToString("D2");
             }
-            else if (type == 3)
+            else if (type == (int)EventTypePSTX.Warning)
             {   // Warning event
                 newEvent.EventName = eventlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().short_name_1033;
                 newEvent.Description = eventlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().help_1033;
                 newEvent.EventIDText = "W " + value.ToString("X") + addinfo.ToString("D2");
             }
-            else if (type == 4)
+            else if (type == (int)EventTypePSTX.Parameter_change)
             {   // Parameter change event
                 newEvent.EventName = eventParamlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().name_1033;
                 newEvent.Description = eventParamlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().help_1033;
@@ -1586,7 +1586,7 @@ namespace ObsaRia
                 indexI = int.Parse(eventParamlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().index);
                 newEvent.EventIDText = groupI.ToString("D2") + "." + indexI.ToString("D2");
             }
-            else if (type == 5)
+            else if (type == (int)EventTypePSTX.State_transition)
             {   // State transition event
                 newEvent.EventName = eventRunlist.Where(item => (item.event_id).ToString() == (value).ToString()).First().text_1033;
                 newEvent.EventIDText = "-";
