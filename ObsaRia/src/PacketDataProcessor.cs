@@ -48,14 +48,14 @@ namespace ObsaRia
                     returnValue = BitConverter.ToUInt16(srcByteArray, index);
                     break;
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_INT_T:
-                case 10:
-                case 11:
-                case 12:
-                case 13:
-                case 14:
-                case 16:
-                case 17:
-                case 18:
+                case (ushort)CDataType.ENABLE_ENUM:
+                case (ushort)CDataType.EOL_ENUM:
+                case (ushort)CDataType.OP_ENUM:
+                case (ushort)CDataType.FB_DP_ENUM:
+                case (ushort)CDataType.FB_FLT_ENUM:
+                case (ushort)CDataType.FB_IF_ENUM:
+                case (ushort)CDataType.MB_BR_ENUM:
+                case (ushort)CDataType.MB_FMT_ENUM:
                     returnValue = BitConverter.ToInt32(srcByteArray, index);
                     break;
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_UINT_T:
@@ -126,14 +126,14 @@ namespace ObsaRia
                     Array.Copy(srcArray, 0, destByteArray, destIndex, srcArray.Length);
                     break;
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_INT_T:
-                case 10:
-                case 11:
-                case 12:
-                case 13:
-                case 14:
-                case 16:
-                case 17:
-                case 18:
+                case (ushort)CDataType.ENABLE_ENUM:
+                case (ushort)CDataType.EOL_ENUM:
+                case (ushort)CDataType.OP_ENUM:
+                case (ushort)CDataType.FB_DP_ENUM:
+                case (ushort)CDataType.FB_FLT_ENUM:
+                case (ushort)CDataType.FB_IF_ENUM:
+                case (ushort)CDataType.MB_BR_ENUM:
+                case (ushort)CDataType.MB_FMT_ENUM:
                     srcArray = BitConverter.GetBytes(Int32.Parse(source.ToString()));
                     Array.Copy(srcArray, 0, destByteArray, destIndex, srcArray.Length);
                     break;
@@ -178,14 +178,14 @@ namespace ObsaRia
                     returnValue = 2;
                     break;
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_INT_T:
-                case 10:
-                case 11:
-                case 12:
-                case 13:
-                case 14:
-                case 16:
-                case 17:
-                case 18:
+                case (ushort)CDataType.ENABLE_ENUM:
+                case (ushort)CDataType.EOL_ENUM:
+                case (ushort)CDataType.OP_ENUM:
+                case (ushort)CDataType.FB_DP_ENUM:
+                case (ushort)CDataType.FB_FLT_ENUM:
+                case (ushort)CDataType.FB_IF_ENUM:
+                case (ushort)CDataType.MB_BR_ENUM:
+                case (ushort)CDataType.MB_FMT_ENUM:
                     returnValue = 4;
                     break;
                 case StanderdPSEProtocol.SPSE_DATA_TYPE_UINT_T:

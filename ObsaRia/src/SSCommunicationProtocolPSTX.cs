@@ -1243,13 +1243,13 @@ namespace ObsaRia
                         // way as the symbols. The index also becomes the parameter's id.
                         Parameter parameterResponse = new Parameter(iCount, paramName, ParameterItemsList[iCount].c_type,
                             ParameterItemsList[iCount].attribute, ParameterItemsList[iCount].unit_type, "PSTX");
-                        if (ParameterItemsList[iCount].c_type == 15)
+                        if (ParameterItemsList[iCount].c_type == (int)CDataType.ENUM_TYPE)
                         {
                             // A c_type of 15 marks an enumerated parameter. Its CType becomes 15 +
                             // enum_type, and that is the key GetParameterNSymbolEnumStrings uses
                             // for the enum lists, which are numbered from 15. For example,
                             // enum_type 2 gives CType 17, which is the third list in enum_types.
-                            int enum_type = ParameterItemsList[iCount].enum_type + 15;
+                            int enum_type = ParameterItemsList[iCount].enum_type + (int)CDataType.ENUM_TYPE;
                             parameterResponse.CType = Convert.ToByte(enum_type);
                         }
                         iCount++;
@@ -1285,7 +1285,7 @@ namespace ObsaRia
             // This numbering must start at 15 to match the CType of 15 + enum_type given to
             // enumerated parameters in GetParameterList. Each list in enum_types takes the next
             // number, whether or not it has any entries.
-            Int16 count = 15;
+            Int16 count = (Int16)CDataType.ENUM_TYPE;
             Result result = Result.SUCCESS;
             lock (dataLock) {
 
@@ -1326,19 +1326,19 @@ namespace ObsaRia
                 // range throws OverflowException, and the method then returns null. CType 4 and
                 // any unlisted code fall to the Int32 default.
                 switch (CType) {
-                    case 1:
-                    case 8:
+                    case (short)CDataType.UINT8:
+                    case (short)CDataType.BOOL:
                         return Convert.ToByte(value);
-                    case 2:
+                    case (short)CDataType.INT16:
                         return Convert.ToInt16(value);
-                    case 3:
+                    case (short)CDataType.UINT16:
                         return Convert.ToUInt16(value);
-                    case 5:
+                    case (short)CDataType.UINT32:
                         return Convert.ToUInt32(value);
-                    case 6:
+                    case (short)CDataType.FLOAT32:
                         return Convert.ToSingle(value);
-                    case 0:
-                    case 7:
+                    case (short)CDataType.INT8:
+                    case (short)CDataType.CHAR_PTR:
                         return Convert.ToSByte(value);
                     default:
                         return Convert.ToInt32(value);

@@ -1,4 +1,5 @@
 using System;
+using Common;
 
 namespace ObsaRia
 {
@@ -43,37 +44,37 @@ namespace ObsaRia
                 // The boxed type differs by case: int here, for boolean and in the default,
                 // otherwise byte, short, ushort, uint, float or long. Convert MinValue and
                 // MaxValue before comparing them; don't cast.
-                case 0: // signed 8 bit
+                case (UInt16)CDataType.INT8: // signed 8 bit
                     objMinValue = -128;
                     objMaxValue = 127;
                     break;
-                case 1: // unsigned 8 bit
+                case (UInt16)CDataType.UINT8: // unsigned 8 bit
                     objMinValue = Byte.MinValue;
                     objMaxValue = Byte.MaxValue;
                     break;
-                case 2: // signed 16 bit
+                case (UInt16)CDataType.INT16: // signed 16 bit
                     objMinValue = Int16.MinValue;
                     objMaxValue = Int16.MaxValue;
                     break;
-                case 3: // unsigned 16 bit
+                case (UInt16)CDataType.UINT16: // unsigned 16 bit
                     objMinValue = UInt16.MinValue;
                     objMaxValue = UInt16.MaxValue;
                     break;
-                case 5: // unsigned 32 bit
+                case (UInt16)CDataType.UINT32: // unsigned 32 bit
                     objMinValue = UInt32.MinValue;
                     objMaxValue = UInt32.MaxValue;
                     break;
-                case 6: // 32 bit float
+                case (UInt16)CDataType.FLOAT32: // 32 bit float
                     // Single.MinValue is the most negative finite float, about -3.4e38, not the
                     // smallest positive one.
                     objMinValue = Single.MinValue;
                     objMaxValue = Single.MaxValue;
                     break;
-                case 8: // boolean
+                case (UInt16)CDataType.BOOL: // boolean
                     objMinValue = 0;
                     objMaxValue = 1;
                     break;
-                case 100: // signed 64 bit
+                case (UInt16)CDataType.INT64: // signed 64 bit
                     objMinValue = Int64.MinValue;
                     objMaxValue = Int64.MaxValue;
                     break;
