@@ -24,13 +24,13 @@ namespace ObsaRia.USBInterface
 
         internal BulkData(int nType)
         {
-            // Any type other than 1 or 2 leaves _byteArray null.
+            // Any type other than DataLogPacket or OtherPacket leaves _byteArray null.
             switch (nType)
             {
-                case 1:
+                case DataLogPacket:
                     this._byteArray = new byte[(int)BulkData.uiDatalogBufferSize];
                     break;
-                case 2:
+                case OtherPacket:
                     this._byteArray = new byte[64];
                     break;
             }

@@ -177,7 +177,7 @@ namespace ObsaRia.USBInterface
             {
                 //Initialize the bulk out transfer data holders
                 //group 2 is bulk out status queries
-                blkOutData = new BulkData(2);
+                blkOutData = new BulkData(BulkData.OtherPacket);
 
                 //Create callback methods for async bulk transaction processing
                 pfnCallBack2 = new AsyncCallback(OnReadBulkDataEndPoint21);
@@ -235,10 +235,10 @@ namespace ObsaRia.USBInterface
         private void CreateBulkInEndPoint1Buffers(UInt32 numOfPacketsToBuffer)
         {
             // The buffer size is static state on BulkData, so it must be set before the two
-            // BulkData(1) instances are created.
+            // DataLogPacket buffers are created.
             BulkData.SetDatalogEndPoint1BufferSize(numOfPacketsToBuffer);
-            this.blkDataEndPoint1 = new BulkData(1);
-            this.blkDataEndPoint12 = new BulkData(1);
+            this.blkDataEndPoint1 = new BulkData(BulkData.DataLogPacket);
+            this.blkDataEndPoint12 = new BulkData(BulkData.DataLogPacket);
         }
 
         /// <summary>
