@@ -333,9 +333,9 @@ namespace ObsaRia
                         }
                     }
 
-                    if (intResponseLength < 64)
+                    if (intResponseLength < Packet.PACKET_SIZE)
                     {
-                        int remaingBytesInPacket = 64 - intResponseLength;
+                        int remaingBytesInPacket = Packet.PACKET_SIZE - intResponseLength;
                         currentIndex = currentIndex + remaingBytesInPacket;
                         totalBytesLeft = totalBytesLeft - intResponseLength;
                         totalBytesLeft = totalBytesLeft - remaingBytesInPacket;
