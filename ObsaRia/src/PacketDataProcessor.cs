@@ -1072,10 +1072,10 @@ namespace ObsaRia
         {
             byte packetLength = packet[intCurrentMessageIndex + 1];
 
-            short remainingUnits = (short)GetDataAtByteArrayIndexAndType(packet,
+            short status = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 2, 0);
 
-            if (remainingUnits == StanderdPSEProtocol.SPSE_STATUS_OK)
+            if (status == StanderdPSEProtocol.SPSE_STATUS_OK)
             {
                 ReadUnitData(packet, ref intCurrentMessageIndex, ref intBytesForInterpretation);
                 objProtocolInstance.GetUnitList(); 
@@ -1120,10 +1120,10 @@ namespace ObsaRia
             short paramIndex = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T,
                 intCurrentMessageIndex + 2, 0);
-            short responseLength = (short)GetDataAtByteArrayIndexAndType(packet,
+            short resultCode = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T,
                 intCurrentMessageIndex + 2 + 2, 0);
-            if (responseLength == StanderdPSEProtocol.SPSE_RESULT_CODE_OKAY)
+            if (resultCode == StanderdPSEProtocol.SPSE_RESULT_CODE_OKAY)
             {
                 Parameter parameterObject = objProtocolInstance.ParameterCollection.GetParameterObject(paramIndex);
                 ushort dataType = (ushort)(parameterObject.CType);
@@ -1144,7 +1144,7 @@ namespace ObsaRia
                 response = new MsgResponse();
                 response.MsgID = MessageID.GET_PARAMETER_RESPONSE;
                 response.ReturnData = parameterObject;
-                response.ResultCode = (ResultCodeType)responseLength;
+                response.ResultCode = (ResultCodeType)resultCode;
                 
             }
             else
@@ -1152,7 +1152,7 @@ namespace ObsaRia
                 response = new MsgResponse();
                 response.MsgID = MessageID.GET_PARAMETER_RESPONSE;
                 response.ReturnData = null;
-                response.ResultCode = (ResultCodeType)responseLength;
+                response.ResultCode = (ResultCodeType)resultCode;
             }
             intBytesForInterpretation -= (packetLength + 2);
             intCurrentMessageIndex += (packetLength + 2);
@@ -1227,15 +1227,15 @@ namespace ObsaRia
         {
             byte packetLength = packet[intCurrentMessageIndex + 1];
 
-            short remainingUnits = (short)GetDataAtByteArrayIndexAndType(packet,
+            short status = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 2, 0);
 
-            if (remainingUnits == StanderdPSEProtocol.SPSE_STATUS_OK)
+            if (status == StanderdPSEProtocol.SPSE_STATUS_OK)
             {
                 ReadParameterSubElementData(packet, ref intCurrentMessageIndex, ref intBytesForInterpretation);
                 objProtocolInstance.GetParameterSubElementList();
             }
-            else if (remainingUnits == StanderdPSEProtocol.SPSE_STATUS_ERROR)
+            else if (status == StanderdPSEProtocol.SPSE_STATUS_ERROR)
             {
                 objProtocolInstance.ParameterCollection.InitializeParameterSubElements();
             }
@@ -1282,10 +1282,10 @@ namespace ObsaRia
         {
             byte packetLength = packet[intCurrentMessageIndex + 1];
 
-            short remainingUnits = (short)GetDataAtByteArrayIndexAndType(packet,
+            short status = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 2, 0);
 
-            if (remainingUnits == StanderdPSEProtocol.SPSE_STATUS_OK)
+            if (status == StanderdPSEProtocol.SPSE_STATUS_OK)
             {
                 ReadParameterData(packet, ref intCurrentMessageIndex, ref intBytesForInterpretation);
                 objProtocolInstance.GetParameterList();
@@ -1307,13 +1307,13 @@ namespace ObsaRia
             short index = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2, 0);
 
-            short dataType = (short)GetDataAtByteArrayIndexAndType(packet,
+            short attributes = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 4, 0);
 
             short unitIndex = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 6, 0);
             
-            short groupIndex = (short)GetDataAtByteArrayIndexAndType(packet,
+            short cType = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 8, 0);
 
             int strLength = packetLength - 4 - 6;
@@ -1322,7 +1322,7 @@ namespace ObsaRia
                 StanderdPSEProtocol.SPSE_DATA_TYPE_CHAR_PTR,
                 intCurrentMessageIndex + 2 + 10, strLength);
 
-            Parameter parameter = new Parameter(index, paramName, groupIndex, dataType, unitIndex, "PSE");
+            Parameter parameter = new Parameter(index, paramName, cType, attributes, unitIndex, "PSE");
 
             //addding to the last group if index discontinuity occurs
             //this is because the device is returning 0 index after 0xFF.
@@ -1394,10 +1394,10 @@ namespace ObsaRia
         {
             byte packetLength = packet[intCurrentMessageIndex + 1];
 
-            short remainingUnits = (short)GetDataAtByteArrayIndexAndType(packet,
+            short status = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 2, 0);
 
-            if (remainingUnits == StanderdPSEProtocol.SPSE_STATUS_OK)
+            if (status == StanderdPSEProtocol.SPSE_STATUS_OK)
             {
                 ReadTaskData(packet, ref intCurrentMessageIndex, ref intBytesForInterpretation);
                 objProtocolInstance.GetDatalogTaskList();
@@ -1584,10 +1584,10 @@ namespace ObsaRia
         {
             byte packetLength = packet[intCurrentMessageIndex + 1];
 
-            short remainingUnits = (short)GetDataAtByteArrayIndexAndType(packet,
+            short status = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 2, 0);
 
-            if (remainingUnits == StanderdPSEProtocol.SPSE_STATUS_OK)
+            if (status == StanderdPSEProtocol.SPSE_STATUS_OK)
             {
                 ReadCommandData(packet, ref intCurrentMessageIndex, ref intBytesForInterpretation);
                 objProtocolInstance.GetConsoleCommandList();
@@ -1641,10 +1641,10 @@ namespace ObsaRia
         {
             byte packetLength = packet[intCurrentMessageIndex + 1];
 
-            short remainingUnits = (short)GetDataAtByteArrayIndexAndType(packet,
+            short status = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 2, 0);
 
-            if (remainingUnits == StanderdPSEProtocol.SPSE_STATUS_OK)
+            if (status == StanderdPSEProtocol.SPSE_STATUS_OK)
             {
                 ReadSymbolData(packet, ref intCurrentMessageIndex, ref intBytesForInterpretation);
                 objProtocolInstance.GetSymbolList();
@@ -1663,13 +1663,13 @@ namespace ObsaRia
             short index = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2, 0);
 
-            short dataType = (short)GetDataAtByteArrayIndexAndType(packet,
+            short attributes = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 4, 0);
 
             short unitIndex = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 6, 0);
 
-            short groupIndex = (short)GetDataAtByteArrayIndexAndType(packet,
+            short cType = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T, intCurrentMessageIndex + 2 + 8, 0);
 
             byte packetLength = packet[intCurrentMessageIndex + 1];
@@ -1679,7 +1679,7 @@ namespace ObsaRia
                 StanderdPSEProtocol.SPSE_DATA_TYPE_CHAR_PTR,
                 intCurrentMessageIndex + 2 + 10, strLength);
 
-            Symbol symbol = new Symbol(index, dataType, unitIndex, groupIndex, symName);
+            Symbol symbol = new Symbol(index, attributes, unitIndex, cType, symName);
 
             //Below code in the if condition block adds the Symblo to the new Group dynamically
             //because, some implementations of the FIOS will have indexes of the symbol not in order

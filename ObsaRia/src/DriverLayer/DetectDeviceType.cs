@@ -236,16 +236,16 @@ namespace DriverLayer
         /// </summary>
         public static bool LookForPSTX()
         {
-            bool isUSBDevice = false;
+            bool isPSTXConnected = false;
             List<COMPortInfo> devices = GetCOMPortsInfo();
             foreach (COMPortInfo item in devices)
             {
                 if (item.Description.Contains("PSTX Softstarter"))
                 {
-                    isUSBDevice = true;
+                    isPSTXConnected = true;
                 }
             }
-            return isUSBDevice;
+            return isPSTXConnected;
         }
 
 
