@@ -1922,8 +1922,8 @@ namespace ObsaRia
             try
             {                
                 // Symbol lookup uses the upper-cased name, so lookups ignore the caller's casing.
-                String n = symbolName.ToUpper();
-                Int16 index = objSymbolCollection.GetSymbolIndex(n);
+                String upperSymbolName = symbolName.ToUpper();
+                Int16 index = objSymbolCollection.GetSymbolIndex(upperSymbolName);
                 // A negative index means the symbol is unknown. The method returns FAILURE
                 // without sending anything.
                 if (index < 0)

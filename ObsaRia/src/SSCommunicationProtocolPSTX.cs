@@ -701,17 +701,17 @@ namespace ObsaRia
                     // The index must fall below the number of values the device last returned,
                     // because the buffer may hold entries left from earlier reads.
                     if (symbolIndex >= 0 && symbolIndex < this.objNumSymbols) {
-                        Symbol temp2 = new Symbol(0, 0, 0, 0, symbolName);
-                        temp2.Value = objSymbolValueList[symbolIndex];
-                        return temp2;
+                        Symbol symbol = new Symbol(0, 0, 0, 0, symbolName);
+                        symbol.Value = objSymbolValueList[symbolIndex];
+                        return symbol;
                     }
                 }
                 else if (FetchAllSymbols()) {
                     symbolIndex = this.objSymbolCollection.GetSymbolIndex(symbolName);
                     if (symbolIndex >= 0 && symbolIndex < this.objNumSymbols) {
-                        Symbol temp2 = new Symbol(0, 0, 0, 0, symbolName);
-                        temp2.Value = objSymbolValueList[symbolIndex];
-                        return temp2;
+                        Symbol symbol = new Symbol(0, 0, 0, 0, symbolName);
+                        symbol.Value = objSymbolValueList[symbolIndex];
+                        return symbol;
                     }
 
                 }

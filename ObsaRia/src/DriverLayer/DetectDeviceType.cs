@@ -296,11 +296,11 @@ namespace DriverLayer
         {
             try
             {
-                int pparam;
+                int broadcastType;
                 // Offset 4 skips the 4-byte size field and reads dbch_devicetype directly from the
                 // header.
-                pparam = Marshal.ReadInt32((IntPtr)lParam + 4);
-                if (pparam == DBT_DEVTYP_DEVICEINTERFACE)
+                broadcastType = Marshal.ReadInt32((IntPtr)lParam + 4);
+                if (broadcastType == DBT_DEVTYP_DEVICEINTERFACE)
                 {
                     //This struct appear to report correctly for usb's
                     DEV_BROADCAST_DEVICEINTERFACE lpdbv = (DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(lParam, typeof(DEV_BROADCAST_DEVICEINTERFACE));

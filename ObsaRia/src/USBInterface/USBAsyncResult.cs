@@ -124,11 +124,11 @@ namespace ObsaRia.USBInterface
                     _userCallBack = null;
 
 
-                    EventHandler d = _Disposed;
-                    if (d != null)
+                    EventHandler handler = _Disposed;
+                    if (handler != null)
                     {
-                        d(this, EventArgs.Empty);
-                        d = null;
+                        handler(this, EventArgs.Empty);
+                        handler = null;
                     }
 
                     if (pNativeOverlapped != null)

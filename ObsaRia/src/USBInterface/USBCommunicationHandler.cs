@@ -266,11 +266,11 @@ namespace ObsaRia.USBInterface
         {
             try
             {
-                 USBAsyncResult ar1 = (USBAsyncResult)ar;
+                 USBAsyncResult usbAsyncResult = (USBAsyncResult)ar;
                  UInt32 lengthTransferred = 0;
 
                 // Object holding the data received between the driver and device
-                BulkData currBlkData = (BulkData)ar1.AsyncState;
+                BulkData currBlkData = (BulkData)usbAsyncResult.AsyncState;
 
                 // End the read request with data
                 int bytesTransferred = usbComm.EndReadBulkInEndPoint1(ar);
@@ -287,7 +287,7 @@ namespace ObsaRia.USBInterface
 
                 // Checked after processing, so a stop request lets the current packet through but
                 // posts no further read; a read that ended with an error posts none either.
-                if (this.bStopBulkInEndPoint1Read == false && ar1.ErrorCode == 0)
+                if (this.bStopBulkInEndPoint1Read == false && usbAsyncResult.ErrorCode == 0)
                 {
                     usbComm.BeginReadBulkInEndPoint1(ref blkDataEndPoint1._byteArray, Convert.ToUInt32(blkDataEndPoint1._byteArray.Length),
                                                     ref lengthTransferred, pfnCallBack1, blkDataEndPoint1);
@@ -307,11 +307,11 @@ namespace ObsaRia.USBInterface
         {
             try
             {
-                USBAsyncResult ar1 = (USBAsyncResult)ar;
+                USBAsyncResult usbAsyncResult = (USBAsyncResult)ar;
                 UInt32 lengthTransferred = 0;
 
                 // Object holding the data received between the driver and device
-                BulkData currBlkData = (BulkData)ar1.AsyncState;
+                BulkData currBlkData = (BulkData)usbAsyncResult.AsyncState;
 
                 // End the read request with data
                 int bytesTransferred = usbComm.EndReadBulkInEndPoint1(ar);
@@ -324,7 +324,7 @@ namespace ObsaRia.USBInterface
                     pfnCallBack3 = new AsyncCallback(OnReadBulkDataEndPoint12);
                 }
 
-                if (this.bStopBulkInEndPoint1Read == false && ar1.ErrorCode == 0)
+                if (this.bStopBulkInEndPoint1Read == false && usbAsyncResult.ErrorCode == 0)
                 {
                     usbComm.BeginReadBulkInEndPoint1(ref blkDataEndPoint12._byteArray, Convert.ToUInt32(blkDataEndPoint12._byteArray.Length),
                                                     ref lengthTransferred, pfnCallBack3, blkDataEndPoint12);
@@ -345,11 +345,11 @@ namespace ObsaRia.USBInterface
         {
             try
             {
-                USBAsyncResult ar1 = (USBAsyncResult)ar;
+                USBAsyncResult usbAsyncResult = (USBAsyncResult)ar;
                 UInt32 lengthTransferred = 0;
 
                 //Object holding the data received between the driver and device 
-                BulkData currBlkData = (BulkData)ar1.AsyncState;
+                BulkData currBlkData = (BulkData)usbAsyncResult.AsyncState;
                 // End the read request with data
                 int bytesTransferred = usbComm.EndReadBulkInEndPoint2(ar);
                 if (this.pfnCallBack2 == null)
@@ -360,7 +360,7 @@ namespace ObsaRia.USBInterface
                 // array.
                 SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
                 // re-arm the read pending to retrieve for additional status messages from the device
-                if (ar1.ErrorCode == 0)
+                if (usbAsyncResult.ErrorCode == 0)
                     usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length),
                                                 ref lengthTransferred, pfnCallBack2, blkDataEndPoint2);
 
@@ -378,12 +378,12 @@ namespace ObsaRia.USBInterface
         {
             try
             {
-                USBAsyncResult ar1 = (USBAsyncResult)ar;
+                USBAsyncResult usbAsyncResult = (USBAsyncResult)ar;
                 
                 UInt32 lengthTransferred = 0;
 
                 //Object holding the data received between the driver and device 
-                BulkData currBlkData = (BulkData)ar1.AsyncState;
+                BulkData currBlkData = (BulkData)usbAsyncResult.AsyncState;
                 // End the read request with data
                 int bytesTransferred = usbComm.EndReadBulkInEndPoint2(ar);
                 if (this.pfnCallBack4 == null)
@@ -394,7 +394,7 @@ namespace ObsaRia.USBInterface
                 SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
                 // re-arm the read pending to retrieve for additional status messages from the device
 
-                if (ar1.ErrorCode == 0)
+                if (usbAsyncResult.ErrorCode == 0)
                     usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint22._byteArray, Convert.ToUInt32(blkDataEndPoint22._byteArray.Length),
                                                 ref lengthTransferred, pfnCallBack4, blkDataEndPoint22);
 

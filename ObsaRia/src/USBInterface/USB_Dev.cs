@@ -242,7 +242,7 @@ namespace ObsaRia.USBInterface
         {
             // Result of the last WinUSB query; returned as the configuration result, so it
             // reflects pipe discovery, not the policy calls below.
-            bool bFlag = false;
+            bool bQueryResult = false;
 
             IntPtr pbSpeed = IntPtr.Zero;
             // One-byte buffer: the device speed query returns a single byte value, and
@@ -255,23 +255,23 @@ namespace ObsaRia.USBInterface
                 //Query the device speed
                 if (objDeviceInfo.WinUsbInterfaceHandle != IntPtr.Zero)
                 {
-                    bFlag = WinUSBNativeInterface.WinUsb_QueryDeviceInformation(objDeviceInfo.WinUsbInterfaceHandle,
+                    bQueryResult = WinUSBNativeInterface.WinUsb_QueryDeviceInformation(objDeviceInfo.WinUsbInterfaceHandle,
                                    (UInt32)WinUSBNativeInterface.USBD_QUERY_DEVICE_TYPE.DEVICE_SPEED,
                                    ref cSpeedLength, ref sSpeed[0]);
 
                     //If device handle is not invalid then retreive the device speed
-                    if (bFlag)
+                    if (bQueryResult)
                     {
                         objDeviceInfo.DeviceSpeed = Convert.ToSByte(sSpeed[0]);
                         // Settings for alternate setting 0 of the interface; bNumEndPoints bounds
                         // the pipe loop below.
                         WinUSBNativeInterface.USB_INTEFACE_DESCRIPTOR pSetup = new WinUSBNativeInterface.USB_INTEFACE_DESCRIPTOR();
 
-                        bFlag = WinUSBNativeInterface.WinUsb_QueryInterfaceSettings(objDeviceInfo.WinUsbInterfaceHandle,
+                        bQueryResult = WinUSBNativeInterface.WinUsb_QueryInterfaceSettings(objDeviceInfo.WinUsbInterfaceHandle,
                                                             0, ref pSetup);
 
                         //If device has an interface set for the device query returns TRUE
-                        if (bFlag)
+                        if (bQueryResult)
                         {
                             // The first bulk IN pipe found becomes BulkInPipe1, and every later
                             // bulk IN pipe overwrites BulkInPipe2, so with three IN pipes the last
@@ -282,13 +282,13 @@ namespace ObsaRia.USBInterface
                             for (int iInterfaceIndex = 0; iInterfaceIndex < pSetup.bNumEndPoints; iInterfaceIndex++)
                             {
                                 WinUSBNativeInterface.WINUSB_PIPE_INFORMATION PipeInfo = new WinUSBNativeInterface.WINUSB_PIPE_INFORMATION();
-                                bFlag = WinUSBNativeInterface.WinUsb_QueryPipe(objDeviceInfo.WinUsbInterfaceHandle,
+                                bQueryResult = WinUSBNativeInterface.WinUsb_QueryPipe(objDeviceInfo.WinUsbInterfaceHandle,
                                        0, Convert.ToSByte(iInterfaceIndex), out PipeInfo);
 
 
                                 // A failed pipe query only skips that pipe, but it also leaves
-                                // bFlag false if it was the last one queried.
-                                if (bFlag)
+                                // bQueryResult false if it was the last one queried.
+                                if (bQueryResult)
                                 {
                                     //Device is a Bulk Endpoint Device and endpoint direction is IN
                                     if ((PipeInfo.PipeType == WinUSBNativeInterface.USBD_PIPE_TYPE.UsbdPipeTypeBulk) &&
@@ -350,9 +350,9 @@ namespace ObsaRia.USBInterface
             catch (Exception e)
             {
                 ErrorHandler.LogError(e,false);
-                bFlag = false;
+                bQueryResult = false;
             }
-            return bFlag;
+            return bQueryResult;
         }
 
 
@@ -517,14 +517,14 @@ namespace ObsaRia.USBInterface
         internal Int32 EndReadBulkInEndPoint1(IAsyncResult ar)
         {
             Int32 bytesTransferred = 0;
-            USBAsyncResult ar1 = ar as USBAsyncResult;
+            USBAsyncResult usbAsyncResult = ar as USBAsyncResult;
 
-            if (ar1 != null)
+            if (usbAsyncResult != null)
             {
                 // NumOfBytes is set only by the completion callback, so calling this before
                 // completion returns 0.
-                bytesTransferred = (Int32)ar1.NumOfBytes;
-                ar1.Dispose();
+                bytesTransferred = (Int32)usbAsyncResult.NumOfBytes;
+                usbAsyncResult.Dispose();
             }
             return bytesTransferred;
         }
@@ -536,12 +536,12 @@ namespace ObsaRia.USBInterface
         internal Int32 EndReadBulkInEndPoint2(IAsyncResult ar)
         {
             Int32 bytesTransferred = 0;
-            USBAsyncResult ar1 = ar as USBAsyncResult;
+            USBAsyncResult usbAsyncResult = ar as USBAsyncResult;
 
-            if (ar1 != null)
+            if (usbAsyncResult != null)
             {
-                bytesTransferred = (Int32)ar1.NumOfBytes;
-                ar1.Dispose();
+                bytesTransferred = (Int32)usbAsyncResult.NumOfBytes;
+                usbAsyncResult.Dispose();
             }
             return bytesTransferred;
         }
@@ -668,18 +668,18 @@ namespace ObsaRia.USBInterface
                  //At this point, there is no IO pending.
                 Overlapped asyncOp = new Overlapped(0, 0, System.IntPtr.Zero, ioWrapperResult);
                
-                NativeOverlapped* aThis = null;
+                NativeOverlapped* overlappedBuffer = null;
                 // Completion is routed to BulkOutEndPoint1IoComplete, which calls the user
                 // callback with ioWrapperResult.
-                aThis = asyncOp.Pack(new IOCompletionCallback(this.BulkOutEndPoint1IoComplete), null);
+                overlappedBuffer = asyncOp.Pack(new IOCompletionCallback(this.BulkOutEndPoint1IoComplete), null);
 
-                ioWrapperResult.NativeOverlappedData = aThis;
+                ioWrapperResult.NativeOverlappedData = overlappedBuffer;
                 // Pinned because the driver reads from the buffer after this method returns.
                 ioWrapperResult.PinBuffer(sByteArray);
 
                 // Request the overlapped write on the bulk OUT pipe
                 if (!WinUSBNativeInterface.WinUsb_WritePipe(DeviceHandle, PipeId, sByteArray,
-                            Convert.ToUInt32(sByteArray.Length), ref nBytesWritten, (IntPtr)aThis))
+                            Convert.ToUInt32(sByteArray.Length), ref nBytesWritten, (IntPtr)overlappedBuffer))
                 {
                     Logger.WriteMessage(LogType.Error,"Write to the USB is failed");
                     Int32 error = Marshal.GetLastWin32Error();
@@ -795,12 +795,12 @@ namespace ObsaRia.USBInterface
         {
             int nBytesWritten = 0;
 
-            USBAsyncResult asyncResult1 = ar as USBAsyncResult;
+            USBAsyncResult usbAsyncResult = ar as USBAsyncResult;
 
-            if (asyncResult1 != null)
+            if (usbAsyncResult != null)
             {
-                nBytesWritten = (int)asyncResult1.NumOfBytes;
-                asyncResult1.Dispose();
+                nBytesWritten = (int)usbAsyncResult.NumOfBytes;
+                usbAsyncResult.Dispose();
             }
             return nBytesWritten;
         }
@@ -810,12 +810,12 @@ namespace ObsaRia.USBInterface
         {
             UInt32 nBytesRead = 0;
 
-            USBAsyncResult asyncResult1 = ar as USBAsyncResult;
+            USBAsyncResult usbAsyncResult = ar as USBAsyncResult;
 
-            if (asyncResult1 != null)
+            if (usbAsyncResult != null)
             {
-                nBytesRead = asyncResult1.NumOfBytes;
-                asyncResult1.Dispose();
+                nBytesRead = usbAsyncResult.NumOfBytes;
+                usbAsyncResult.Dispose();
             }
 
             return nBytesRead;
@@ -825,12 +825,12 @@ namespace ObsaRia.USBInterface
         {
             UInt32 nBytesWritten = 0;
 
-            USBAsyncResult asyncResult1 = ar as USBAsyncResult;
+            USBAsyncResult usbAsyncResult = ar as USBAsyncResult;
 
-            if (asyncResult1 != null)
+            if (usbAsyncResult != null)
             {
-                nBytesWritten = asyncResult1.NumOfBytes;
-                asyncResult1.Dispose();
+                nBytesWritten = usbAsyncResult.NumOfBytes;
+                usbAsyncResult.Dispose();
             }
 
             return nBytesWritten;
