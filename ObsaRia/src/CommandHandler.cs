@@ -234,7 +234,7 @@ namespace ObsaRia
         /// Starts at the maximum of 8; -1 marks a state where OnDatalogInfoChange skips recomputing
         /// timing.
         /// </summary>
-        public short numLoggedSignalCount = (short)MAX_NUM_DATALOG_SIGNALS;
+        public short numLoggedSignalCount = MAX_NUM_DATALOG_SIGNALS;
         public uint samplingIntervalTime = 500;
 
         public DatalogInfo()

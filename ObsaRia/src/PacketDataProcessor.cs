@@ -1047,7 +1047,7 @@ namespace ObsaRia
         private MsgResponse HandleSetParameterResponse(byte[] packet, ref int intCurrentMessageIndex,
             ref int intBytesForInterpretation)
         {
-            byte packetLength = (byte)packet[intCurrentMessageIndex + 1];
+            byte packetLength = packet[intCurrentMessageIndex + 1];
 
             short paramIndex = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T,
@@ -1115,7 +1115,7 @@ namespace ObsaRia
             {
                 return null;
             }
-            byte packetLength = (byte)packet[intCurrentMessageIndex + 1];
+            byte packetLength = packet[intCurrentMessageIndex + 1];
 
             short paramIndex = (short)GetDataAtByteArrayIndexAndType(packet,
                 StanderdPSEProtocol.SPSE_DATA_TYPE_SHORT_T,
@@ -1171,7 +1171,7 @@ namespace ObsaRia
 
             int insideIndx = intCurrentMessageIndex + 2;
             
-            byte packetLength = (byte)packet[intCurrentMessageIndex + 1];
+            byte packetLength = packet[intCurrentMessageIndex + 1];
 
             int strLength = 0;
 
@@ -1731,7 +1731,7 @@ namespace ObsaRia
                 }
                 while(sigCount > 0)
                 {
-                    int signalIndex = (int)objProtocolInstance.DataLog.DataLogInfo.arrDatalogSignalIndexes[i];
+                    int signalIndex = objProtocolInstance.DataLog.DataLogInfo.arrDatalogSignalIndexes[i];
                     //get the datatype for the signal
 
                     if (objProtocolInstance == null || objProtocolInstance.SymbolCollection == null)
@@ -1739,7 +1739,7 @@ namespace ObsaRia
                         return;
                     }
 
-                    Symbol tempSymbol = objProtocolInstance.SymbolCollection.GetSymbolObject((int)signalIndex);
+                    Symbol tempSymbol = objProtocolInstance.SymbolCollection.GetSymbolObject(signalIndex);
 
                     if (tempSymbol == null)
                     {

@@ -294,12 +294,12 @@ namespace ObsaRia
 
                     // The slot comes from each sub-element's own Index, so those indexes must be
                     // 0..Count-1, or an IndexOutOfRangeException is thrown.
-                    arrSubElementsValueCollector[(int)subElement.Index] = subElement.Value;
+                    arrSubElementsValueCollector[subElement.Index] = subElement.Value;
                     // The slot whose StringID equals the enum name gets the new value. Every other
                     // slot keeps its current value.
                     if (subElement.StringID == subElementNameId.ToString())
                     {
-                        arrSubElementsValueCollector[(int)subElement.Index] = newValue;
+                        arrSubElementsValueCollector[subElement.Index] = newValue;
                     }
                 }
 

@@ -1661,7 +1661,7 @@ namespace ObsaRia
 
             Argument awCtypeIndex = new Argument();
             awCtypeIndex.cDataType = (ushort)CDataType.INT16;
-            awCtypeIndex.Data = (short)cTypeIndex;
+            awCtypeIndex.Data = cTypeIndex;
             argumentDefinitions.Add(awCtypeIndex);
 
             Argument awEnumStrIndex = new Argument();

@@ -303,7 +303,7 @@ namespace ObsaRia
                 return this.Connect("COM0");
             }
             // Without a saved port and outside simulator mode, there is nothing to connect to.
-            return unchecked(Result.NOT_YET_IMPL_E);
+            return Result.NOT_YET_IMPL_E;
         }
 
         /// <summary>

@@ -299,7 +299,7 @@ namespace DriverLayer
                 int broadcastType;
                 // Offset 4 skips the 4-byte size field and reads dbch_devicetype directly from the
                 // header.
-                broadcastType = Marshal.ReadInt32((IntPtr)lParam + 4);
+                broadcastType = Marshal.ReadInt32(lParam + 4);
                 if (broadcastType == DBT_DEVTYP_DEVICEINTERFACE)
                 {
                     //This struct appear to report correctly for usb's
