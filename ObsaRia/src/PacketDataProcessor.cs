@@ -689,8 +689,7 @@ namespace ObsaRia
             }
             else
             {
-                string tempstr = (string)str;
-                objProtocolInstance.EventCollection.PrintOutMessage.PrintoutString += tempstr;
+                objProtocolInstance.EventCollection.PrintOutMessage.PrintoutString += str;
             }
 
             if (objProtocolInstance.EventCollection.PrintOutMessageLength - 1 == objProtocolInstance.EventCollection.PrintOutMessage.PrintoutString.Length)

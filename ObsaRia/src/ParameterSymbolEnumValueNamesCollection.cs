@@ -55,9 +55,7 @@ namespace ObsaRia
 
         public ParamNSymbolEnumValueNames GetParamNSymbolEnumValueNames(int cTypeValue)
         {
-            ParamNSymbolEnumValueNames paramNSymbolEnumValueNames = lstDeviceEnumValueStrings.FirstOrDefault(r => r.CTypeValue == cTypeValue);
-
-            return paramNSymbolEnumValueNames;
+            return lstDeviceEnumValueStrings.FirstOrDefault(r => r.CTypeValue == cTypeValue);
         }
 
         /// <summary>

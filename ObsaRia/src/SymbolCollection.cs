@@ -116,8 +116,7 @@ namespace ObsaRia
                 // group.
                 if (!this.dictSymbols.ContainsKey(group))
                 {
-                    List<Symbol> l = new List<Symbol>();
-                    dictSymbols.Add(group, l);
+                    dictSymbols.Add(group, new List<Symbol>());
                 }
                 ret = true;
             }

@@ -390,9 +390,8 @@ namespace ObsaRia.USBInterface
             IntPtr deviceHandle = objDeviceInfo.WinUsbInterfaceHandle;
             byte PipeID = objDeviceInfo.BulkInPipe1;
 
-            USBAsyncResult BulkInEndpoint1 = BeginReadBulkInEndPoint(deviceHandle, PipeID, ref byteArray, length, ref lengthTransferred,
+            return BeginReadBulkInEndPoint(deviceHandle, PipeID, ref byteArray, length, ref lengthTransferred,
                                                     userCallBackForBulkData, BulkInEndPoint1IoCompletionCallback,BulkInData);
-            return BulkInEndpoint1;
         }
 
         /// <summary>
@@ -434,9 +433,8 @@ namespace ObsaRia.USBInterface
         {
             IntPtr deviceHandle = objDeviceInfo.WinUsbInterfaceHandle;
             byte PipeID = objDeviceInfo.BulkInPipe2;
-            USBAsyncResult BulkInEndpoint2 = BeginReadBulkInEndPoint(deviceHandle, PipeID, ref byteArray, length, ref lengthTransferred,
+            return BeginReadBulkInEndPoint(deviceHandle, PipeID, ref byteArray, length, ref lengthTransferred,
                                                     userCallBackForBulkData, BulkInEndPoint2IoCompletionCallback,BulkInData);
-            return BulkInEndpoint2;
         }
 
         /// <summary>
@@ -629,14 +627,10 @@ namespace ObsaRia.USBInterface
         /// </summary>
         internal IAsyncResult BeginWriteBulkOutEndPoint(ref byte[] sByteArray, UInt32 length, ref UInt32 lengthTransferred, AsyncCallback callBack, Object BulkOutData)
         {
-            IAsyncResult AsyncResult = null;
-
             IntPtr deviceHandle = objDeviceInfo.WinUsbInterfaceHandle;
             byte PipeID = objDeviceInfo.BulkOutPipe;
 
-            AsyncResult = this.BeginWriteBulkOutEndPoint(deviceHandle, PipeID, ref sByteArray, length, ref lengthTransferred, callBack, BulkOutData);
-
-            return AsyncResult;
+            return this.BeginWriteBulkOutEndPoint(deviceHandle, PipeID, ref sByteArray, length, ref lengthTransferred, callBack, BulkOutData);
         }
 
 
