@@ -22,10 +22,10 @@ namespace ObsaRia.USBInterface
         private object thisLock = new Object();
 
         // callbacks for USB INPUT TRANSFERS 
-        AsyncCallback pfnCallBack1;
-        AsyncCallback pfnCallBack2;
-        AsyncCallback pfnCallBack3;
-        AsyncCallback pfnCallBack4;
+        AsyncCallback pfnCallBackEndPoint1;
+        AsyncCallback pfnCallBackEndPoint21;
+        AsyncCallback pfnCallBackEndPoint12;
+        AsyncCallback pfnCallBackEndPoint22;
         
  
         /// <summary>
@@ -180,8 +180,8 @@ namespace ObsaRia.USBInterface
                 blkOutData = new BulkData(BulkData.OtherPacket);
 
                 //Create callback methods for async bulk transaction processing
-                pfnCallBack2 = new AsyncCallback(OnReadBulkDataEndPoint21);
-                pfnCallBack4 = new AsyncCallback(OnReadBulkDataEndPoint22);
+                pfnCallBackEndPoint21 = new AsyncCallback(OnReadBulkDataEndPoint21);
+                pfnCallBackEndPoint22 = new AsyncCallback(OnReadBulkDataEndPoint22);
                 result = Result.SUCCESS;
             }
             catch (Exception e)
@@ -203,8 +203,8 @@ namespace ObsaRia.USBInterface
             this.bStopBulkInEndPoint1Read = false;
             UInt32 lengthTransferred = 0;
 
-            this.pfnCallBack1 = new AsyncCallback(OnReadBulkDataEndPoint1);
-            this.pfnCallBack3 = new AsyncCallback(OnReadBulkDataEndPoint12);
+            this.pfnCallBackEndPoint1 = new AsyncCallback(OnReadBulkDataEndPoint1);
+            this.pfnCallBackEndPoint12 = new AsyncCallback(OnReadBulkDataEndPoint12);
             
             try
             {
@@ -214,10 +214,10 @@ namespace ObsaRia.USBInterface
 
                  //Pinning memory is not required as overlapped structure created will pin all the objects passed 
                 usbComm.BeginReadBulkInEndPoint1(ref blkDataEndPoint1._byteArray, Convert.ToUInt32(blkDataEndPoint1._byteArray.Length),
-                                        ref lengthTransferred, pfnCallBack1, blkDataEndPoint1);
+                                        ref lengthTransferred, pfnCallBackEndPoint1, blkDataEndPoint1);
 
                 usbComm.BeginReadBulkInEndPoint1(ref blkDataEndPoint12._byteArray, Convert.ToUInt32(blkDataEndPoint12._byteArray.Length),
-                                        ref lengthTransferred, pfnCallBack3, blkDataEndPoint12);
+                                        ref lengthTransferred, pfnCallBackEndPoint12, blkDataEndPoint12);
             }
             catch (Exception e)
             {
@@ -280,9 +280,9 @@ namespace ObsaRia.USBInterface
                 SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
 
                 // re-arm the read pending to retrieve for additional status messages from the device
-                if (this.pfnCallBack1 == null)
+                if (this.pfnCallBackEndPoint1 == null)
                 {
-                    pfnCallBack1 = new AsyncCallback(OnReadBulkDataEndPoint1);
+                    pfnCallBackEndPoint1 = new AsyncCallback(OnReadBulkDataEndPoint1);
                 }
 
                 // Checked after processing, so a stop request lets the current packet through but
@@ -290,7 +290,7 @@ namespace ObsaRia.USBInterface
                 if (this.bStopBulkInEndPoint1Read == false && usbAsyncResult.ErrorCode == 0)
                 {
                     usbComm.BeginReadBulkInEndPoint1(ref blkDataEndPoint1._byteArray, Convert.ToUInt32(blkDataEndPoint1._byteArray.Length),
-                                                    ref lengthTransferred, pfnCallBack1, blkDataEndPoint1);
+                                                    ref lengthTransferred, pfnCallBackEndPoint1, blkDataEndPoint1);
                 }
             }
 
@@ -319,15 +319,15 @@ namespace ObsaRia.USBInterface
                 SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
 
                 // re-arm the read pending to retrieve for additional status messages from the device
-                if (this.pfnCallBack3 == null)
+                if (this.pfnCallBackEndPoint12 == null)
                 {
-                    pfnCallBack3 = new AsyncCallback(OnReadBulkDataEndPoint12);
+                    pfnCallBackEndPoint12 = new AsyncCallback(OnReadBulkDataEndPoint12);
                 }
 
                 if (this.bStopBulkInEndPoint1Read == false && usbAsyncResult.ErrorCode == 0)
                 {
                     usbComm.BeginReadBulkInEndPoint1(ref blkDataEndPoint12._byteArray, Convert.ToUInt32(blkDataEndPoint12._byteArray.Length),
-                                                    ref lengthTransferred, pfnCallBack3, blkDataEndPoint12);
+                                                    ref lengthTransferred, pfnCallBackEndPoint12, blkDataEndPoint12);
                 }
             }
 
@@ -352,9 +352,9 @@ namespace ObsaRia.USBInterface
                 BulkData currBlkData = (BulkData)usbAsyncResult.AsyncState;
                 // End the read request with data
                 int bytesTransferred = usbComm.EndReadBulkInEndPoint2(ar);
-                if (this.pfnCallBack2 == null)
+                if (this.pfnCallBackEndPoint21 == null)
                 {
-                    pfnCallBack2 = new AsyncCallback(OnReadBulkDataEndPoint21);
+                    pfnCallBackEndPoint21 = new AsyncCallback(OnReadBulkDataEndPoint21);
                 }
                 // Processed before the re-post because the next read reuses blkDataEndPoint2's
                 // array.
@@ -362,7 +362,7 @@ namespace ObsaRia.USBInterface
                 // re-arm the read pending to retrieve for additional status messages from the device
                 if (usbAsyncResult.ErrorCode == 0)
                     usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint2._byteArray, Convert.ToUInt32(blkDataEndPoint2._byteArray.Length),
-                                                ref lengthTransferred, pfnCallBack2, blkDataEndPoint2);
+                                                ref lengthTransferred, pfnCallBackEndPoint21, blkDataEndPoint2);
 
             }
             catch (Exception e)
@@ -386,9 +386,9 @@ namespace ObsaRia.USBInterface
                 BulkData currBlkData = (BulkData)usbAsyncResult.AsyncState;
                 // End the read request with data
                 int bytesTransferred = usbComm.EndReadBulkInEndPoint2(ar);
-                if (this.pfnCallBack4 == null)
+                if (this.pfnCallBackEndPoint22 == null)
                 {
-                    pfnCallBack4 = new AsyncCallback(OnReadBulkDataEndPoint22);
+                    pfnCallBackEndPoint22 = new AsyncCallback(OnReadBulkDataEndPoint22);
                 }
 
                 SSCommunicationProtocol.Instance.PacketProcessor.InterpretPacket(currBlkData._byteArray, bytesTransferred);
@@ -396,7 +396,7 @@ namespace ObsaRia.USBInterface
 
                 if (usbAsyncResult.ErrorCode == 0)
                     usbComm.BeginReadBulkInEndPoint2(ref blkDataEndPoint22._byteArray, Convert.ToUInt32(blkDataEndPoint22._byteArray.Length),
-                                                ref lengthTransferred, pfnCallBack4, blkDataEndPoint22);
+                                                ref lengthTransferred, pfnCallBackEndPoint22, blkDataEndPoint22);
 
             }
             catch (Exception e)
