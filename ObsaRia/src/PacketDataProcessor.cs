@@ -1504,7 +1504,7 @@ namespace ObsaRia
                 if (return_code == StanderdPSEProtocol.SPSE_RESULT_CODE_OKAY)
                 {
                     int tempIndex = objProtocolInstance.CommandCollection.CommandList.FindIndex(
-                        delegate(ConsoleCommand obj) { return obj.Index == intCommandIndex; });
+                        delegate(ConsoleCommand consoleCommand) { return consoleCommand.Index == intCommandIndex; });
 
                     ushort returnType = objProtocolInstance.CommandCollection.CommandList[tempIndex].RetType;
                     objProtocolInstance.CommandCollection.CmdResponse.ReturnValueType = returnType;

@@ -1774,7 +1774,7 @@ namespace ObsaRia
                   string strCommand = command.token.ToUpper();
                   // Matching ignores case. The command's position in CommandList is later sent as
                   // its id, so the list order must match the device table.
-                  commandIndex = objCommandCollection.CommandList.FindIndex(obj => obj.CommandString.ToUpper() == strCommand);
+                  commandIndex = objCommandCollection.CommandList.FindIndex(consoleCommand => consoleCommand.CommandString.ToUpper() == strCommand);
               
                   // Set before any branch runs, so every outcome below reports the command line
                   // that was typed.

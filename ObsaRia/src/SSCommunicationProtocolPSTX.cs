@@ -406,20 +406,20 @@ namespace ObsaRia
             // failure it is null, which makes the Version constructor throw and gives 0.0.0.
             cb_version = GetVersionControlBoard() == Result.SUCCESS ? ControlBoardVersion : null;
             string firmware_version = "1.22.0";
-            System.Version v;
+            System.Version installed_version;
             try {
-                v = new Version(cb_version);
+                installed_version = new Version(cb_version);
             }
             catch {
-                v = new Version("0.0.0");
+                installed_version = new Version("0.0.0");
             }
             System.Version min_supported_version = new Version(firmware_version);
             // Only versions from 1.0.0 up to below 1.22.0 count as old. A version that fails to
             // parse becomes 0.0.0, which is below 1.0.0, so it passes this check unchanged. For
             // example, "1.21.5" is old, while "garbage" and "2.0" pass.
-            if (v.CompareTo(min_supported_version) < 0) {
+            if (installed_version.CompareTo(min_supported_version) < 0) {
                 firmware_version = "1.0.0";
-                if (new Version(firmware_version).CompareTo(v) <= 0) {
+                if (new Version(firmware_version).CompareTo(installed_version) <= 0) {
                     // The version details are still read for old firmware, so they can be shown
                     // even though the connection stops.
                     GetVersionInfo();

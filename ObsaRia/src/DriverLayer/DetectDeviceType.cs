@@ -190,11 +190,11 @@ namespace DriverLayer
 
                 using (comPortCollection)
                 {
-                    foreach (ManagementObject obj in comPortCollection)
+                    foreach (ManagementObject pnpEntity in comPortCollection)
                     {
-                        if (obj != null)
+                        if (pnpEntity != null)
                         {
-                            object captionObj = obj["Caption"];
+                            object captionObj = pnpEntity["Caption"];
                             if (captionObj != null)
                             {
                                 caption = captionObj.ToString();
@@ -305,11 +305,11 @@ namespace DriverLayer
                     //This struct appear to report correctly for usb's
                     DEV_BROADCAST_DEVICEINTERFACE lpdbv = (DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(lParam, typeof(DEV_BROADCAST_DEVICEINTERFACE));
                     //DBCC_CLASSGUID: {86E0D1E0-8089-11D0-9CE4-08003E301F73}
-                    string str = lpdbv.dbcc_name;
+                    string interfaceName = lpdbv.dbcc_name;
 
                     // Case-sensitive substring test on the device interface path; any other notice
                     // type gives false.
-                    if (str.Contains("PSE") || str.Contains("PSTX"))
+                    if (interfaceName.Contains("PSE") || interfaceName.Contains("PSTX"))
                         return true;
                 }
                 return false;
@@ -364,11 +364,11 @@ namespace DriverLayer
 
                 using (PSECollection)
                 {
-                    foreach (ManagementObject obj in PSECollection)
+                    foreach (ManagementObject pnpEntity in PSECollection)
                     {
-                        if (obj != null)
+                        if (pnpEntity != null)
                         {
-                            object captionObj = obj["Caption"];
+                            object captionObj = pnpEntity["Caption"];
                             if (captionObj != null)
                             {
                                 caption = captionObj.ToString();
