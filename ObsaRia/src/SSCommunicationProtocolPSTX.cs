@@ -564,7 +564,7 @@ namespace ObsaRia
         public Boolean UpdateAllParameters() {
             lock (this.dataLock) {
                 Parameter objParameter;
-                int result = 0;
+                int index = 0;
                 if (this.objCommHandler.refresh_param_data() >= 0)
                 {
                     List<HostTargetLib.SymbolItem> ParameterItemsList = this.objCommHandler.parameter_items;
@@ -579,11 +579,11 @@ namespace ObsaRia
                     // Parameter i is paired with parameter_items[i], so the collection order must
                     // match the device order. If conversion fails, Value is null and the VALUE
                     // sub-element keeps its old value.
-                    for (result = 0; result < this.ParameterCollection.GetParametersCount(); result++) {
-                        objParameter = this.ParameterCollection.GetParameterObject(result);
+                    for (index = 0; index < this.ParameterCollection.GetParametersCount(); index++) {
+                        objParameter = this.ParameterCollection.GetParameterObject(index);
                         if (objParameter != null) {
-                            objParameter.ParamAttributes = ParameterItemsList[result].attribute;
-                            objParameter.Value = this.ConvertDoubleData(ParameterItemsList[result].value, objParameter.CType);
+                            objParameter.ParamAttributes = ParameterItemsList[index].attribute;
+                            objParameter.Value = this.ConvertDoubleData(ParameterItemsList[index].value, objParameter.CType);
                             if (objParameter.Value != null) {
                                 objParameter.SetSubElementValue(ParameterSubElementNameId.VALUE, objParameter.Value);
                             }
