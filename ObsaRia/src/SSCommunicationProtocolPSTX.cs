@@ -780,7 +780,7 @@ namespace ObsaRia
         /// </summary>
         /// <returns>SystemResponseFields</returns>
         public SystemMsgResponseFields ExecuteSystemMessageRequest() {
-            SystemMsgResponseFields result = 0;
+            SystemMsgResponseFields result = SystemMsgResponseFields.NONE;
 
             HostTargetLib.SystemMsgData sysmsg_result = new HostTargetLib.SystemMsgData();
             try {
